@@ -1,0 +1,15 @@
+namespace IxveLor.Infrastructure.ApiClient;
+
+/// <summary>
+/// The installed and the updates results together — what the library panel
+/// and bar read at once (H-2.8).
+/// </summary>
+/// <remarks>
+/// Base increment / U-2013, Decision F. Constructed ONLY by
+/// <see cref="LibraryOfflineData.LoadAsync"/>.
+/// </remarks>
+/// <param name="Installed">The installed-products result.</param>
+/// <param name="Updates">The available-updates result.</param>
+public sealed record LibraryOfflineResult(
+    LibrarySourceResult<List<InstalledProductDto>> Installed,
+    LibrarySourceResult<List<ProductUpdateDto>> Updates);

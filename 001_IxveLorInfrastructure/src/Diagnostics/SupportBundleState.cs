@@ -1,0 +1,20 @@
+using System.IO.Compression;
+using IxveLor.Infrastructure.ApiClient;
+
+namespace IxveLor.Infrastructure.Diagnostics;
+
+/// <summary>Состояние архива для поддержки.</summary>
+public enum SupportBundleState
+{
+    /// <summary>Архива нет.</summary>
+    Unavailable,
+
+    /// <summary>Архив пуст.</summary>
+    Empty,
+
+    /// <summary>Архив собран полностью.</summary>
+    Complete,
+
+    /// <summary>Архив усечён.</summary>
+    Truncated,
+}

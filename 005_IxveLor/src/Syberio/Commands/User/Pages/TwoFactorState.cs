@@ -1,0 +1,8 @@
+namespace Syberio.Commands.User.Pages;
+
+public enum TwoFactorState
+{
+    Unknown,
+    Disabled,
+    Enabled,
+}
