@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+#if !NETFRAMEWORK
 using System.Runtime.Loader;
+#endif
 
 namespace IxveLor.AutoCAD.Plugin.Diagnostics
 {
@@ -51,7 +53,11 @@ namespace IxveLor.AutoCAD.Plugin.Diagnostics
         });
 
         /// <summary>The set this build must preload before its main assembly.</summary>
+#if NETFRAMEWORK
+        public static IReadOnlyList<string> ForCurrentTarget => Net48Assemblies;
+#else
         public static IReadOnlyList<string> ForCurrentTarget => ModernAssemblies;
+#endif
 
         /// <summary>Loads the set for this build and returns its report lines.</summary>
         public static IReadOnlyList<string> Preload()
@@ -227,7 +233,12 @@ namespace IxveLor.AutoCAD.Plugin.Diagnostics
 
         private static bool IsDefaultLoadContext(Assembly assembly)
         {
+#if NETFRAMEWORK
+            // .NET Framework has no load contexts to tell apart: every assembly of the domain counts.
+            return !assembly.ReflectionOnly;
+#else
             return AssemblyLoadContext.GetLoadContext(assembly) == AssemblyLoadContext.Default;
+#endif
         }
 
         private static bool SameFile(Assembly assembly, string path)

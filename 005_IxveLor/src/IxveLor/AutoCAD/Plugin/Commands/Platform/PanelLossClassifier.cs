@@ -1,7 +1,5 @@
 #nullable enable
 
-using IxveLor.Infrastructure.Network;
-
 namespace IxveLor.AutoCAD.Plugin.Commands.Platform;
 
 /// <summary>
