@@ -55,24 +55,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
     /// <summary>The open documents; the host starts with one, as AutoCAD opens Drawing1.</summary>
     public sealed class DocumentCollection
     {
-        public DocumentCollection() { MdiActiveDocument = new Document("Drawing1.dwg"); }
-
-        public Document MdiActiveDocument { get; set; }
+        public Document MdiActiveDocument { get; } = new Document();
     }
 
     public sealed class Document
     {
         private readonly List<string> _sent = new List<string>();
 
-        public Document(string name)
-        {
-            Name = name;
-            Editor = new Editor();
-        }
-
-        public string Name { get; }
-
-        public Editor Editor { get; }
+        public Editor Editor { get; } = new Editor();
 
         /// <summary>What was sent to the command line, in order.</summary>
         public IReadOnlyList<string> SentStrings { get { lock (_sent) return _sent.ToArray(); } }

@@ -34,21 +34,13 @@ namespace Autodesk.AutoCAD.Windows
 
         public PaletteSet(string name, Guid id)
         {
-            Name = name;
-            Id = id;
         }
-
-        public string Name { get; }
-
-        public Guid Id { get; }
 
         public PaletteSetStyles Style { get; set; }
 
         public System.Drawing.Size MinimumSize { get; set; }
 
         public DockSides DockEnabled { get; set; }
-
-        public int Count => _palettes.Count;
 
         /// <summary>Showing or hiding raises <see cref="StateChanged"/>.</summary>
         public bool Visible
