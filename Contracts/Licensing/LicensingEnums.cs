@@ -1,0 +1,71 @@
+namespace IxveLor.Contracts.Licensing;
+
+// The SDK keeps (T)255 as "not set" for PlanTier, BillingModel and LicenseMode, so no member of
+// these three enums takes the value 255.
+
+/// <summary>Plan tier; the values give the rank order Free &lt; Standard &lt; Premium &lt; Forever.</summary>
+public enum PlanTier
+{
+    Unknown = -1,
+    Free = 0,
+    Standard = 1,
+    Premium = 2,
+    Forever = 3,
+}
+
+public enum BillingModel
+{
+    Unknown = 0,
+    Free = 1,
+    Subscription = 2,
+    Perpetual = 3,
+}
+
+public enum LicenseMode
+{
+    Unknown = 0,
+    Cloud = 1,
+    Concurrent = 2,
+}
+
+/// <summary>Licence verdict status; sent on the wire as its int value (or a name the SDK maps to it).</summary>
+public enum LicenseCheckStatus
+{
+    Unknown = 0,
+    Valid = 1,
+    Active = 2,
+    GracePeriod = 3,
+    Blocked = 4,
+    NotFound = 5,
+    Expired = 6,
+    NetworkError = 7,
+    NoAvailableSeats = 8,
+    NoAssignment = 9,
+}
+
+public enum FeatureKeyAvailability
+{
+    Unknown = 0,
+    Found = 1,
+    Available = 2,
+    Unavailable = 3,
+    Expired = 4,
+    Pending = 5,
+    Blocked = 6,
+    NotFound = 7,
+}
+
+/// <summary>
+/// How complete an update check was. <see cref="CompleteAllComponents"/> (the SDK's name) and
+/// <see cref="Checked"/> (the panel's name) are the same wire value, 0, which is also what a panel
+/// that sends no completeness reports.
+/// </summary>
+public enum UpdateCheckCompleteness
+{
+    CompleteAllComponents = 0,
+    Checked = CompleteAllComponents,
+    Partial = 1,
+    AllFailed = 2,
+    NothingInstalled = 3,
+    Unknown = 4,
+}
