@@ -5,8 +5,8 @@ using System.Text.Json.Serialization;
 namespace IxveLor.Contracts.Serialization;
 
 /// <summary>
-/// How enums travel on the wire: written as snake_case names ("not_paid"); read from a name in any
-/// casing (snake_case, camelCase, PascalCase, UPPER_CASE) or from a number. An unknown name reads as
+/// How enums travel on the wire: written as their PascalCase member names ("ExternalLicense"); read
+/// from a name in any casing (PascalCase, camelCase, snake_case, UPPER_CASE) or from a number. An unknown name reads as
 /// the enum's <c>Unknown</c> member, or fails when the enum has none.
 /// </summary>
 public static class EnumWireFormat
@@ -28,21 +28,6 @@ public static class EnumWireFormat
             // An all-capital part is one word ("PAID"); a mixed part keeps its inner capitals ("notPaid").
             string word = part.ToUpperInvariant() == part ? part.ToLowerInvariant() : part;
             sb.Append(char.ToUpperInvariant(word[0])).Append(word, 1, word.Length - 1);
-        }
-
-        return sb.ToString();
-    }
-
-    /// <summary>"NotPaid" gives "not_paid".</summary>
-    public static string SnakeCase(string name)
-    {
-        var sb = new StringBuilder(name.Length + 4);
-        for (int i = 0; i < name.Length; i++)
-        {
-            char c = name[i];
-            if (char.IsUpper(c) && i > 0 && name[i - 1] != '_')
-                sb.Append('_');
-            sb.Append(char.ToLowerInvariant(c));
         }
 
         return sb.ToString();
@@ -86,7 +71,7 @@ public static class EnumWireFormat
             if (name == null)
                 writer.WriteNumberValue(Convert.ToInt64(value));
             else
-                writer.WriteStringValue(SnakeCase(name));
+                writer.WriteStringValue(name);
         }
     }
 }
