@@ -43,16 +43,20 @@ public enum LicenseCheckStatus
     NoAssignment = 9,
 }
 
+/// <summary>
+/// Whether a feature key can be had. <see cref="Found"/> and <see cref="Available"/> name one value:
+/// the SDK's resolver reports a hit as Available and its lookup result tests for Found.
+/// </summary>
 public enum FeatureKeyAvailability
 {
     Unknown = 0,
-    Found = 1,
-    Available = 2,
-    Unavailable = 3,
-    Expired = 4,
-    Pending = 5,
-    Blocked = 6,
-    NotFound = 7,
+    Available = 1,
+    Found = Available,
+    Unavailable = 2,
+    Expired = 3,
+    Pending = 4,
+    Blocked = 5,
+    NotFound = 6,
 }
 
 /// <summary>
