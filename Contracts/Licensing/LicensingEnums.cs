@@ -19,6 +19,7 @@ public enum BillingModel
     Free = 1,
     Subscription = 2,
     Perpetual = 3,
+    Maintenance = 4,
 }
 
 public enum LicenseMode
