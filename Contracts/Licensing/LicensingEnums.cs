@@ -61,14 +61,14 @@ public enum FeatureKeyAvailability
 }
 
 /// <summary>
-/// How complete an update check was. <see cref="CompleteAllComponents"/> (the SDK's name) and
-/// <see cref="Checked"/> (the panel's name) are the same wire value, 0, which is also what a panel
-/// that sends no completeness reports.
+/// How complete an update check was. <see cref="Checked"/> (the panel's name, written on the wire)
+/// and <see cref="CompleteAllComponents"/> (the SDK's name) are the same value, 0, which is also
+/// what a panel that sends no completeness reports.
 /// </summary>
 public enum UpdateCheckCompleteness
 {
-    CompleteAllComponents = 0,
-    Checked = CompleteAllComponents,
+    Checked = 0,
+    CompleteAllComponents = Checked,
     Partial = 1,
     AllFailed = 2,
     NothingInstalled = 3,
