@@ -1,0 +1,10 @@
+namespace IxveLor.Infrastructure.Configuration;
+
+/// <summary>
+/// Какое приложение запущено. Имя члена входит в имена файлов приложения.
+/// </summary>
+public enum AppType
+{
+    User,
+    AutoCad,
+}

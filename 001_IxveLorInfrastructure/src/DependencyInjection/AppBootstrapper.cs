@@ -1,0 +1,105 @@
+using IxveLor.Infrastructure.Configuration;
+using IxveLor.Infrastructure.DependencyInjection;
+using IxveLor.Infrastructure.Localization;
+using IxveLor.Infrastructure.Logging;
+
+namespace IxveLor.Infrastructure;
+
+/// <summary>
+/// Корень композиции: создаёт службы приложения и регистрирует их в
+/// <see cref="ServiceContainer.Global"/>, откуда их берут страницы и команды.
+/// </summary>
+public static class AppBootstrapper
+{
+    private static readonly object _lock = new();
+    private static bool _initialized;
+
+    /// <summary>Запущенное приложение; null до инициализации.</summary>
+    public static AppType? CurrentAppType { get; private set; }
+
+    /// <summary>Процесс — хост плагина (AutoCAD), а не панель.</summary>
+    public static bool IsPluginHost { get; private set; }
+
+    public static bool IsInitialized
+    {
+        get { lock (_lock) return _initialized; }
+    }
+
+    /// <summary>Инициализация в собственном процессе приложения (панель). Повторный вызов ничего не делает.</summary>
+    public static void Initialize(AppType appType) => InitializeCore(appType, pluginHost: false);
+
+    /// <summary>Инициализация внутри чужого хоста (плагин в AutoCAD). Повторный вызов ничего не делает.</summary>
+    public static void InitializeInPluginHost(AppType appType) => InitializeCore(appType, pluginHost: true);
+
+    private static void InitializeCore(AppType appType, bool pluginHost)
+    {
+        lock (_lock)
+        {
+            if (_initialized)
+            {
+                return;
+            }
+
+            CurrentAppType = appType;
+            IsPluginHost = pluginHost;
+            RegisterServices(ServiceContainer.Global);
+            _initialized = true;
+        }
+
+        IpcDiagLog.Write($"AppBootstrapper: initialized for {appType}{(pluginHost ? " (plugin host)" : string.Empty)}");
+    }
+
+    private static void RegisterServices(ServiceContainer container)
+    {
+        container.RegisterInstance(container);
+        container.RegisterInstance(LoggerFactory.Default);
+        container.RegisterInstance(LocalizationService.Instance);
+        container.RegisterInstance(ConfigurationManager.Instance);
+        container.RegisterSingleton(() => ConfigurationManager.Instance.Configuration);
+#if WINDOWS
+        container.RegisterSingleton<IxveLor.Infrastructure.Wpf.PageFactory.IPageFactory>(
+            () => new IxveLor.Infrastructure.Wpf.PageFactory.ServiceContainerPageFactory(container));
+#endif
+    }
+
+    /// <summary>Служба из контейнера; отсутствующая служба — ошибка.</summary>
+    public static T GetService<T>() where T : class => ServiceContainer.Global.Resolve<T>();
+
+    /// <summary>Служба из контейнера или null, если её нет или её не удалось создать.</summary>
+    public static T? TryGetService<T>() where T : class
+    {
+        try
+        {
+            return ServiceContainer.Global.TryResolve<T>();
+        }
+        catch (Exception ex)
+        {
+            IpcDiagLog.Write(ex, "AppBootstrapper: could not create " + typeof(T).Name);
+            return null;
+        }
+    }
+
+    /// <summary>Берёт службу из контейнера, если поле ещё пусто, и возвращает значение поля.</summary>
+    public static T? ReResolveIfNull<T>(ref T? field) where T : class
+    {
+        field ??= TryGetService<T>();
+        return field;
+    }
+
+    /// <summary>Освобождает службы и очищает контейнер; после этого возможна новая инициализация.</summary>
+    public static void Shutdown()
+    {
+        lock (_lock)
+        {
+            if (!_initialized)
+            {
+                return;
+            }
+
+            _initialized = false;
+            ServiceContainer.Global.Clear();
+        }
+
+        IpcDiagLog.Write("AppBootstrapper: shut down");
+    }
+}
