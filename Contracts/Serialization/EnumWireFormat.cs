@@ -6,8 +6,8 @@ namespace IxveLor.Contracts.Serialization;
 
 /// <summary>
 /// How enums travel on the wire: written as their PascalCase member names ("ExternalLicense"); read
-/// from a name in any casing (PascalCase, camelCase, snake_case, UPPER_CASE) or from a number. An unknown name reads as
-/// the enum's <c>Unknown</c> member, or fails when the enum has none.
+/// from a name in any casing (PascalCase, camelCase, snake_case, UPPER_CASE) or from a number. An
+/// unknown name reads as the enum's <c>Unknown</c> member, or fails when the enum has none.
 /// </summary>
 public static class EnumWireFormat
 {
@@ -55,7 +55,8 @@ public static class EnumWireFormat
             if (long.TryParse(text, out long number))
                 return (T)Enum.ToObject(typeof(T), number);
 
-            if (Enum.TryParse(PascalCase(text), ignoreCase: true, out T value) && Enum.IsDefined(value))
+            // A comma would let Enum.TryParse combine several names into one value.
+            if (!text.Contains(',') && Enum.TryParse(PascalCase(text), ignoreCase: true, out T value) && Enum.IsDefined(value))
                 return value;
 
             // A name this side does not know yet reads as the enum's Unknown member when it has one.
