@@ -6,5 +6,5 @@ namespace IxveLor.Contracts;
 /// </summary>
 public static class ContractsRevision
 {
-    public static int Current = 2;
+    public static readonly int Current = 2;
 }
