@@ -114,7 +114,7 @@ internal sealed class LicenseCacheManager : ILicenseCacheStore
             }
 
             IxveLorLicense.WriteDiagnostic(StringCache.GetRecoveredCachePrefix() + MaskKey(licenseKey)
-                + StringCache.GetRecoveredCacheDirectorySeparator() + cache.CacheDirectory());
+                + StringCache.GetRecoveredCacheDirectorySeparator() + cache.CacheDirectory);
             cache.StoreLicense(licenseKey, best!);
 
             SignedLicenseCache? written = cache.ReadCache(licenseKey);
@@ -258,7 +258,7 @@ internal sealed class LicenseCacheManager : ILicenseCacheStore
             if (defaultCache == null)
             {
                 defaultCache = new LicenseFileCache(null, logger, hardwareFingerprint);
-                cachesByDirectory[NormalizeDirectory(defaultCache.CacheDirectory())] = defaultCache;
+                cachesByDirectory[NormalizeDirectory(defaultCache.CacheDirectory)] = defaultCache;
             }
 
             return defaultCache;

@@ -131,7 +131,7 @@ namespace Licensing
                 subscribed = new List<CloudSettingsClient>(clients.Count);
                 foreach (CloudSettingsClient client in clients.Values)
                 {
-                    if (client.HasSubscribers())
+                    if (client.HasSubscribers)
                     {
                         subscribed.Add(client);
                     }
@@ -150,7 +150,7 @@ namespace Licensing
             {
                 foreach (CloudSettingsClient client in subscribed)
                 {
-                    client.OnChanged(new CloudSettingsChangedEventArgs(CloudSettingsChangeKind.AvailabilityChanged, null, client.DefaultScope(), CloudSettingsConflictResolution.Unknown, null));
+                    client.OnChanged(new CloudSettingsChangedEventArgs(CloudSettingsChangeKind.AvailabilityChanged, null, client.DefaultScope, CloudSettingsConflictResolution.Unknown, null));
                 }
             }
             lastAvailable = available;
@@ -236,7 +236,7 @@ namespace Licensing
                     // otherwise the local one, for example 5 then 6 gives RemoteWon.
                     if (before.GetState() == CloudSettingsDocumentState.Conflict && after.GetState() == CloudSettingsDocumentState.Synced)
                     {
-                        CloudSettingsConflictResolution resolution = after.GetVersion() > before.GetVersion() ? CloudSettingsConflictResolution.RemoteWon : CloudSettingsConflictResolution.LocalWon;
+                        CloudSettingsConflictResolution resolution = after.GetVersion() > before.GetVersion() ? CloudSettingsConflictResolution.TakeCloud : CloudSettingsConflictResolution.KeepLocal;
                         client.OnChanged(new CloudSettingsChangedEventArgs(CloudSettingsChangeKind.ConflictResolved, entry.Key, scope, resolution, null));
                     }
                     else if (after.GetState() == CloudSettingsDocumentState.Rejected)

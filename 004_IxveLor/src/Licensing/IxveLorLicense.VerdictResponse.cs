@@ -41,6 +41,12 @@ internal class LicenseRecord
     public string? StableFingerprint { get; set; }
 
     /// <summary>
+    /// How the verdict is bound to the machine; LicenseValidator.IsEnforced reads it.
+    /// </summary>
+    [JsonPropertyName("bindingMode")]
+    public string? BindingMode { get; set; }
+
+    /// <summary>
     /// Not nullable, so a verdict without this field reads as the default DateTime.
     /// </summary>
     [JsonPropertyName("signedAtUtc")]

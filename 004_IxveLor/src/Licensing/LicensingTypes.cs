@@ -46,12 +46,18 @@ internal enum MemberVisibility
     /// Auditor follows Guest and takes 82.
     /// </summary>
     Owner = 80, Guest = 81, Auditor, Service = 99,
-    External = 100, Internal = 101
+    External = 100, Internal = 101,
+
+    /// <summary>
+    /// Shutdown requests: releasing a seat carries the fields of Rename (62), deactivating a
+    /// plug-in instance those of the presence unregister code (81).
+    /// </summary>
+    ReleaseSession = Rename, DeactivateSession = Guest
 }
 
 internal enum ResultKind
 {
-    Ok, Partial, Missing
+    Ok, Partial, Missing, Grace
 }
 
 internal interface ILicenseCacheStore

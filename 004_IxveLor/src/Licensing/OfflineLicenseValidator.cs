@@ -150,11 +150,11 @@ internal sealed class OfflineLicenseValidator
             // if the clock was wound back. The payload date is used when set, otherwise the
             // cache's SignedAt.
             if (!AdvanceWindow(key, cached,
-                    payload.f != default(System.DateTime) ? payload.f : cached.SignedAt))
+                    payload.SignedAtUtc != default(System.DateTime) ? payload.SignedAtUtc : cached.SignedAt))
             {
                 return BlockedResult();
             }
-            DateTime? validUntil = payload.G;
+            DateTime? validUntil = payload.CacheValidUntil;
             // A record with no expiry must still pass the store's own validation.
             if (validUntil is null && !_cache.Validate(cached))
             {
@@ -163,7 +163,7 @@ internal sealed class OfflineLicenseValidator
             }
             // When G is null this comparison is false, so a record with no expiry is never treated
             // as expired here.
-            bool expired = payload.G < System.DateTime.UtcNow;
+            bool expired = payload.CacheValidUntil < System.DateTime.UtcNow;
             // An expired record survives only if it carries a still-current plan with a known tier
             // and at least one feature.
             CachedPlan plan = expired ? GetCachedPlan(payload) : null;
@@ -175,12 +175,12 @@ internal sealed class OfflineLicenseValidator
             }
             // With a fallback plan, validation is measured against the plan's end date instead of
             // the record's.
-            System.DateTime? effectiveUntil = plan == null ? payload.G : plan.ExpiresAtUtc;
+            System.DateTime? effectiveUntil = plan == null ? payload.CacheValidUntil : plan.ExpiresAtUtc;
             LicenseCheckResult check = _validator.Validate(
-                payload.e,
-                payload.f != default(System.DateTime) ? payload.f : cached.SignedAt, effectiveUntil,
-                payload.F,
-                LicenseValidator.IsEnforced(payload.A, payload.g));
+                payload.MachineFingerprint,
+                payload.SignedAtUtc != default(System.DateTime) ? payload.SignedAtUtc : cached.SignedAt, effectiveUntil,
+                payload.StableFingerprint,
+                LicenseValidator.IsEnforced(payload.IsValid, payload.BindingMode));
             if (!check.IsAcceptable)
             {
                 TimestampCheckResult timestamp = check.TimestampResult;
@@ -198,7 +198,7 @@ internal sealed class OfflineLicenseValidator
             }
             // Checked after signature validation, so only a validly signed record issued for a
             // different key gets evicted.
-            if (payload.E != key)
+            if (payload.ProductKey != key)
             {
                 _logger?.Warning(StringCache.GetString143());
                 _cache.Evict(key);
@@ -220,7 +220,7 @@ internal sealed class OfflineLicenseValidator
                 {
                     IsValid = true,
                     Status = LicenseCheckStatus.Active,
-                    LicenseId = payload.B,
+                    LicenseId = payload.LicenseId,
                     ExpiresAt = default(System.DateTime?),
                     DaysRemaining = default(int?),
                     Features = plan.Features,
@@ -228,8 +228,8 @@ internal sealed class OfflineLicenseValidator
                     ErrorCode = null,
                     IsOfflineMode = true,
                     PlanTier = plan.Tier,
-                    BillingModel = EnumWire.FromWireName<BillingModel>(payload.H, (BillingModel)255),
-                    LicenseMode = EnumWire.FromWireName<LicenseMode>(payload.h, (LicenseMode)255),
+                    BillingModel = EnumWire.FromWireName<BillingModel>(payload.BillingModel, (BillingModel)255),
+                    LicenseMode = EnumWire.FromWireName<LicenseMode>(payload.LicenseMode, (LicenseMode)255),
                     FeatureLimits = null,
                 };
             }
@@ -337,39 +337,39 @@ internal sealed class OfflineLicenseValidator
 
     private CacheEntry BuildCacheEntry(LicenseRecord payload)
     {
-        if (!payload.A)
+        if (!payload.IsValid)
         {
             return null;
         }
-        if (!LicenseValidator.IsEnforced(payload.A, payload.g))
+        if (!LicenseValidator.IsEnforced(payload.IsValid, payload.BindingMode))
         {
             return null;
         }
-        if (payload.f == default(System.DateTime))
+        if (payload.SignedAtUtc == default(System.DateTime))
         {
             return null;
         }
-        if (payload.K is null)
+        if (payload.FeatureKeys is null)
         {
             return null;
         }
         // The entry stays valid for the longer of signed date plus the maximum offline age and the
         // record's expiry.
-        System.DateTime until = Later(payload.f.Add(LicenseValidator.MaxOfflineAge), payload.G ?? System.DateTime.MinValue);
+        System.DateTime until = Later(payload.SignedAtUtc.Add(LicenseValidator.MaxOfflineAge), payload.CacheValidUntil ?? System.DateTime.MinValue);
         if (until <= _utcNow())
         {
             return null;
         }
         CacheEntry entry = new CacheEntry();
-        entry.A(IxveLor.SDK.IxveLorLicense.ExtractFeatureKeys(payload));
-        entry.A((IReadOnlyList<string>)(payload.c ?? System.Array.Empty<string>()));
-        entry.A(until);
+        entry.FeatureKeys = IxveLor.SDK.IxveLorLicense.ExtractFeatureKeys(payload);
+        entry.RevokedKeys = (IReadOnlyList<string>)(payload.Features ?? System.Array.Empty<string>());
+        entry.CachedAt = until;
         return entry;
     }
 
     public bool VerifyPayload(string key, string signedPayload)
     {
-        return _validator.ValidateKey(key, signedPayload, true).IsAcceptable;
+        return _validator.ValidateKey(key, signedPayload, true).IsValid;
     }
 
     public void StoreSignedLicense(string key, LicenseResponse document)
@@ -509,7 +509,7 @@ internal sealed class OfflineLicenseValidator
         {
             // Returns null for malformed JSON, a missing date, or the default DateTime, so callers
             // can tell "no date" apart from a real one.
-            return System.Text.Json.JsonSerializer.Deserialize<LicenseRecord>(rawPayload, JsonOptions) is { f: DateTime f } && f != default(DateTime) ? f : default(DateTime?);
+            return System.Text.Json.JsonSerializer.Deserialize<LicenseRecord>(rawPayload, JsonOptions) is { SignedAtUtc: DateTime f } && f != default(DateTime) ? f : default(DateTime?);
         }
         catch (System.Text.Json.JsonException)
         {
@@ -525,7 +525,7 @@ internal sealed class OfflineLicenseValidator
         }
         try
         {
-            return System.Text.Json.JsonSerializer.Deserialize<LicenseRecord>(document.SignedPayload, JsonOptions)?.G;
+            return System.Text.Json.JsonSerializer.Deserialize<LicenseRecord>(document.SignedPayload, JsonOptions)?.CacheValidUntil;
         }
         catch (System.Text.Json.JsonException)
         {
@@ -560,45 +560,45 @@ internal sealed class OfflineLicenseValidator
     private static CachedPlan GetCachedPlan(LicenseRecord payload)
     {
         // The plan counts only while its own end date is still in the future.
-        if (!payload.i.HasValue || payload.i.Value <= System.DateTime.UtcNow)
+        if (!payload.FallbackUntil.HasValue || payload.FallbackUntil.Value <= System.DateTime.UtcNow)
         {
             return null;
         }
 
-        PlanTier tier = EnumWire.FromWireName<PlanTier>(payload.J, (PlanTier)255);
+        PlanTier tier = EnumWire.FromWireName<PlanTier>(payload.FallbackTier, (PlanTier)255);
         if (tier == (PlanTier)255)
         {
             return null;
         }
 
-        string[] features = payload.j;
+        string[] features = payload.FallbackFeatures;
         if (features == null || features.Length == 0)
         {
             return null;
         }
 
-        return new CachedPlan(payload.i.Value, tier, features);
+        return new CachedPlan(payload.FallbackUntil.Value, tier, features);
     }
 
     private static IxveLor.SDK.LicenseResult ToResult(
         LicenseRecord payload,
         System.DateTime now)
     {
-        (string[] features, Dictionary<string, int> featureLimits) = FeatureParser.A(payload);
+        (string[] features, Dictionary<string, int> featureLimits) = FeatureParser.Normalize(payload);
         return new IxveLor.SDK.LicenseResult
         {
-            IsValid = payload.A,
-            Status = LicenseCheckStatuses.FromWire(payload.a),
-            LicenseId = payload.B,
-            ExpiresAt = payload.b,
-            DaysRemaining = ExpiryCalculator.CalculateDaysRemaining(payload.C, payload.b, now),
+            IsValid = payload.IsValid,
+            Status = LicenseCheckStatuses.FromWire(payload.Status),
+            LicenseId = payload.LicenseId,
+            ExpiresAt = payload.ExpiresAt,
+            DaysRemaining = ExpiryCalculator.CalculateDaysRemaining(payload.DaysRemaining, payload.ExpiresAt, now),
             Features = features,
-            Message = Localizer.TranslateCode(payload.d, payload.D) ?? string.Empty,
-            ErrorCode = payload.d,
+            Message = Localizer.TranslateCode(payload.ErrorCode, payload.Message) ?? string.Empty,
+            ErrorCode = payload.ErrorCode,
             IsOfflineMode = true,
-            PlanTier = EnumWire.FromWireName<PlanTier>(payload.g, (PlanTier)255),
-            BillingModel = EnumWire.FromWireName<BillingModel>(payload.H, (BillingModel)255),
-            LicenseMode = EnumWire.FromWireName<LicenseMode>(payload.h, (LicenseMode)255),
+            PlanTier = EnumWire.FromWireName<PlanTier>(payload.PlanTier, (PlanTier)255),
+            BillingModel = EnumWire.FromWireName<BillingModel>(payload.BillingModel, (BillingModel)255),
+            LicenseMode = EnumWire.FromWireName<LicenseMode>(payload.LicenseMode, (LicenseMode)255),
             FeatureLimits = featureLimits,
         };
     }

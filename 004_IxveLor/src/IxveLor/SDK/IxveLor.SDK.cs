@@ -243,8 +243,8 @@ namespace IxveLor.SDK
             {
                 // Panel-cache features are stored as Broken with the cache expiry, which keeps
                 // them apart from the Pending entries that come from a live signed verdict.
-                CacheFeaturesUntil(productKey, cacheEntry.ExtractedFeatureKeys(), cacheEntry.Features(), cacheEntry.ExpiresAt());
-                WriteDiagnostic($"Cached verdict for {MaskProductKey(productKey)} re-arms signed material until {cacheEntry.ExpiresAt():O}");
+                CacheFeaturesUntil(productKey, cacheEntry.FeatureKeys, cacheEntry.RevokedKeys, cacheEntry.CachedAt);
+                WriteDiagnostic($"Cached verdict for {MaskProductKey(productKey)} re-arms signed material until {cacheEntry.CachedAt:O}");
             }
 
             return licenseResult;
@@ -768,8 +768,8 @@ namespace IxveLor.SDK
 
             // The payload's DecidedAt is preferred, and SignedAt is used when the cached payload
             // is not a readable denial.
-            DateTime cachedAt = ParseDenialPayload(signedLicenseCache.Payload)?.DecidedAt ?? signedLicenseCache.SignedAt;
-            bool flag = denial.DecidedAt.ToUniversalTime() >= cachedAt.ToUniversalTime();
+            DateTime cachedAt = ParseDenialPayload(signedLicenseCache.Payload)?.SignedAtUtc ?? signedLicenseCache.SignedAt;
+            bool flag = denial.SignedAtUtc.ToUniversalTime() >= cachedAt.ToUniversalTime();
             if (!flag)
             {
                 WriteDiagnostic("LGC-1150: stale denial for " + MaskProductKey(productKey) + " is older than the offline cache — cache kept");
@@ -812,7 +812,7 @@ namespace IxveLor.SDK
             // The signed payload must itself be a denial for this exact key (compared by ordinal)
             // with a code that evicts the cache. Otherwise a valid signature over some other
             // content could trigger an erase.
-            if (signedDenialPayload == null || signedDenialPayload.Allowed || !string.Equals(signedDenialPayload.ProductKey, productKey, StringComparison.Ordinal) || string.IsNullOrEmpty(signedDenialPayload.DenialCode) || !cacheEvictingCodes.Contains(signedDenialPayload.DenialCode))
+            if (signedDenialPayload == null || signedDenialPayload.IsValid || !string.Equals(signedDenialPayload.ProductKey, productKey, StringComparison.Ordinal) || string.IsNullOrEmpty(signedDenialPayload.ErrorCode) || !cacheEvictingCodes.Contains(signedDenialPayload.ErrorCode))
             {
                 WriteDiagnostic("LGC-1150: signed envelope for " + MaskProductKey(productKey) + " is not a revocation of this key");
                 return DenialDecision.Auto;

@@ -144,7 +144,7 @@ public static partial class IxveLorLicense
                 {
                     await Task.Delay(1000).ConfigureAwait(false);
                     if (clockGuard?.IsPipeAvailable() != true) continue;
-                    var result = await AwaitReadyAsync(ProductKey, default).ConfigureAwait(false);
+                    var result = await CheckLicenseAsync(ProductKey, default).ConfigureAwait(false);
                     // Unscheduled before storing so a refresh scheduled from here on is not
                     // blocked; the finally clears it again on timeout or error.
                     scheduledRefreshKeys.TryRemove(ProductKey, out _);
@@ -188,7 +188,7 @@ public static partial class IxveLorLicense
                     await Task.Delay(delay, Token).ConfigureAwait(false);
                     if (!optionsCache.ContainsKey(ProductKey)) return;
                     var hasCached = resultCache.TryGetValue(ProductKey, out var cached);
-                    var result = await AwaitReadyAsync(ProductKey, default).ConfigureAwait(false);
+                    var result = await CheckLicenseAsync(ProductKey, default).ConfigureAwait(false);
                     StoreVerdict(ProductKey, result);
                     if (string.Equals(currentOptions?.ProductKey, ProductKey, StringComparison.Ordinal))
                         latestResult = result;
@@ -218,7 +218,7 @@ public static partial class IxveLorLicense
         }
     }
 
-    private sealed class LicenseRequest
+    private sealed class InitializeRequest
     {
         public LicenseOptions Options;
         public Type LicenseType;

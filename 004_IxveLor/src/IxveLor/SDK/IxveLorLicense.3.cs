@@ -33,7 +33,7 @@ namespace IxveLor.SDK
                     null);
             }
 
-            latestResult = await RunLicenseLoopAsync(cancellationToken).ConfigureAwait(false);
+            latestResult = await CheckLicenseAsync(cancellationToken).ConfigureAwait(false);
             // The verdict is stored per product only when options carry a product key. Without
             // one, only the latest result is updated.
             if (currentOptions?.ProductKey != null)
@@ -60,7 +60,7 @@ namespace IxveLor.SDK
                     null);
             }
 
-            var r = await AwaitReadyAsync(productKey, cancellationToken).ConfigureAwait(false);
+            var r = await CheckLicenseAsync(productKey, cancellationToken).ConfigureAwait(false);
             StoreVerdict(productKey, r);
             return r;
         }
@@ -252,7 +252,7 @@ namespace IxveLor.SDK
                         response.AvailableVersion ?? LicenseErrorCatalog.UpdateAvailableFallbackVersion,
                         response.PublishedAt,
                         response.Changelog,
-                        isMandatory: false,
+                        isRequired: false,
                         completeness: completeness);
                 }
 

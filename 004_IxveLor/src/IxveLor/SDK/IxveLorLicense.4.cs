@@ -31,7 +31,7 @@ namespace IxveLor.SDK
             }
 
             Type invalidatorType = FindCacheInvalidatorType();
-            client.A();
+            client.ResetProvider();
 
             if (useBackgroundThread)
             {
@@ -74,10 +74,10 @@ namespace IxveLor.SDK
                 // Initialization waits for the panel's answer for this product inside the gate. A
                 // refresh or a second init cannot interleave with the setup of the shared clients
                 // or with this first verdict.
-                result = await AwaitReadyAsync(options.ProductKey, default(CancellationToken)).ConfigureAwait(false);
+                result = await CheckLicenseAsync(options.ProductKey, default(CancellationToken)).ConfigureAwait(false);
                 StoreVerdict(options.ProductKey, result);
                 latestResult = result;
-                // The initialized flag is set only after a verdict is produced. If AwaitReadyAsync
+                // The initialized flag is set only after a verdict is produced. If CheckLicenseAsync
                 // throws, the finally block still releases the gate, and the next call builds the
                 // clients again.
                 initialized = true;
@@ -187,7 +187,7 @@ namespace IxveLor.SDK
 
             // The verdict comes from the license loop even when the refresh request above failed,
             // because a send error is logged and swallowed.
-            latestResult = await RunLicenseLoopAsync(cancellationToken).ConfigureAwait(false);
+            latestResult = await CheckLicenseAsync(cancellationToken).ConfigureAwait(false);
             if (currentOptions?.ProductKey != null)
             {
                 StoreVerdict(currentOptions.ProductKey, latestResult);
@@ -228,7 +228,7 @@ namespace IxveLor.SDK
                 }
             }
 
-            LicenseResult result = await AwaitReadyAsync(productKey, cancellationToken).ConfigureAwait(false);
+            LicenseResult result = await CheckLicenseAsync(productKey, cancellationToken).ConfigureAwait(false);
             StoreVerdict(productKey, result);
             return result;
         }
@@ -238,7 +238,7 @@ namespace IxveLor.SDK
             await StartReleaseSessionWithResult(productKey, cancellationToken).ConfigureAwait(false);
         }
 
-        static async Task<SessionReleaseResult> StartReleaseSessionWithResult(string productKey, CancellationToken cancellationToken)
+        internal static async Task<SessionReleaseResult> StartReleaseSessionWithResult(string productKey, CancellationToken cancellationToken)
         {
             WriteDiagnostic(StringCache.fH() + MaskProductKey(productKey ?? string.Empty));
             // The active product is cleared before the arguments are checked, so it is cleared

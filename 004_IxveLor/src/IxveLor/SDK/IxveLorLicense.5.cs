@@ -19,7 +19,7 @@ public static partial class IxveLorLicense
         {
             try
             {
-                var result = await AwaitReadyAsync(productKey, CancellationToken.None).ConfigureAwait(false);
+                var result = await CheckLicenseAsync(productKey, CancellationToken.None).ConfigureAwait(false);
                 StoreVerdict(productKey, result);
                 WriteDiagnostic($"{StringCache.RefreshedPrefix()}{MaskProductKey(productKey)}{StringCache.RefreshedValidLabel()}{result.IsValid}{StringCache.PlanLabel()}{result.PlanTier}");
             }
@@ -137,7 +137,7 @@ public static partial class IxveLorLicense
 
         try
         {
-            var connected = clockGuard.IsConnected();
+            var connected = clockGuard.IsPipeAvailable();
             WriteDiagnostic($"{StringCache.PanelConnectedLabel()}{connected}");
             if (!connected)
             {
@@ -208,7 +208,7 @@ public static partial class IxveLorLicense
 
             var publicKey = response.PublicKey;
             if (!string.IsNullOrEmpty(publicKey))
-                panelCache?.StorePublicKey(publicKey, response.KeyVersion);
+                panelCache?.BindLicense(publicKey, response.KeyVersion);
 
             var verified = VerifyLiveResponse(productKey, response, currentOptions.Logger,
                 out var failureReason, out var featureKeys, out var featureNames,
@@ -220,7 +220,7 @@ public static partial class IxveLorLicense
                 var clockResult = CheckPanelClock(productKey, response);
                 if (clockResult != null)
                     return clockResult;
-                panelCache?.Store(currentOptions.ProductKey, response);
+                panelCache?.StoreSignedLicense(currentOptions.ProductKey, response);
                 return verified;
             }
 
@@ -281,7 +281,7 @@ public static partial class IxveLorLicense
 
         try
         {
-            var connected = clockGuard.IsConnected();
+            var connected = clockGuard.IsPipeAvailable();
             WriteDiagnostic($"{StringCache.PanelConnectedLabel()}{connected}");
             if (!connected)
             {
@@ -352,7 +352,7 @@ public static partial class IxveLorLicense
 
             var publicKey = response.PublicKey;
             if (!string.IsNullOrEmpty(publicKey))
-                panelCache?.StorePublicKey(publicKey, response.KeyVersion);
+                panelCache?.BindLicense(publicKey, response.KeyVersion);
 
             var verified = VerifyLiveResponse(productKey, response, options.Logger,
                 out var failureReason, out var featureKeys, out var featureNames,
@@ -364,7 +364,7 @@ public static partial class IxveLorLicense
                 var clockResult = CheckPanelClock(productKey, response);
                 if (clockResult != null)
                     return clockResult;
-                panelCache?.Store(productKey, response);
+                panelCache?.StoreSignedLicense(productKey, response);
                 return verified;
             }
 

@@ -114,7 +114,7 @@ public static partial class IxveLorLicense
         string limitCode,
         int count = 1,
         CancellationToken ct = default)
-        => IncrementUsageAsync(ResolveProductKey(), featureCode, limitCode, count, ct);
+        => ReportUsageAsync(featureCode, limitCode, ResolveProductKey(), count, ct);
 
     /// <summary>
     /// Текущее значение счётчика лимита фичи для продукта по умолчанию.
@@ -123,7 +123,7 @@ public static partial class IxveLorLicense
         string featureCode,
         string limitCode,
         CancellationToken ct = default)
-        => GetCurrentUsageAsync(ResolveProductKey(), featureCode, limitCode, ct);
+        => GetCurrentUsageAsync(featureCode, limitCode, ResolveProductKey(), ct);
 
     /// <summary>Ключ продукта по умолчанию для статических методов: последний инициализированный.</summary>
     private static string ResolveProductKey()
@@ -366,7 +366,7 @@ public static partial class IxveLorLicense
     public static Task<SessionResult> AcquireSessionAsync(
         string? clientInfo = null,
         CancellationToken ct = default)
-        => StartAcquireSession(ResolveAcquireProductKey(), clientInfo, ct);
+        => StartSessionAsync(ResolveAcquireProductKey(), clientInfo, ct);
 
     /// <summary>
     /// Продукт для статического AcquireSession: инициализированный, если он Concurrent,
@@ -425,7 +425,7 @@ public static partial class IxveLorLicense
     /// Освободить место (session) — вызывайте при закрытии приложения.
     /// </summary>
     public static Task ReleaseSessionAsync(CancellationToken ct = default)
-        => StartReleaseSession(lastSessionToken ?? currentOptions?.ProductKey, ct);
+        => ReleaseSessionAsync(lastSessionToken ?? currentOptions?.ProductKey, ct);
 
     /// <summary>Освободить место и получить техническую информацию о результате release.</summary>
     public static Task<SessionReleaseResult> ReleaseSessionWithResultAsync(CancellationToken ct = default)
@@ -472,7 +472,7 @@ public static partial class IxveLorLicense
             if (refreshTimer == null)
             {
                 refreshTimer = new Timer(
-                    state => _ = StartBackgroundLoop(),
+                    state => _ = ChunkHeartbeatAsync(),
                     null,
                     heartbeatInterval,
                     heartbeatInterval);
@@ -618,7 +618,7 @@ public static partial class IxveLorLicense
         WriteDiagnostic("ClearLocalCache called");
         if (currentOptions != null && offlineCache != null)
         {
-            offlineCache.Remove(currentOptions.ProductKey);
+            offlineCache.Evict(currentOptions.ProductKey);
         }
 
         // Product keys are captured before clearing so the background cleanup still knows which
@@ -631,7 +631,7 @@ public static partial class IxveLorLicense
         foreach (var productKey in resultCache.Keys)
         {
             resultCache.TryRemove(productKey, out _);
-            offlineCache?.Remove(productKey);
+            offlineCache?.Evict(productKey);
             pendingByProduct.TryRemove(productKey, out _);
             bundleCache.TryRemove(productKey, out _);
         }
@@ -818,7 +818,7 @@ public static partial class IxveLorLicense
 
         extractDiagnosis = "SIGNATURE_INVALID";
         // A null verifier counts as a failed verification; without one nothing is accepted.
-        if (envelopeVerifier == null || !envelopeVerifier.Verify(response.SignedPayload, response.Signature, response.KeyVersion))
+        if (envelopeVerifier == null || !envelopeVerifier.Validate(response.SignedPayload, response.Signature, response.KeyVersion))
         {
             logger?.Warning("Live IPC response signature verification failed (not central / corrupted / tampered)");
             WriteDiagnostic($"Live response signature verification FAILED for {MaskProductKey(productKey)} (keyVersion={response.KeyVersion})");
@@ -870,7 +870,7 @@ public static partial class IxveLorLicense
             try
             {
                 machineMatches = machineId != null && string.Equals(payload.MachineFingerprint, machineId, StringComparison.OrdinalIgnoreCase) ||
-                    panelCache != null && panelCache.Matches(payload.MachineFingerprint, payload.HardwareProfile);
+                    panelCache != null && cache.ValidateKey(payload.MachineFingerprint, payload.StableFingerprint).IsValid;
             }
             catch (ProbeException)
             {
@@ -903,18 +903,18 @@ public static partial class IxveLorLicense
         // IssuedAt takes priority; otherwise the envelope's SignedAt is used, then the current UTC
         // time, so a payload without IssuedAt is measured for freshness against a time that may
         // not come from the payload itself.
-        var hasIssuedAt = payload.IssuedAt != default;
-        var issuedAt = hasIssuedAt ? payload.IssuedAt : response.SignedAt ?? DateTime.UtcNow;
+        var hasIssuedAt = payload.SignedAtUtc != default;
+        var issuedAt = hasIssuedAt ? payload.SignedAtUtc : response.SignedAt ?? DateTime.UtcNow;
         var freshness = cache.CheckTimestamp(issuedAt);
 
         // The offline cache lasts until the later of IssuedAt plus MaxOfflineAge and OfflineUntil.
         // Example: issued 10:00 with a 72 h max age and OfflineUntil at 80 h gives expiry at 80 h.
         // Without IssuedAt there is no expiry and nothing is extracted.
         DateTime? cacheExpireAt = hasIssuedAt
-            ? MaxDateTime(payload.IssuedAt.Add(LicenseValidator.MaxOfflineAge), payload.OfflineUntil ?? DateTime.MinValue)
+            ? MaxDateTime(payload.SignedAtUtc.Add(LicenseValidator.MaxOfflineAge), payload.CacheValidUntil ?? DateTime.MinValue)
             : null;
         var cacheStillValid = cacheExpireAt.HasValue && cacheExpireAt.Value > DateTime.UtcNow;
-        var freshEnough = freshness.IsAcceptable() || freshness.Status() == ResultKind.Grace;
+        var freshEnough = freshness.IsAcceptable || freshness.Status == ResultKind.Grace;
 
         // The extracted outputs are filled even in Grace, before the strict freshness check below,
         // so callers may receive features and an expiry for a response whose result is still null.
@@ -930,10 +930,10 @@ public static partial class IxveLorLicense
 
         // Only a fully acceptable timestamp produces a LicenseResult; Grace is enough for the
         // extracted outputs but not for the returned result.
-        if (!freshness.IsAcceptable())
+        if (!freshness.IsAcceptable)
         {
-            logger?.Warning($"Verified live payload freshness check failed for {MaskProductKey(productKey)}: {freshness.Status()}");
-            WriteDiagnostic($"Verified live payload freshness check failed for {MaskProductKey(productKey)} ({freshness.Status()}) — rejecting");
+            logger?.Warning($"Verified live payload freshness check failed for {MaskProductKey(productKey)}: {freshness.Status}");
+            WriteDiagnostic($"Verified live payload freshness check failed for {MaskProductKey(productKey)} ({freshness.Status}) — rejecting");
             return null;
         }
 

@@ -124,7 +124,7 @@ namespace IxveLor.SDK
 			
 			switch (keyBundle.Session())
 			{
-				case CacheEntryState.Empty:
+				case CacheEntryState.None:
 					return (FeatureKeyAvailability.Unknown, null);
 				// A Loaded entry gives Unavailable without any key lookup.
 				case CacheEntryState.Loaded:
@@ -352,25 +352,25 @@ namespace IxveLor.SDK
 		public Task<LicenseResult> CheckAsync(CancellationToken ct = default)
 		{
 			// Unlike Check, this goes through the store and may wait for a verdict.
-			return IxveLorLicense.RequestVerdictAsync(productKey, ct);
+			return IxveLorLicense.GetResultAsync(productKey, ct);
 		}
 		
 		/// <summary>Принудительно обновляет license-level cache.</summary>
 		public Task<LicenseResult> RefreshAsync(CancellationToken ct = default)
 		{
-			return IxveLorLicense.RefreshVerdictAsync(productKey, ct);
+			return IxveLorLicense.RefreshAsync(productKey, ct);
 		}
 		
 		/// <summary>Явно запускает session flow для этого продукта.</summary>
 		public Task<SessionResult> AcquireSessionAsync(string clientInfo = null, CancellationToken ct = default)
 		{
-			return IxveLorLicense.StartAcquireSession(productKey, clientInfo, ct);
+			return IxveLorLicense.StartSessionAsync(productKey, clientInfo, ct);
 		}
 		
 		/// <summary>Явно освобождает текущую session для этого продукта.</summary>
 		public Task ReleaseSessionAsync(CancellationToken ct = default)
 		{
-			return IxveLorLicense.StartReleaseSession(productKey, ct);
+			return IxveLorLicense.ReleaseSessionAsync(productKey, ct);
 		}
 		
 		/// <summary>Release с явным результатом.</summary>
@@ -386,12 +386,12 @@ namespace IxveLor.SDK
 		
 		public Task<UsageResult> IncrementUsageAsync(string featureCode, string limitCode, int count = 1, CancellationToken ct = default)
 		{
-			return IxveLorLicense.IncrementUsageForProductAsync(productKey, featureCode, limitCode, count, ct);
+			return IxveLorLicense.ReportUsageAsync(featureCode, limitCode, productKey, count, ct);
 		}
 		
 		public Task<int> GetCurrentUsageAsync(string featureCode, string limitCode, CancellationToken ct = default)
 		{
-			return IxveLorLicense.GetCurrentUsageForProductAsync(productKey, featureCode, limitCode, ct);
+			return IxveLorLicense.GetCurrentUsageAsync(featureCode, limitCode, productKey, ct);
 		}
 	}
 }

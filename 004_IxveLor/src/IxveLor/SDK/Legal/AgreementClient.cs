@@ -136,7 +136,7 @@ namespace IxveLor.SDK.Legal
         {
             AgreementStateSource source = firstSource != AgreementStateSource.Unknown
                 ? firstSource
-                : (telemetry == TelemetryConsent.Denied || telemetry == TelemetryConsent.Undetermined)
+                : (telemetry == TelemetryConsent.Revoked || telemetry == TelemetryConsent.NotAsked)
                     ? AgreementStateSource.Consent
                     : AgreementStateSource.Unknown;
             return new AgreementState(acceptance, acceptedAtUtc, telemetry, source, hasPendingUpload);

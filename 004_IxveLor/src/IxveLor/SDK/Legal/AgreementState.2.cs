@@ -27,6 +27,7 @@ public enum AgreementStateSource
     Unknown = 0,
     Account = 1,
     Machine = 2,
+    Consent = 3,
 }
 
 public enum AgreementWriteOutcome

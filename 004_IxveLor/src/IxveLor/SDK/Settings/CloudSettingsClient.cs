@@ -31,6 +31,10 @@ public sealed class CloudSettingsClient
         _product = new SettingsSnapshotWriter(productKey);
     }
 
+    /// <summary>The cloud-settings client of a product, shared within the process.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static CloudSettingsClient For(string productKey) => GetOrCreate(productKey, Assembly.GetCallingAssembly());
+
     /// <summary>
     /// Returns the client for this product. Safe to call several times, from several classes:
     /// the instance is created once per product key inside the process.
@@ -101,14 +105,14 @@ public sealed class CloudSettingsClient
                 return CloudSettingsAvailability.Unavailable;
             }
 
-            if (!identity.IsActive)
+            if (!identity.IsActive())
             {
                 return CloudSettingsAvailability.SignedOut;
             }
 
             // Checked before ReadLink so an empty key never reaches the link lookup.
             if (string.IsNullOrEmpty(ProductKey)
-                || CloudSettingsLoader.SettingsLink.ReadLink(identity.DocumentId, ProductKey) is null)
+                || CloudSettingsLoader.SettingsLink.ReadLink(identity.DocumentId(), ProductKey) is null)
             {
                 return CloudSettingsAvailability.NotBound;
             }
@@ -130,7 +134,7 @@ public sealed class CloudSettingsClient
     public CloudSettingsAccess GetAccess(CloudSettingsScope scope)
     {
         var identity = CloudSettingsLoader.CloudSettingsHeader.ReadHeader();
-        if (identity is null || !identity.IsActive)
+        if (identity is null || !identity.IsActive())
         {
             return CloudSettingsAccess.None;
         }
@@ -145,7 +149,7 @@ public sealed class CloudSettingsClient
         if (scope == CloudSettingsScope.Product || scope == CloudSettingsScope.Studio)
         {
             // A bound, signed-in participant can read and write its own product and studio.
-            var bound = CloudSettingsLoader.SettingsLink.ReadLink(identity.DocumentId, ProductKey);
+            var bound = CloudSettingsLoader.SettingsLink.ReadLink(identity.DocumentId(), ProductKey);
             return bound is not null ? CloudSettingsAccess.ReadWrite : CloudSettingsAccess.None;
         }
 
@@ -162,25 +166,25 @@ public sealed class CloudSettingsClient
         // Without a binding no scope is addressable, including Organization, so the list is empty.
         var bound = string.IsNullOrEmpty(ProductKey)
             ? null
-            : CloudSettingsLoader.SettingsLink.ReadLink(identity.DocumentId, ProductKey);
+            : CloudSettingsLoader.SettingsLink.ReadLink(identity.DocumentId(), ProductKey);
         if (bound is null)
         {
             return result;
         }
 
-        var product = CloudSettingsStorage.GetScopeFolderName(CloudSettingsScope.Product, bound.ProductId, null);
-        result.Add((CloudSettingsScope.Product, product, CloudSettingsStorage.GetScopedFilePath(identity.DocumentId, product)));
+        var product = CloudSettingsStorage.GetScopeFolderName(CloudSettingsScope.Product, bound.ProductId(), null);
+        result.Add((CloudSettingsScope.Product, product, CloudSettingsStorage.GetScopedFilePath(identity.DocumentId(), product)));
 
-        var studio = CloudSettingsStorage.GetScopeFolderName(CloudSettingsScope.Studio, bound.StudioId, null);
-        result.Add((CloudSettingsScope.Studio, studio, CloudSettingsStorage.GetScopedFilePath(identity.DocumentId, studio)));
+        var studio = CloudSettingsStorage.GetScopeFolderName(CloudSettingsScope.Studio, bound.StudioId(), null);
+        result.Add((CloudSettingsScope.Studio, studio, CloudSettingsStorage.GetScopedFilePath(identity.DocumentId(), studio)));
 
         var organization = PanelOrganization(identity);
         // The organization key is composed with the bound studio, so the same organization yields
         // a different cache path per studio.
         if (organization is not null && bound is not null)
         {
-            var orgKey = CloudSettingsStorage.GetScopeFolderName(CloudSettingsScope.Organization, organization.AccountId, bound.StudioId);
-            result.Add((CloudSettingsScope.Organization, orgKey, CloudSettingsStorage.GetScopedFilePath(identity.DocumentId, orgKey)));
+            var orgKey = CloudSettingsStorage.GetScopeFolderName(CloudSettingsScope.Organization, organization.AccountId, bound.StudioId());
+            result.Add((CloudSettingsScope.Organization, orgKey, CloudSettingsStorage.GetScopedFilePath(identity.DocumentId(), orgKey)));
         }
 
         return result;
@@ -216,7 +220,7 @@ public sealed class CloudSettingsClient
         }
 
         var identity = CloudSettingsLoader.CloudSettingsHeader.ReadHeader();
-        if (identity is null || !identity.IsActive)
+        if (identity is null || !identity.IsActive())
         {
             return CloudSettingsReadResult.Unavailable("cloud settings are not signed in");
         }
@@ -233,7 +237,7 @@ public sealed class CloudSettingsClient
             return CloudSettingsReadResult.Unavailable("cache is not pulled yet");
         }
 
-        if (!cache.Entries.TryGetValue(normalized, out var document))
+        if (!cache.Entries().TryGetValue(normalized, out var document))
         {
             return CloudSettingsReadResult.NotFound();
         }
@@ -241,22 +245,22 @@ public sealed class CloudSettingsClient
         // Pending status is reported for found, deleted and missing-content paths alike; a
         // tombstone can still have a queued write.
         var pending = PendingUploadExists(
-            identity.DocumentId, scope, address.GetOrganizationId(), normalized);
+            identity.DocumentId(), scope, address.GetOrganizationId(), normalized);
 
         // Metadata without content is built first so a deleted document is returned without
         // touching the content file.
         var meta = new CloudSettingsDocument(
-            document.Key, null, document.Version, document.SyncState, document.Owner, document.ModifiedAt, document.ContentType,
+            document.Key, null, document.Version(), document.SyncState(), document.Owner(), document.ModifiedAt(), document.ContentType(),
             pending);
 
-        if (document.IsDeleted)
+        if (document.IsDeleted())
         {
             return CloudSettingsReadResult.Deleted(meta);
         }
 
         // Content is addressed by checksum, so a cache entry whose file is gone is reported as
         // Unavailable rather than NotFound.
-        var content = CloudSettingsLoader.ReadFileBytes(address.GetCacheKey(), document.Checksum);
+        var content = CloudSettingsLoader.ReadFileBytes(address.GetCacheKey(), document.Checksum());
         if (content is null)
         {
             return CloudSettingsReadResult.Unavailable("cached content is missing");
@@ -264,7 +268,7 @@ public sealed class CloudSettingsClient
 
         return CloudSettingsReadResult.Found(
             new CloudSettingsDocument(
-                document.Key, content, document.Version, document.SyncState, document.Owner, document.ModifiedAt, document.ContentType,
+                document.Key, content, document.Version(), document.SyncState(), document.Owner(), document.ModifiedAt(), document.ContentType(),
                 pending));
     }
 
@@ -319,7 +323,7 @@ public sealed class CloudSettingsClient
     public CloudSettingsChangesResult Changes(CloudSettingsScope scope, long sinceVersion)
     {
         var identity = CloudSettingsLoader.CloudSettingsHeader.ReadHeader();
-        if (identity is null || !identity.IsActive)
+        if (identity is null || !identity.IsActive())
         {
             return CloudSettingsChangesResult.Unavailable();
         }
@@ -340,23 +344,23 @@ public sealed class CloudSettingsClient
         var items = new List<CloudSettingsDocument>();
         // Ordering is case-insensitive, matching the case-insensitive key comparison used for
         // pending uploads.
-        foreach (var document in cache.Entries.Values.OrderBy(
+        foreach (var document in cache.Entries().Values.OrderBy(
                      d => d.Key, StringComparer.OrdinalIgnoreCase))
         {
             // Strictly greater: passing the previous SpaceVersion excludes documents already seen
             // at that version.
-            if (document.Version > sinceVersion)
+            if (document.Version() > sinceVersion)
             {
                 var pending = PendingUploadExists(
-                    identity.DocumentId, scope, address.GetOrganizationId(), document.Key);
+                    identity.DocumentId(), scope, address.GetOrganizationId(), document.Key);
                 items.Add(new CloudSettingsDocument(
-                    document.Key, null, document.Version, document.SyncState, document.Owner, document.ModifiedAt, document.ContentType,
+                    document.Key, null, document.Version(), document.SyncState(), document.Owner(), document.ModifiedAt(), document.ContentType(),
                     pending));
             }
         }
 
         // Revision is returned even when no item is newer, so a caller can advance its marker.
-        return CloudSettingsChangesResult.Ok(cache.Revision, items);
+        return CloudSettingsChangesResult.Ok(cache.Revision(), items);
     }
 
     /// <summary>
@@ -429,7 +433,7 @@ public sealed class CloudSettingsClient
             return CloudSettingsWriteResult.Unavailable("cloud settings are not signed in");
         }
 
-        if (!identity.IsActive)
+        if (!identity.IsActive())
         {
             return CloudSettingsWriteResult.Unavailable("participant is signed out");
         }
@@ -439,7 +443,7 @@ public sealed class CloudSettingsClient
         Guid? organizationProfileId = null;
         // Both lookups happen once up front because each scope branch uses them differently.
         var organization = PanelOrganization(identity);
-        var bound = CloudSettingsLoader.SettingsLink.ReadLink(identity.DocumentId, ProductKey);
+        var bound = CloudSettingsLoader.SettingsLink.ReadLink(identity.DocumentId(), ProductKey);
 
         if (scope == CloudSettingsScope.Organization)
         {
@@ -462,12 +466,12 @@ public sealed class CloudSettingsClient
             profileId = organization.AccountId;
             // An organization write is keyed by organization account and bound studio, the same
             // pair ResolveScope uses for reads.
-            organizationProfileId = bound.StudioId;
+            organizationProfileId = bound.StudioId();
         }
         else if (scope == CloudSettingsScope.Product)
         {
             // Without a binding the write is still queued locally and a sync is scheduled.
-            profileId = bound?.ProductId ?? Guid.Empty;
+            profileId = bound?.ProductId() ?? Guid.Empty;
             if (bound is null)
             {
                 SettingsDispatcher.QueueScheduledSync(ProductKey);
@@ -483,7 +487,7 @@ public sealed class CloudSettingsClient
                 return CloudSettingsWriteResult.Unavailable("product is not bound yet");
             }
 
-            profileId = bound.StudioId;
+            profileId = bound.StudioId();
         }
         else
         {
@@ -497,7 +501,7 @@ public sealed class CloudSettingsClient
             // that Get reads.
             var scopeKey = CloudSettingsStorage.GetScopeFolderName(scope, profileId, organizationProfileId);
             cache = CloudSettingsLoader.CloudSettingsSnapshot.ReadSnapshot(
-                CloudSettingsStorage.GetScopedFilePath(identity.DocumentId, scopeKey));
+                CloudSettingsStorage.GetScopedFilePath(identity.DocumentId(), scopeKey));
         }
 
         // A write whose content already equals the cached confirmed document is not queued.
@@ -506,9 +510,9 @@ public sealed class CloudSettingsClient
             // Content equal to the confirmed checksum returns Unchanged before any version check,
             // even if expectedVersion is stale.
             var contentHash = CloudSettingsStorage.ComputeSha256Hex(content!);
-            if (cache.Entries.TryGetValue(normalized, out var confirmed)
-                && !confirmed.IsDeleted
-                && string.Equals(confirmed.Checksum, contentHash, StringComparison.Ordinal))
+            if (cache.Entries().TryGetValue(normalized, out var confirmed)
+                && !confirmed.IsDeleted()
+                && string.Equals(confirmed.Checksum(), contentHash, StringComparison.Ordinal))
             {
                 return CloudSettingsWriteResult.Unchanged();
             }
@@ -520,9 +524,9 @@ public sealed class CloudSettingsClient
         {
             // The -1 sentinel is anchored to the cached head.
             var cachedHead = cache is not null
-                             && cache.Entries.TryGetValue(normalized, out var head)
-                             && !head.IsDeleted
-                ? head.Version
+                             && cache.Entries().TryGetValue(normalized, out var head)
+                             && !head.IsDeleted()
+                ? head.Version()
                 : 0L;
             var resolved = expectedVersion.Value == -1 ? cachedHead : expectedVersion.Value;
             resolvedBase = resolved;
@@ -533,7 +537,7 @@ public sealed class CloudSettingsClient
             {
                 // The conflict carries the head version a caller can retry with.
                 return CloudSettingsWriteResult.Conflict(
-                    cache.Entries.TryGetValue(normalized, out var current) && !current.IsDeleted ? current.Version : 0L);
+                    cache.Entries().TryGetValue(normalized, out var current) && !current.IsDeleted() ? current.Version() : 0L);
             }
         }
 
@@ -553,15 +557,15 @@ public sealed class CloudSettingsClient
     private static bool DocumentVersionMatchesBase(
         CloudSettingsLoader.CloudSettingsSnapshot cache, string key, long expectedVersion)
     {
-        var found = cache.Entries.TryGetValue(key, out var head);
+        var found = cache.Entries().TryGetValue(key, out var head);
         // Base 0 means the writer expects the key to be absent; any live document is a conflict.
         if (expectedVersion == 0)
         {
             // Exactly up to date: no document at all, or an already deleted document.
-            return !found || head.IsDeleted;
+            return !found || head.IsDeleted();
         }
 
-        return found && !head.IsDeleted && head.Version == expectedVersion;
+        return found && !head.IsDeleted() && head.Version() == expectedVersion;
     }
 
     /// <summary>
@@ -570,7 +574,7 @@ public sealed class CloudSettingsClient
     /// </summary>
     private CloudSettingsOrganization? PanelOrganization(CloudSettingsLoader.CloudSettingsHeader identity)
     {
-        var memberships = CloudSettingsLoader.ScopeItem.ReadItems(identity.DocumentId);
+        var memberships = CloudSettingsLoader.ScopeItem.ReadItems(identity.DocumentId());
         if (memberships is null || memberships.Count == 0)
         {
             return null;
@@ -578,8 +582,8 @@ public sealed class CloudSettingsClient
 
         // Preference order: studio match, then organization match, then a single membership as a
         // fallback; several unmatched memberships give none.
-        var membership = memberships.FirstOrDefault(m => m.ItemId == identity.StudioId)
-                         ?? memberships.FirstOrDefault(m => m.ItemId == identity.OrganizationId)
+        var membership = memberships.FirstOrDefault(m => m.ItemId() == identity.StudioId())
+                         ?? memberships.FirstOrDefault(m => m.ItemId() == identity.OrganizationId())
                          ?? (memberships.Count == 1 ? memberships[0] : null);
         if (membership is null)
         {
@@ -587,13 +591,13 @@ public sealed class CloudSettingsClient
         }
 
         // Only the selected membership grants write access; others are read-only.
-        var access = membership.IsSelected ? CloudSettingsAccess.ReadWrite : CloudSettingsAccess.ReadOnly;
-        return new CloudSettingsOrganization(membership.ItemId, membership.Label, access);
+        var access = membership.IsSelected() ? CloudSettingsAccess.ReadWrite : CloudSettingsAccess.Read;
+        return new CloudSettingsOrganization(membership.ItemId(), membership.Label(), access);
     }
 
     private static bool PanelFresh(CloudSettingsLoader.CloudSettingsHeader identity)
     {
-        var seen = identity.UpdatedAt;
+        var seen = identity.UpdatedAt();
         // A missing UpdatedAt counts as stale. The comparison assumes UpdatedAt is in UTC.
         return seen is not null && DateTime.UtcNow - seen.Value <= TimeSpan.FromSeconds(PanelFreshnessSeconds);
     }
@@ -609,15 +613,15 @@ public sealed class CloudSettingsClient
                      CloudSettingsStorage.GetBackupPath(participantAccountId)))
         {
             var record = CloudSettingsLoader.CloudSettingsDocumentInfo.Read(path);
-            if (record is null || record.SchemaName != ProductKey || record.Scope != scope)
+            if (record is null || record.SchemaName() != ProductKey || record.Scope() != scope)
             {
                 continue;
             }
 
             // Name is compared case-insensitively, while cache lookups use the dictionary's own
             // comparer.
-            if (!SameGuid(record.ProjectId, accountId)
-                || !string.Equals(record.Name, key, StringComparison.OrdinalIgnoreCase))
+            if (!SameGuid(record.ProjectId(), accountId)
+                || !string.Equals(record.Name(), key, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
@@ -641,7 +645,7 @@ public sealed class CloudSettingsClient
             return null;
         }
 
-        var bound = CloudSettingsLoader.SettingsLink.ReadLink(identity.DocumentId, ProductKey);
+        var bound = CloudSettingsLoader.SettingsLink.ReadLink(identity.DocumentId(), ProductKey);
         if (scope == CloudSettingsScope.Product)
         {
             if (bound is null)
@@ -649,12 +653,12 @@ public sealed class CloudSettingsClient
                 return null;
             }
 
-            var key = CloudSettingsStorage.GetScopeFolderName(CloudSettingsScope.Product, bound.ProductId, null);
+            var key = CloudSettingsStorage.GetScopeFolderName(CloudSettingsScope.Product, bound.ProductId(), null);
             return new SpaceTarget(
                 CloudSettingsScope.Product,
-                bound.ProductId,
+                bound.ProductId(),
                 null,
-                CloudSettingsStorage.GetScopedFilePath(identity.DocumentId, key));
+                CloudSettingsStorage.GetScopedFilePath(identity.DocumentId(), key));
         }
 
         if (scope == CloudSettingsScope.Studio)
@@ -664,12 +668,12 @@ public sealed class CloudSettingsClient
                 return null;
             }
 
-            var key = CloudSettingsStorage.GetScopeFolderName(CloudSettingsScope.Studio, bound.StudioId, null);
+            var key = CloudSettingsStorage.GetScopeFolderName(CloudSettingsScope.Studio, bound.StudioId(), null);
             return new SpaceTarget(
                 CloudSettingsScope.Studio,
-                bound.StudioId,
+                bound.StudioId(),
                 null,
-                CloudSettingsStorage.GetScopedFilePath(identity.DocumentId, key));
+                CloudSettingsStorage.GetScopedFilePath(identity.DocumentId(), key));
         }
 
         if (scope == CloudSettingsScope.Organization)
@@ -681,12 +685,12 @@ public sealed class CloudSettingsClient
             }
 
             var key = CloudSettingsStorage.GetScopeFolderName(
-                CloudSettingsScope.Organization, organization.AccountId, bound.StudioId);
+                CloudSettingsScope.Organization, organization.AccountId, bound.StudioId());
             return new SpaceTarget(
                 CloudSettingsScope.Organization,
                 organization.AccountId,
-                bound.StudioId,
-                CloudSettingsStorage.GetScopedFilePath(identity.DocumentId, key));
+                bound.StudioId(),
+                CloudSettingsStorage.GetScopedFilePath(identity.DocumentId(), key));
         }
 
         // Unknown scope values are not addressable.
