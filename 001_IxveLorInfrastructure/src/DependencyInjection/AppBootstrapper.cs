@@ -14,17 +14,6 @@ public static class AppBootstrapper
     private static readonly object _lock = new();
     private static bool _initialized;
 
-    /// <summary>Запущенное приложение; null до инициализации.</summary>
-    public static AppType? CurrentAppType { get; private set; }
-
-    /// <summary>Процесс — хост плагина (AutoCAD), а не панель.</summary>
-    public static bool IsPluginHost { get; private set; }
-
-    public static bool IsInitialized
-    {
-        get { lock (_lock) return _initialized; }
-    }
-
     /// <summary>Инициализация в собственном процессе приложения (панель). Повторный вызов ничего не делает.</summary>
     public static void Initialize(AppType appType) => InitializeCore(appType, pluginHost: false);
 
@@ -40,8 +29,6 @@ public static class AppBootstrapper
                 return;
             }
 
-            CurrentAppType = appType;
-            IsPluginHost = pluginHost;
             RegisterServices(ServiceContainer.Global);
             _initialized = true;
         }

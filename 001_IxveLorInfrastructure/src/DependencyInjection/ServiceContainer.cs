@@ -30,8 +30,6 @@ public sealed class ServiceContainer
         _instances.TryRemove(typeof(T), out _);
     }
 
-    public bool IsRegistered(Type type) => _instances.ContainsKey(type) || _factories.ContainsKey(type);
-
     public T? TryResolve<T>() where T : class => TryResolve(typeof(T)) as T;
 
     public object? TryResolve(Type type)

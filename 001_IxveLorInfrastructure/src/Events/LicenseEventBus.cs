@@ -19,11 +19,6 @@ public static class LicenseEventBus
     /// <summary>Состояние входа изменилось; аргумент — вошёл ли пользователь (null, если пришло из другого процесса).</summary>
     public static event Action<bool?>? AuthStatusChanged;
 
-    public static bool IsListening
-    {
-        get { lock (_lock) return _registration != null; }
-    }
-
     public static void RaiseAuthStatusChanged(bool isAuthenticated)
     {
         AuthStatusChanged?.Invoke(isAuthenticated);

@@ -25,8 +25,6 @@ public class AsyncRelayCommand : ICommand
         _canExecute = canExecute;
     }
 
-    public bool IsRunning => _isRunning;
-
     public event EventHandler? CanExecuteChanged
     {
         add
@@ -45,7 +43,7 @@ public class AsyncRelayCommand : ICommand
 
     public async void Execute(object? parameter) => await ExecuteAsync(parameter);
 
-    public async Task ExecuteAsync(object? parameter)
+    private async Task ExecuteAsync(object? parameter)
     {
         if (!CanExecute(parameter))
         {
@@ -65,7 +63,7 @@ public class AsyncRelayCommand : ICommand
         }
     }
 
-    public void RaiseCanExecuteChanged()
+    private void RaiseCanExecuteChanged()
     {
         _canExecuteChanged?.Invoke(this, EventArgs.Empty);
         CommandRequery.Invalidate();

@@ -10,7 +10,6 @@ public class RelayCommand : ICommand
 {
     private readonly Action<object?> _execute;
     private readonly Func<object?, bool>? _canExecute;
-    private EventHandler? _canExecuteChanged;
 
     public RelayCommand(Action execute, Func<bool>? canExecute = null)
     {
@@ -27,16 +26,8 @@ public class RelayCommand : ICommand
 
     public event EventHandler? CanExecuteChanged
     {
-        add
-        {
-            _canExecuteChanged += value;
-            CommandRequery.Subscribe(value);
-        }
-        remove
-        {
-            _canExecuteChanged -= value;
-            CommandRequery.Unsubscribe(value);
-        }
+        add => CommandRequery.Subscribe(value);
+        remove => CommandRequery.Unsubscribe(value);
     }
 
     public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
@@ -48,8 +39,6 @@ public class RelayCommand : ICommand
             _execute(parameter);
         }
     }
-
-    public void RaiseCanExecuteChanged() => _canExecuteChanged?.Invoke(this, EventArgs.Empty);
 }
 
 /// <summary>Связь команд с перепроверкой доступности WPF; вне WPF ничего не делает.</summary>
