@@ -1,4 +1,4 @@
-namespace IxveLor.Infrastructure.Configuration;
+namespace IxveLor.Infrastructure;
 
 /// <summary>
 /// Какое приложение запущено. Имя члена входит в имена файлов приложения.
