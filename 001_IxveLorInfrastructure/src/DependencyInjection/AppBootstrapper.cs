@@ -1,7 +1,11 @@
+using IxveLor.Infrastructure.ApiClient;
+using IxveLor.Infrastructure.Auth;
 using IxveLor.Infrastructure.Configuration;
 using IxveLor.Infrastructure.DependencyInjection;
 using IxveLor.Infrastructure.Localization;
 using IxveLor.Infrastructure.Logging;
+using IxveLor.Infrastructure.Security;
+using IxveLor.Infrastructure.SharedSettings;
 
 namespace IxveLor.Infrastructure;
 
@@ -56,6 +60,23 @@ public static class AppBootstrapper
         container.RegisterInstance(LocalizationService.Instance);
         container.RegisterInstance(ConfigurationManager.Instance);
         container.RegisterSingleton(() => ConfigurationManager.Instance.Configuration);
+
+        // The API client and the signed-in session; the typed clients share the one client.
+        container.RegisterSingleton(() =>
+        {
+            var api = SharedSettingsManager.GetSettings();
+            return new IxveLorApiClient(new ApiClientConfiguration { BaseUrl = api.ApiBaseUrl, TimeoutSeconds = api.ApiTimeoutSeconds });
+        });
+        container.RegisterInstance(CurrentUserContext.Current);
+        container.RegisterSingleton<ITokenStorage>(() =>
+            new SecureTokenStorage(SecureTokenStorage.FileFor(SharedPaths.Security, (CurrentAppType ?? AppType.User).ToString())));
+        container.RegisterSingleton(() => new AuthApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new AuthService(container.Resolve<AuthApiClient>(), container.Resolve<ITokenStorage>()));
+        container.RegisterSingleton(() => new AgreementsApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new CloudSettingsApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new CommandUsageApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new FavoritesApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new ProductAgreementApiClient(container.Resolve<IxveLorApiClient>()));
 #if WINDOWS
         container.RegisterSingleton<IxveLor.Infrastructure.Wpf.PageFactory.IPageFactory>(
             () => new IxveLor.Infrastructure.Wpf.PageFactory.ServiceContainerPageFactory(container));
