@@ -10,6 +10,9 @@ namespace IxveLor.Infrastructure.ApiClient;
 // Клиент отправки статистики использования команд: POST /api/telemetry/usage.
 public class CommandUsageApiClient
 {
+    /// <summary>Result code of a report for a day the server has already closed; the report is sent again later.</summary>
+    public const string CodeDayClosed = "DAY_CLOSED";
+
     private readonly IxveLorApiClient _apiClient;
     private readonly ILogger _logger;
 
