@@ -19,6 +19,7 @@ public enum BillingModel
     Free = 1,
     Subscription = 2,
     Perpetual = 3,
+    Maintenance = 4,
 }
 
 public enum LicenseMode
@@ -43,27 +44,31 @@ public enum LicenseCheckStatus
     NoAssignment = 9,
 }
 
+/// <summary>
+/// Whether a feature key can be had. <see cref="Found"/> and <see cref="Available"/> name one value:
+/// the SDK's resolver reports a hit as Available and its lookup result tests for Found.
+/// </summary>
 public enum FeatureKeyAvailability
 {
     Unknown = 0,
-    Found = 1,
-    Available = 2,
-    Unavailable = 3,
-    Expired = 4,
-    Pending = 5,
-    Blocked = 6,
-    NotFound = 7,
+    Available = 1,
+    Found = Available,
+    Unavailable = 2,
+    Expired = 3,
+    Pending = 4,
+    Blocked = 5,
+    NotFound = 6,
 }
 
 /// <summary>
-/// How complete an update check was. <see cref="CompleteAllComponents"/> (the SDK's name) and
-/// <see cref="Checked"/> (the panel's name) are the same wire value, 0, which is also what a panel
-/// that sends no completeness reports.
+/// How complete an update check was. <see cref="Checked"/> (the panel's name, written on the wire)
+/// and <see cref="CompleteAllComponents"/> (the SDK's name) are the same value, 0, which is also
+/// what a panel that sends no completeness reports.
 /// </summary>
 public enum UpdateCheckCompleteness
 {
-    CompleteAllComponents = 0,
-    Checked = CompleteAllComponents,
+    Checked = 0,
+    CompleteAllComponents = Checked,
     Partial = 1,
     AllFailed = 2,
     NothingInstalled = 3,
