@@ -100,6 +100,10 @@ public class AuthApiClient : IAuthStateSource
     internal Task<ApiResponse<AuthUserInfo>> GetMeAsync(CancellationToken ct = default)
         => _apiClient.GetAsync<AuthUserInfo>(AuthRoot + "/me", ct);
 
+    /// <summary>Ends this session on the server; the body names it by its refresh token.</summary>
+    internal Task<ApiResponse<object>> LogoutAsync(CancellationToken ct = default)
+        => _apiClient.PostAsync<object>(AuthRoot + "/logout", new LiveTerminateBody(_apiClient.GetRefreshToken), ct);
+
     internal Task<ApiResponse<object>> SetLanguageAsync(string language, CancellationToken ct = default)
         => _apiClient.PutAsync<object>(UserRoot + "/language", new Dictionary<string, object> { ["language"] = language }, ct);
 
