@@ -1,5 +1,3 @@
-using System.Globalization;
-using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -190,12 +188,13 @@ public class IxveLorApiClient : IDisposable
         HttpMethod method, string path, ContentFactory? content, Func<byte[], T?> read, CancellationToken ct)
     {
         var isRefresh = IsRefreshPath(path);
-        // An access token known to be expired is renewed before the call rather than after a 401.
-        if (!isRefresh && HasExpiredAccessToken())
-            await RenewAccessTokenAsync(ct).ConfigureAwait(false);
+        // An access token known to be expired is renewed before the call rather than after a 401;
+        // either way a call renews at most once.
+        var renewed = !isRefresh && HasExpiredAccessToken()
+            && await RenewAccessTokenAsync(ct).ConfigureAwait(false);
 
         var response = await SendOnceAsync(method, path, content, read, ct).ConfigureAwait(false);
-        if (response.StatusCode != 401 || isRefresh || !response.SentToken)
+        if (response.StatusCode != 401 || isRefresh || !response.SentToken || renewed)
             return response.Result;
 
         // 401 on a call that carried a token: renew once and repeat the call once.
@@ -377,7 +376,14 @@ public class IxveLorApiClient : IDisposable
         string? tokenBefore;
         lock (_tokenLock) tokenBefore = _accessToken;
 
-        await _refreshGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await _refreshGate.WaitAsync(ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            return false;
+        }
         try
         {
             lock (_tokenLock)
