@@ -25,7 +25,7 @@ public static class SupportBundleBuilder
 
     private const int ManifestFixedOverhead = 128;
 
-    public static readonly string[] Patterns = { "trace.log*", "error.log*", "retro_error.log*", "ipc_diag*.log" };
+    public static readonly string[] Patterns = { "ixvelor_*.log", "ipc-*.log", "plugin-*.log" };
 
     private const string Manifest = "manifest.txt";
 
