@@ -46,6 +46,28 @@ public class AuthServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task SecondFactor_SignsIn_AndASessionNotRememberedLeavesNoStoredTokens()
+    {
+        using var server = new LoopbackApi()
+            .On("POST /api/auth/login", (_, _) => (200, "{\"requires2fa\":true,\"twoFactorToken\":\"t2\"}"))
+            .On("POST /api/auth/2fa/login", (_, body) => body.Contains("\"twoFactorToken\":\"t2\"") && body.Contains("\"code\":\"123456\"")
+                ? (200, "{\"accessToken\":\"a2\",\"refreshToken\":\"r2\",\"expiresIn\":600,\"user\":" + User + "}")
+                : (400, "{\"code\":\"INVALID_CODE\"}"));
+        var storage = new SecureTokenStorage(Path.Combine(_dir, "auth.user.token"));
+        storage.SaveTokens("old", "old", DateTime.UtcNow.AddMinutes(5));
+        var (service, _) = Panel(server.BaseUrl, storage);
+
+        var first = await service.LoginAsync("ann@example.test", "pw", rememberMe: false);
+        Assert.False(first.IsSuccess);
+        Assert.True(first.Requires2fa);
+
+        var verified = await service.Verify2faLoginAsync(first.TwoFactorToken!, "123456", rememberMe: false);
+        Assert.True(verified.IsSuccess);
+        Assert.Equal("a2", CurrentUserContext.Current.AccessToken);
+        Assert.Null(storage.LoadTokens());
+    }
+
+    [Fact]
     public async Task AutoSignIn_RefusedSessionIsDeleted_UnreachableServerKeepsIt()
     {
         var storage = new SecureTokenStorage(Path.Combine(_dir, "auth.user.token"));
