@@ -21,6 +21,18 @@ public static class CloudSettingsStore
     /// <summary>Payload hard cap (5 MB).</summary>
     internal const long MAX_PAYLOAD_BYTES = 5L * 1024 * 1024;
 
+    /// <summary>session.json state of a signed-in user.</summary>
+    internal const string SessionStateSignedIn = ScopeNames.StateActive;
+
+    /// <summary>Outbox ops: a write, a delete, or a marker to keep the local copy of a conflict.</summary>
+    internal const string OutboxOpPut = "Put";
+    internal const string OutboxOpDelete = "Delete";
+    internal const string OutboxOpPreserveLocal = "PreserveLocal";
+
+    /// <summary>Cached document states besides <see cref="CachedDoc.StateConverged"/>.</summary>
+    internal const string CachedDocStateConflict = "Conflict";
+    internal const string CachedDocStateOwnCloud = "OwnCloud";
+
     internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         PropertyNameCaseInsensitive = true,
@@ -722,6 +734,8 @@ public static class CloudSettingsStore
     /// <summary>Cached document state in a space index.</summary>
     public sealed class CachedDoc
     {
+        public const string StateConverged = ScopeNames.CacheDelivered;
+
         [JsonPropertyName("documentId")]
         public Guid DocumentId { get; set; }
 

@@ -455,7 +455,7 @@ public sealed class CloudSettingsSyncService : IDisposable
             var groupFiles = group.ToList();
             // Only the newest file per key is sent. The whole group is kept in members, so an
             // accepted op deletes its older siblings too.
-            var newest = groupFiles.OrderByDescending(f => f, CloudSettingsStore.OutboxFile.OrderComparer).First();
+            var newest = groupFiles.OrderByDescending(f => f, CloudSettingsStore.OutboxFile.OutboxOrder).First();
             members[newest] = groupFiles;
 
             var entry = newest.Entry;
@@ -1150,7 +1150,7 @@ public sealed class CloudSettingsSyncService : IDisposable
         }
 
         // Every space directory whose name starts with this prefix is wiped.
-        var prefix = "org-" + accountId.Value.ToString("D") + "-";
+        var prefix = "so-" + accountId.Value.ToString("N") + "-";
         foreach (var dir in CloudSettingsStore.ListSpaceDirNames(userId, prefix))
         {
             CloudSettingsStore.WipeSpace(userId, dir);

@@ -233,7 +233,7 @@ public class AgreementSyncService
         try
         {
             if (userId.HasValue && LegalFiles.CacheExists(userId.Value))
-                studio = AgreementsApiClient.ParseOverview(File.ReadAllBytes(LegalFiles.CachePath(userId.Value)))
+                studio = AgreementsApiClient.ParseOverview(File.ReadAllBytes(LegalFiles.ResolveFile(userId.Value)))
                                             .Studios.FirstOrDefault(s => s.StudioId == studioId);
         }
         catch (Exception)
@@ -428,7 +428,7 @@ public class AgreementSyncService
                 || CloudSettingsStore.ReadBinding(userId, request.ProductKey) != null
                 || unknownProductKeys.Contains(request.ProductKey))
             {
-                LegalFiles.DeleteBindingRequest(request.FilePath);
+                LegalFiles.DeleteBindingRequest(request.Path);
             }
         }
 
@@ -498,7 +498,7 @@ public class AgreementSyncService
             if (!LegalFiles.CacheExists(userId))
                 return (false, null, null);
 
-            var studio = AgreementsApiClient.ParseOverview(File.ReadAllBytes(LegalFiles.CachePath(userId)))
+            var studio = AgreementsApiClient.ParseOverview(File.ReadAllBytes(LegalFiles.ResolveFile(userId)))
                                             .Studios.FirstOrDefault(s => s.StudioId == studioId);
             // A studio absent from a readable cache counts as undecided, which settles the
             // refusal.
@@ -814,7 +814,7 @@ public class AgreementSyncService
         {
             if (LegalFiles.CacheExists(userId))
             {
-                foreach (var studio in AgreementsApiClient.ParseOverview(File.ReadAllBytes(LegalFiles.CachePath(userId))).Studios)
+                foreach (var studio in AgreementsApiClient.ParseOverview(File.ReadAllBytes(LegalFiles.ResolveFile(userId))).Studios)
                 {
                     if (studio.Telemetry != null
                         && string.Equals(studio.Telemetry.State, LegalWire.TelemetryStateDeclined, StringComparison.Ordinal))

@@ -2,8 +2,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using IxveLor.Contracts.Legal;
-using IxveLor.Infrastructure.ApiClient.AgreementsApiClient;
-using IxveLor.Infrastructure.ApiClient.ProductAgreementApiClient;
+using static IxveLor.Infrastructure.ApiClient.AgreementsApiClient;
+using static IxveLor.Infrastructure.ApiClient.ProductAgreementApiClient;
 using IxveLor.Infrastructure.Localization;
 using IxveLor.Infrastructure.Logging;
 

@@ -127,7 +127,7 @@ public sealed class TelemetrySyncHost : IDisposable
     /// <summary>Цикл usage-отправки под gate согласий.</summary>
     private async Task RunGatedCycleAsync()
     {
-        await _agreements.RunGatedAsync(_usage.RunCycleAsync).ConfigureAwait(false);
+        await _agreements.RunAfterSyncAsync(_usage.RunCycleAsync).ConfigureAwait(false);
     }
 
     /// <summary>Цикл согласий, затем usage-отправка под gate; без исключений.</summary>
@@ -137,8 +137,8 @@ public sealed class TelemetrySyncHost : IDisposable
         {
             // Unlike the timed cycle, this runs an explicit consent sync before the gated usage
             // upload.
-            await _agreements.SyncNowAsync().ConfigureAwait(false);
-            await _agreements.RunGatedAsync(_usage.RunCycleAsync).ConfigureAwait(false);
+            await _agreements.RunCycleAsync().ConfigureAwait(false);
+            await _agreements.RunAfterSyncAsync(_usage.RunCycleAsync).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

@@ -54,7 +54,7 @@ namespace IxveLor.Infrastructure.Telemetry
             List<string> slots = UsageFiles.ReportSlots(session.UserId);
 
             // Отчёты без пользователя переходят к текущему пользователю.
-            if (slots.Contains("n", StringComparer.Ordinal) && UsageFiles.CollectGroups(new[] { "n" }).Count > 0)
+            if (slots.Contains("u-none", StringComparer.Ordinal) && UsageFiles.CollectGroups(new[] { "u-none" }).Count > 0)
             {
                 UsageFiles.ClaimNone(session.UserId);
                 slots = UsageFiles.ReportSlots(session.UserId);
@@ -72,14 +72,14 @@ namespace IxveLor.Infrastructure.Telemetry
 
             // Days are cut at local midnight here, while the day-closed retry uses UTC.
             DateTime today = DateTime.Now.Date;
-            string cutoff = today.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-            string oldestSent = today.AddDays(-35).ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+            string cutoff = today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            string oldestSent = today.AddDays(-35).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-            if (slots.Contains("n", StringComparer.Ordinal))
-                UsageFiles.AdoptNoneFiles("u" + userId.ToString("N"), oldestSent, cutoff);
+            if (slots.Contains("u-none", StringComparer.Ordinal))
+                UsageFiles.AdoptNoneFiles("u-" + userId.ToString("N"), oldestSent, cutoff);
 
             // Only closed days are sent: strictly before today and no older than 35 days. The
-            // yyyyMMdd form makes ordinal string comparison match date order.
+            // yyyy-MM-dd form makes ordinal string comparison match date order.
             List<UsageGroup> groups = UsageFiles.CollectGroups(slots)
                 .Where(g => string.CompareOrdinal(g.Day, cutoff) < 0)
                 .Where(g => string.CompareOrdinal(g.Day, oldestSent) >= 0)
@@ -371,8 +371,8 @@ namespace IxveLor.Infrastructure.Telemetry
             DateTime today = DateTime.Now.Date;
 
             // Удаляются файлы за дни старше 35 дней и отправленные более 7 дней назад.
-            string oldestAllowed = today.AddDays(-35).ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-            string usageRoot = UsageFiles.RootDirectory();
+            string oldestAllowed = today.AddDays(-35).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            string usageRoot = UsageFiles.UsageRoot;
             var keyDirs = new List<string>();
             if (Directory.Exists(usageRoot))
                 foreach (string dir in Directory.GetDirectories(usageRoot))
@@ -380,7 +380,7 @@ namespace IxveLor.Infrastructure.Telemetry
 
             foreach (string keyDir in keyDirs)
             {
-                string dir = Path.Combine(UsageFiles.RootDirectory(), keyDir);
+                string dir = Path.Combine(UsageFiles.UsageRoot, keyDir);
                 if (!Directory.Exists(dir)) continue;
                 string slot = UsageFiles.KeySlotOf(keyDir);
                 string[] slotDirs;
@@ -389,7 +389,7 @@ namespace IxveLor.Infrastructure.Telemetry
                 foreach (string slotDir in slotDirs)
                 {
                     string[] files;
-                    try { files = Directory.GetFiles(slotDir, "*.ggg"); } catch (Exception) { continue; }
+                    try { files = Directory.GetFiles(slotDir, "*.json"); } catch (Exception) { continue; }
                     foreach (string filePath in files)
                     {
                         UsageFileRecord record = UsageFiles.ReadRecord(filePath);
