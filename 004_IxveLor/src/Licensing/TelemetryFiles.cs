@@ -78,7 +78,7 @@ internal static class TelemetryFiles
         // callers.
         string safeVersion = SafeSegment(productVersion);
         string fileName = dayStr + StringCache.GetString21() + safeVersion + StringCache.GetString21()
-            + sourceInstance + ".jsonl";
+            + sourceInstance + ".json";
         // The path layout is root/usage/status/keyHash/file; MergePendingFiles and MoveFiles
         // depend on the same layout.
         return Path.Combine(GetRootFolder(), UsageFolderName, consentStatus, HashKey(productKey), fileName);
@@ -102,7 +102,7 @@ internal static class TelemetryFiles
         string destDir = Path.Combine(GetRootFolder(), UsageFolderName, consentStatus, HashKey(productKey));
         Directory.CreateDirectory(destDir);
 
-        string fileSuffix = StringCache.GetString21() + sourceInstance + ".jsonl";
+        string fileSuffix = StringCache.GetString21() + sourceInstance + ".json";
         // Only this source instance's files are matched, so other instances' pending files are
         // left in place.
         foreach (string sourcePath in Directory.GetFiles(sourceDir, StringCache.GetString25() + fileSuffix))
@@ -307,7 +307,7 @@ internal static class TelemetryFiles
         string destDir = Path.Combine(GetRootFolder(), UsageFolderName, toStatus, HashKey(productKey));
         Directory.CreateDirectory(destDir);
 
-        string fileSuffix = StringCache.GetString21() + sourceInstance + ".jsonl";
+        string fileSuffix = StringCache.GetString21() + sourceInstance + ".json";
         foreach (string sourcePath in Directory.GetFiles(sourceDir, StringCache.GetString25() + fileSuffix))
         {
             string destPath = Path.Combine(destDir, Path.GetFileName(sourcePath));
