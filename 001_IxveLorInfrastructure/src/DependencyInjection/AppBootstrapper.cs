@@ -2,6 +2,7 @@ using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Auth;
 using IxveLor.Infrastructure.Configuration;
 using IxveLor.Infrastructure.DependencyInjection;
+using IxveLor.Infrastructure.Legal;
 using IxveLor.Infrastructure.Localization;
 using IxveLor.Infrastructure.Logging;
 using IxveLor.Infrastructure.Security;
@@ -77,6 +78,9 @@ public static class AppBootstrapper
         container.RegisterSingleton(() => new CommandUsageApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new FavoritesApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new ProductAgreementApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new AgreementSyncService(container.Resolve<AgreementsApiClient>(), container.Resolve<CloudSettingsApiClient>()));
+        container.RegisterSingleton<IProductAgreementBackend>(() => new ProductAgreementBackend(
+            container.Resolve<ProductAgreementApiClient>(), container.Resolve<AgreementsApiClient>(), container.Resolve<AgreementSyncService>()));
 #if WINDOWS
         container.RegisterSingleton<IxveLor.Infrastructure.Wpf.PageFactory.IPageFactory>(
             () => new IxveLor.Infrastructure.Wpf.PageFactory.ServiceContainerPageFactory(container));
