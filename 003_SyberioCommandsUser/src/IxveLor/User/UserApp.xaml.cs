@@ -165,6 +165,8 @@ namespace IxveLor.User
                 // Every later startup step resolves services from the bootstrapper, so none of
                 // them may be moved above this line.
                 IpcDiagLog.Write("UserApp.OnStartup: AppBootstrapper.Initialize done");
+                // The EULA gate before a download: the backend over the registered clients, the WPF prompt.
+                IxveLor.Infrastructure.Legal.ProductAgreementGate.Current = new(AppBootstrapper.GetService<IxveLor.Infrastructure.Legal.IProductAgreementBackend>(), new ProductAgreementWpfPrompt());
 
                 // Уведомление об обновлении «Перезапустить» закрывает панель штатно —
                 // а закрывшись, снимает корень продуктов из страховочной памяти.
