@@ -1,0 +1,133 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using IxveLor.Infrastructure.ApiClient;
+using IxveLor.Infrastructure.CloudSettings;
+using IxveLor.Infrastructure.Legal;
+using IxveLor.Infrastructure.Security;
+using IxveLor.Infrastructure.SharedSettings;
+using IxveLor.Infrastructure.Telemetry;
+using IxveLor.Tests.ApiClient;
+using Xunit;
+
+namespace IxveLor.Tests.Sync;
+
+/// <summary>
+/// The stores a product (through the SDK) leaves under the shared local root, read and synced by the
+/// panel's services against a 127.0.0.1 server: cloud-settings outbox, legal decisions, usage counts.
+/// </summary>
+[Collection("Connectivity")]
+public sealed class SharedStoreSyncTests : IDisposable
+{
+    private const string ProductKey = "ACME.TOOLS";
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "ixvelor-sync-" + Guid.NewGuid().ToString("N"));
+    private readonly Guid _user = Guid.NewGuid(), _product = Guid.NewGuid(), _studio = Guid.NewGuid();
+    private readonly LoopbackApi _server = new();
+
+    public SharedStoreSyncTests()
+    {
+        Environment.SetEnvironmentVariable(SharedPaths.DataDirEnvVar, _root);
+        // A bindings resolve answers that the product belongs to the studio.
+        _server.On("POST /api/user/settings/bindings/resolve", (_, _) => (200,
+            $"{{\"products\":[{{\"productKey\":\"{ProductKey}\",\"productId\":\"{_product}\",\"studioId\":\"{_studio}\",\"status\":\"Bound\"}}],\"organizations\":[]}}"));
+    }
+
+    public void Dispose()
+    {
+        _server.Dispose();
+        CurrentUserContext.Current.Clear();
+        Environment.SetEnvironmentVariable(SharedPaths.DataDirEnvVar, null);
+        try { Directory.Delete(_root, true); } catch (IOException) { }
+    }
+
+    private IxveLorApiClient Api() => new(new ApiClientConfiguration { BaseUrl = _server.BaseUrl, TimeoutSeconds = 10 });
+
+    private static void Write(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+    }
+
+    private int Requests(string route) => _server.Log.Count(l => l.StartsWith(route + " ", StringComparison.Ordinal));
+
+    [Fact]
+    public async Task CloudSettings_OutboxWriteIsSentAndAcknowledged()
+    {
+        CurrentUserContext.Current.SetUser(_user, "ann@example.test", "Ann", null, null);
+        var content = Encoding.UTF8.GetBytes("{\"grid\":5}");
+        var sha = Convert.ToHexString(SHA256.HashData(content)).ToLowerInvariant();
+        // The SDK's outbox record and its content beside it.
+        var outbox = Path.Combine(_root, "settings-sync", "u-" + _user.ToString("N"), "outbox", "op-1");
+        Write(outbox + ".json", $"{{\"formatVersion\":1,\"productKey\":\"{ProductKey}\",\"scope\":1,\"key\":\"layout\",\"op\":\"Put\"," +
+            $"\"sha256\":\"{sha}\",\"size\":{content.Length},\"createdAtUtc\":\"{DateTime.UtcNow.AddMinutes(-1):O}\"}}");
+        File.WriteAllBytes(outbox + ".bin", content);
+        string? batch = null;
+        _server.On("POST /api/user/settings/sync", (_, _) => (200, "{\"spaces\":[]}"))
+            .On($"POST /api/user/settings/spaces/product/{_product:D}/batch", (_, body) =>
+            {
+                batch = body;
+                return (200, "{\"results\":[{\"key\":\"layout\",\"status\":\"Ok\",\"version\":3}]}");
+            });
+
+        using var sync = new CloudSettingsSyncService(new CloudSettingsApiClient(Api()));
+        await sync.RunOnceAsync();
+
+        Assert.Contains("{\"grid\":5}", batch);
+        Assert.Empty(CloudSettingsStore.ReadOutbox(_user));
+        var doc = CloudSettingsStore.ReadSpaceIndex(_user, CloudSettingsStore.SpaceDirName("product", _product, null))!.Documents["layout"];
+        Assert.Equal((3L, sha, CloudSettingsStore.CachedDoc.StateConverged), (doc.Version, doc.Sha256, doc.State));
+        Assert.Equal(ScopeNames.StateActive, CloudSettingsStore.ReadSession()!.State);
+    }
+
+    [Fact]
+    public async Task Agreements_DecisionFromTheOutboxIsSentThenCleared()
+    {
+        CloudSettingsStore.WriteSession(_user, null, null, signedIn: true);
+        var opId = Guid.NewGuid();
+        var decision = Path.Combine(_root, "legal", "outbox", "d-1.json");
+        Write(decision, $"{{\"clientOpId\":\"{opId}\",\"productKey\":\"{ProductKey}\",\"kind\":\"{LegalWire.RowKindAgreementAccepted}\"," +
+            $"\"userId\":\"{_user}\",\"decidedAtUtc\":\"2026-12-01T10:00:00Z\",\"agreementCode\":\"EULA\",\"textSha256\":\"{new string('a', 64)}\"}}");
+        JsonElement sent = default;
+        _server.On("POST /api/user/agreements/decisions", (_, body) =>
+            {
+                sent = JsonDocument.Parse(body).RootElement.GetProperty("decisions")[0].Clone();
+                return (200, $"{{\"results\":[{{\"clientOpId\":\"{opId}\",\"status\":\"Accepted\"}}]}}");
+            })
+            .On("GET /api/user/agreements", (_, _) => (200, $"{{\"studios\":[{{\"studioId\":\"{_studio}\",\"studioName\":\"Acme\"}}]}}"));
+
+        var settled = await new AgreementSyncService(new AgreementsApiClient(Api()), new CloudSettingsApiClient(Api())).RunCycleAsync();
+
+        Assert.True(settled);
+        Assert.Equal((opId.ToString(), ProductKey, LegalWire.RowSourceUser, "EULA"),
+            (sent.GetProperty("clientOpId").GetString(), sent.GetProperty("productKey").GetString(), sent.GetProperty("source").GetString(), sent.GetProperty("agreementCode").GetString()));
+        // Acked, the overview cached, the product's binding resolved: only then is the record gone.
+        Assert.False(File.Exists(decision));
+        Assert.Equal(_studio, CloudSettingsStore.ReadBinding(_user, ProductKey)!.StudioId);
+    }
+
+    [Fact]
+    public async Task Usage_AClosedDayIsUploadedOnce()
+    {
+        CloudSettingsStore.WriteSession(_user, null, null, signedIn: true);
+        var day = DateTime.Now.Date.AddDays(-1).ToString("yyyy-MM-dd");
+        // The SDK's record for yesterday in the user's slot.
+        Write(Path.Combine(_root, "telemetry", "usage", "u-" + _user.ToString("N"), UsageFiles.ProductDirName(ProductKey), day + "-1.2.0-a1.json"),
+            $"{{\"formatVersion\":1,\"productKey\":\"{ProductKey}\",\"productVersion\":\"1.2.0\",\"openDateUtc\":\"{day}\",\"sdkVersion\":\"2.2.0\"," +
+            $"\"updatedAtUtc\":\"{DateTime.UtcNow.AddHours(-1):O}\",\"counts\":{{\"line\":4,\"LINE\":1,\"trim\":2}}}}");
+        JsonElement report = default;
+        _server.On("POST /api/telemetry/usage", (_, body) =>
+        {
+            report = JsonDocument.Parse(body).RootElement.GetProperty("reports")[0].Clone();
+            return (200, $"{{\"results\":[{{\"reportId\":\"{report.GetProperty("reportId").GetString()}\",\"status\":\"accepted_new\"}}]}}");
+        });
+        using var host = new TelemetrySyncHost(new AgreementSyncService(new AgreementsApiClient(Api()), new CloudSettingsApiClient(Api())),
+            new UsageUploadService(new CommandUsageApiClient(Api())));
+
+        await host.RunOnceAsync();
+        await host.RunOnceAsync();
+
+        Assert.Equal(1, Requests("POST /api/telemetry/usage"));
+        Assert.Equal((day, 5L, 2L), (report.GetProperty("day").GetString(), report.GetProperty("commands").GetProperty("LINE").GetInt64(),
+            report.GetProperty("commands").GetProperty("TRIM").GetInt64()));
+    }
+}
