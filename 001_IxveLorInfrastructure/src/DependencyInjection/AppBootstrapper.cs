@@ -19,17 +19,6 @@ public static class AppBootstrapper
     private static readonly object _lock = new();
     private static bool _initialized;
 
-    /// <summary>Запущенное приложение; null до инициализации.</summary>
-    public static AppType? CurrentAppType { get; private set; }
-
-    /// <summary>Процесс — хост плагина (AutoCAD), а не панель.</summary>
-    public static bool IsPluginHost { get; private set; }
-
-    public static bool IsInitialized
-    {
-        get { lock (_lock) return _initialized; }
-    }
-
     /// <summary>Инициализация в собственном процессе приложения (панель). Повторный вызов ничего не делает.</summary>
     public static void Initialize(AppType appType) => InitializeCore(appType, pluginHost: false);
 
@@ -45,16 +34,14 @@ public static class AppBootstrapper
                 return;
             }
 
-            CurrentAppType = appType;
-            IsPluginHost = pluginHost;
-            RegisterServices(ServiceContainer.Global);
+            RegisterServices(ServiceContainer.Global, appType);
             _initialized = true;
         }
 
         IpcDiagLog.Write($"AppBootstrapper: initialized for {appType}{(pluginHost ? " (plugin host)" : string.Empty)}");
     }
 
-    private static void RegisterServices(ServiceContainer container)
+    private static void RegisterServices(ServiceContainer container, AppType appType)
     {
         container.RegisterInstance(container);
         container.RegisterInstance(LoggerFactory.Default);
@@ -70,7 +57,7 @@ public static class AppBootstrapper
         });
         container.RegisterInstance(CurrentUserContext.Current);
         container.RegisterSingleton<ITokenStorage>(() =>
-            new SecureTokenStorage(SecureTokenStorage.FileFor(SharedPaths.Security, (CurrentAppType ?? AppType.User).ToString())));
+            new SecureTokenStorage(SecureTokenStorage.FileFor(SharedPaths.Security, appType.ToString())));
         container.RegisterSingleton(() => new AuthApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new AuthService(container.Resolve<AuthApiClient>(), container.Resolve<ITokenStorage>()));
         container.RegisterSingleton(() => new AgreementsApiClient(container.Resolve<IxveLorApiClient>()));
