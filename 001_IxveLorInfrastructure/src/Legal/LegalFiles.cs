@@ -196,11 +196,11 @@ public static class LegalFiles
         var users = new List<Guid>();
         string root = Root();
         if (!Directory.Exists(root)) { return users; }
-        foreach (string dir in Directory.EnumerateDirectories(root, "r*"))
+        foreach (string dir in Directory.EnumerateDirectories(root, ResolveDir + "*"))
         {
             string name = Path.GetFileName(dir);
-            if (name.Length == 34
-                && Guid.TryParseExact(name.Substring(2), LicenseFileNames.HwidGuidFormat, out Guid u)
+            if (name.Length == ResolveDir.Length + 32
+                && Guid.TryParseExact(name.Substring(ResolveDir.Length), LicenseFileNames.HwidGuidFormat, out Guid u)
                 && File.Exists(Path.Combine(dir, CacheFile)))
             {
                 users.Add(u);

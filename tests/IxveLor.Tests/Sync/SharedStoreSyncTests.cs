@@ -48,6 +48,15 @@ public sealed class SharedStoreSyncTests : IDisposable
         File.WriteAllText(path, text);
     }
 
+    /// <summary>The SDK's usage record of one day in the user's slot.</summary>
+    private string UsageRecord(string day)
+    {
+        var path = Path.Combine(_root, "telemetry", "usage", "u-" + _user.ToString("N"), UsageFiles.ProductDirName(ProductKey), day + "-1.2.0-a1.json");
+        Write(path, $"{{\"formatVersion\":1,\"productKey\":\"{ProductKey}\",\"productVersion\":\"1.2.0\",\"openDateUtc\":\"{day}\",\"sdkVersion\":\"2.2.0\"," +
+            $"\"updatedAtUtc\":\"{DateTime.UtcNow.AddHours(-1):O}\",\"counts\":{{\"line\":4,\"LINE\":1,\"trim\":2}}}}");
+        return path;
+    }
+
     private int Requests(string route) => _server.Log.Count(l => l.StartsWith(route + " ", StringComparison.Ordinal));
 
     [Fact]
@@ -106,14 +115,24 @@ public sealed class SharedStoreSyncTests : IDisposable
     }
 
     [Fact]
+    public async Task Agreements_StudioThatDeclinedTelemetryHasItsUnsentUsagePurged()
+    {
+        CloudSettingsStore.WriteSession(_user, null, null, signedIn: true);
+        CloudSettingsStore.WriteBinding(_user, ProductKey, _product, _studio);
+        var usage = UsageRecord(DateTime.Now.Date.AddDays(-1).ToString("yyyy-MM-dd"));
+        _server.On("GET /api/user/agreements", (_, _) => (200, $"{{\"studios\":[{{\"studioId\":\"{_studio}\",\"telemetry\":{{\"state\":\"Revoked\"}}}}]}}"));
+
+        await new AgreementSyncService(new AgreementsApiClient(Api()), new CloudSettingsApiClient(Api())).RunCycleAsync();
+
+        Assert.False(File.Exists(usage));
+    }
+
+    [Fact]
     public async Task Usage_AClosedDayIsUploadedOnce()
     {
         CloudSettingsStore.WriteSession(_user, null, null, signedIn: true);
         var day = DateTime.Now.Date.AddDays(-1).ToString("yyyy-MM-dd");
-        // The SDK's record for yesterday in the user's slot.
-        Write(Path.Combine(_root, "telemetry", "usage", "u-" + _user.ToString("N"), UsageFiles.ProductDirName(ProductKey), day + "-1.2.0-a1.json"),
-            $"{{\"formatVersion\":1,\"productKey\":\"{ProductKey}\",\"productVersion\":\"1.2.0\",\"openDateUtc\":\"{day}\",\"sdkVersion\":\"2.2.0\"," +
-            $"\"updatedAtUtc\":\"{DateTime.UtcNow.AddHours(-1):O}\",\"counts\":{{\"line\":4,\"LINE\":1,\"trim\":2}}}}");
+        UsageRecord(day);
         JsonElement report = default;
         _server.On("POST /api/telemetry/usage", (_, body) =>
         {
