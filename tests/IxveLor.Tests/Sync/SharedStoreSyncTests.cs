@@ -127,6 +127,49 @@ public sealed class SharedStoreSyncTests : IDisposable
         Assert.False(File.Exists(usage));
     }
 
+    private sealed class AcceptingPrompt : IProductAgreementPrompt
+    {
+        public ProductAgreementPromptRequest? Shown;
+        public ProductAgreementPromptAnswer Show(object owner, ProductAgreementPromptRequest request) { Shown = request; return new(true, true); }
+    }
+
+    [Theory]
+    [InlineData("Accepted", ProductAgreementGateResult.Proceed)]
+    [InlineData("Rejected", ProductAgreementGateResult.Failed)]
+    public async Task AgreementGate_DownloadProceedsOnlyOnceTheAcceptanceIsRecorded(string status, ProductAgreementGateResult expected)
+    {
+        const string text = "# Terms\nUse it well.";
+        var fingerprint = IxveLor.Contracts.Legal.AgreementText.Fingerprint(text);
+        var kinds = new List<string?>();
+        _server.On($"GET /api/catalog/products/{_product}/agreement", (_, _) => (200, JsonSerializer.Serialize(new { agreement = new
+            {
+                productId = _product, studioId = _studio, agreementCode = "EULA", title = "Terms", usesTelemetry = true, textSha256 = fingerprint, textMarkdown = text,
+            } })))
+            .On("GET /api/user/agreements", (_, _) => (200, "{\"studios\":[]}"))
+            .On("POST /api/user/agreements/decisions", (_, body) =>
+            {
+                var decisions = JsonDocument.Parse(body).RootElement.GetProperty("decisions").EnumerateArray().ToList();
+                kinds.AddRange(decisions.Select(d => d.GetProperty("kind").GetString()));
+                return (200, JsonSerializer.Serialize(new { results = decisions.Select(d => new { clientOpId = d.GetProperty("clientOpId").GetGuid(), status }) }));
+            });
+        var prompt = new AcceptingPrompt();
+        var sync = new AgreementSyncService(new AgreementsApiClient(Api()), new CloudSettingsApiClient(Api()));
+        // As the panel wires it at start.
+        ProductAgreementGate.Current = new(new ProductAgreementBackend(new ProductAgreementApiClient(Api()), new AgreementsApiClient(Api()), sync), prompt);
+        try
+        {
+            var outcome = await ProductAgreementGate.EnsureAsync(new object(), _product, null);
+
+            Assert.Equal(expected, outcome.Result);
+            Assert.Equal(fingerprint, prompt.Shown?.TextSha256);
+            Assert.Equal(new[] { LegalWire.RowKindAgreementAccepted, IxveLor.Contracts.Legal.AgreementText.TelemetryChoiceGranted }, kinds);
+        }
+        finally
+        {
+            ProductAgreementGate.Current = null;
+        }
+    }
+
     [Fact]
     public async Task Usage_AClosedDayIsUploadedOnce()
     {
