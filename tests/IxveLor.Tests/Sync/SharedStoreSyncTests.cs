@@ -5,7 +5,6 @@ using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.CloudSettings;
 using IxveLor.Infrastructure.Legal;
 using IxveLor.Infrastructure.Security;
-using IxveLor.Infrastructure.SharedSettings;
 using IxveLor.Infrastructure.Telemetry;
 using IxveLor.Tests.ApiClient;
 using Xunit;
@@ -20,13 +19,12 @@ namespace IxveLor.Tests.Sync;
 public sealed class SharedStoreSyncTests : IDisposable
 {
     private const string ProductKey = "ACME.TOOLS";
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "ixvelor-sync-" + Guid.NewGuid().ToString("N"));
+    private readonly string _root = TestDataDirectory.Root;
     private readonly Guid _user = Guid.NewGuid(), _product = Guid.NewGuid(), _studio = Guid.NewGuid();
     private readonly LoopbackApi _server = new();
 
     public SharedStoreSyncTests()
     {
-        Environment.SetEnvironmentVariable(SharedPaths.DataDirEnvVar, _root);
         // A bindings resolve answers that the product belongs to the studio.
         _server.On("POST /api/user/settings/bindings/resolve", (_, _) => (200,
             $"{{\"products\":[{{\"productKey\":\"{ProductKey}\",\"productId\":\"{_product}\",\"studioId\":\"{_studio}\",\"status\":\"Bound\"}}],\"organizations\":[]}}"));
@@ -36,8 +34,10 @@ public sealed class SharedStoreSyncTests : IDisposable
     {
         _server.Dispose();
         CurrentUserContext.Current.Clear();
-        Environment.SetEnvironmentVariable(SharedPaths.DataDirEnvVar, null);
-        try { Directory.Delete(_root, true); } catch (IOException) { }
+        foreach (var store in new[] { "settings-sync", "legal", "telemetry" })
+        {
+            try { Directory.Delete(Path.Combine(_root, store), true); } catch (DirectoryNotFoundException) { }
+        }
     }
 
     private IxveLorApiClient Api() => new(new ApiClientConfiguration { BaseUrl = _server.BaseUrl, TimeoutSeconds = 10 });
