@@ -66,7 +66,7 @@ public sealed class EnvironmentSnapshotSources
     {
         // The three roots are listed in a fixed order and each carries its location label, so a
         // snapshot can report which root a marker was found under.
-        return new EnvironmentSnapshotSources(EnvironmentSnapshotCollector.AutocadHosts, [
+        return new EnvironmentSnapshotSources(EnvironmentSnapshotCollector.ReadInstalledHostsCore, [
             new BundleRoot(
                 Strings.IxveLor_Infrastructure_Diagnostics_EnvironmentSnapshotSources_000,
                 AutodeskBundlePaths.PlatformRoot),

@@ -38,7 +38,7 @@ public static class FailureFunnel
             if (outcome == FailureFunnel.Outcome.Failure)
             {
                 // Payload stays aggregate: the call site and the exception's type name only.
-                SignalSink.Current.Accept(new SignalDraft(SignalKinds.LoggedError, SignalSources.Client)
+                SignalSink.Current.Accept(new SignalDraft(SignalKinds.LoggedError, IxveLor.Diagnostics.SignalSources.Client)
                 {
                     Summary = callSite + " · " + exception.GetType().Name,
                     Exception = exception,

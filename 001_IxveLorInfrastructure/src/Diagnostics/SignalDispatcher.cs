@@ -266,8 +266,9 @@ public sealed class SignalDispatcher : IDisposable
                 // The text says "server failures" even for 4xx quarantines, because the count
                 // comes from Quarantine whatever the status class.
                 string count = $"; consecutive server failures: {failures}";
-                sink.Accept(new SignalDraft(SignalSource.Unknown, SignalSeverity.Warning)
+                sink.Accept(new SignalDraft(SignalKinds.LoggedError, SignalSources.ApiClient)
                 {
+                    Severity = SignalSeverities.Warning,
                     Summary = "Signal quarantined: " + reason + count,
                     ErrorCode = "signal-quarantine"
                 });
@@ -380,12 +381,13 @@ public sealed class ApiSignalTransport : ISignalTransport
     {
         ArgumentNullException.ThrowIfNull(envelope);
 
-        // Only unattended incidents without metadata are stamped with the API
-        // host at send; all others keep the metadata they were captured with.
+        // Only plug-in incidents without metadata (the plug-in writes to the
+        // queue without knowing the API host) are stamped with the API host at
+        // send; all others keep the metadata they were captured with.
         using var _ = SignalFunnels.SuppressLoggerFunnel();
         // The host is resolved lazily and only for this case. If the resolver throws, the metadata
         // is built with a null host.
-        if (envelope.Source == SignalSource.Unattended
+        if (envelope.Source == SignalSources.Plugin
             && string.IsNullOrWhiteSpace(envelope.Metadata))
         {
             envelope.Metadata = SignalSink.BuildMetadata(ApiHost());

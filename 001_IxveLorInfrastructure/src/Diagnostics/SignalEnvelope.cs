@@ -18,6 +18,15 @@ namespace IxveLor.Infrastructure.Diagnostics
         /// </summary>
         public const string SdkVersionNotApplicable = "n/a";
 
+        /// <summary>The SDK version this edition reports: it carries no SDK module.</summary>
+        public const string CurrentSdkVersion = SdkVersionNotApplicable;
+
+        /// <summary>The <c>type</c> tokens: a crash, a call that got no answer, any other signal, a user's issue.</summary>
+        public const string TypeCrash = "crash";
+        public const string TypeNetworkError = "network-error";
+        public const string TypeSignal = "signal";
+        public const string TypeIssue = "issue";
+
         /// <summary>
         /// Starts at 1 for every envelope built here; a change to the field set that the worker
         /// must tell apart needs a new number.
@@ -41,20 +50,20 @@ namespace IxveLor.Infrastructure.Diagnostics
         /// only overrides what differs.
         /// </summary>
         [JsonPropertyName("kind")]
-        public string Kind { get; set; } = SignalKinds.Feedback;
+        public string Kind { get; set; } = SignalKinds.UserReport;
 
         [JsonPropertyName("source")]
-        public string Source { get; set; } = SignalSources.UserFeedback;
+        public string Source { get; set; } = SignalSources.UserReport;
 
         [JsonPropertyName("type")]
-        public string Type { get; set; } = FeedbackTypes.Issue;
+        public string Type { get; set; } = TypeIssue;
 
         /// <summary>
         /// Kind, source, type and severity travel as strings from shared constants; a value outside
         /// those sets still serialises, so the worker sees whatever is assigned.
         /// </summary>
         [JsonPropertyName("severity")]
-        public string Severity { get; set; } = FeedbackSeverities.Medium;
+        public string Severity { get; set; } = SignalSeverities.Medium;
 
         /// <summary>
         /// A one-line description. For a crash report this is the
@@ -114,7 +123,7 @@ namespace IxveLor.Infrastructure.Diagnostics
 
         /// <summary>Null when no SDK module is in use; surfaces integration issues.</summary>
         [JsonPropertyName("sdkVersion")]
-        public string? SdkVersion { get; set; } = SystemInfo.SdkVersion;
+        public string? SdkVersion { get; set; } = CurrentSdkVersion;
 
         /// <summary>
         /// The panel's own build. Sent by the client as a top-level field.

@@ -295,7 +295,7 @@ public sealed class SignalSink : ISignalSink
             DotNetVersion = _context.DotNetVersion,
             Locale = _context.Locale,
             ClientApp = _context.ClientApp,
-            Metadata = ToMetadataJson(_context.ApiHost)
+            Metadata = BuildMetadata(_context.ApiHost)
         };
 
         return envelope;
@@ -309,9 +309,9 @@ public sealed class SignalSink : ISignalSink
         {
             summary = draft.Kind switch
             {
-                SignalKinds.Error => $"{draft.StatusCode} {draft.ErrorCode} {draft.Route}",
+                SignalKinds.ApiFailure => $"{draft.StatusCode} {draft.ErrorCode} {draft.Route}",
 
-                SignalKinds.Network => draft.IsOnline.GetValueOrDefault()
+                SignalKinds.Offline => draft.IsOnline.GetValueOrDefault()
                     ? "An unexpected error occurred while the panel was DELETE."
                     : "A network error occurred while the panel was offline.",
 
@@ -378,9 +378,9 @@ public sealed class SignalSink : ISignalSink
     /// </summary>
     private static string ResolveType(SignalDraft draft) => draft.Kind switch
     {
-        SignalKinds.UnhandledException => SignalEnvelope.TypeCrash,
-        SignalKinds.Network => SignalEnvelope.TypeNetworkError,
-        SignalKinds.Error => IsTransportFailure(draft) ? SignalEnvelope.TypeNetworkError : SignalEnvelope.TypeSignal,
+        SignalKinds.Crash => SignalEnvelope.TypeCrash,
+        SignalKinds.Offline => SignalEnvelope.TypeNetworkError,
+        SignalKinds.ApiFailure => IsTransportFailure(draft) ? SignalEnvelope.TypeNetworkError : SignalEnvelope.TypeSignal,
         _ => SignalEnvelope.TypeSignal
     };
 
@@ -388,7 +388,7 @@ public sealed class SignalSink : ISignalSink
     /// The metadata the record carries, as JSON, and only when there is something to carry.
     /// Internal so tests can ask for exactly the string the product sends.
     /// </summary>
-    internal static string? ToMetadataJson(string? apiHost)
+    internal static string? BuildMetadata(string? apiHost)
     {
         // Whitespace-only hosts count as absent, so the envelope carries null metadata rather than
         // an empty JSON object.
@@ -407,13 +407,13 @@ public sealed class SignalSink : ISignalSink
         // A missing status and a zero status both mean no response arrived; the error code
         // comparison ignores case.
         return draft.StatusCode is null or 0
-               || string.Equals(draft.ErrorCode, SignalNames.NetworkFailure, StringComparison.OrdinalIgnoreCase);
+               || string.Equals(draft.ErrorCode, ApiClient.TransportFailure.NetworkErrorCode, StringComparison.OrdinalIgnoreCase);
     }
 
     private static string DefaultSeverity(SignalDraft draft) => draft.Kind switch
     {
-        SignalKinds.UnhandledException => SignalSeverities.Fatal,
-        SignalKinds.Network => SignalSeverities.High,
+        SignalKinds.Crash => SignalSeverities.Fatal,
+        SignalKinds.Offline => SignalSeverities.High,
         _ => SignalSeverities.Medium
     };
 

@@ -13,8 +13,8 @@ public enum SupportBundleState
     Empty,
 
     /// <summary>Архив собран полностью.</summary>
-    Complete,
+    Ready,
 
     /// <summary>Архив усечён.</summary>
-    Truncated,
+    Partial,
 }

@@ -11,6 +11,9 @@ public static class AutodeskBundlePaths
 	private const string AutodeskFolderName = "Autodesk";
 	private const string AppPluginsFolderName = "ApplicationPlugins";
 
+	/// <summary>The folder under Autodesk that holds the bundles (the snapshot's ProgramData and %APPDATA% roots).</summary>
+	public const string BundleName = AppPluginsFolderName;
+
 	/// <summary>Bundle folder names, the current platform bundle first, then the legacy one.</summary>
 	public static IReadOnlyList<string> PlatformBundleFolderNames { get; } = new[]
 	{
