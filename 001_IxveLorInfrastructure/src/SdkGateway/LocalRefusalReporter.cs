@@ -53,11 +53,11 @@ public sealed class LocalRefusalReporter
     /// </summary>
     public static string? KindFor(VerdictOrigin origin) => origin switch
     {
-        VerdictOrigin.Memory => DiagnosticsSignalKinds.SourceCachedMemory,
-        VerdictOrigin.Lease => DiagnosticsSignalKinds.SourceCachedLease,
-        VerdictOrigin.TimeInference => DiagnosticsSignalKinds.SourceTimeInference,
-        VerdictOrigin.SignedRefusal or VerdictOrigin.Envelope => DiagnosticsSignalKinds.SourceRevoked,
-        VerdictOrigin.Signing => DiagnosticsSignalKinds.SigningNotAvailable,
+        VerdictOrigin.Memory => SignalKinds.LocalRefusalMemory,
+        VerdictOrigin.Lease => SignalKinds.LocalRefusalLease,
+        VerdictOrigin.TimeInference => SignalKinds.LocalRefusalTimeInference,
+        VerdictOrigin.SignedRefusal or VerdictOrigin.Envelope => SignalKinds.LocalRefusalSigned,
+        VerdictOrigin.Signing => SignalKinds.LocalRefusalSigning,
         _ => null
     };
 
@@ -118,8 +118,9 @@ public sealed class LocalRefusalReporter
         // reporters.
         try
         {
-            _sink().Accept(new SignalDraft(kind, DiagnosticsSignalKinds.SeverityWarning)
+            _sink().Accept(new SignalDraft(kind, SignalSources.SdkGateway)
             {
+                Severity = SignalSeverities.Warning,
                 Summary = AppStrings.Format(AppText.LocalRefusalSummary, resolvedCode, reportedSdkVersion),
                 ErrorCode = resolvedCode,
                 ProductId = productId == Guid.Empty ? null : productId,
