@@ -2,6 +2,7 @@ using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Auth;
 using IxveLor.Infrastructure.Configuration;
 using IxveLor.Infrastructure.DependencyInjection;
+using IxveLor.Infrastructure.Diagnostics;
 using IxveLor.Infrastructure.Localization;
 using IxveLor.Infrastructure.Logging;
 using IxveLor.Infrastructure.Security;
@@ -34,6 +35,7 @@ public static class AppBootstrapper
             }
 
             RegisterServices(ServiceContainer.Global, appType);
+            StartSignals(ServiceContainer.Global, appType, pluginHost);
             _initialized = true;
         }
 
@@ -68,6 +70,25 @@ public static class AppBootstrapper
         container.RegisterSingleton<IxveLor.Infrastructure.Wpf.PageFactory.IPageFactory>(
             () => new IxveLor.Infrastructure.Wpf.PageFactory.ServiceContainerPageFactory(container));
 #endif
+    }
+
+    /// <summary>
+    /// Installs the signal sink that FailureFunnel and the crash reporter write through; the panel
+    /// also starts the dispatcher, which sends the queue (the plug-in's entries too) each time the
+    /// connection comes back.
+    /// </summary>
+    private static void StartSignals(ServiceContainer container, AppType appType, bool pluginHost)
+    {
+        SignalContext.SetClientApp(appType == AppType.AutoCad ? SignalClientApps.AutoCadPlugin : SignalClientApps.UserPanel);
+        var queue = new SignalQueue();
+        SignalSink.Install(new SignalSink(queue, new SignalContext()));
+        if (pluginHost)
+        {
+            return;
+        }
+
+        container.RegisterSingleton(() => new SignalDispatcher(queue, new ApiSignalTransport(container.Resolve<IxveLorApiClient>())));
+        container.Resolve<SignalDispatcher>().SubscribeToConnectivity();
     }
 
     /// <summary>Служба из контейнера; отсутствующая служба — ошибка.</summary>
@@ -105,6 +126,7 @@ public static class AppBootstrapper
             }
 
             _initialized = false;
+            SignalSink.Uninstall();
             ServiceContainer.Global.Clear();
         }
 
