@@ -1,0 +1,101 @@
+using System.Collections.Concurrent;
+using IxveLor.Infrastructure.ApiClient;
+using IxveLor.Infrastructure.Diagnostics;
+using IxveLor.Tests.ApiClient;
+using Xunit;
+
+namespace IxveLor.Tests.Diagnostics;
+
+/// <summary>The sink is process-wide, so these run alone.</summary>
+[CollectionDefinition(nameof(SignalSinkCollection), DisableParallelization = true)]
+public sealed class SignalSinkCollection
+{
+}
+
+[Collection(nameof(SignalSinkCollection))]
+public sealed class SignalPipelineTests : IDisposable
+{
+    private readonly ConcurrentQueue<string> _posts = new();
+    private readonly LoopbackApi _server;
+    private readonly IxveLorApiClient _api;
+    private readonly SignalQueue _queue = new(Path.Combine(TestDataDirectory.Root, "signals-" + Guid.NewGuid().ToString("N")));
+
+    public SignalPipelineTests()
+    {
+        _server = new LoopbackApi().On("POST " + SignalDispatcher.Endpoint, (_, body) =>
+        {
+            _posts.Enqueue(body);
+            return (201, "{\"success\":true}");
+        });
+        _api = new IxveLorApiClient(new ApiClientConfiguration { BaseUrl = _server.BaseUrl, TimeoutSeconds = 10 });
+        _api.SetTokens("access", "refresh", DateTime.UtcNow.AddHours(1));
+    }
+
+    private SignalDispatcher Dispatcher() => new(_queue, new ApiSignalTransport(_api, () => "127.0.0.1"));
+
+    [Fact]
+    public async Task A_recorded_failure_is_queued_and_sent_once_with_its_repeat_folded_in()
+    {
+        SignalSink.Install(new SignalSink(_queue, new SignalContext()));
+        try
+        {
+            // The same failure twice from one call site: one fingerprint, one envelope counting two.
+            for (var i = 0; i < 2; i++)
+            {
+                Assert.Equal(FailureFunnel.Outcome.Failure, FailureFunnel.Record(Thrown()));
+            }
+        }
+        finally
+        {
+            SignalSink.Uninstall();
+        }
+
+        var queued = Assert.Single(_queue.Enumerate());
+        Assert.Equal(2, _queue.Read(queued)!.Occurrences);
+
+        using var dispatcher = Dispatcher();
+        await dispatcher.FlushAsync();
+        await dispatcher.FlushAsync();
+
+        var body = Assert.Single(_posts);
+        Assert.Contains("logged-error", body);
+        Assert.Contains("InvalidOperationException", body);
+        Assert.Empty(_queue.Enumerate());
+        Assert.Equal(1, dispatcher.Delivered);
+    }
+
+    [Fact]
+    public async Task An_unreadable_queue_file_is_quarantined_with_its_reason_and_never_sent()
+    {
+        var good = _queue.Write(new SignalEnvelope { Summary = "kept", OccurredAtUtc = DateTime.UtcNow })!;
+        var bad = Path.Combine(Path.GetDirectoryName(good)!, "00000000T000000-broken.json");
+        File.WriteAllText(bad, "{ not json");
+
+        using var dispatcher = Dispatcher();
+        await dispatcher.FlushAsync();
+
+        Assert.Contains("kept", Assert.Single(_posts));
+        Assert.Empty(_queue.Enumerate());
+        var parked = Path.Combine(_queue.QuarantineDirectory, Path.GetFileName(bad));
+        Assert.Equal("{ not json", File.ReadAllText(parked));
+        Assert.StartsWith("unreadable", File.ReadAllText(parked + ".reason.txt"));
+    }
+
+    private static Exception Thrown()
+    {
+        try
+        {
+            throw new InvalidOperationException("boom");
+        }
+        catch (InvalidOperationException ex)
+        {
+            return ex;
+        }
+    }
+
+    public void Dispose()
+    {
+        _api.Dispose();
+        _server.Dispose();
+    }
+}
