@@ -12,6 +12,33 @@ public static class SignalFunnels
     /// <summary>Whether the current flow is inside a <see cref="SuppressLoggerFunnel"/> scope.</summary>
     internal static bool LoggerFunnelSuppressed => s_loggerSuppression.Value > 0;
 
+    /// <summary>
+    /// The logger funnel: an error or critical log line becomes a logged-error signal, unless the
+    /// line is written inside a <see cref="SuppressLoggerFunnel"/> scope.
+    /// </summary>
+    internal static void FromLogger(string category, string message, Exception? exception, bool isFatal)
+    {
+        if (LoggerFunnelSuppressed)
+        {
+            return;
+        }
+
+        try
+        {
+            SignalSink.Current.Accept(new SignalDraft(SignalKinds.LoggedError, SignalSources.Logger)
+            {
+                Summary = category + ": " + message,
+                Exception = exception,
+                IsFatal = isFatal,
+                CallSite = category,
+            });
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            // A log line never fails because its signal could not be taken.
+        }
+    }
+
     /// <summary>Shuts the logger funnel until the returned scope is disposed; scopes nest.</summary>
     public static IDisposable SuppressLoggerFunnel()
     {

@@ -58,8 +58,16 @@ public class LoggerFactory
 
         public void Warning(string message, Exception? exception = null) => factory.Write("WARN", category, message, exception);
 
-        public void Error(string message, Exception? exception = null) => factory.Write("ERROR", category, message, exception);
+        public void Error(string message, Exception? exception = null)
+        {
+            factory.Write("ERROR", category, message, exception);
+            Diagnostics.SignalFunnels.FromLogger(category, message, exception, isFatal: false);
+        }
 
-        public void Critical(string message, Exception? exception = null) => factory.Write("CRITICAL", category, message, exception);
+        public void Critical(string message, Exception? exception = null)
+        {
+            factory.Write("CRITICAL", category, message, exception);
+            Diagnostics.SignalFunnels.FromLogger(category, message, exception, isFatal: true);
+        }
     }
 }

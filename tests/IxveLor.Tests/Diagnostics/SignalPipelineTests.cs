@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Diagnostics;
+using IxveLor.Infrastructure.Logging;
 using IxveLor.Tests.ApiClient;
 using Xunit;
 
@@ -44,6 +45,9 @@ public sealed class SignalPipelineTests : IDisposable
             {
                 Assert.Equal(FailureFunnel.Outcome.Failure, FailureFunnel.Record(Thrown()));
             }
+
+            // The funnel's own log line stays out of the signal path.
+            await FailureFunnel.LastBackgroundWrite!;
         }
         finally
         {
@@ -62,6 +66,28 @@ public sealed class SignalPipelineTests : IDisposable
         Assert.Contains("InvalidOperationException", body);
         Assert.Empty(_queue.Enumerate());
         Assert.Equal(1, dispatcher.Delivered);
+    }
+
+    [Fact]
+    public void An_error_logged_outside_a_suppression_scope_becomes_a_signal()
+    {
+        var logger = LoggerFactory.Default.CreateLogger("Bell");
+        SignalSink.Install(new SignalSink(_queue, new SignalContext()));
+        try
+        {
+            logger.Error("refresh failed", Thrown());
+            using (SignalFunnels.SuppressLoggerFunnel())
+            {
+                logger.Error("already reported", Thrown());
+            }
+        }
+        finally
+        {
+            SignalSink.Uninstall();
+        }
+
+        var envelope = _queue.Read(Assert.Single(_queue.Enumerate()))!;
+        Assert.Equal((SignalSources.Logger, 1), (envelope.Source, envelope.Occurrences));
     }
 
     [Fact]
