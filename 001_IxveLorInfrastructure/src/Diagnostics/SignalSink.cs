@@ -312,7 +312,7 @@ public sealed class SignalSink : ISignalSink
                 SignalKinds.ApiFailure => $"{draft.StatusCode} {draft.ErrorCode} {draft.Route}",
 
                 SignalKinds.Offline => draft.IsOnline.GetValueOrDefault()
-                    ? "An unexpected error occurred while the panel was DELETE."
+                    ? "An unexpected error occurred while the panel was online."
                     : "A network error occurred while the panel was offline.",
 
                 _ => exceptionType ?? draft.Kind
