@@ -74,8 +74,8 @@ public static class AppBootstrapper
 
     /// <summary>
     /// Installs the signal sink that FailureFunnel and the crash reporter write through; the panel
-    /// also starts the dispatcher, which sends the queue (the plug-in's entries too) each time the
-    /// connection comes back.
+    /// also starts the dispatcher, which sends the queue each time the connection comes back (the
+    /// plug-in host only writes to the queue).
     /// </summary>
     private static void StartSignals(ServiceContainer container, AppType appType, bool pluginHost)
     {
