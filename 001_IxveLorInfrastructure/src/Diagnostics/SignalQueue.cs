@@ -148,16 +148,24 @@ public sealed class SignalQueue
     {
         var name = Path.GetFileName(path);
         failures = _state?.Find(name)?.Failures ?? 0;
+        var target = Path.Combine(QuarantineDirectory, name);
         try
         {
             Directory.CreateDirectory(QuarantineDirectory);
-            var target = Path.Combine(QuarantineDirectory, name);
             File.Move(path, target, overwrite: true);
-            File.WriteAllText(target + ReasonSuffix, reason + Environment.NewLine);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             return false;
+        }
+
+        try
+        {
+            File.WriteAllText(target + ReasonSuffix, reason + Environment.NewLine);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // The envelope is parked all the same; only its reason is missing.
         }
 
         PruneQuarantine();
