@@ -26,7 +26,7 @@ public sealed class SignalPipelineTests : IDisposable
         _server = new LoopbackApi().On("POST " + SignalDispatcher.Endpoint, (_, body) =>
         {
             _posts.Enqueue(body);
-            return (201, "{\"success\":true}");
+            return body.Contains("reject-me") ? (400, "{\"code\":\"INVALID\"}") : (201, "{\"success\":true}");
         });
         _api = new IxveLorApiClient(new ApiClientConfiguration { BaseUrl = _server.BaseUrl, TimeoutSeconds = 10 });
         _api.SetTokens("access", "refresh", DateTime.UtcNow.AddHours(1));
@@ -105,6 +105,30 @@ public sealed class SignalPipelineTests : IDisposable
         var parked = Path.Combine(_queue.QuarantineDirectory, Path.GetFileName(bad));
         Assert.Equal("{ not json", File.ReadAllText(parked));
         Assert.StartsWith("unreadable", File.ReadAllText(parked + ".reason.txt"));
+    }
+
+    [Fact]
+    public async Task An_envelope_rejected_in_two_passes_ten_minutes_apart_is_quarantined_and_reported()
+    {
+        var rejected = _queue.Write(new SignalEnvelope { Summary = "reject-me", OccurredAtUtc = DateTime.UtcNow.AddSeconds(-1) })!;
+        var notices = new SignalQueue(Path.Combine(TestDataDirectory.Root, "notices-" + Guid.NewGuid().ToString("N")));
+        var sink = new SignalSink(notices, new SignalContext());
+        var now = DateTime.UtcNow;
+        for (var pass = 0; pass < 2; pass++, now += TimeSpan.FromMinutes(11))
+        {
+            // A rejection counts only in a pass where another envelope gets through.
+            _queue.Write(new SignalEnvelope { Summary = "fine " + pass, OccurredAtUtc = DateTime.UtcNow });
+            var at = now;
+            using var dispatcher = new SignalDispatcher(_queue, new ApiSignalTransport(_api, () => "127.0.0.1"), () => sink, () => at);
+            await dispatcher.FlushAsync();
+        }
+
+        Assert.Empty(_queue.Enumerate());
+        var parked = Path.Combine(_queue.QuarantineDirectory, Path.GetFileName(rejected));
+        Assert.Equal("http_400_x2", File.ReadAllText(parked + ".reason.txt").Trim());
+        var notice = notices.Read(Assert.Single(notices.Enumerate()))!;
+        Assert.Equal(("signal-quarantine", SignalSeverities.Warning), (notice.ErrorCode, notice.Severity));
+        Assert.EndsWith("failures: 2", notice.Summary);
     }
 
     private static Exception Thrown()
