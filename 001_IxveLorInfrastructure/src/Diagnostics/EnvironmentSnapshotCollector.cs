@@ -434,8 +434,9 @@ namespace IxveLor.Infrastructure.Diagnostics
             };
 
             // Only the first Version element under the entry is read. Any further ranges are
-            // ignored.
-            XElement? version = element.Descendants().FirstOrDefault(static e => e.Name.LocalName == "Version");
+            // ignored. Without one, the range is the entry's own attributes, where the other
+            // PackageContents readers (BundleScanner, PackageContentsModules) find it.
+            XElement? version = element.Descendants().FirstOrDefault(static e => e.Name.LocalName == "Version") ?? element;
             if (version != null)
             {
                 entry.Os = (string?)version.Attribute("OS");
