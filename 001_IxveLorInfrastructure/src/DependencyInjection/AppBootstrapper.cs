@@ -3,6 +3,7 @@ using IxveLor.Infrastructure.Auth;
 using IxveLor.Infrastructure.Configuration;
 using IxveLor.Infrastructure.DependencyInjection;
 using IxveLor.Infrastructure.Legal;
+using IxveLor.Infrastructure.Diagnostics;
 using IxveLor.Infrastructure.Localization;
 using IxveLor.Infrastructure.Logging;
 using IxveLor.Infrastructure.Security;
@@ -35,6 +36,7 @@ public static class AppBootstrapper
             }
 
             RegisterServices(ServiceContainer.Global, appType);
+            StartSignals(ServiceContainer.Global, appType, pluginHost);
             _initialized = true;
         }
 
@@ -74,6 +76,25 @@ public static class AppBootstrapper
 #endif
     }
 
+    /// <summary>
+    /// Installs the signal sink that FailureFunnel and the crash reporter write through; the panel
+    /// also starts the dispatcher, which sends the queue each time the connection comes back (the
+    /// plug-in host only writes to the queue).
+    /// </summary>
+    private static void StartSignals(ServiceContainer container, AppType appType, bool pluginHost)
+    {
+        SignalContext.SetClientApp(appType == AppType.AutoCad ? SignalClientApps.AutoCadPlugin : SignalClientApps.UserPanel);
+        var queue = new SignalQueue();
+        SignalSink.Install(new SignalSink(queue, new SignalContext()));
+        if (pluginHost)
+        {
+            return;
+        }
+
+        container.RegisterSingleton(() => new SignalDispatcher(queue, new ApiSignalTransport(container.Resolve<IxveLorApiClient>())));
+        container.Resolve<SignalDispatcher>().SubscribeToConnectivity();
+    }
+
     /// <summary>Служба из контейнера; отсутствующая служба — ошибка.</summary>
     public static T GetService<T>() where T : class => ServiceContainer.Global.Resolve<T>();
 
@@ -109,6 +130,7 @@ public static class AppBootstrapper
             }
 
             _initialized = false;
+            SignalSink.Uninstall();
             ServiceContainer.Global.Clear();
         }
 
