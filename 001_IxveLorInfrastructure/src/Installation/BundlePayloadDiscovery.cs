@@ -22,7 +22,7 @@ namespace IxveLor.Infrastructure.Installation
         }
 
         public static IReadOnlyList<RuntimeTarget> Discover(
-            string bundlePath, string productName, string declaredMin, string declaredMax)
+            string bundlePath, string productName, string declaredMin = null, string declaredMax = null)
         {
             ArgumentNullException.ThrowIfNull(bundlePath, nameof(bundlePath));
             // A missing bundle folder yields no targets rather than throwing.
@@ -42,6 +42,19 @@ namespace IxveLor.Infrastructure.Installation
                 SeriesMin = t.SeriesMin,
                 SeriesMax = t.SeriesMax,
             }).ToList();
+        }
+
+        /// <summary>
+        /// The product's DLL among a flat list of bundle files: the one named after the product,
+        /// or the only DLL; ambiguous when several qualify.
+        /// </summary>
+        public static (string Module, bool Ambiguous) Find(IEnumerable<string> relativePaths, string productName)
+        {
+            var dlls = relativePaths.Select(p => p.Replace('\\', '/'))
+                .Where(p => p.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)).ToList();
+            var named = dlls.Where(p => FrameworkSeries.NameMatches(p, productName)).ToList();
+            var pool = named.Count > 0 ? named : dlls;
+            return pool.Count == 1 ? (pool[0], false) : (null, pool.Count > 1);
         }
 
         // Each payload's band is clamped to what the runtime can actually

@@ -19,6 +19,25 @@ public class InstallationDetector
     private readonly IReadOnlyList<string> _installationRoots;
     private readonly IReadOnlyList<string> _markerRoots;
 
+    /// <summary>Text for a list the library did not try to load.</summary>
+    public const string NotAttemptedMessage = "Not attempted";
+
+    /// <param name="installationRoots">Folders holding <c>*.bundle</c> folders; null scans the Autodesk roots.</param>
+    /// <param name="markerRoots">Folders of legacy installer markers; null uses the known ones.</param>
+    public InstallationDetector(
+        ILogger logger,
+        IEnumerable<IProductInstaller> installers,
+        PackageContentsManager packageContentsManager,
+        IReadOnlyList<string>? installationRoots = null,
+        IReadOnlyList<string>? markerRoots = null)
+    {
+        _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+        _installers = installers ?? throw new ArgumentNullException(nameof(installers));
+        _packageContentsManager = packageContentsManager ?? throw new ArgumentNullException(nameof(packageContentsManager));
+        _installationRoots = installationRoots!;
+        _markerRoots = markerRoots!;
+    }
+
     /// <summary>
     /// Runs the bundle, plugin-manager and legacy installer scans and returns all installations found.
     /// </summary>
