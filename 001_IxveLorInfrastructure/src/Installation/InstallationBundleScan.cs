@@ -77,6 +77,9 @@ public enum InstallationBundleReason
 	NotOnDisk,
 	Ambiguous,
 	Unreadable,
+	ProductFolderMissing,
+	NoLayout,
+	FolderGone,
 }
 
 /// <summary>Вид устаревшей поставки.</summary>
