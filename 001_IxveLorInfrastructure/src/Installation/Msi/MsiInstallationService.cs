@@ -56,6 +56,11 @@ public class MsiInstallationService : IProductInstaller
         {
             result = MsiOperationResult.Success(MsiExitCodes.UnknownProduct, code);
         }
+        else if (result.IsSuccess && !MsiProductCodeResolver.UninstallTookEffect(RegistryShows(code)))
+        {
+            result = MsiOperationResult.Failure(MsiUninstallErrorText.StillRegisteredErrorCode,
+                "Windows Installer still lists the product after the uninstall", result.MsiExitCode);
+        }
 
         Report(progress, InstallStage.Completed, 100, string.Empty);
         return result;

@@ -1,3 +1,5 @@
+using IxveLor.Infrastructure.Localization;
+
 namespace IxveLor.Infrastructure.Installation.Msi;
 
 public static class MsiUninstallErrorText
