@@ -21,7 +21,7 @@ public static class InstallAttemptOutcome
     /// Unknown stays recorded when an attempt ends without a result.
     /// </summary>
     public const string Unknown = "unknown";
-    public const string Succeeded = "succeeded";
-    public const string Failed = "failed";
+    public const string Success = "success";
+    public const string Failure = "failure";
     public const string Cancelled = "cancelled";
 }
