@@ -8,4 +8,4 @@ public sealed record LibrarySourceResult<T>(
     T? Data,
     DateTime? SavedAtUtc,
     MachineRegistrationResult? Registration,
-    string? ErrorCode);
+    string? ErrorCode = null);

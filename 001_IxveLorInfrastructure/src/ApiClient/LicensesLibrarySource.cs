@@ -37,10 +37,10 @@ public sealed class LibraryLicensesData
         if (result.IsSuccess && result.Data is not null)
         {
             // Only a successful fetch overwrites the snapshot, including an empty list, so a later
-            // offline load of an empty account shows as EmptyAccount.
+            // offline load of an empty account shows as Empty.
             _store.Save("licenses", result.Data);
             return new LibraryLicensesResult(
-                result.Data.Count > 0 ? LibrarySourceState.LiveData : LibrarySourceState.EmptyAccount,
+                result.Data.Count > 0 ? LibrarySourceState.Fresh : LibrarySourceState.Empty,
                 result.Data,
                 null, null, null);
         }
@@ -57,7 +57,7 @@ public sealed class LibraryLicensesData
                 // The error code is kept alongside the cached data so the UI can say why it is
                 // offline. SavedAt lets it show how old the data is.
                 return new LibraryLicensesResult(
-                    stored.Value.Count > 0 ? LibrarySourceState.CachedData : LibrarySourceState.EmptyAccount,
+                    stored.Value.Count > 0 ? LibrarySourceState.Stored : LibrarySourceState.Empty,
                     stored.Value, stored.SavedAt,
                     result.ErrorCode, result.ErrorMessage);
             }

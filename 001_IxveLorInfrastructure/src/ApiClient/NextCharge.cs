@@ -6,7 +6,7 @@ namespace IxveLor.Infrastructure.ApiClient;
 /// <summary>
 /// What the Manage-Your-Account dashboard's "Next charge" tile renders, resolved at the service seam
 /// in one place: the tile never re-derives "which row is next". No subscriptions read, or a row with
-/// no date or no amount → <see cref="NextChargeState.Blank"/>; no subscription that will charge →
+/// no date or no amount → <see cref="NextChargeState.Unknown"/>; no subscription that will charge →
 /// <see cref="NextChargeState.None"/> ("No charge scheduled"); otherwise
 /// <see cref="NextChargeState.Known"/> with the chosen row's amount, currency and date.
 /// </summary>
@@ -25,7 +25,7 @@ public static class NextCharge
     {
         if (subscriptions is null)
         {
-            return new Picture(NextChargeState.Blank, null, null, null, null, null);
+            return new Picture(NextChargeState.Unknown, null, null, null, null, null);
         }
 
         // A subscription that cancels at the end of its period will not charge again.
@@ -49,12 +49,12 @@ public static class NextCharge
 
         // Reaching here without a date means no candidate has one, since null dates sort last.
         // OrderBy is stable, so rows with the same date keep their Items order. A missing date or
-        // amount gives Blank rather than None.
+        // amount gives Unknown rather than None.
         if (chosen.NextBillingDate is not { } dateUtc || chosen.NextChargeAmount is not { } rawAmount)
         {
-            // Blank still carries the chosen row's date, name and autopay flag, so the tile keeps
+            // Unknown still carries the chosen row's date, name and autopay flag, so the tile keeps
             // whatever partial details exist.
-            return new Picture(NextChargeState.Blank, null, null, chosen.NextBillingDate, chosen.Name, chosen.AutoChargeAllowed);
+            return new Picture(NextChargeState.Unknown, null, null, chosen.NextBillingDate, chosen.Name, chosen.AutoChargeAllowed);
         }
 
         // Currency is passed through as stored and may be null even when the state is Known.
