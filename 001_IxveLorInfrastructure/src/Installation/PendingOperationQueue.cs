@@ -57,6 +57,27 @@ public sealed class PendingOperationQueue
         }
     }
 
+    /// <summary>Sends every queued operation through the installation API; returns how many the server took.</summary>
+    public Task<int> ProcessPendingAsync(InstallationApiClient client, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(client);
+        return ProcessPendingAsync(op => op.Type switch
+        {
+            PendingOperationType.Install => client.InstallProductAsync(new InstallProductRequest
+            {
+                ReleaseId = op.ReleaseId ?? Guid.Empty, MachineId = op.MachineId ?? Guid.Empty, Version = op.Version,
+            }, ct),
+            PendingOperationType.Update => client.UpdateInstallationAsync(new UpdateInstallationRequest
+            {
+                InstallationId = op.InstallationId ?? Guid.Empty, NewReleaseId = op.NewReleaseId ?? Guid.Empty, NewVersion = op.NewVersion,
+            }, ct),
+            PendingOperationType.Uninstall or PendingOperationType.ReportUninstall =>
+                client.UninstallProductAsync(op.InstallationId ?? Guid.Empty, ct),
+            PendingOperationType.ConfirmDownload => client.ConfirmDownloadAsync(op.DownloadId ?? Guid.Empty, ct),
+            _ => Task.FromResult(InstallationResult.Failure("UNKNOWN_OPERATION", op.Type.ToString(), 400)),
+        }, ct);
+    }
+
     /// <summary>Sends every queued operation once; returns how many the server took.</summary>
     public async Task<int> ProcessPendingAsync(
         Func<PendingOperation, Task<InstallationResult>> send, CancellationToken ct = default)
