@@ -64,6 +64,16 @@ public static class AppBootstrapper
         container.RegisterSingleton(() => new CommandUsageApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new FavoritesApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new ProductAgreementApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new CatalogApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new LicenseApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new InstallationApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new PaymentApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton<IPaymentFlowService>(() => new PaymentFlowService(container.Resolve<PaymentApiClient>()));
+        container.RegisterSingleton(() => new SubscriptionApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new SupportTicketApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new UserNotificationsApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new AppUpdateApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new DebugApiClient(container.Resolve<IxveLorApiClient>()));
 #if WINDOWS
         container.RegisterSingleton<IxveLor.Infrastructure.Wpf.PageFactory.IPageFactory>(
             () => new IxveLor.Infrastructure.Wpf.PageFactory.ServiceContainerPageFactory(container));
