@@ -48,6 +48,27 @@ public static class AppBootstrapper
         container.RegisterInstance(ConfigurationManager.Instance);
         container.RegisterSingleton(() => ConfigurationManager.Instance.Configuration);
 
+        // The installation engine: bundles, MSI packages, the scan of what is installed, and the
+        // server reports left for later.
+        container.RegisterSingleton(() => new Installation.PendingOperationQueue());
+        container.RegisterSingleton(() => new Installation.InstalledProductsStateService(logger: LoggerFactory.Default.CreateLogger("InstalledProductsState")));
+        container.RegisterSingleton(() => new Installation.PackageContentsManager(LoggerFactory.Default.CreateLogger("PackageContents")));
+        container.RegisterSingleton(() => new Installation.Installers.DllInstaller(container.Resolve<Installation.PackageContentsManager>()));
+        container.RegisterSingleton(() => new Installation.Msi.MsiInstallationService(LoggerFactory.Default.CreateLogger("MsiInstallation")));
+        container.RegisterSingleton(() => container.TryResolve<InstallationApiClient>() is { } installClient
+            ? new Installation.PluginInstaller(installClient, container.Resolve<Installation.PendingOperationQueue>(),
+                container.Resolve<Installation.InstalledProductsStateService>(), LoggerFactory.Default.CreateLogger("PluginInstaller"))
+            : new Installation.PluginInstaller(LoggerFactory.Default.CreateLogger("PluginInstaller")));
+        container.RegisterSingleton(() => new Installation.Detection.InstallationDetector(
+            LoggerFactory.Default.CreateLogger("InstallationDetector"),
+            new Installation.Installers.IProductInstaller[]
+            {
+                container.Resolve<Installation.PluginInstaller>(),
+                container.Resolve<Installation.Installers.DllInstaller>(),
+                container.Resolve<Installation.Msi.MsiInstallationService>(),
+            },
+            container.Resolve<Installation.PackageContentsManager>()));
+
         // The API client and the signed-in session; the typed clients share the one client.
         container.RegisterSingleton(() =>
         {
