@@ -16,7 +16,7 @@ public static class ReleasePlatformSelection
     /// <summary>
     /// Все известные платформы.
     /// </summary>
-    public static IReadOnlyList<string> Known => ProductPlatformCodec.KnownPlatforms;
+    public static IReadOnlyList<string> Known => Updates.AutoCadProductNames.Known;
 
     /// <summary>
     /// Объявленные платформы, для которых в форме нет флажка, — чтобы пересборка формы не стирала их
@@ -79,7 +79,7 @@ public static class ReleasePlatformSelection
         }
 
         var fromManifest = manifestPlatforms
-            .Select(ProductPlatformCodec.Canonical).OfType<string>().Distinct(StringComparer.Ordinal).ToList();
+            .Select(Updates.AutoCadProductNames.Canonical).OfType<string>().Distinct(StringComparer.Ordinal).ToList();
         if (fromManifest.Count == 0)
         {
             return null;
@@ -102,5 +102,5 @@ public static class ReleasePlatformSelection
     /// Платформы, для которых форма показывает флажок: все известные, кроме <c>AutoCAD*</c>.
     /// </summary>
     public static IReadOnlyList<string> Checkboxes { get; } =
-        ProductPlatformCodec.KnownPlatforms.Where(p => !string.Equals(p, "AutoCAD*", StringComparison.Ordinal)).ToArray();
+        Updates.AutoCadProductNames.Known.Where(p => !string.Equals(p, "AutoCAD*", StringComparison.Ordinal)).ToArray();
 }
