@@ -103,6 +103,18 @@ public sealed class PluginInstallerTests : IDisposable
     }
 
     [Fact]
+    public async Task InterruptedUpdate_PutsThePreviousCopyBack()
+    {
+        await InstallAsync("1.0.0");
+        var bundle = Path.Combine(_root, "plugins", "Demo.bundle");
+        Directory.Move(bundle, bundle + ".previous");
+
+        Assert.Equal(1, await _installer.RecoverInterruptedUpdatesAsync());
+        Assert.True(_installer.IsInstalledLocally("Demo", ProductId, UpgradeCode));
+        Assert.Equal(new[] { "Demo.bundle" }, BundleFolders());
+    }
+
+    [Fact]
     public async Task Scan_FindsTheInstalledBundle()
     {
         await InstallAsync("1.0.0");
