@@ -90,6 +90,7 @@ public sealed class PendingOperationQueue
         }
 
         var done = new HashSet<Guid>();
+        var taken = 0;
         var retried = new Dictionary<Guid, int>();
         foreach (var op in items)
         {
@@ -108,7 +109,11 @@ public sealed class PendingOperationQueue
 
             if (result.IsSuccess || !result.IsRetryableFailure)
             {
-                if (!result.IsSuccess)
+                if (result.IsSuccess)
+                {
+                    taken++;
+                }
+                else
                 {
                     _logger.Warning($"Pending operation {op.Type} {op.Id} refused by the server: {result.StatusCode} {result.ErrorCode}; dropped");
                 }
@@ -134,7 +139,7 @@ public sealed class PendingOperationQueue
             Save(now);
         }
 
-        return done.Count;
+        return taken;
     }
 
     private List<PendingOperation> Load()

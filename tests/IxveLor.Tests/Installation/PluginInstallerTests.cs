@@ -129,13 +129,14 @@ public sealed class PluginInstallerTests : IDisposable
     }
 
     [Fact]
-    public async Task Reports_TheServerDoesNotTakeWaitInTheQueueUntilItDoes()
+    public async Task Reports_TheServerDefersWaitInTheQueue_OnesItRefusesAreDropped()
     {
         _server.Json("POST /api/user/installations", "{}", status: 503);
         await InstallAsync("1.0.0");
         var queued = Assert.Single(_queue.Snapshot());
         Assert.Equal(PendingOperationType.Install, queued.Type);
 
+        _queue.Enqueue(new PendingOperation { Type = PendingOperationType.ConfirmDownload, DownloadId = Guid.NewGuid() });
         _server.Json("POST /api/user/installations", "{}");
         var api = new IxveLorApiClient(new ApiClientConfiguration { BaseUrl = _server.BaseUrl, TimeoutSeconds = 10 });
         Assert.Equal(1, await _queue.ProcessPendingAsync(new InstallationApiClient(api)));
