@@ -121,6 +121,29 @@ public class MsiInstallationService : IProductInstaller
         });
     }
 
+    /// <summary>
+    /// The installed MSI product: by the products Windows Installer lists under
+    /// <paramref name="upgradeCode"/>, else by the slug in the Uninstall keys; null when none.
+    /// </summary>
+    public async Task<LocalInstallation?> DetectAsync(string productSlug, Guid? upgradeCode, CancellationToken ct = default)
+    {
+        if (upgradeCode is { } upgrade && RelatedProducts(upgrade) is { Count: > 0 } codes)
+        {
+            var registered = new MsiRegistryDetector(_logger).FindAllIxveLorProducts().FirstOrDefault(p => codes.Contains(p.ProductCode));
+            return new LocalInstallation
+            {
+                ProductSlug = productSlug,
+                Version = registered?.DisplayVersion ?? new Integrity.MsiInstallerQuery().ProductProperty(codes[0], "VersionString"),
+                DistributionType = DistributionType.Installer,
+                InstallPath = registered?.InstallLocation ?? string.Empty,
+                UpgradeCode = upgrade,
+                ProductCode = registered?.ProductCode ?? codes[0],
+            };
+        }
+
+        return await DetectInstallationAsync(productSlug, ct).ConfigureAwait(false);
+    }
+
     private MsiRegistryInfo? FindInstalled(string productSlug) =>
         new MsiRegistryDetector(_logger).FindAllIxveLorProducts().FirstOrDefault(p =>
             string.Equals(p.DisplayName, productSlug, StringComparison.OrdinalIgnoreCase) ||
