@@ -34,7 +34,11 @@ public class MsiInstallationService : IProductInstaller
         => InstallPackageAsync(request, progress, ct);
 
     public Task<MsiOperationResult> UpdateAsync(MsiUpdateRequest request, IProgress<InstallProgress>? progress = null, CancellationToken ct = default)
-        => InstallPackageAsync(request, progress, ct);
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        _logger.Info($"MSI update of {request.ProductSlug}: {request.CurrentVersion ?? "?"} -> {request.Version}");
+        return InstallPackageAsync(request, progress, ct);
+    }
 
     public async Task<MsiOperationResult> UninstallAsync(MsiUninstallRequest request, IProgress<InstallProgress>? progress = null, CancellationToken ct = default)
     {

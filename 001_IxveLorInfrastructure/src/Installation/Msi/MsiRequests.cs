@@ -26,6 +26,9 @@ public class MsiInstallRequest : MsiProductRequest
 public class MsiUpdateRequest : MsiInstallRequest
 {
     public Guid? InstallationId { get; set; }
+
+    /// <summary>The version installed now, for the log.</summary>
+    public string? CurrentVersion { get; set; }
 }
 
 public class MsiUninstallRequest : MsiProductRequest
