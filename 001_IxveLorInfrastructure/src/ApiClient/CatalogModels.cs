@@ -154,6 +154,22 @@ public class ProductPlanDto
     public bool IsActive { get; set; } = true;
     public int SortOrder { get; set; }
     public DateTime CreatedAt { get; set; }
+    /// <summary>Consistency warnings the server found in the plan's feature set.</summary>
+    public List<PlanFeatureWarningDto>? Warnings { get; set; }
+}
+
+/// <summary>
+/// A plan/feature consistency warning: <see cref="Code"/> names the rule, the plan and feature
+/// codes say where it applies, <see cref="Count"/> how many features it concerns.
+/// </summary>
+public sealed record PlanFeatureWarningDto
+{
+    public string Code { get; init; } = string.Empty;
+    public string? FeatureCode { get; init; }
+    public string? LowerPlanCode { get; init; }
+    public string? HigherPlanCode { get; init; }
+    public int Count { get; init; }
+    public string? Message { get; init; }
 }
 
 /// <summary>

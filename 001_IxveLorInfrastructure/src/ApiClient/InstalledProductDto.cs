@@ -13,6 +13,8 @@ public class InstalledProductDto
     public Guid ReleaseId { get; set; }
     public string InstalledVersion { get; set; } = string.Empty;
     public DateTime InstalledAt { get; set; }
+    /// <summary>State of the installation record ("Active", "Uninstalled", ...); missing reads as active.</summary>
+    public string? Status { get; set; }
     public bool HasUpdate { get; set; }
     public string? AvailableVersion { get; set; }
     public Guid? AvailableReleaseId { get; set; }

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace IxveLor.Infrastructure.ApiClient;
 
 /// <summary>
@@ -13,6 +15,9 @@ public class AssignedMachineDto
     public string? UserEmail { get; set; }
     public DateTime AssignedAt { get; set; }
     public DateTime? LastSeenAt { get; set; }
+    /// <summary>Whether the seat may be unbound now, as the server decides it (its <c>unbindState</c>).</summary>
+    [JsonPropertyName("unbindState")]
+    public string? Unbind { get; set; }
     /// <summary>Earliest time the seat may be unbound (the server's cool-down), when one applies.</summary>
     public DateTime? UnbindAllowedFrom { get; set; }
 }
@@ -45,6 +50,7 @@ public class UserLicenseDto
     public int? MaintenanceDaysRemaining { get; set; }
     public DateTime? VersionLockedAt { get; set; }
     public int MaxSeats { get; set; }
+    public int AddOnSeats { get; set; }
     public int UsedMachines { get; set; }
     public List<AssignedMachineDto> AssignedMachines { get; set; } = new();
     /// <summary>All seats of the licence when the server sent fewer rows than it has.</summary>
@@ -112,7 +118,7 @@ public class LicenseDetailsDto
 public class LicenseSessionDto
 {
     public Guid SessionId { get; set; }
-    public Guid? UserId { get; set; }
+    public Guid UserId { get; set; }
     public string? DisplayName { get; set; }
     public string? MachineName { get; set; }
     public string? ClientInfo { get; set; }

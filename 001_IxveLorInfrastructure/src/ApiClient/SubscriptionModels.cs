@@ -64,7 +64,7 @@ public class ChangePlanRequestDto
     public Guid NewPlanId { get; set; }
     public string? Period { get; set; }
     public string? ReturnUrl { get; set; }
-    public bool PersonalDataConsentGiven { get; set; }
+    public bool? PersonalDataConsentGiven { get; set; }
     public string? IdempotencyKey { get; set; }
 }
 

@@ -77,9 +77,9 @@ public static class PaidSummaryPicture
 
         var data = response.Data;
 
-        // Ordinal comparison, so only an exact match with ScopeSelf switches to the self label and
+        // Ordinal comparison, so only an exact match with ScopeOwn switches to the self label and
         // self note.
-        var selfScoped = string.Equals(data.Scope, AccountPaymentSummaryResponse.ScopeSelf, StringComparison.Ordinal);
+        var selfScoped = string.Equals(data.Scope, AccountPaymentSummaryResponse.ScopeOwn, StringComparison.Ordinal);
 
         // The tile's label follows the served scope.
         label = string.Format(

@@ -1481,7 +1481,7 @@ namespace Syberio.Commands.User.Pages
                 _details.MaxSeats,
                 _details.UsedMachines,
                 licenseId: _licenseId,
-                licenseClient: AppBootstrapper.TryGetService<LicenseApiClient>());
+                licenseApi: AppBootstrapper.TryGetService<LicenseApiClient>());
             dialog.Owner = Window.GetWindow(this);
 
             if (dialog.ShowDialog() != true)
