@@ -19,8 +19,8 @@ public class InstallationDetector
     private readonly IReadOnlyList<string> _installationRoots;
     private readonly IReadOnlyList<string> _markerRoots;
 
-    /// <summary>Text for a list the library did not try to load.</summary>
-    public const string NotAttemptedMessage = "Not attempted";
+    /// <summary>Error code of a library list that was not loaded because its client is missing.</summary>
+    public const string NotAttemptedMessage = "NOT_ATTEMPTED";
 
     /// <param name="installationRoots">Folders holding <c>*.bundle</c> folders; null scans the Autodesk roots.</param>
     /// <param name="markerRoots">Folders of legacy installer markers; null uses the known ones.</param>
