@@ -23,8 +23,8 @@ namespace IxveLor.Infrastructure.Wpf
         /// _logger at call time rather than capturing their values here.
         /// </summary>
         private static readonly CrashDispatcherGuard DispatcherGuard = new CrashDispatcherGuard(
-            reportException: (source, exception) => Report(source, exception, isFatal: false),
-            warnDiagnostic: text => (_logger ?? (_logger = LoggerFactory.Default.CreateLogger("Crash")))
+            report: (source, exception) => Report(source, exception, isFatal: false),
+            note: text => (_logger ?? (_logger = LoggerFactory.Default.CreateLogger("Crash")))
                 .Warning($"[{text}] AppType={_appType} Version={_version}", null),
             showDialog: owner => ThemedMessageDialog.Show(
                 LocalizationService.Instance["Crash_UnexpectedErrorMessage"],
@@ -36,7 +36,7 @@ namespace IxveLor.Infrastructure.Wpf
                 null,
                 null,
                 false),
-            ownedWindows: () => System.Windows.Application.Current?.Windows?.Cast<Window>().ToList()
+            windows: () => System.Windows.Application.Current?.Windows?.Cast<Window>().ToList()
                                ?? Enumerable.Empty<Window>(),
             mainWindow: () => System.Windows.Application.Current?.MainWindow);
         private static ILogger? _logger;

@@ -7,16 +7,16 @@ namespace IxveLor.Infrastructure.Wpf;
 /// <list type="bullet">
 ///   <item><c>Unknown</c> — любой источник неизвестен: цифра скрыта, бейдж «?» с
 ///     нейтральной заливкой;</item>
-///   <item><c>KnownEmpty</c> — все источники известны и сумма равна 0: бейдж скрыт;</item>
-///   <item><c>KnownSome</c> — все источники известны и сумма больше 0: цифра суммы
+///   <item><c>KnownZero</c> — все источники известны и сумма равна 0: бейдж скрыт;</item>
+///   <item><c>Nonzero</c> — все источники известны и сумма больше 0: цифра суммы
 ///     на предупреждающем красном.</item>
 /// </list>
 /// </summary>
 public enum NotificationBadgeState
 {
     Unknown,
-    KnownEmpty,
-    KnownSome,
+    KnownZero,
+    Nonzero,
 }
 
 public readonly struct NotificationBadgeOutcome
@@ -51,23 +51,26 @@ public readonly struct NotificationBadgeOutcome
             total += count;
         }
 
-        // A total of 0 or less is KnownEmpty. For example, parts (true,3),(true,0) give KnownSome
+        // A total of 0 or less is KnownZero. For example, parts (true,3),(true,0) give Nonzero
         // 3, while (true,3),(false,5) give Unknown.
         return total > 0
-            ? new NotificationBadgeOutcome(NotificationBadgeState.KnownSome, total)
-            : new NotificationBadgeOutcome(NotificationBadgeState.KnownEmpty, 0);
+            ? new NotificationBadgeOutcome(NotificationBadgeState.Nonzero, total)
+            : new NotificationBadgeOutcome(NotificationBadgeState.KnownZero, 0);
     }
 
-    /// <summary>Текст наклейки пункта; пуст в KnownEmpty (наклейка скрыта).</summary>
+    /// <summary>Текст наклейки пункта; пуст в KnownZero (наклейка скрыта).</summary>
     public string BadgeText => State switch
     {
         NotificationBadgeState.Unknown => "?",
-        NotificationBadgeState.KnownSome => Count > 99 ? "99+" : Count.ToString(),
+        NotificationBadgeState.Nonzero => Count > 99 ? "99+" : Count.ToString(),
         _ => string.Empty,
     };
 
-    /// <summary>false только в KnownEmpty — наклейка скрыта.</summary>
-    public bool IsVisible => State != NotificationBadgeState.KnownEmpty;
+    /// <summary>false только в KnownZero — наклейка скрыта.</summary>
+    public bool IsVisible => State != NotificationBadgeState.KnownZero;
+
+    /// <summary>true только в Nonzero — известная ненулевая сумма.</summary>
+    public bool IsNonzero => State == NotificationBadgeState.Nonzero;
 
     /// <summary>Фон: «?» — нейтральный, цифра — предупреждающий красный.</summary>
     public string BackgroundResourceKey => State == NotificationBadgeState.Unknown

@@ -75,7 +75,7 @@ public static class PoolCoverageWarning
         // returns true.
         return ThemedMessageDialog.Show(Message(coverage), loc["PoolCoverage_Title"],
             MessageBoxButton.YesNo, MessageBoxImage.Warning, owner,
-            AutomationId, loc["PoolCoverage_BuyAnyway"], loc["Common_Cancel"], cancelIsDefault: true)
+            AutomationId, loc["PoolCoverage_BuyAnyway"], loc["Common_Cancel"], dangerous: true)
             == MessageBoxResult.Yes;
     }
 }

@@ -236,7 +236,7 @@ public partial class ThemedMessageDialog : Window, System.ComponentModel.INotify
                 catch (Exception ex) // best-effort open — failure must not crash the dialog
                 {
                     // Failures are recorded and swallowed so the dialog stays open and usable.
-                    FailureFunnel.Record(ex, nameof(PolicyLink_RequestNavigate), por: null);
+                    FailureFunnel.Record(ex, nameof(PolicyLink_RequestNavigate), route: null);
                 }
             }
         }

@@ -647,8 +647,8 @@ public sealed class LibraryActions
             {
                 var title = UpdateSummaryText.ChooseTitle(updatedCount, failures) switch
                 {
-                    UpdateSummaryText.OutcomeTitle.Success => T[TranslationKeys.LibraryBatchUpdatedTitle],
-                    UpdateSummaryText.OutcomeTitle.Failure => T[TranslationKeys.LibraryBatchUpdateFailedTitle],
+                    UpdateSummaryText.OutcomeTitle.Completed => T[TranslationKeys.LibraryBatchUpdatedTitle],
+                    UpdateSummaryText.OutcomeTitle.NotCompleted => T[TranslationKeys.LibraryBatchUpdateFailedTitle],
                     _ => T[TranslationKeys.LibraryBatchNothingChangedTitle],
                 };
                 offerAppUpdate = await _seams.ShowBatchSummaryAsync(summary, title,

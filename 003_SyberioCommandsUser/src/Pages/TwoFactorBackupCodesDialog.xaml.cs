@@ -74,7 +74,7 @@ public partial class TwoFactorBackupCodesDialog : Window
                 "User_TwoFactorBackupCodesDialog_CloseConfirm",
                 loc["Security_2FABackupCodesCloseConfirm"],
                 loc["Security_2FABackupCodesCloseReturn"],
-                defaultToNoButton: true);
+                dangerous: true);
             if (result != MessageBoxResult.Yes)
             {
                 e.Cancel = true;

@@ -458,7 +458,7 @@ namespace Syberio.Commands.User.Pages
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question,
                 null,
-                isWarning: false) == MessageBoxResult.Yes)
+                dangerous: false) == MessageBoxResult.Yes)
             {
                 try
                 {

@@ -27,11 +27,11 @@ public partial class PaymentProviderNotice : UserControl
 
     /// <summary>
     /// A plan offers a purchase only while it is not the current plan and its billing
-    /// model is not <c>a</c>.
+    /// model is not <c>Free</c>.
     /// </summary>
     public static bool PlanOffersPurchase(string billingModel, bool isCurrentPlan)
         => !isCurrentPlan
-           && !string.Equals(billingModel, "a", StringComparison.OrdinalIgnoreCase);
+           && !string.Equals(billingModel, "Free", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// The notice renders only while at least one plan is still purchasable.

@@ -46,7 +46,7 @@ public partial class ShellStatusBar : UserControl
     /// Defaults to the in-process registry. Invoked when the lamp first mounts.
     /// </summary>
     internal static Func<IHostConnections> HostConnectionsFactory { get; set; } =
-        () => new IxveLor.Infrastructure.SdkGateway.HostConnectionsAdapter(
+        () => new PluginHostConnections(
             IxveLor.Infrastructure.SdkGateway.PluginConnectionManager.Instance);
 
     private HostLampWatch? hostLampWatch;
@@ -107,7 +107,7 @@ public partial class ShellStatusBar : UserControl
     private void RefreshVersion() =>
         VersionText.Text = AppVersionInfo.FormatDisplay(
             AppVersionInfo.Numeric, AppVersionInfo.Stage,
-            hideStageInDisplay: ShellWindow.HideStageInVersionDisplay);
+            hideStage: ShellWindow.HideStageInVersionDisplay);
 
     /// <summary>
     /// The status text key a connectivity state resolves to, or null when the section is hidden. Pure and

@@ -5,7 +5,6 @@ using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Installation;
 using IxveLor.Infrastructure.Installation.Attempts;
 using IxveLor.Infrastructure.Installation.Msi;
-using IxveLor.Infrastructure.Wpf.Logging;
 using IxveLor.Infrastructure.Wpf.Views;
 
 namespace IxveLor.Infrastructure.Wpf.Helpers;

@@ -52,7 +52,7 @@ public static class DeveloperMenuBadges
     KycStage stage = KycSteps.StageOf( kycStatus);
     // Every other stage, including any the stage lookup maps an unexpected status to, shows no
     // badge; the KYC badge carries fixed text rather than a count.
-    return stage is KycStage.NotStarted or KycStage.InProgress or KycStage.Rejected ? new MenuBadge( Loc.Sales_DeveloperKycPendingBadge_YVkFFxXBiEaK, IsWarning: true) : MenuBadge.None;
+    return stage is KycStage.NotSubmitted or KycStage.Pending or KycStage.Rejected ? new MenuBadge( Loc.Sales_DeveloperKycPendingBadge_YVkFFxXBiEaK, IsWarning: true) : MenuBadge.None;
   }
 
   /// <summary>

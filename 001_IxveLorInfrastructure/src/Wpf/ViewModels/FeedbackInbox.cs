@@ -3,13 +3,6 @@ using IxveLor.Infrastructure.Localization;
 
 namespace IxveLor.Infrastructure.Wpf.ViewModels;
 
-/// <summary>Kind of an inbox item — the unified queue joins both into one list.</summary>
-public enum FeedbackKind
-{
-    Review,
-    Ticket
-}
-
 /// <summary>
 /// The view: the unified queue (both, newest first), what still needs an answer,
 /// or the tickets alone.
@@ -19,37 +12,6 @@ public enum FeedbackSegment
     All,
     AwaitingReply,
     Tickets
-}
-
-/// <summary>One row of the inbox — a review or a ticket behind the same shape.</summary>
-public sealed class FeedbackItem
-{
-    public FeedbackKind Kind { get; set; }
-    public Guid Id { get; set; }
-
-    /// <summary>The product the feedback is about.</summary>
-    public string ProductName { get; set; } = string.Empty;
-
-    public string Author { get; set; } = string.Empty;
-
-    /// <summary>A review's headline, or a ticket's subject.</summary>
-    public string Title { get; set; } = string.Empty;
-
-    public int Rating { get; set; }
-
-    /// <summary>Shown, and used to order the queue: a review's last change, or a ticket's last response.</summary>
-    public DateTime At { get; set; }
-
-    /// <summary>The developer still owes an answer.</summary>
-    public bool AwaitingReply { get; set; }
-
-    /// <summary>Set when this is a review.</summary>
-    public DeveloperReviewDto? Review { get; set; }
-
-    /// <summary>Set when this is a ticket.</summary>
-    public DevTicketListDto? Ticket { get; set; }
-
-    public bool IsTicket => Kind == FeedbackKind.Ticket;
 }
 
 /// <summary>Joins the two pages into one queue, and decides what is awaiting an answer.</summary>

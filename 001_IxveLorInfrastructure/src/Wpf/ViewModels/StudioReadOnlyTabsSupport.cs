@@ -1,10 +1,7 @@
 using System.Windows;
-using System.Windows.Controls;
 using IxveLor.Infrastructure;
 using IxveLor.Infrastructure.ApiClient;
-using IxveLor.Infrastructure.Appearance;
 using IxveLor.Infrastructure.Localization;
-using IxveLor.Infrastructure.ViewModels;
 
 namespace IxveLor.Infrastructure.Wpf.ViewModels;
 

@@ -44,7 +44,7 @@ public static class BatchSummaryPrompt
             title,
             MessageBoxButton.YesNo,
             icon,
-            yesLabel: l["update_recipe_now"],
-            noLabel: l["common_cancel"]) == MessageBoxResult.Yes;
+            okButtonText: l["update_recipe_now"],
+            noButtonText: l["common_cancel"]) == MessageBoxResult.Yes;
     }
 }

@@ -21,7 +21,7 @@ public partial class ProductAgreementDialog : Window
     /// A fresh instance on every read, so the default Answer and a later Decline never share one
     /// object.
     /// </summary>
-    private static ProductAgreementPromptAnswer Declined => new(Accepted: false, TelemetryAccepted: false);
+    private static ProductAgreementPromptAnswer Declined => new(Accepted: false, TelemetryChecked: false);
 
     /// <summary>
     /// Starts as declined, so closing the window by any means other than Accept reports a refusal.
@@ -46,10 +46,10 @@ public partial class ProductAgreementDialog : Window
     private void Accept_Click(object sender, RoutedEventArgs e)
     {
         // Opt-in counts only while the panel is visible; a hidden but checked box still yields
-        // TelemetryAccepted false.
+        // TelemetryChecked false.
         Answer = new ProductAgreementPromptAnswer(
             Accepted: true,
-            TelemetryAccepted: TelemetryPanel.Visibility == Visibility.Visible
+            TelemetryChecked: TelemetryPanel.Visibility == Visibility.Visible
                 && TelemetryOptInCheckBox.IsChecked == true);
         // Setting DialogResult on a modal window already closes it; the Close call afterwards
         // still follows it.

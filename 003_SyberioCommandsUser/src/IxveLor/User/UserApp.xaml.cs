@@ -916,9 +916,9 @@ namespace IxveLor.User
                     title,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Warning,
-                    applicationId: newVersion ? "User_AcadScan_NewVersionPrompt" : "User_AcadScan_StartupPrompt",
-                    confirmLabel: Loc["Settings_AcadScan_PromptEnable"],
-                    declineLabel: Loc["Settings_AcadScan_PromptDecline"]);
+                    automationId: newVersion ? "User_AcadScan_NewVersionPrompt" : "User_AcadScan_StartupPrompt",
+                    okButtonText: Loc["Settings_AcadScan_PromptEnable"],
+                    noButtonText: Loc["Settings_AcadScan_PromptDecline"]);
 
                 IxveLor.Infrastructure.Plugin.AcadScanWriteOutcome outcome;
                 // "Yes" runs the writer with a blocking version choice. On the non-new-version
