@@ -5,8 +5,8 @@ using IxveLor.Infrastructure.Localization;
 namespace IxveLor.Infrastructure.Wpf.Icons;
 
 /// <summary>
-/// <c>{ico:LocalizedText Key}</c>: текст ключа на текущем языке; привязка к индексатору службы
-/// локализации, поэтому текст меняется вместе с языком.
+/// Текст по ключу в XAML: <c>{ico:LocalizedText Key}</c>. Это привязка к индексатору
+/// <see cref="LocalizationService"/>, поэтому текст обновляется при смене языка.
 /// </summary>
 [MarkupExtensionReturnType(typeof(object))]
 public sealed class LocalizedText : MarkupExtension
@@ -28,7 +28,7 @@ public sealed class LocalizedText : MarkupExtension
         var binding = new Binding("[" + Key + "]")
         {
             Source = LocalizationService.Instance,
-            Mode = BindingMode.OneWay
+            Mode = BindingMode.OneWay,
         };
         return binding.ProvideValue(serviceProvider);
     }
