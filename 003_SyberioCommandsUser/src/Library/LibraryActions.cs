@@ -237,7 +237,7 @@ public sealed class LibraryActions
             {
                 if (outcome.NeedsRestart)
                 {
-                    _seams.ShowRestart(MsiOperationType.Updated);
+                    _seams.ShowRestart(MsiOperationType.Update);
                 }
 
                 await _seams.ReloadListAsync();
@@ -465,7 +465,7 @@ public sealed class LibraryActions
                             _pendingQueue);
                     }
 
-                    _seams.ShowRestart(MsiOperationType.Uninstalled);
+                    _seams.ShowRestart(MsiOperationType.Uninstall);
                     await _seams.ReloadListAsync();
                 }
                 else
@@ -658,7 +658,7 @@ public sealed class LibraryActions
 
             if (flow != BatchUpdateSummaryFlow.SummaryOnly)
             {
-                _seams.ShowRestart(MsiOperationType.Updated);
+                _seams.ShowRestart(MsiOperationType.Update);
             }
 
             await _seams.ReloadListAsync();
@@ -830,7 +830,7 @@ public sealed class LibraryActions
 
             if (restartCount > 0)
             {
-                _seams.ShowRestart(mode == LibraryBatchMode.ReinstallInstalled ? MsiOperationType.Repaired : MsiOperationType.Updated);
+                _seams.ShowRestart(mode == LibraryBatchMode.ReinstallInstalled ? MsiOperationType.Repair : MsiOperationType.Update);
             }
 
             RestoreTrigger();
@@ -1028,7 +1028,7 @@ public sealed class LibraryActions
 
         if (result.IsSuccess)
         {
-            _seams.ShowRestart(MsiOperationType.Repaired);
+            _seams.ShowRestart(MsiOperationType.Repair);
             await _seams.ReloadListAsync();
         }
         else
