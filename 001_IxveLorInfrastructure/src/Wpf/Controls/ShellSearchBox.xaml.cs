@@ -42,7 +42,7 @@ namespace IxveLor.Infrastructure.Wpf.Controls
             // Bind to Loc's [key] indexer.
             var binding = new Binding("[" + key + "]")
             {
-                Source = Loc.Instance,
+                Source = LocalizationService.Instance,
                 Mode = BindingMode.OneWay
             };
             // One binding drives both the automation name and the visible hint, so screen readers

@@ -55,6 +55,17 @@ public sealed class ProductSubscriptionCardViewModel : ViewModelBase
         this._cancelChangePlanCommand = new RelayCommand(this.ClearChangePreview, null);
     }
 
+    /// <summary>
+    /// Takes a refreshed line for the same subscription; a plan-change draft in progress is kept,
+    /// every shown value is read again.
+    /// </summary>
+    internal void Apply(AccountSubscriptionItemDto item, bool? autoChargeAllowed)
+    {
+        this._item = item ?? throw new System.ArgumentNullException(nameof(item));
+        this._autoChargeAllowed = autoChargeAllowed;
+        this.OnPropertyChanged(string.Empty);
+    }
+
     public System.Guid SubscriptionId => this._item.SubscriptionId;
 
     internal System.Nullable<System.Guid> SubjectId => this._item.SubjectId;
@@ -225,7 +236,7 @@ public sealed class ProductSubscriptionCardViewModel : ViewModelBase
             if (!this.IsActiveState || this.IsCancelledAtPeriodEnd || this.IsPastDue)
                 return false;
 
-            return this._item.SubjectId is System.Guid && !this._owner.IsOwnSubscription(this) && this._owner.IsAccountOwner();
+            return this._item.SubjectId is System.Guid && !this._owner.HasPlanChangeDraftOnOtherCard(this) && this._owner.IsAccountOwner();
         }
     }
 
@@ -326,7 +337,7 @@ public sealed class ProductSubscriptionCardViewModel : ViewModelBase
         try
         {
             this.IsLoading = true;
-            this._owner.ClearMessages();
+            this._owner.ClearFeedback();
             // Clearing runs before PendingPlan is set. PendingPlan, Proration and PreviewError
             // from an earlier plan would otherwise survive into this preview, and CanConfirmChange
             // could turn true against a stale proration.
@@ -392,7 +403,7 @@ public sealed class ProductSubscriptionCardViewModel : ViewModelBase
         try
         {
             this.IsLoading = true;
-            this._owner.ClearMessages();
+            this._owner.ClearFeedback();
             ChangePlanRequestDto request = new ChangePlanRequestDto
             {
                 NewPlanId = plan.PlanId,
@@ -579,7 +590,7 @@ public sealed class ProductSubscriptionCardViewModel : ViewModelBase
         try
         {
             this.IsLoading = true;
-            this._owner.ClearMessages();
+            this._owner.ClearFeedback();
             ApiResponse<PayNowResultClientDto> response = await this._client.PayNowAsync(this.SubscriptionId);
             // Only a 403 with no body maps to the generic forbidden text. A 403 with a body falls
             // through to the general failure handling.
@@ -628,7 +639,7 @@ public sealed class ProductSubscriptionCardViewModel : ViewModelBase
         try
         {
             this.IsLoading = true;
-            this._owner.ClearMessages();
+            this._owner.ClearFeedback();
             ApiResponse<CancelSubscriptionResultDto> response = await mutate();
             // A 403 always shows the generic forbidden text and ignores the server message.
             if (response.StatusCode == 403)

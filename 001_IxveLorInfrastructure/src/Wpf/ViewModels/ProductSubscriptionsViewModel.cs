@@ -322,9 +322,9 @@ public sealed class ProductSubscriptionsViewModel : ViewModelBase
         // not count as a conflict.
         return Subscriptions.Any(other =>
             !ReferenceEquals(other, card) &&
-            other.PreviewSubscriptionId == card.PreviewSubscriptionId &&
-            other.PreviewSubscriptionId.HasValue &&
-            other.HasAnyPlanChangeDraft);
+            other.SubjectId == card.SubjectId &&
+            other.SubjectId.HasValue &&
+            other.PendingPlan != null);
     }
 
     public async Task DisableAutopayAsync()
