@@ -12,6 +12,18 @@ public sealed class BellItem : INotifyPropertyChanged
 {
     private bool read;
 
+    internal BellItem(Guid id, UserNotificationKind kind, UserNotificationSeverity severity,
+        UserNotificationTarget target, DateTime createdAt, string title, string? subtitle)
+    {
+        Id = id;
+        Kind = kind;
+        Severity = severity;
+        Target = target;
+        CreatedAt = createdAt;
+        Title = title;
+        Subtitle = subtitle;
+    }
+
     /// <summary>
     /// Only IsRead raises this event; all other properties are fixed at construction.
     /// </summary>
