@@ -43,8 +43,8 @@ public partial class BundleManagerPanel : UserControl
         try
         {
             var path = isDark
-                ? "pack://application:,,,/IxveLor.AutoCAD.Plugin;component/Themes/DarkTheme.xaml"
-                : "pack://application:,,,/IxveLor.AutoCAD.Plugin;component/Themes/LightTheme.xaml";
+                ? "pack://application:,,,/IxveLor.Infrastructure;component/src/Wpf/Themes/Dark.xaml"
+                : "pack://application:,,,/IxveLor.Infrastructure;component/src/Wpf/Themes/Light.xaml";
             var theme = new ResourceDictionary { Source = new Uri(path) };
             // Removes the previous theme dictionary so dark and light resources never stay merged
             // together.
