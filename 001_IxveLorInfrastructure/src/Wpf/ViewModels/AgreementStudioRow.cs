@@ -19,8 +19,8 @@ public class AgreementStudioRow : ViewModelBase
     /// Ordinal comparison: only the exact TelemetryGranted string counts as granted, any other
     /// value is not granted.
     /// </summary>
-    public bool IsTelemetryGranted => string.Equals(telemetryState, TelemetryGranted, StringComparison.Ordinal);
-    private string telemetryState = TelemetryStateUndecided;
+    public bool IsTelemetryGranted => string.Equals(telemetryState, IxveLor.Contracts.Legal.AgreementText.TelemetryStateGranted, StringComparison.Ordinal);
+    private string telemetryState = LegalWire.TelemetryStateUndecided;
     private DateTime? telemetryDecidedAtUtc;
     private bool isBusy;
     private bool hasAcceptances;
@@ -52,9 +52,9 @@ public class AgreementStudioRow : ViewModelBase
     /// Any state other than granted or declined is shown as undecided.
     /// </summary>
     public string StateText =>
-        telemetryState == TelemetryGranted
+        telemetryState == IxveLor.Contracts.Legal.AgreementText.TelemetryStateGranted
             ? T(LocalizationKeys.AgreementsIncludedYes)
-            : telemetryState == TelemetryDeclined
+            : telemetryState == LegalWire.TelemetryStateDeclined
                 ? T(LocalizationKeys.AgreementsIncludedNo)
                 : T(LocalizationKeys.AgreementsTelemetryUndecided);
 
@@ -63,7 +63,7 @@ public class AgreementStudioRow : ViewModelBase
     public void SetTelemetry(string state, DateTime? decidedAtUtc)
     {
         // Blank or whitespace state is treated as undecided.
-        telemetryState = string.IsNullOrWhiteSpace(state) ? TelemetryStateUndecided : state;
+        telemetryState = string.IsNullOrWhiteSpace(state) ? LegalWire.TelemetryStateUndecided : state;
         telemetryDecidedAtUtc = decidedAtUtc;
         OnPropertyChanged(nameof(TelemetryState));
         OnPropertyChanged(nameof(IsTelemetryGranted));

@@ -76,7 +76,7 @@ public sealed class AgreementsViewModel : ViewModelBase
         HasData = false;
         ShowEmpty = false;
         var session = readSession();
-        IsSignedIn = session is not null && session.State == StateWire;
+        IsSignedIn = session is not null && session.State == LegalWire.SessionStateLoggedIn;
         if (!IsSignedIn) return;
         if (apiClient is null)
         {
@@ -92,7 +92,7 @@ public sealed class AgreementsViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            FailureFunnel.Record(ex, FailureFunnel.Stage.DecisionCache, FailureFunnel.Area.CloudDesktop);
+            FailureFunnel.Record(ex, "DecisionCache", "CloudDesktop");
             ErrorMessage = LocalizationService.Instance.GetString(LocalizationKeys.ErrorAgreements);
             return;
         }
@@ -128,7 +128,7 @@ public sealed class AgreementsViewModel : ViewModelBase
     private static void ApplyData(AgreementStudioRow row, AgreementsApiClient.AgreementStudioDto studio)
     {
         // A missing telemetry block counts as undecided rather than declined.
-        row.SetTelemetry(studio.Telemetry?.State ?? TelemetryStateUndecided, studio.Telemetry?.DecidedAtUtc);
+        row.SetTelemetry(studio.Telemetry?.State ?? LegalWire.TelemetryStateUndecided, studio.Telemetry?.DecidedAtUtc);
         // Acceptances are cleared first because this also reapplies fresh data to an existing row
         // after a toggle.
         row.Acceptances.Clear();
@@ -169,7 +169,7 @@ public sealed class AgreementsViewModel : ViewModelBase
             }
             catch (Exception ex)
             {
-                FailureFunnel.Record(ex, FailureFunnel.Stage.DecisionSubmit, FailureFunnel.Area.CloudDesktop);
+                FailureFunnel.Record(ex, "DecisionSubmit", "CloudDesktop");
                 // The exception path leaves outcome null, so the generic error below overwrites
                 // this message.
                 HandleFailure(null, ex.Message);
