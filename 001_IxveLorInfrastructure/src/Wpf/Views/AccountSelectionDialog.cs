@@ -65,7 +65,6 @@ public sealed class AccountSelectionDialog : Window
         // The current account starts selected when it is listed, otherwise the first one.
         _list.SelectedIndex = Math.Max(0, shown.FindIndex(a => a.AccountId == currentAccountId));
         Loaded += (_, _) => _list.Focus();
-        SourceInitialized += (_, _) => Helpers.WindowHelper.ClampToWorkArea(this, 0.9);
     }
 
     /// <summary>Выбранный аккаунт; <c>null</c>, пока выбор не подтверждён.</summary>

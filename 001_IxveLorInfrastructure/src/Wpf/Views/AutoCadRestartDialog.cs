@@ -60,7 +60,6 @@ public sealed class AutoCadRestartDialog : Window
         Content = root;
 
         SetOperationType(MsiOperationType.Install);
-        SourceInitialized += (_, _) => Helpers.WindowHelper.ClampToWorkArea(this, 0.9);
     }
 
     /// <summary>Текст сообщения по сделанной операции.</summary>

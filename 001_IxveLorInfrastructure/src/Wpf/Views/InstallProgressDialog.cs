@@ -40,6 +40,7 @@ public sealed partial class InstallProgressDialog : Window
         Width = 460;
         SizeToContent = SizeToContent.Height;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        DialogWindow.SetIsEnabled(this, true);
         DialogWindow.Apply(this);
 
         _productText = new TextBlock { FontSize = 15, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
@@ -69,7 +70,6 @@ public sealed partial class InstallProgressDialog : Window
         root.Children.Add(body);
         Content = root;
 
-        SourceInitialized += (_, _) => Helpers.WindowHelper.ClampToWorkArea(this, 0.9);
     }
 
     /// <summary>Взводится, когда пользователь отменил операцию.</summary>
