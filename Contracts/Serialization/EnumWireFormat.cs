@@ -17,7 +17,7 @@ public static class EnumWireFormat
     /// Turns a wire name into its PascalCase form: "not_paid", "NOT_PAID", "notPaid" and "NotPaid"
     /// all give "NotPaid".
     /// </summary>
-    public static string PascalCase(string value)
+    public static string PascalCase(this string value)
     {
         if (string.IsNullOrEmpty(value))
             return string.Empty;

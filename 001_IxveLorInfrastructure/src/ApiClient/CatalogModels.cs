@@ -51,6 +51,17 @@ public class ProductListItem
     public decimal AverageRating { get; set; }
     public int ReviewCount { get; set; }
     public int DownloadCount { get; set; }
+    /// <summary>The bundle (pool) the product is sold in, when it is in one.</summary>
+    public CatalogPoolMembershipDto? PoolMembership { get; set; }
+}
+
+/// <summary>
+/// The bundle a catalogue product belongs to.
+/// </summary>
+public class CatalogPoolMembershipDto
+{
+    public Guid PoolId { get; set; }
+    public string? PoolName { get; set; }
 }
 
 /// <summary>

@@ -104,7 +104,7 @@ public class PaymentOrderItem
     public string? PaymentUrl { get; set; }
     public bool CanRefund { get; set; }
     public bool CanRequestRefund { get; set; }
-    public DateTime? RefundDeadline { get; set; }
+    public string? RefundDeadline { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime? PaidAt { get; set; }
     public DateTime? ExpiresAt { get; set; }

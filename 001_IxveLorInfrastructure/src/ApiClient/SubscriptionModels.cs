@@ -20,7 +20,7 @@ public class UserSubscriptionDto
     public decimal? NextChargeAmount { get; set; }
     public bool HasSavedPaymentMethod { get; set; }
     public bool AccountHasSavedPaymentMethod { get; set; }
-    public int SubscriptionCount { get; set; }
+    public int? SubscriptionCount { get; set; }
 }
 
 /// <summary>
@@ -38,7 +38,8 @@ public class AccountSubscriptionItemDto
 {
     public Guid SubscriptionId { get; set; }
     public Guid SubjectId { get; set; }
-    public string? SubjectType { get; set; }
+    /// <summary>What the row is: a product subscription (<see cref="SubscriptionListKinds.Subscription"/>) or a bundle.</summary>
+    public string? Kind { get; set; }
     public string Name { get; set; } = string.Empty;
     public string? PlanTier { get; set; }
     /// <summary>"Active", "GracePeriod", "CancelsAtPeriodEnd", ...</summary>
@@ -46,13 +47,21 @@ public class AccountSubscriptionItemDto
     public string? Period { get; set; }
     public decimal? PeriodAmount { get; set; }
     public string? Currency { get; set; }
-    public DateTime? CurrentPeriodEnd { get; set; }
+    public DateTime CurrentPeriodEnd { get; set; }
     public DateTime? GracePeriodEnd { get; set; }
     public DateTime? NextBillingDate { get; set; }
     public decimal? NextChargeAmount { get; set; }
     public bool? AutoChargeAllowed { get; set; }
     /// <summary>The plan is no longer sold: the subscription runs on but cannot be changed to it again.</summary>
-    public bool WithdrawnFromSale { get; set; }
+    public bool? WithdrawnFromSale { get; set; }
+}
+
+/// <summary>
+/// Values of <see cref="AccountSubscriptionItemDto.Kind"/>.
+/// </summary>
+public static class SubscriptionListKinds
+{
+    public const string Subscription = "Subscription";
 }
 
 /// <summary>
