@@ -48,7 +48,7 @@ public class UserLicenseDto
     public bool IsMaintenanceActive { get; set; }
     public DateTime? MaintenanceExpiresAt { get; set; }
     public int? MaintenanceDaysRemaining { get; set; }
-    public DateTime? VersionLockedAt { get; set; }
+    public string? VersionLockedAt { get; set; }
     public int MaxSeats { get; set; }
     public int AddOnSeats { get; set; }
     public int UsedMachines { get; set; }
@@ -103,7 +103,7 @@ public class LicenseDetailsDto
     public LicenseTrialInfoDto? TrialInfo { get; set; }
     public bool IsMaintenanceActive { get; set; }
     public DateTime? MaintenanceExpiresAt { get; set; }
-    public DateTime? VersionLockedAt { get; set; }
+    public string? VersionLockedAt { get; set; }
     public int MaxSeats { get; set; }
     public int AddOnSeats { get; set; }
     public bool SeatsPurchasable { get; set; }
