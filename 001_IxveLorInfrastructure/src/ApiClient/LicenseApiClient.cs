@@ -10,7 +10,7 @@ namespace IxveLor.Infrastructure.ApiClient
     /// API client for the signed-in account's licences: list and details, sessions, maintenance,
     /// seats, trials, user and machine assignment, and assignment requests.
     /// </summary>
-    public class LicenseApiClient
+    public partial class LicenseApiClient
     {
         private readonly IxveLorApiClient _apiClient;
         private readonly ILogger _logger;
