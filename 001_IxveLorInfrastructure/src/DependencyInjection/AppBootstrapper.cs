@@ -2,6 +2,7 @@ using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Auth;
 using IxveLor.Infrastructure.Configuration;
 using IxveLor.Infrastructure.DependencyInjection;
+using IxveLor.Infrastructure.Licensing;
 using IxveLor.Infrastructure.Localization;
 using IxveLor.Infrastructure.Logging;
 using IxveLor.Infrastructure.Security;
@@ -64,6 +65,16 @@ public static class AppBootstrapper
         container.RegisterSingleton(() => new CommandUsageApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new FavoritesApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new ProductAgreementApiClient(container.Resolve<IxveLorApiClient>()));
+
+        // The signed-in account's licence cache, shared by the SDK gateway and the pages; it follows account switches.
+        container.RegisterSingleton(() =>
+        {
+            var cache = new AccountScopedLicenseCache(LoggerFactory.Default.CreateLogger("LicenseCache"), CurrentUserContext.Current.AccountId);
+            cache.FollowAccountChanges(CurrentUserContext.Current);
+            return cache;
+        });
+        container.RegisterSingleton(() => new LicenseLeaseService(container.Resolve<AccountScopedLicenseCache>()));
+        container.RegisterSingleton(() => new OfflineModeService(container.Resolve<AccountScopedLicenseCache>(), new TimeManipulationGuard()));
 #if WINDOWS
         container.RegisterSingleton<IxveLor.Infrastructure.Wpf.PageFactory.IPageFactory>(
             () => new IxveLor.Infrastructure.Wpf.PageFactory.ServiceContainerPageFactory(container));
