@@ -5,9 +5,7 @@ namespace IxveLor.AutoCAD.Plugin.Commands.Platform
     /// </summary>
     internal static class UserPanelPipe
     {
-        /// <summary>Same name as the SDK's gateway (Licensing.UserScope.GatewayName).</summary>
-        private const string GatewayName = "IxveLor.UserPanel.LicenseGateway";
-
-        public static string Name() => GatewayName;
+        /// <summary>The name the SDK computes (its Licensing/PipeDefaults.cs, compiled in), where the panel listens.</summary>
+        public static string Name() => global::Licensing.PipeDefaults.ResolvePipeName();
     }
 }
