@@ -122,6 +122,23 @@ public sealed class SdkGatewayServiceTests : IDisposable
         Assert.Empty(_server.Log);
     }
 
+    [Fact]
+    public async Task SecondGatewayOnTheSamePipe_ReportsTheNameTakenAndKillsNobody()
+    {
+        var refused = new TaskCompletionSource<GatewayTakeoverRefusedEventArgs>();
+        var handler = new SdkRequestHandler(null, null, null, null, null, null, null, null, null, new PluginConnectionManager());
+        using var second = new SdkGatewayService(handler, _pipe, ownerRecordDirectory: Path.Combine(TestDataDirectory.Root, "runtime"));
+        second.TakeoverRefused += (_, e) => refused.TrySetResult(e);
+        Assert.True((await SendAsync(Request(MemberVisibility.Service))).Success);
+
+        second.Start();
+        GatewayTakeoverRefusedEventArgs e = await refused.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(StaleOwnerVerdict.HostAlive, e.Verdict);
+        Assert.False(e.OwnerKilled);
+        Assert.True((await SendAsync(Request(MemberVisibility.Service))).Success);
+    }
+
     /// <summary>
     /// The SDK's request built as its fields are (its constructor's request id needs its hidden format string).
     /// </summary>
