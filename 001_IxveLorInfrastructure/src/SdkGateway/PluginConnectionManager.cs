@@ -213,5 +213,10 @@ public sealed class PluginConnectionManager : IDisposable
         {
             return false;
         }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            // The process exists but may not be inspected; it is not dead.
+            return true;
+        }
     }
 }

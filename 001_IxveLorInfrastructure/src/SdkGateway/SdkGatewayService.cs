@@ -78,7 +78,7 @@ public sealed class SdkGatewayService : IDisposable
     /// The plug-ins connected to the panel. Each pipe connection lasts one request, so the count that stays
     /// meaningful between requests is that of the registered plug-ins.
     /// </summary>
-    public int ActiveConnections => PluginConnectionManager.Instance.ActivePlugins.Count;
+    public int ActiveConnections => _handler.Plugins.ActivePlugins.Count;
 
     public string PipeName => _pipeName;
 

@@ -52,6 +52,9 @@ public sealed class SdkRequestHandler
         _startupGate = startupGate ?? PanelStartupGate.Default;
     }
 
+    /// <summary>The plug-ins this handler registers.</summary>
+    public PluginConnectionManager Plugins => _plugins;
+
     /// <summary>A plug-in asked for the panel window.</summary>
     public event EventHandler? ShowWindowRequested;
 
