@@ -316,7 +316,7 @@ public sealed class SdkGatewayService : IDisposable
     }
 
     /// <summary>Reads until one whole JSON value has arrived or the client stops writing.</summary>
-    private static async Task<byte[]> ReadRequestAsync(Stream pipe, CancellationToken ct)
+    internal static async Task<byte[]> ReadRequestAsync(Stream pipe, CancellationToken ct)
     {
         using MemoryStream received = new();
         byte[] buffer = new byte[ReadBufferSize];
