@@ -34,8 +34,10 @@ public static class RefusalWriter
     public static SdkResponse Refusal(SdkRequest request, string? code, string? message, LicenseCheckStatus status)
     {
         string resolved = string.IsNullOrWhiteSpace(code) ? ReasonProductNotActivated : code!;
-        resolved = EnforcementRefusalCodeForSdk.TranslateForSdk(
-            BlockedProductCodeForSdk.TranslateRefusalCode(resolved, request.SdkVersion), request.SdkVersion ?? string.Empty);
+        // A blocked product has its own translation; the other enforcement codes are carried or reduced.
+        resolved = resolved == EnforcementRefusalCodeForSdk.ProductBlocked
+            ? BlockedProductCodeForSdk.For(request.SdkVersion)
+            : EnforcementRefusalCodeForSdk.TranslateForSdk(resolved, request.SdkVersion ?? string.Empty);
         return new SdkResponse
         {
             RequestId = request.RequestId,
