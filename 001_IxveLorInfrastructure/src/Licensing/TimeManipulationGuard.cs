@@ -18,6 +18,7 @@ public sealed class TimeManipulationGuard
     private readonly Func<DateTime> _utcNow;
     private readonly object _sync = new();
     private DateTime _latestSeenUtc;
+    private DateTime _persistedUtc;
 
     public TimeManipulationGuard()
         : this(Path.Combine(SharedPaths.Security, "clock-baseline.txt"), null)
@@ -28,7 +29,7 @@ public sealed class TimeManipulationGuard
     {
         _baselinePath = baselinePath;
         _utcNow = utcNow ?? (static () => DateTime.UtcNow);
-        _latestSeenUtc = ReadBaseline();
+        _latestSeenUtc = _persistedUtc = ReadBaseline();
     }
 
     /// <summary>True when the clock now reads earlier than the latest time seen, beyond the tolerance.</summary>
@@ -37,7 +38,7 @@ public sealed class TimeManipulationGuard
         DateTime now = _utcNow();
         lock (_sync)
         {
-            if (now < _latestSeenUtc - Tolerance)
+            if (now + Tolerance < _latestSeenUtc)
             {
                 IpcDiagLog.Write($"TimeManipulationGuard: clock {now:O} is before the baseline {_latestSeenUtc:O}");
                 return true;
@@ -45,8 +46,14 @@ public sealed class TimeManipulationGuard
 
             if (now > _latestSeenUtc)
             {
+                // The file is written at most once a minute; the baseline in memory is always the latest.
+                if (now - _persistedUtc >= TimeSpan.FromMinutes(1))
+                {
+                    WriteBaseline(now);
+                    _persistedUtc = now;
+                }
+
                 _latestSeenUtc = now;
-                WriteBaseline(now);
             }
 
             return false;

@@ -159,12 +159,11 @@ public sealed class SdkGatewayService : IDisposable
                 continue;
             }
 
-            NamedPipeServerStream connected = server;
-            // The next instance is opened before this one is served, so the name stays open to other clients.
-            server = await NextInstanceAsync(ct).ConfigureAwait(false);
-            Task serving = ServeAsync(connected, ct);
+            Task serving = ServeAsync(server, ct);
             _inFlight[serving] = 0;
             _ = serving.ContinueWith(t => _inFlight.TryRemove(t, out _), TaskScheduler.Default);
+            // The next instance is opened at once, so the name stays open to other clients while this one is served.
+            server = await NextInstanceAsync(ct).ConfigureAwait(false);
             if (server == null) return;
         }
 
