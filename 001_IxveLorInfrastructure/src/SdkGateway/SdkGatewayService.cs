@@ -153,17 +153,20 @@ public sealed class SdkGatewayService : IDisposable
             catch (IOException ex)
             {
                 IpcDiagLog.Write(ex, "SdkGateway: a connection failed before its request");
-                server.Dispose();
+                NamedPipeServerStream failed = server;
                 server = await NextInstanceAsync(ct).ConfigureAwait(false);
+                failed.Dispose();
                 if (server == null) return;
                 continue;
             }
 
-            Task serving = ServeAsync(server, ct);
+            NamedPipeServerStream connected = server;
+            // The next instance is opened before this one is served and closed: with none left open the name
+            // itself closes, and a client connecting just then is reset.
+            server = await NextInstanceAsync(ct).ConfigureAwait(false);
+            Task serving = ServeAsync(connected, ct);
             _inFlight[serving] = 0;
             _ = serving.ContinueWith(t => _inFlight.TryRemove(t, out _), TaskScheduler.Default);
-            // The next instance is opened at once, so the name stays open to other clients while this one is served.
-            server = await NextInstanceAsync(ct).ConfigureAwait(false);
             if (server == null) return;
         }
 
