@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using IxveLor.Infrastructure.Updates;
 
 namespace IxveLor.Infrastructure.ApiClient
 {
@@ -20,23 +21,12 @@ namespace IxveLor.Infrastructure.ApiClient
         /// <summary>
         /// GET /api/app-updates/check?productKey=&amp;currentVersion=&amp;channel= — the newest version on the channel.
         /// </summary>
-        public virtual async Task<ApiResponse<AppUpdateCheckResponse>> CheckUpdateAsync(
+        public virtual async Task<ApiResponse<AppUpdateInfo>> CheckUpdateAsync(
             string productKey, string currentVersion, string channel, CancellationToken ct = default)
         {
-            return await _apiClient.GetAsync<AppUpdateCheckResponse>(
+            return await _apiClient.GetAsync<AppUpdateInfo>(
                 $"/api/app-updates/check?productKey={productKey}&currentVersion={currentVersion}&channel={channel}",
                 ct);
         }
-    }
-
-    /// <summary>
-    /// Answer of an update check; <see cref="LatestVersion"/> is null when the channel has no release.
-    /// </summary>
-    public class AppUpdateCheckResponse
-    {
-        public bool UpdateAvailable { get; set; }
-        public string? LatestVersion { get; set; }
-        public string? ReleaseNotes { get; set; }
-        public DateTime? PublishedAt { get; set; }
     }
 }
