@@ -73,6 +73,13 @@ public static class AppBootstrapper
         container.RegisterSingleton(() => new SupportTicketApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new UserNotificationsApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new AppUpdateApiClient(container.Resolve<IxveLorApiClient>()));
+        // The manifest signing key the panel's self-update checks its packages with (pinned by thumbprint).
+        container.RegisterSingleton(() =>
+        {
+            var api = SharedSettingsManager.GetSettings();
+            return new IxveLor.Infrastructure.Validation.ManifestSigningPublicKeyCache(
+                api.ApiBaseUrl, apiConfig: new ApiClientConfiguration { BaseUrl = api.ApiBaseUrl, TimeoutSeconds = api.ApiTimeoutSeconds });
+        });
         container.RegisterSingleton(() => new DebugApiClient(container.Resolve<IxveLorApiClient>()));
 #if WINDOWS
         container.RegisterSingleton<IxveLor.Infrastructure.Wpf.PageFactory.IPageFactory>(
