@@ -26,33 +26,9 @@ public sealed partial class AppUpdateChecker
             MessageBoxButton.OK,
             warning ? MessageBoxImage.Warning : MessageBoxImage.Information));
 
-    /// <summary>
-    /// «Установить» / «Позже»; обязательное — «Установить» / «Отложить», пока паузы не кончились,
-    /// затем только «Установить».
-    /// </summary>
-    partial void Prompt(AppUpdateInfo info, int postponesLeft, ref UpdateDialogChoice choice)
-    {
-        var message = L.GetString("Update_AvailableFmt", info.LatestVersion, _currentVersion, info.FormattedSize);
-        if (!string.IsNullOrWhiteSpace(info.Changelog))
-            message += "\n\n" + info.Changelog;
-
-        choice = OnUi<UpdateDialogChoice?>(() =>
-        {
-            if (info.IsRequired && postponesLeft == 0)
-            {
-                ThemedMessageDialog.Show(message, L["Update_Title"], MessageBoxButton.OK, MessageBoxImage.Information,
-                    okButtonText: L["Update_Install"]);
-                return UpdateDialogChoice.Install;
-            }
-
-            var result = ThemedMessageDialog.Show(message, L["Update_Title"], MessageBoxButton.YesNo, MessageBoxImage.Information,
-                okButtonText: L["Update_Install"],
-                noButtonText: info.IsRequired ? L.GetString("Update_PostponeFmt", postponesLeft) : L["Update_Later"]);
-            if (result == MessageBoxResult.Yes)
-                return UpdateDialogChoice.Install;
-            return info.IsRequired ? UpdateDialogChoice.Postpone : UpdateDialogChoice.Later;
-        }) ?? UpdateDialogChoice.Later;
-    }
+    partial void Prompt(AppUpdateInfo info, int postponesLeft, ref UpdateDialogChoice choice) =>
+        choice = OnUi<UpdateDialogChoice?>(() => UpdateNotificationDialog.Show(info, _currentVersion, postponesLeft))
+            ?? UpdateDialogChoice.Later;
 
     partial void OpenProgress(string version, ref IUpdateProgressSink? progress) =>
         progress = OnUi<IUpdateProgressSink?>(() =>
@@ -64,11 +40,10 @@ public sealed partial class AppUpdateChecker
 
     partial void Localize(string key, ref string text) => text = L[key];
 
-    /// <summary>Панель выходит, чтобы установщик заменил её файлы; перезапустит её ожидальщик.</summary>
     partial void ShutdownForInstaller() =>
         OnUi(() =>
         {
-            Application.Current.Shutdown();
+            UpdateNotificationDialog.ExitPanel();
             return true;
         });
 
