@@ -1,3 +1,4 @@
+extern alias sdk;
 using System.IO.Pipes;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -62,7 +63,7 @@ public sealed class SdkGatewayServiceTests : IDisposable
         LicenseResponse reply = await SendAsync(Request(MemberVisibility.Service));
 
         Assert.True(reply.Success);
-        Assert.Equal(PipeDefaults.ProtocolVersion, reply.ProtocolVersion);
+        Assert.Equal(sdk::Licensing.PipeDefaults.ProtocolVersion, reply.ProtocolVersion);
     }
 
     [Fact]
@@ -142,7 +143,7 @@ public sealed class SdkGatewayServiceTests : IDisposable
     /// <summary>
     /// The SDK's request built as its fields are (its constructor's request id needs its hidden format string).
     /// </summary>
-    private static LicenseRequest Request(MemberVisibility type, int protocolVersion = PipeDefaults.ProtocolVersion)
+    private static LicenseRequest Request(MemberVisibility type, int protocolVersion = sdk::Licensing.PipeDefaults.ProtocolVersion)
     {
         var request = (LicenseRequest)RuntimeHelpers.GetUninitializedObject(typeof(LicenseRequest));
         request.RequestId = Guid.NewGuid().ToString("N");
