@@ -68,6 +68,16 @@ public static class AppBootstrapper
         container.RegisterSingleton(() => new AgreementSyncService(container.Resolve<AgreementsApiClient>(), container.Resolve<CloudSettingsApiClient>()));
         container.RegisterSingleton<IProductAgreementBackend>(() => new ProductAgreementBackend(
             container.Resolve<ProductAgreementApiClient>(), container.Resolve<AgreementsApiClient>(), container.Resolve<AgreementSyncService>()));
+        container.RegisterSingleton(() => new CatalogApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new LicenseApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new InstallationApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new PaymentApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton<IPaymentFlowService>(() => new PaymentFlowService(container.Resolve<PaymentApiClient>()));
+        container.RegisterSingleton(() => new SubscriptionApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new SupportTicketApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new UserNotificationsApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new AppUpdateApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new DebugApiClient(container.Resolve<IxveLorApiClient>()));
 #if WINDOWS
         container.RegisterSingleton<IxveLor.Infrastructure.Wpf.PageFactory.IPageFactory>(
             () => new IxveLor.Infrastructure.Wpf.PageFactory.ServiceContainerPageFactory(container));
