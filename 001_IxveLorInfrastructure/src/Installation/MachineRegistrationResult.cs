@@ -8,6 +8,11 @@ public sealed record MachineRegistrationResult(MachineRegistrationOutcome Outcom
 {
     internal const string SessionExpiredDetail = "session-expired";
 
+    /// <summary>Регистрация не выполнялась (нет клиента или она здесь не нужна).</summary>
+    public static MachineRegistrationResult NotApplicable { get; } = new(MachineRegistrationOutcome.NotIdentifiedYet, Guid.Empty, "not-applicable");
+
+    public MachineRegistrationResult() : this(default, Guid.Empty, string.Empty) { }
+
     /// <summary>Машина зарегистрирована и сервер выдал её идентификатор.</summary>
     public bool IsRegistered => Outcome == MachineRegistrationOutcome.Registered && MachineId != Guid.Empty;
 

@@ -42,7 +42,7 @@ namespace IxveLor.Infrastructure.Tests.Commands.User
             var failed = new InstallationResult<System.Collections.Generic.List<ProductUpdateDto>>
             {
                 StatusCode = 0,
-                ErrorCode = ErrorCodes.TransportError,
+                ErrorCode = TransportFailure.NetworkErrorCode,
                 ErrorMessage = "offline"
             };
 
@@ -51,7 +51,7 @@ namespace IxveLor.Infrastructure.Tests.Commands.User
             Assert.Equal(NotificationBadgeState.Unknown, outcome.State);
             // The reason has to carry the error code, so the transport failure can be traced from
             // the badge reason.
-            Assert.Contains(ErrorCodes.TransportError, reason!);
+            Assert.Contains(TransportFailure.NetworkErrorCode, reason!);
         }
 
         /// <summary>
@@ -64,6 +64,7 @@ namespace IxveLor.Infrastructure.Tests.Commands.User
             var machine = new MachineRegistrationResult { Outcome = MachineRegistrationOutcome.Registered, MachineId = System.Guid.NewGuid() };
             var ok = new InstallationResult<System.Collections.Generic.List<ProductUpdateDto>>
             {
+                IsSuccess = true,
                 StatusCode = 200,
                 Data = new System.Collections.Generic.List<ProductUpdateDto>()
             };
@@ -81,6 +82,7 @@ namespace IxveLor.Infrastructure.Tests.Commands.User
             var machine = new MachineRegistrationResult { Outcome = MachineRegistrationOutcome.Registered, MachineId = System.Guid.NewGuid() };
             var ok = new InstallationResult<System.Collections.Generic.List<ProductUpdateDto>>
             {
+                IsSuccess = true,
                 StatusCode = 200,
                 Data = new System.Collections.Generic.List<ProductUpdateDto> { new ProductUpdateDto(), new ProductUpdateDto() }
             };
