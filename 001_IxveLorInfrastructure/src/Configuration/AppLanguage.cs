@@ -1,0 +1,8 @@
+namespace IxveLor.Infrastructure.Configuration;
+
+/// <summary>Язык интерфейса, выбранный пользователем.</summary>
+public enum AppLanguage
+{
+    Russian,
+    English
+}
