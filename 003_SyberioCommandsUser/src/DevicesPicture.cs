@@ -59,7 +59,7 @@ public static class DevicesPicture
         return unbind switch
         {
             DeviceUnbind.Allowed => DeviceBindingAction.Unbind,
-            DeviceUnbind.CooldownActive => DeviceBindingAction.Wait,
+            DeviceUnbind.CooldownActive => DeviceBindingAction.WaitUntil,
             _ => DeviceBindingAction.None,
         };
     }

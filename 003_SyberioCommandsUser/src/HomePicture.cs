@@ -70,10 +70,10 @@ public static class HomePicture
         // otherwise either fact missing gives Unknown even when issues exist, since a failed load
         // cannot prove all is well.
         var state = offline
-            ? HomeState.Cached
+            ? HomeState.Offline
             : installedHere is null || updateNames is null
                 ? HomeState.Unknown
-                : issues.Count > 0 ? HomeState.NeedsYou : HomeState.AllGood;
+                : issues.Count > 0 ? HomeState.NeedsAttention : HomeState.AllGood;
 
         // Counts pass through as null when their source is null, so the view can tell "unknown"
         // from zero.

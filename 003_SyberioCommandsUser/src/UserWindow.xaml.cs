@@ -213,7 +213,7 @@ namespace Syberio.Commands.User {
         private async System.Threading.Tasks.Task ProcessPendingOperationsAsync() {
             // Recorded install attempts are drained before the pending-operation queue is
             // processed.
-            await IxveLor.Infrastructure.Installation.Attempts.InstallAttempts.DrainAsync();
+            await IxveLor.Infrastructure.Installation.Attempts.InstallAttempts.DrainAsync(System.Threading.CancellationToken.None);
             try{var _pendingQueue=IxveLor.Infrastructure.AppBootstrapper.TryGetService<IxveLor.Infrastructure.Installation.PendingOperationQueue>();var _installClient2=IxveLor.Infrastructure.AppBootstrapper.TryGetService<IxveLor.Infrastructure.ApiClient.InstallationApiClient>();if(_pendingQueue!=null&&_installClient2!=null&&_pendingQueue.HasPending())await _pendingQueue.ProcessPendingAsync(_installClient2);}catch(Exception ex){IxveLor.Infrastructure.Diagnostics.FailureFunnel.Record(ex, "ProcessPendingOperationsAsync");}
         }
         private void OnCultureChanged(object sender, EventArgs e) {

@@ -318,7 +318,7 @@ public partial class PaymentDialog : Window
 
         // Offer-stage refusals with an unmapped code share one generic text rather than the server
         // message.
-        if (refusal.Stage == PaymentFlowStage.PaymentOffer)
+        if (refusal.Stage == PaymentFlowStage.CreateOrder)
         {
             return Loc["PaymentOfferGeneric"];
         }
@@ -376,7 +376,7 @@ public partial class PaymentDialog : Window
 
     private void ShowDone()
     {
-        if (windowModel.Result is PaymentResultKind.Paid or PaymentResultKind.Pending
+        if (windowModel.Result is PaymentResultKind.Completed or PaymentResultKind.Failed
             && windowModel.LastStatus is { } status)
         {
             DoneTitleText.Text = OrderStatusText.Title(status);

@@ -3,6 +3,7 @@ using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Diagnostics;
 using IxveLor.Infrastructure.Wpf;
 using IxveLor.Infrastructure.Wpf.Helpers;
+using IxveLor.User.Commands;
 
 namespace Syberio.Commands.User.Billing;
 
@@ -205,7 +206,7 @@ public sealed class PaymentWindowModel : IPaymentStatusView
                 IsSuccess = false,
                 ErrorCode = preview.ErrorCode,
                 ErrorMessage = preview.ErrorMessage,
-                Stage = PaymentFlowStage.Validation,
+                Stage = PaymentFlowStage.PromoPreview,
             });
 
             return false;
@@ -341,7 +342,7 @@ public sealed class PaymentWindowModel : IPaymentStatusView
 
         // The order spec is copied with the promo code attached, which is null when the box was
         // empty; the caller's spec is left unchanged.
-        await this.ExecuteTariffOperationAsync(token => this.RequireFlow().CreateOrderAsync(choice.Spec with { PromoCode = this.PromoCode }, token), ct);
+        await this.ExecuteTariffOperationAsync(token => this.RequireFlow().CreateOrderAsync(choice.Spec.WithPromoCode(this.PromoCode), token), ct);
 
         // Only a creation that leaves no draft and carries a refusal code starting with "Promo"
         // detaches the code; other refusals keep the promo attached so a retry sends it again.

@@ -148,7 +148,7 @@ public static class InstalledCompatibility
             {
                 FailureFunnel.Record(
                     ex,
-                    context: "Library.InstalledCompatibility.Describe");
+                    member: "Library.InstalledCompatibility.Describe");
                 // A failure degrades the row to "unknown" rather than to an error state.
                 result = null;
             }

@@ -301,13 +301,13 @@ public sealed class LibraryActions
             Guid? machineId = null;
             var reason = "Access requested from the library.";
 
-            if (product.AccessRequestAction == InstalledAccessRequestAction.TransferSeat)
+            if (product.AccessRequestAction == InstalledAccessRequestAction.TransferHere)
             {
                 await TransferSeatAsync(licenseClient, product, button);
                 return;
             }
 
-            if (product.AccessRequestAction == InstalledAccessRequestAction.RequestMachineAssignment)
+            if (product.AccessRequestAction == InstalledAccessRequestAction.RequestMachineBind)
             {
                 reason = "Access requested for this machine from the library.";
                 if (_installClient is null)
@@ -653,7 +653,7 @@ public sealed class LibraryActions
                 };
                 offerAppUpdate = await _seams.ShowBatchSummaryAsync(summary, title,
                     failures > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information,
-                    outcome.AnyFailureWithCode(ProductUpdateTarget.RefusedOutcomeCode));
+                    outcome.AnyFailureWithCode(InstallRefusalChoice.PlatformUpdateRequiredCode));
             }
 
             if (flow != BatchUpdateSummaryFlow.SummaryOnly)
@@ -826,7 +826,7 @@ public sealed class LibraryActions
                 nothingChanged
                     ? T[TranslationKeys.LibraryBatchNothingChangedTitle]
                     : T[BatchInstallSummaryTitle.KeyFor(updatedCount)],
-                summaryIcon, outcome.AnyFailureWithCode(ProductUpdateTarget.RefusedOutcomeCode));
+                summaryIcon, outcome.AnyFailureWithCode(InstallRefusalChoice.PlatformUpdateRequiredCode));
 
             if (restartCount > 0)
             {

@@ -38,7 +38,7 @@ public sealed class LibraryModelSeams
 
     /// <summary>The offline picture; empty by default.</summary>
     public Func<DevicesPicture.OfflinePicture> ReadOffline { get; set; } =
-        () => new DevicesPicture.OfflinePicture(Array.Empty<DevicesPicture.OfflineRow>(), OfflineUnavailable: false);
+        () => new DevicesPicture.OfflinePicture(Array.Empty<DevicesPicture.OfflineRow>(), MachineNotIdentifiedYet: false);
 
     /// <summary>The compatibility warning line; none by default.</summary>
     public Func<InstalledProductViewModel, string?> CompatibilityWarningFor { get; set; } = _ => null;

@@ -194,7 +194,7 @@ namespace Syberio.Commands.User.Library
         /// The first installation whose catalog presence is known — the source
         /// of the catalog plate.
         /// </summary>
-        private InstalledProductViewModel CatalogInstallation => Row.Installations.FirstOrDefault(i => i.CatalogPresence != InstalledCatalogPresence.Unknown);
+        private InstalledProductViewModel CatalogInstallation => Row.Installations.FirstOrDefault(i => i.CatalogPresence != InstalledCatalogPresence.None);
 
         /// <summary>
         /// The first installation flagged as newer than the published release.

@@ -110,7 +110,7 @@ public sealed class LibraryViewModel
         // Machine rows are logged only when the installed list failed with no saved copy to fall
         // back on, and only for a registered machine, since an unregistered one has no machine id
         // to query.
-        if (offline.Installed.State == LibrarySourceState.Failed
+        if (offline.Installed.State == LibrarySourceState.Unavailable
             && offline.Installed.SavedAtUtc == null
             && registration.IsRegistered)
             await _model.LogMachineRowsAsync(registration.MachineId);
@@ -277,7 +277,7 @@ public sealed class LibraryViewModel
 
     /// <summary>
     /// Both sources report Empty with no data and no saved time, which keeps the later machine-row
-    /// logging check from firing, because that check requires the Failed state.
+    /// logging check from firing, because that check requires the Unavailable state.
     /// </summary>
     private static LibraryOfflineResult Failed(
         MachineRegistrationResult registration, string errorCode)

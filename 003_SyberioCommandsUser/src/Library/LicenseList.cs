@@ -14,6 +14,9 @@ public static class LicenseList
 {
     private static LocalizationService Loc => LocalizationService.Instance;
 
+    /// <summary>The licence filter that leaves the list unfiltered.</summary>
+    public const string AllFilter = "all";
+
     /// <summary>
     /// Returns an empty string when no cached lease yields an offline horizon, so callers can hide
     /// the offline line.

@@ -177,12 +177,12 @@ public class InstalledProductViewModel
         AccessRequestVisibility = AccessRequestAction != InstalledAccessRequestAction.None && LicenseId != null
             ? Visibility.Visible
             : Visibility.Collapsed;
-        // Any action other than MachineBind or Transfer, including None, falls back to the
+        // Any action other than RequestMachineBind or TransferHere, including None, falls back to the
         // assignment text; it is hidden anyway for None.
         AccessRequestText = AccessRequestAction switch
         {
-            InstalledAccessRequestAction.MachineBind => Loc["License_RequestMachineBind"],
-            InstalledAccessRequestAction.Transfer => Loc["Installed_TransferHere"],
+            InstalledAccessRequestAction.RequestMachineBind => Loc["License_RequestMachineBind"],
+            InstalledAccessRequestAction.TransferHere => Loc["Installed_TransferHere"],
             _ => Loc["License_RequestAssignment"],
         };
         LicenseBadgeVisibility = licenseStatusMarked ? Visibility.Visible : Visibility.Collapsed;
@@ -201,8 +201,8 @@ public class InstalledProductViewModel
         {
             InstalledAccessBadgeVerdict.HeldElsewhere => (HeldElsewhereText(seatHolderName, seatHolderSeenAtUtc), BadgeTone.Muted, true),
             InstalledAccessBadgeVerdict.NotAssigned => (Loc["Installed_NotAssignedToYou"], BadgeTone.Muted, true),
-            InstalledAccessBadgeVerdict.BoundElsewhere => (Loc["Installed_NotBoundHere"], BadgeTone.Muted, true),
-            _ => InstalledAccessBadgeVerdict.AccessOk == verdict ? (status.text, BadgeTone.Green, status.mark) : status,
+            InstalledAccessBadgeVerdict.NotBound => (Loc["Installed_NotBoundHere"], BadgeTone.Muted, true),
+            _ => status,
         };
 
     /// <summary>Чужой держатель места с известным временем обращения — текст с именем машины и локальным временем; без времени — общая формулировка.</summary>

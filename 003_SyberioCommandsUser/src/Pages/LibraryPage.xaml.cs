@@ -48,7 +48,7 @@ public partial class LibraryPage : Page
     /// <summary>UI-facing значение фильтра по лицензии («all» — без фильтра).</summary>
     private string _licenseFilter = "all";
     private MachineRegistrationResult _machineRegistration =
-        new(MachineRegistrationOutcome.ApiUnavailable, Guid.Empty, string.Empty);
+        new(MachineRegistrationOutcome.NotIdentifiedYet, Guid.Empty, string.Empty);
     private string _panelUpdateChannelDisplay = string.Empty;
 
     public LibraryPage(LibraryFilter initialFilter = LibraryFilter.All)
@@ -194,7 +194,7 @@ public partial class LibraryPage : Page
     /// <summary>ТЗ §8: “Актуально/Нет обновлений” are fresh-source claims only.</summary>
     private static bool Known(LibrarySourceState state)
         => state is LibrarySourceState.Fresh
-            or LibrarySourceState.NotNeeded
+            or LibrarySourceState.Empty
             or LibrarySourceState.Stored;
 
     /// <summary>SPC-053-5e: publish the Library list into the title-bar Shell search (grouped/ranked
@@ -318,20 +318,20 @@ public partial class LibraryPage : Page
     private void ShowInstallationsUnavailable(LibraryPicture picture)
     {
         var registration = picture.Installed.Registration;
-        var noLicenses = registration.Outcome == MachineRegistrationOutcome.NoLicenses;
+        var noLicenses = registration.Outcome == MachineRegistrationOutcome.HardwareIdUnavailable;
         UnavailableHintText.Text = picture.Installed.State switch
         {
             LibrarySourceState.Unavailable
                 => noLicenses
                     ? string.Format(Loc["Installed_UnavailableHardwareId"], registration.Detail)
                     : Loc["Installed_UnavailableNotRegistered"],
-            LibrarySourceState.Restricted
+            LibrarySourceState.NoConnection
                 => Loc["Library_NoConnectionNoStored"],
-            LibrarySourceState.Corrupt
+            LibrarySourceState.SchemaDiscarded
                 => string.Format(Loc["Panel_StoredDataDroppedAfterUpdateFmt"], picture.Installed.ErrorCode ?? string.Empty),
             _ => Loc["Installed_ListUnavailableHint"],
         };
-        // With the NoLicenses outcome, retrying cannot change the answer, so the retry button is
+        // With the HardwareIdUnavailable outcome, retrying cannot change the answer, so the retry button is
         // hidden.
         UnavailableRetryButton.Visibility = noLicenses ? Visibility.Collapsed : Visibility.Visible;
         UnavailableState.Visibility = Visibility.Visible;
@@ -606,7 +606,7 @@ public partial class LibraryPage : Page
         _licenseClient,
         _pendingQueue,
         _machineRegistration,
-        refreshAsync: LoadAsync,
+        reloadList: LoadAsync,
         OfferProductCardInsteadOfRefusalAsync);
 
     private void FilterRadio_Checked(object sender, RoutedEventArgs e)
@@ -873,19 +873,19 @@ public partial class LibraryPage : Page
     {
         // Access requests are not offered from this page, so the decision never includes that
         // option.
-        var offer = InstallRefusalChoice.Decide(errorCode, requestAccessAvailable: false);
+        var offer = InstallRefusalChoice.Decide(errorCode, trialIsAvailable: false);
         if (offer == InstallRefusalOffer.None)
         {
             // Returning false tells the caller to show its plain refusal.
             return false; // pure explain+close refusal
         }
 
-        switch (await InstallRefusalPrompt.ShowAsync(offer, refusalText, title, outcome: 0, productName: productName))
+        switch (await InstallRefusalPrompt.ShowAsync(offer, refusalText, title, trialDays: 0, productName: productName))
         {
-            case InstallRefusalAction.OpenProduct:
+            case InstallRefusalAction.ShowPlans:
                 (Window.GetWindow(this) as UserWindow)?.NavigateToProductDetail(productId);
                 break;
-            case InstallRefusalAction.RequestUpdate:
+            case InstallRefusalAction.UpdateApp:
                 await AppUpdateLauncher.CheckNowAsync();
                 break;
             case InstallRefusalAction.Retry:

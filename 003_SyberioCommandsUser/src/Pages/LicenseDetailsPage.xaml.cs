@@ -372,7 +372,7 @@ namespace Syberio.Commands.User.Pages
                     {
                         // Если покрытие уже покупалось (активно, истекает или истекло), кнопка зовёт к продлению.
                         var cta = MaintenanceCtaResolver.Resolve(_details?.MaintenanceExpiresAt, DateTime.UtcNow);
-                        MaintenanceButton.Content = cta.State != MaintenanceCtaState.None
+                        MaintenanceButton.Content = cta.State != MaintenanceCtaState.NeverPurchased
                             ? Loc["License_MaintenanceRenewCta"]
                             : string.Format(Loc["License_BuyMaintenanceFmt"],
                                 PageHelpers.FormatCurrency(status.RenewalPrice.Value, status.Currency ?? "RUB"));
@@ -595,7 +595,7 @@ namespace Syberio.Commands.User.Pages
             var canPurchase = CurrentUserContext.Current.CanPurchase;
             switch (cta.State)
             {
-                case MaintenanceCtaState.Active:
+                case MaintenanceCtaState.ActiveFarFromExpiry:
                     var activeUntil = d.MaintenanceExpiresAt!.Value.ToString("dd.MM.yyyy");
                     MaintenanceStatusText.Text = string.Format(Loc["License_MaintenanceActiveFmt"], activeUntil);
                     MaintenanceWarningText.Visibility = Visibility.Collapsed;
@@ -604,7 +604,7 @@ namespace Syberio.Commands.User.Pages
                     // caption and the warning differ.
                     MaintenanceButton.Visibility = canPurchase ? Visibility.Visible : Visibility.Collapsed;
                     break;
-                case MaintenanceCtaState.NearExpiry:
+                case MaintenanceCtaState.ActiveNearExpiry:
                     var nearExpiry = d.MaintenanceExpiresAt!.Value.ToString("dd.MM.yyyy");
                     MaintenanceStatusText.Text = string.Format(Loc["License_MaintenanceActiveFmt"], nearExpiry);
                     var daysLeft = cta.DaysRemaining ?? 0;

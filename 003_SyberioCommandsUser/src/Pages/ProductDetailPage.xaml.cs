@@ -50,7 +50,7 @@ namespace Syberio.Commands.User.Pages
         private DebugApiClient? _debugClient;
 
         // US-OFFLINE-001: machine registration verdict; install / repair / trial paths gate on it.
-        private MachineRegistrationResult _machineRegistration = new(MachineRegistrationOutcome.MachineBlocked, default, "");
+        private MachineRegistrationResult _machineRegistration = new(MachineRegistrationOutcome.NotIdentifiedYet, default, "");
 
         private PendingOperationQueue? _pendingQueue;
 
@@ -518,9 +518,9 @@ namespace Syberio.Commands.User.Pages
         /// </summary>
         private async System.Threading.Tasks.Task RefreshTransientRegistrationAsync()
         {
-            // Only a Transient verdict is retried; a blocked machine or a reached limit stays as
+            // Only a no-connection verdict is retried; a blocked machine or a reached limit stays as
             // it is, and without an install client there is nothing to retry with.
-            if (_installClient is null || _machineRegistration.Outcome != MachineRegistrationOutcome.Transient)
+            if (_installClient is null || !_machineRegistration.IsNoConnection)
                 return;
             await EnsureMachineRegisteredAsync();
         }

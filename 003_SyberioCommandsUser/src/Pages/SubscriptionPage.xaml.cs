@@ -157,7 +157,7 @@ public partial class SubscriptionPage : Page
         var when = next.DateUtc is { } d ? SubscriptionDates.MoscowDate(d) : null;
         SummaryNextChargeText.Text = next.State switch
         {
-            NextChargeState.Charge => string.Format(Loc["Billing_SummaryChargeFmt"],
+            NextChargeState.Known => string.Format(Loc["Billing_SummaryChargeFmt"],
                                                     BillingSummary.AmountText(next.Amount!.Value, next.Currency ?? "RUB"),
                                                     when),
             NextChargeState.None => Loc["Billing_SummaryNoCharge"],

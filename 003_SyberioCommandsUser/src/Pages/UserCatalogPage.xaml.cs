@@ -53,11 +53,11 @@ public partial class UserCatalogPage : Page
     private PluginInstaller? Installer => IxveLor.Infrastructure.AppBootstrapper.TryGetService<PluginInstaller>();
     private HashSet<Guid> _favoriteProductIds = new();
     /// <summary>
-    /// Holds a not-supported outcome with an empty id until registration runs. Install paths check
+    /// Holds a not-identified outcome with an empty id until registration runs. Install paths check
     /// it through EnsureRegistered.
     /// </summary>
     private MachineRegistrationResult _machineRegistration = new(
-        MachineRegistrationOutcome.NotSupportedInMode, Guid.Empty, string.Empty);
+        MachineRegistrationOutcome.NotIdentifiedYet, Guid.Empty, string.Empty);
     private Guid _machineId;
     private bool _restoringFilters;
     // Shell AI (Sprint 56 / LGC-689): Studio-page "Find addon" hand-off prefill
@@ -1454,7 +1454,7 @@ public partial class UserCatalogPage : Page
             IxveLor.Infrastructure.Diagnostics.FailureFunnel.Record(ex, nameof(LoadBundleOfferAsync));
         }
 
-        var offer = BundleBannerChoice.OfferFor(state, bundles);
+        var offer = BundleBannerChoice.OfferFor(state, bundles, false);
 
         // No applicable offer leaves the banner collapsed, as reset at the start of
         // LoadYourSetAsync.
@@ -1519,7 +1519,7 @@ public partial class UserCatalogPage : Page
     private async Task RefreshTransientRegistrationAsync()
     {
         if (_installClient == null ||
-            _machineRegistration.Outcome != MachineRegistrationOutcome.TransientFailure)
+            !_machineRegistration.IsNoConnection)
         {
             return;
         }

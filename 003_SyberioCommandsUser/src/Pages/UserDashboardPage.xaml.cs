@@ -134,7 +134,7 @@ namespace Syberio.Commands.User.Pages
             var date = picture.DateUtc is { } utc ? SubscriptionDates.MoscowDate(utc) : null;
             switch (picture.State)
             {
-                case NextChargeState.Scheduled:
+                case NextChargeState.Known:
                     // Amount is dereferenced without a check, so a Scheduled picture must carry an
                     // amount.
                     NextChargeText.Text = BillingSummary.AmountValueText(picture.Amount!.Value);
@@ -311,7 +311,7 @@ namespace Syberio.Commands.User.Pages
 
             // If any bundle is of the off-panel catalog kind, the whole confirmation uses the
             // off-panel wording.
-            var question = bundles.Any(b => b.Kind == StaleBundleKind.OffPanelCatalog)
+            var question = bundles.Any(b => b.Kind == StaleBundleKind.OffPanelCopy)
                 ? "Home_StaleBundlesOffPanelConfirmFmt"
                 : "Home_StaleBundlesConfirmFmt";
             var confirmed = ThemedMessageDialog.Show(
@@ -665,21 +665,21 @@ namespace Syberio.Commands.User.Pages
         {
             var store = OfflineViewStore.ForCurrentAccount(LoggerFactory.Default.CreateLogger(nameof(UserDashboardPage)));
             var outcome = default(StoredViewOutcome);
-            var installedView = store.Load<List<InstalledProductDto>>("installed", ref outcome);
-            // Anything other than Served, or an empty value, means there is no stored view, and
+            var installedView = store.Load<List<InstalledProductDto>>("installed", out outcome);
+            // Anything other than Loaded, or an empty value, means there is no stored view, and
             // the caller shows the unknown value.
-            if (outcome != StoredViewOutcome.Served || installedView?.Value is null)
+            if (outcome != StoredViewOutcome.Loaded || installedView?.Value is null)
             {
                 return false;
             }
 
             var updatesOutcome = default(StoredViewOutcome);
-            var updatesView = store.Load<List<ProductUpdateDto>>("updates", ref updatesOutcome);
+            var updatesView = store.Load<List<ProductUpdateDto>>("updates", out updatesOutcome);
             // Stored updates are optional. When they are not served, the chips show without update
             // marks.
             ShowOwnChips(
                 installedView.Value,
-                updatesOutcome == StoredViewOutcome.Served ? updatesView?.Value : null,
+                updatesOutcome == StoredViewOutcome.Loaded ? updatesView?.Value : null,
                 installedView.SavedAt);
             return true;
         }

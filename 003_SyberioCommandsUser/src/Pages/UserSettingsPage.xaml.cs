@@ -608,7 +608,7 @@ namespace Syberio.Commands.User.Pages
                     if (download.Path == null)
                     {
                         Log().Warning($"LGC-1501: исходный пакет пропал, свой скачать не удалось — {download.Refusal}");
-                        ShowIntegrityText(InstallationRepairText.KeyFor(InstallationRepairOutcome.SourceUnavailable));
+                        ShowIntegrityText(InstallationRepairText.KeyFor(InstallationRepairOutcome.SourceMissing));
                         // Returning here still runs finally, which re-enables both buttons.
                         return;
                     }

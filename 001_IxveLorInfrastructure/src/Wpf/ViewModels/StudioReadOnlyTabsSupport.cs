@@ -184,7 +184,7 @@ public static class SubscriptionDates
     public static string MoscowDate(DateTime value)
         => ToMoscow(value).ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture) + " " + MoscowMark;
 
-    public static string MoscowShortDate(DateTime value)
+    public static string MoscowShortDate(this DateTime value)
         => ToMoscow(value).ToString("dd.MM", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>

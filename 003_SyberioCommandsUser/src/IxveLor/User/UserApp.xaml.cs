@@ -535,7 +535,7 @@ namespace IxveLor.User
 
                 // Product autoload entries are removed only on a real uninstall. On an upgrade
                 // over the top, the new package still needs them.
-                if (probe == IxveLor.Infrastructure.Plugin.AutoCadAutoloadRecords.UninstallCleanupProbe.Uninstall)
+                if (probe == IxveLor.Infrastructure.Plugin.AutoCadAutoloadRecords.UninstallCleanupProbe.CleanUninstall)
                 {
                     // The list of our bundle folders comes from the installed-products state file,
                     // so a missing or unreadable file removes fewer entries, not more.
@@ -544,7 +544,7 @@ namespace IxveLor.User
                             IxveLor.Infrastructure.Installation.InstalledProductsStateService.DefaultStatePath, log),
                         log);
                 }
-                else if (probe == IxveLor.Infrastructure.Plugin.AutoCadAutoloadRecords.UninstallCleanupProbe.UpgradeOver)
+                else if (probe == IxveLor.Infrastructure.Plugin.AutoCadAutoloadRecords.UninstallCleanupProbe.Upgrade)
                 {
                     IpcDiagLog.Write("[UninstallCleanupAutoload] обновление поверх (LGC-1245/LGC-819) — записи автозагрузки продуктов не снимаются");
                 }
@@ -1151,8 +1151,8 @@ namespace IxveLor.User
                 // layout apart from it.
                 var currentRoot = IxveLor.Infrastructure.Plugin.AutodeskBundlePaths.PlatformBundle;
                 var log = IxveLor.Infrastructure.Logging.LoggerFactory.Default.CreateLogger("UserApp");
-                // Passing null for appsToKeep means no app is excluded from the legacy removal.
-                IxveLor.Infrastructure.Installation.LegacyBundleCleanup.Reconcile(currentRoot, appsToKeep: null, "IxveLor Platform", log);
+                // Passing null for searchRoots searches the default plug-in roots.
+                IxveLor.Infrastructure.Installation.LegacyBundleCleanup.Reconcile(currentRoot, searchRoots: null, "IxveLor Platform", log);
             }
             catch (Exception ex)
             {
@@ -2067,7 +2067,7 @@ namespace IxveLor.User
                 var logger = IxveLor.Infrastructure.Logging.LoggerFactory.Default.CreateLogger("HiddenPanelLifetime");
                 _hiddenLifetime = new HiddenPanelLifetime(
                     PluginConnectionManager.Instance,
-                    exit: () =>
+                    requestShutdown: () =>
                     {
                         // Выход выполняется на потоке интерфейса.
                         Dispatcher.BeginInvoke(() =>
