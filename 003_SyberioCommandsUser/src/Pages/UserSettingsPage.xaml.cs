@@ -380,9 +380,9 @@ namespace Syberio.Commands.User.Pages
             try
             {
                 var outcome = await AcadScanWriter.RunAsync(AcadScanCheckBox.IsChecked ?? false);
-                if (outcome is not (AcadScanWriteOutcome.ChangedSuccessfully
-                    or AcadScanWriteOutcome.AlreadyWantedState
-                    or AcadScanWriteOutcome.CancelledByUser))
+                if (outcome is not (AcadScanWriteOutcome.Applied
+                    or AcadScanWriteOutcome.Disabled
+                    or AcadScanWriteOutcome.ElevationRefused))
                 {
                     ReportAcadScanFailure(outcome);
                 }
@@ -401,7 +401,7 @@ namespace Syberio.Commands.User.Pages
         /// <summary>Уведомление об отказе записи — отдельным хэндлером.</summary>
         private static void ReportAcadScanFailure(AcadScanWriteOutcome outcome)
         {
-            var key = outcome == AcadScanWriteOutcome.NoTargetProductAtWriteTime
+            var key = outcome == AcadScanWriteOutcome.NothingToWrite
                 ? "Settings_AcadScan_NoTargetAtWrite"
                 : "Settings_AcadScan_WriteFailed";
             NotificationService.Instance.ShowError(Loc.GetString(key), 5000);

@@ -923,12 +923,12 @@ namespace IxveLor.User
                     noButtonText: Loc["Settings_AcadScan_PromptDecline"]);
 
                 IxveLor.Infrastructure.Plugin.AcadScanWriteOutcome outcome;
-                // "Yes" runs the writer with a blocking version choice. On the non-new-version
-                // path a "No" still runs it, without blocking.
+                // "Yes" runs the writer to enable the scan. On the non-new-version path a "No"
+                // still runs it, to disable the scan and record the refusal.
                 if (answer == MessageBoxResult.Yes)
                 {
                     outcome = await IxveLor.Infrastructure.Plugin.AcadScanWriter.RunAsync(
-                        chooseVersionBlocking: true);
+                        enable: true);
                 }
                 else if (newVersion)
                 {
@@ -938,11 +938,11 @@ namespace IxveLor.User
                 else
                 {
                     outcome = await IxveLor.Infrastructure.Plugin.AcadScanWriter.RunAsync(
-                        chooseVersionBlocking: false);
+                        enable: false);
                 }
-                // A blocked elevation is remembered per series, so the next decision can leave
+                // A refused elevation is remembered per series, so the next decision can leave
                 // those series out instead of asking again.
-                if (outcome == IxveLor.Infrastructure.Plugin.AcadScanWriteOutcome.ElevationBlocked)
+                if (outcome == IxveLor.Infrastructure.Plugin.AcadScanWriteOutcome.ElevationRefused)
                 {
                     IxveLor.Infrastructure.Plugin.AcadScanElevationRefusals.Remember(decision.Series);
                 }
