@@ -24,7 +24,6 @@ using IxveLor.Infrastructure.Wpf.Helpers;
 using IxveLor.Infrastructure.Wpf.Services;
 using IxveLor.Infrastructure.Wpf.ViewModels;
 using IxveLor.Infrastructure.Wpf.Views;
-using IxveLor.UserPanel.Views;
 using Syberio.Commands.User.Pages;
 
 namespace Syberio.Commands.User.Pages;
@@ -1101,7 +1100,7 @@ public partial class UserCatalogPage : Page
     private void NavigateToProductDetail(Guid productId)
     {
         // Standalone-mode (page hosted without UserWindow shell) silently no-op'ит.
-        var window = Window.GetWindow(this) as IxveLor.UserPanel.Views.UserWindow;
+        var window = Window.GetWindow(this) as UserWindow;
         // A page hosted outside a UserWindow gets a null window here, and the click does nothing.
         window?.NavigateToProductDetail(productId);
     }
