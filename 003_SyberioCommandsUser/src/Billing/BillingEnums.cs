@@ -8,7 +8,7 @@ public enum ReceiptCell { None, Receipt, Pay }
 /// </summary>
 public enum PaymentStep { NotStarted, Tariff, Review, Paying, Done, Problem }
 
-public enum PaymentHistoryFilter { All, AwaitingPayment, Refunds }
+public enum PaymentHistoryFilter { All, AwaitingPayment, Refunds, Paid }
 
 /// <summary>
 /// Unknown is zero, so a result that was never set never reads as Completed.

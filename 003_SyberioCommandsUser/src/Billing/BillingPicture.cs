@@ -73,6 +73,7 @@ public static class BillingPicture
     {
         PaymentHistoryFilter.AwaitingPayment => "Pending",
         PaymentHistoryFilter.Refunds => PaymentOrderStatus.Refunded,
+        PaymentHistoryFilter.Paid => PaymentOrderStatus.Paid,
         _ => null
     };
 }
