@@ -82,6 +82,11 @@ namespace Syberio.Commands.User.Pages
         /// диапазон [min, max], и раскрашивает их ресурсами SuccessBg / SuccessGreen
         /// или BgDarker / TextMuted.
         /// </summary>
+        /// <summary>A version bound that is set but names no known AutoCAD release.</summary>
+        private static bool IsUnrecognizedVersionCode(string? code)
+            => !string.IsNullOrWhiteSpace(code)
+               && !IxveLor.Infrastructure.Diagnostics.AutoCadSeries.TryGetDisplayName(code, out _);
+
         private void BuildYearsStrip()
         {
             YearsStrip.Items.Clear();

@@ -360,7 +360,7 @@ namespace Syberio.Commands.User.Pages
                 return;
             }
 
-            await ExecutePurchaseAsync(plan, isTestMode: false);
+            await ExecutePurchaseAsync(plan);
         }
 
         /// <summary>
@@ -411,7 +411,7 @@ namespace Syberio.Commands.User.Pages
                         // Payment uses the name taken from the consent model, so the dialog shows
                         // the plan the server reported, not just the card's name. A null outcome
                         // means the dialog closed without a result to handle.
-                        var paymentOutcome = PaymentDialogLauncher.Show(this, offer, _product.Name, planName);
+                        var paymentOutcome = IxveLor.User.Commands.PoolPaymentDialog.ShowPoolPayment(this, offer, _product.Name, planName);
                         if (paymentOutcome != null)
                         {
                             await AfterPaymentDialogAsync(paymentOutcome);
@@ -504,7 +504,7 @@ namespace Syberio.Commands.User.Pages
 
             // The trial starts from the page's own state; the card's plan is checked only to
             // ignore clicks from other buttons.
-            await StartTrialCoreAsync(isTestMode: false);
+            await StartTrialCoreAsync(showConfirmation: true);
         }
     }
 }

@@ -226,7 +226,7 @@ namespace Syberio.Commands.User.Pages
                         IxveLor.Infrastructure.Wpf.ThemedMessageDialog.Show(
                             localOnly
                                 ? Loc.GetString("Product_UninstallLocalOnlySuccess", _product.Name ?? string.Empty)
-                                : Library.LibraryActions.A(
+                                : Library.LibraryActions.RemovalMessage(
                                     _product.Name ?? string.Empty,
                                     result.Data?.InstallPath ?? string.Empty,
                                     result.Data?.OtherCopies),

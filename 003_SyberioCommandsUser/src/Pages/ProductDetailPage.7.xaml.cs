@@ -593,4 +593,68 @@ public partial class ProductDetailPage : Page
             "Сделать лицензию истёкшей?",
             () => _debugClient!.ExpireLicenseAsync(_productId.Value));
     }
+
+    /// <summary>
+    /// An install or update refusal with a way forward (trial, plans, panel update, retry) is
+    /// explained with one action instead of a bare error. False tells the caller to show its plain
+    /// refusal; true means the prompt was shown, whatever the user picked.
+    /// </summary>
+    private async Task<bool> OfferChoiceInsteadOfRefusalAsync(
+        string? errorCode, string refusalText, string title, Func<Task>? retryAsync)
+    {
+        var offer = InstallRefusalChoice.Decide(errorCode ?? string.Empty, trialIsAvailable: _productStatus?.CanStartTrial == true);
+        if (offer == InstallRefusalOffer.None)
+            return false;
+
+        switch (await IxveLor.Infrastructure.Wpf.Views.InstallRefusalPrompt.ShowAsync(
+                    offer, refusalText, title, _product?.TrialDays ?? 0, _product?.Name))
+        {
+            case InstallRefusalAction.StartTrial:
+                // The prompt already asked, so the trial starts without a second confirmation.
+                await StartTrialCoreAsync(false);
+                break;
+            case InstallRefusalAction.ShowPlans:
+                ScrollToPurchaseSection();
+                break;
+            case InstallRefusalAction.UpdateApp:
+                await IxveLor.Infrastructure.Updates.AppUpdateLauncher.CheckNowAsync();
+                break;
+            case InstallRefusalAction.Retry when retryAsync is not null:
+                await retryAsync();
+                break;
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// Runs one Debug-panel action after a confirmation, reports its result and re-reads the
+    /// licence state; a failure or a thrown action is shown as an error.
+    /// </summary>
+    private async Task ExecuteDebugActionAsync(
+        string confirmText, Func<Task<ApiResponse<DebugActionResultDto>>> action, string? successMessage = null)
+    {
+        if (IxveLor.Infrastructure.Wpf.ThemedMessageDialog.Show(confirmText, Loc["Common_Confirm"],
+                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            return;
+
+        try
+        {
+            var result = await action();
+            if (result.IsSuccess && result.Data is { IsSuccess: true } data)
+            {
+                NotificationService.Instance.ShowSuccess(successMessage ?? data.Message ?? Loc["Common_Success"], 4000);
+                await RefreshAfterPurchaseAsync();
+            }
+            else
+            {
+                NotificationService.Instance.ShowError(result.Data?.Message ?? result.ErrorMessage ?? Loc["Common_Error"], 6000);
+            }
+        }
+        catch (Exception ex)
+        {
+            IxveLor.Infrastructure.Diagnostics.FailureFunnel.Record(ex, nameof(ExecuteDebugActionAsync));
+            NotificationService.Instance.ShowError(ex.Message, 6000);
+        }
+    }
 }

@@ -292,7 +292,7 @@ public partial class SubscriptionPage : Page
         PoolPaymentRequest request,
         string title,
         string subtitle)
-        => ScreenGateway.OpenPurchasePayment(
+        => IxveLor.User.Commands.PoolPaymentDialog.ShowPoolPayment(
             this,
             request,
             title,

@@ -803,7 +803,7 @@ namespace IxveLor.User
             // A code with no display name still shows up, as a localised "unknown version" string
             // containing the raw code.
             var names = series.Select(code =>
-                IxveLor.Infrastructure.Plugin.AutoCadSeries.TryGetDisplayName(code, out var name)
+                IxveLor.Infrastructure.Diagnostics.AutoCadSeries.TryGetDisplayName(code, out var name)
                     ? name : Loc.GetString("Settings_AcadScan_UnknownVersion", code));
             // An empty list produces an empty string.
             return string.Join(", ", names);
@@ -820,7 +820,7 @@ namespace IxveLor.User
             var names = new List<string>();
             foreach (var code in decision.GapSeries)
             {
-                names.Add(IxveLor.Infrastructure.Plugin.AutoCadSeries.TryGetDisplayName(code, out var name)
+                names.Add(IxveLor.Infrastructure.Diagnostics.AutoCadSeries.TryGetDisplayName(code, out var name)
                     ? name : Loc.GetString("Settings_AcadScan_UnknownVersion", code));
             }
             foreach (var uncovered in decision.UncoveredNames)
