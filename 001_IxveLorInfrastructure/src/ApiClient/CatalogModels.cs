@@ -51,6 +51,17 @@ public class ProductListItem
     public decimal AverageRating { get; set; }
     public int ReviewCount { get; set; }
     public int DownloadCount { get; set; }
+    /// <summary>The bundle (pool) the product is sold in, when it is in one.</summary>
+    public CatalogPoolMembershipDto? PoolMembership { get; set; }
+}
+
+/// <summary>
+/// The bundle a catalogue product belongs to.
+/// </summary>
+public class CatalogPoolMembershipDto
+{
+    public Guid PoolId { get; set; }
+    public string? PoolName { get; set; }
 }
 
 /// <summary>
@@ -154,6 +165,22 @@ public class ProductPlanDto
     public bool IsActive { get; set; } = true;
     public int SortOrder { get; set; }
     public DateTime CreatedAt { get; set; }
+    /// <summary>Consistency warnings the server found in the plan's feature set.</summary>
+    public List<PlanFeatureWarningDto>? Warnings { get; set; }
+}
+
+/// <summary>
+/// A plan/feature consistency warning: <see cref="Code"/> names the rule, the plan and feature
+/// codes say where it applies, <see cref="Count"/> how many features it concerns.
+/// </summary>
+public sealed record PlanFeatureWarningDto
+{
+    public string Code { get; init; } = string.Empty;
+    public string? FeatureCode { get; init; }
+    public string? LowerPlanCode { get; init; }
+    public string? HigherPlanCode { get; init; }
+    public int Count { get; init; }
+    public string? Message { get; init; }
 }
 
 /// <summary>

@@ -3,6 +3,8 @@ using IxveLor.Infrastructure.Auth;
 using IxveLor.Infrastructure.Configuration;
 using IxveLor.Infrastructure.DependencyInjection;
 using IxveLor.Infrastructure.Legal;
+using IxveLor.Infrastructure.Diagnostics;
+using IxveLor.Infrastructure.Licensing;
 using IxveLor.Infrastructure.Localization;
 using IxveLor.Infrastructure.Logging;
 using IxveLor.Infrastructure.Security;
@@ -35,6 +37,7 @@ public static class AppBootstrapper
             }
 
             RegisterServices(ServiceContainer.Global, appType);
+            StartSignals(ServiceContainer.Global, appType, pluginHost);
             _initialized = true;
         }
 
@@ -48,6 +51,27 @@ public static class AppBootstrapper
         container.RegisterInstance(LocalizationService.Instance);
         container.RegisterInstance(ConfigurationManager.Instance);
         container.RegisterSingleton(() => ConfigurationManager.Instance.Configuration);
+
+        // The installation engine: bundles, MSI packages, the scan of what is installed, and the
+        // server reports left for later.
+        container.RegisterSingleton(() => new Installation.PendingOperationQueue());
+        container.RegisterSingleton(() => new Installation.InstalledProductsStateService(logger: LoggerFactory.Default.CreateLogger("InstalledProductsState")));
+        container.RegisterSingleton(() => new Installation.PackageContentsManager(LoggerFactory.Default.CreateLogger("PackageContents")));
+        container.RegisterSingleton(() => new Installation.Installers.DllInstaller(container.Resolve<Installation.PackageContentsManager>()));
+        container.RegisterSingleton(() => new Installation.Msi.MsiInstallationService(LoggerFactory.Default.CreateLogger("MsiInstallation")));
+        container.RegisterSingleton(() => container.TryResolve<InstallationApiClient>() is { } installClient
+            ? new Installation.PluginInstaller(installClient, container.Resolve<Installation.PendingOperationQueue>(),
+                container.Resolve<Installation.InstalledProductsStateService>(), LoggerFactory.Default.CreateLogger("PluginInstaller"))
+            : new Installation.PluginInstaller(LoggerFactory.Default.CreateLogger("PluginInstaller")));
+        container.RegisterSingleton(() => new Installation.Detection.InstallationDetector(
+            LoggerFactory.Default.CreateLogger("InstallationDetector"),
+            new Installation.Installers.IProductInstaller[]
+            {
+                container.Resolve<Installation.PluginInstaller>(),
+                container.Resolve<Installation.Installers.DllInstaller>(),
+                container.Resolve<Installation.Msi.MsiInstallationService>(),
+            },
+            container.Resolve<Installation.PackageContentsManager>()));
 
         // The API client and the signed-in session; the typed clients share the one client.
         container.RegisterSingleton(() =>
@@ -78,10 +102,39 @@ public static class AppBootstrapper
         container.RegisterSingleton(() => new UserNotificationsApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new AppUpdateApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new DebugApiClient(container.Resolve<IxveLorApiClient>()));
+
+        // The signed-in account's licence cache, shared by the SDK gateway and the pages; it follows account switches.
+        container.RegisterSingleton(() =>
+        {
+            var cache = new AccountScopedLicenseCache(LoggerFactory.Default.CreateLogger("LicenseCache"), CurrentUserContext.Current.AccountId);
+            cache.FollowAccountChanges(CurrentUserContext.Current);
+            return cache;
+        });
+        container.RegisterSingleton(() => new LicenseLeaseService(container.Resolve<AccountScopedLicenseCache>()));
+        container.RegisterSingleton(() => new OfflineModeService(container.Resolve<AccountScopedLicenseCache>(), new TimeManipulationGuard()));
 #if WINDOWS
         container.RegisterSingleton<IxveLor.Infrastructure.Wpf.PageFactory.IPageFactory>(
             () => new IxveLor.Infrastructure.Wpf.PageFactory.ServiceContainerPageFactory(container));
 #endif
+    }
+
+    /// <summary>
+    /// Installs the signal sink that FailureFunnel and the crash reporter write through; the panel
+    /// also starts the dispatcher, which sends the queue each time the connection comes back (the
+    /// plug-in host only writes to the queue).
+    /// </summary>
+    private static void StartSignals(ServiceContainer container, AppType appType, bool pluginHost)
+    {
+        SignalContext.SetClientApp(appType == AppType.AutoCad ? SignalClientApps.AutoCadPlugin : SignalClientApps.UserPanel);
+        var queue = new SignalQueue();
+        SignalSink.Install(new SignalSink(queue, new SignalContext()));
+        if (pluginHost)
+        {
+            return;
+        }
+
+        container.RegisterSingleton(() => new SignalDispatcher(queue, new ApiSignalTransport(container.Resolve<IxveLorApiClient>())));
+        container.Resolve<SignalDispatcher>().SubscribeToConnectivity();
     }
 
     /// <summary>Служба из контейнера; отсутствующая служба — ошибка.</summary>
@@ -119,6 +172,7 @@ public static class AppBootstrapper
             }
 
             _initialized = false;
+            SignalSink.Uninstall();
             ServiceContainer.Global.Clear();
         }
 
