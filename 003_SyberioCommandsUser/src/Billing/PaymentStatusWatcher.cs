@@ -3,7 +3,6 @@ using IxveLor.Contracts.Serialization;
 using IxveLor.Infrastructure;
 using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Diagnostics;
-using IxveLor.Infrastructure.Error;
 using IxveLor.Infrastructure.Licensing;
 using IxveLor.Infrastructure.Localization;
 using IxveLor.Infrastructure.Wpf;
