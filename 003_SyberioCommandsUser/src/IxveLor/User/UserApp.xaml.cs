@@ -212,6 +212,11 @@ namespace IxveLor.User
                 // AutoCAD мог обнаружить панель даже пока пользователь не вошел в
                 // аккаунт или не выбрал, продолжать ли ее работу из активного трея.
                 ThemeService.Instance.Initialize(AccentPalette.User);
+                // The theme and language chosen in the settings apply from the start, not only once
+                // they are switched again.
+                var userSettings = IxveLor.Infrastructure.Configuration.UserSettingsStorage.Instance.GetSettings();
+                ThemeService.Instance.SwitchTheme(userSettings.Theme);
+                LocalizationService.Instance.SetCulture(userSettings.Language == IxveLor.Infrastructure.Configuration.AppLanguage.English ? "en-US" : "ru-RU");
                 // The gateway and update checker start before auto-login, so plugins can find the
                 // panel while the sign-in attempt is still running or failing.
                 InitializeSdkGateway();
