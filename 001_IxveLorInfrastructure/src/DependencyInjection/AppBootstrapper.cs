@@ -58,7 +58,8 @@ public static class AppBootstrapper
         container.RegisterSingleton(() => new Installation.InstalledProductsStateService(logger: LoggerFactory.Default.CreateLogger("InstalledProductsState")));
         container.RegisterSingleton(() => new Installation.PackageContentsManager(LoggerFactory.Default.CreateLogger("PackageContents")));
         container.RegisterSingleton(() => new Installation.Installers.DllInstaller(container.Resolve<Installation.PackageContentsManager>()));
-        container.RegisterSingleton(() => new Installation.Msi.MsiInstallationService(LoggerFactory.Default.CreateLogger("MsiInstallation")));
+        container.RegisterSingleton(() => new Installation.Msi.MsiInstallationService(LoggerFactory.Default.CreateLogger("MsiInstallation"))
+            { SilentMode = Configuration.UserSettingsStorage.Instance.GetSettings().SilentMsiInstall });
         container.RegisterSingleton(() => container.TryResolve<InstallationApiClient>() is { } installClient
             ? new Installation.PluginInstaller(installClient, container.Resolve<Installation.PendingOperationQueue>(),
                 container.Resolve<Installation.InstalledProductsStateService>(), LoggerFactory.Default.CreateLogger("PluginInstaller"))
