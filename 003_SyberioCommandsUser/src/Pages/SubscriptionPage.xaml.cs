@@ -157,7 +157,7 @@ public partial class SubscriptionPage : Page
         var when = next.DateUtc is { } d ? SubscriptionDates.MoscowDate(d) : null;
         SummaryNextChargeText.Text = next.State switch
         {
-            NextChargeState.Charge => string.Format(Loc["Billing_SummaryChargeFmt"],
+            NextChargeState.Known => string.Format(Loc["Billing_SummaryChargeFmt"],
                                                     BillingSummary.AmountText(next.Amount!.Value, next.Currency ?? "RUB"),
                                                     when),
             NextChargeState.None => Loc["Billing_SummaryNoCharge"],
@@ -292,7 +292,7 @@ public partial class SubscriptionPage : Page
         PoolPaymentRequest request,
         string title,
         string subtitle)
-        => ScreenGateway.OpenPurchasePayment(
+        => IxveLor.User.Commands.PoolPaymentDialog.ShowPoolPayment(
             this,
             request,
             title,

@@ -212,6 +212,11 @@ namespace IxveLor.User
                 // AutoCAD мог обнаружить панель даже пока пользователь не вошел в
                 // аккаунт или не выбрал, продолжать ли ее работу из активного трея.
                 ThemeService.Instance.Initialize(AccentPalette.User);
+                // The theme and language chosen in the settings apply from the start, not only once
+                // they are switched again.
+                var userSettings = IxveLor.Infrastructure.Configuration.UserSettingsStorage.Instance.GetSettings();
+                ThemeService.Instance.SwitchTheme(userSettings.Theme);
+                LocalizationService.Instance.SetCulture(userSettings.Language == IxveLor.Infrastructure.Configuration.AppLanguage.English ? "en-US" : "ru-RU");
                 // The gateway and update checker start before auto-login, so plugins can find the
                 // panel while the sign-in attempt is still running or failing.
                 InitializeSdkGateway();
@@ -535,7 +540,7 @@ namespace IxveLor.User
 
                 // Product autoload entries are removed only on a real uninstall. On an upgrade
                 // over the top, the new package still needs them.
-                if (probe == IxveLor.Infrastructure.Plugin.AutoCadAutoloadRecords.UninstallCleanupProbe.Uninstall)
+                if (probe == IxveLor.Infrastructure.Plugin.AutoCadAutoloadRecords.UninstallCleanupProbe.CleanUninstall)
                 {
                     // The list of our bundle folders comes from the installed-products state file,
                     // so a missing or unreadable file removes fewer entries, not more.
@@ -544,7 +549,7 @@ namespace IxveLor.User
                             IxveLor.Infrastructure.Installation.InstalledProductsStateService.DefaultStatePath, log),
                         log);
                 }
-                else if (probe == IxveLor.Infrastructure.Plugin.AutoCadAutoloadRecords.UninstallCleanupProbe.UpgradeOver)
+                else if (probe == IxveLor.Infrastructure.Plugin.AutoCadAutoloadRecords.UninstallCleanupProbe.Upgrade)
                 {
                     IpcDiagLog.Write("[UninstallCleanupAutoload] обновление поверх (LGC-1245/LGC-819) — записи автозагрузки продуктов не снимаются");
                 }
@@ -803,7 +808,7 @@ namespace IxveLor.User
             // A code with no display name still shows up, as a localised "unknown version" string
             // containing the raw code.
             var names = series.Select(code =>
-                IxveLor.Infrastructure.Plugin.AutoCadSeries.TryGetDisplayName(code, out var name)
+                IxveLor.Infrastructure.Diagnostics.AutoCadSeries.TryGetDisplayName(code, out var name)
                     ? name : Loc.GetString("Settings_AcadScan_UnknownVersion", code));
             // An empty list produces an empty string.
             return string.Join(", ", names);
@@ -820,7 +825,7 @@ namespace IxveLor.User
             var names = new List<string>();
             foreach (var code in decision.GapSeries)
             {
-                names.Add(IxveLor.Infrastructure.Plugin.AutoCadSeries.TryGetDisplayName(code, out var name)
+                names.Add(IxveLor.Infrastructure.Diagnostics.AutoCadSeries.TryGetDisplayName(code, out var name)
                     ? name : Loc.GetString("Settings_AcadScan_UnknownVersion", code));
             }
             foreach (var uncovered in decision.UncoveredNames)
@@ -923,12 +928,12 @@ namespace IxveLor.User
                     noButtonText: Loc["Settings_AcadScan_PromptDecline"]);
 
                 IxveLor.Infrastructure.Plugin.AcadScanWriteOutcome outcome;
-                // "Yes" runs the writer with a blocking version choice. On the non-new-version
-                // path a "No" still runs it, without blocking.
+                // "Yes" runs the writer to enable the scan. On the non-new-version path a "No"
+                // still runs it, to disable the scan and record the refusal.
                 if (answer == MessageBoxResult.Yes)
                 {
                     outcome = await IxveLor.Infrastructure.Plugin.AcadScanWriter.RunAsync(
-                        chooseVersionBlocking: true);
+                        enable: true);
                 }
                 else if (newVersion)
                 {
@@ -938,11 +943,11 @@ namespace IxveLor.User
                 else
                 {
                     outcome = await IxveLor.Infrastructure.Plugin.AcadScanWriter.RunAsync(
-                        chooseVersionBlocking: false);
+                        enable: false);
                 }
-                // A blocked elevation is remembered per series, so the next decision can leave
+                // A refused elevation is remembered per series, so the next decision can leave
                 // those series out instead of asking again.
-                if (outcome == IxveLor.Infrastructure.Plugin.AcadScanWriteOutcome.ElevationBlocked)
+                if (outcome == IxveLor.Infrastructure.Plugin.AcadScanWriteOutcome.ElevationRefused)
                 {
                     IxveLor.Infrastructure.Plugin.AcadScanElevationRefusals.Remember(decision.Series);
                 }
@@ -1151,8 +1156,8 @@ namespace IxveLor.User
                 // layout apart from it.
                 var currentRoot = IxveLor.Infrastructure.Plugin.AutodeskBundlePaths.PlatformBundle;
                 var log = IxveLor.Infrastructure.Logging.LoggerFactory.Default.CreateLogger("UserApp");
-                // Passing null for appsToKeep means no app is excluded from the legacy removal.
-                IxveLor.Infrastructure.Installation.LegacyBundleCleanup.Reconcile(currentRoot, appsToKeep: null, "IxveLor Platform", log);
+                // Passing null for searchRoots searches the default plug-in roots.
+                IxveLor.Infrastructure.Installation.LegacyBundleCleanup.Reconcile(currentRoot, searchRoots: null, "IxveLor Platform", log);
             }
             catch (Exception ex)
             {
@@ -2067,7 +2072,7 @@ namespace IxveLor.User
                 var logger = IxveLor.Infrastructure.Logging.LoggerFactory.Default.CreateLogger("HiddenPanelLifetime");
                 _hiddenLifetime = new HiddenPanelLifetime(
                     PluginConnectionManager.Instance,
-                    exit: () =>
+                    requestShutdown: () =>
                     {
                         // Выход выполняется на потоке интерфейса.
                         Dispatcher.BeginInvoke(() =>
