@@ -395,7 +395,7 @@ public class BundleScanner : IBundleScanner
             // was sent, not that the assembly finished loading.
             doc.SendStringToExecute($"(command \"NETLOAD\" \"{escaped}\")\n", true, false, false);
             Log($"NETLOAD sent for: {dllPath}");
-            return Task.FromResult(BundleLoadResult.Success(dllPath, loadedViaNetload: true));
+            return Task.FromResult(BundleLoadResult.Success(dllPath, requiresRestart: true));
         }
         catch (Exception ex)
         {
