@@ -4,6 +4,7 @@ using IxveLor.Infrastructure.Configuration;
 using IxveLor.Infrastructure.DependencyInjection;
 using IxveLor.Infrastructure.Legal;
 using IxveLor.Infrastructure.Diagnostics;
+using IxveLor.Infrastructure.Licensing;
 using IxveLor.Infrastructure.Localization;
 using IxveLor.Infrastructure.Logging;
 using IxveLor.Infrastructure.Security;
@@ -80,6 +81,16 @@ public static class AppBootstrapper
         container.RegisterSingleton(() => new UserNotificationsApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new AppUpdateApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new DebugApiClient(container.Resolve<IxveLorApiClient>()));
+
+        // The signed-in account's licence cache, shared by the SDK gateway and the pages; it follows account switches.
+        container.RegisterSingleton(() =>
+        {
+            var cache = new AccountScopedLicenseCache(LoggerFactory.Default.CreateLogger("LicenseCache"), CurrentUserContext.Current.AccountId);
+            cache.FollowAccountChanges(CurrentUserContext.Current);
+            return cache;
+        });
+        container.RegisterSingleton(() => new LicenseLeaseService(container.Resolve<AccountScopedLicenseCache>()));
+        container.RegisterSingleton(() => new OfflineModeService(container.Resolve<AccountScopedLicenseCache>(), new TimeManipulationGuard()));
 #if WINDOWS
         container.RegisterSingleton<IxveLor.Infrastructure.Wpf.PageFactory.IPageFactory>(
             () => new IxveLor.Infrastructure.Wpf.PageFactory.ServiceContainerPageFactory(container));
