@@ -101,8 +101,9 @@ namespace Syberio.Commands.Plugin
                     memory.Write(buffer, 0, read);
                 return memory.Length == 0 ? null : JsonHelper.Parse(Encoding.UTF8.GetString(memory.ToArray()));
             }
-            catch (Exception ex) when (ex is TimeoutException || ex is OperationCanceledException || ex is IOException)
+            catch (Exception)
             {
+                // As in the .NET Framework edition, any failed exchange counts as no answer.
                 return null;
             }
         }
