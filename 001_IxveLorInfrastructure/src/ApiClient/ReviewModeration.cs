@@ -20,11 +20,11 @@ public enum ReviewReportAction
 }
 
 /// <summary>
-/// Unknown is the default, so an unchosen reason never reads as a real one.
+/// Unspecified is the default, so an unchosen reason never reads as a real one.
 /// </summary>
 public enum ReviewViolation
 {
-    Unknown,
+    Unspecified,
     Spam,
     Inappropriate,
     FakeReview,

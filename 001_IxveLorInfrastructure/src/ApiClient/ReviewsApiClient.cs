@@ -66,7 +66,7 @@ public class ReviewsApiClient
         CancellationToken ct = default)
     {
         // Тип нарушения обязателен: без выбранного типа запрос не отправляем.
-        if (violation == ReviewViolation.None)
+        if (violation == ReviewViolation.Unspecified)
         {
             // Returns a failed response without calling the server, so callers handle a missing
             // violation type the same way as an API error.

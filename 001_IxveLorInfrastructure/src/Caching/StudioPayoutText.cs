@@ -1,3 +1,4 @@
+using IxveLor.Infrastructure.ApiClient;
 using System.Globalization;
 
 namespace IxveLor.Infrastructure.Caching;

@@ -100,6 +100,7 @@ public static class AppBootstrapper
         container.RegisterSingleton(() => new SubscriptionApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new SupportTicketApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new UserNotificationsApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new ReviewsApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new AppUpdateApiClient(container.Resolve<IxveLorApiClient>()));
         // The manifest signing key the panel's self-update checks its packages with (pinned by thumbprint).
         container.RegisterSingleton(() =>
