@@ -109,7 +109,7 @@ public sealed class LibraryDiskSync
         {
             // Any failure is recorded rather than thrown, so the caller's flow is not interrupted
             // by a sync problem.
-            FailureFunnel.Record(ex, Constants.ExceptionTypeName, Constants.ExceptionCommandName, message: null);
+            FailureFunnel.Record(ex, Constants.ExceptionTypeName, Constants.ExceptionCommandName, route: null);
         }
     }
 
@@ -136,7 +136,7 @@ public sealed class LibraryDiskSync
         }
         catch (Exception ex)
         {
-            FailureFunnel.Record(ex, Constants.SyncMachineDiagPath, Constants.ExceptionCommandName, message: null);
+            FailureFunnel.Record(ex, Constants.SyncMachineDiagPath, Constants.ExceptionCommandName, route: null);
             log.Info($"{Constants.Exception}{ex.GetType().Name}{Constants.CatalogResolvedSlowMessage}{ex.Message}{Constants.Reconciled2}");
         }
     }

@@ -163,7 +163,7 @@ public class InstalledProductViewModel
 
         // A non-null offline override replaces the text, forces green and always shows the badge,
         // whatever access verdict came before.
-        var offlineText = ExternalLicenseDisplay.InstalledStatusOverride(dto.LicensingMode, dto.IsProductBlocked);
+        var offlineText = ExternalLicenseDisplay.InstalledStatusOverride(dto.LicensingMode, dto.IsProductBlocked == true);
         if (offlineText is not null)
         {
             LicenseStatusText = offlineText;

@@ -54,5 +54,5 @@ public sealed class ProductUpdateSeams
         = (_, _) => Task.FromResult(IxveLor.Infrastructure.Installation.Msi.MsiOperationResult.Failure(
             "RUN_FAILED",
             IxveLor.Infrastructure.Localization.LocalizationService.Instance["unknown_error"],
-            exitResult: null));
+            exitCode: null));
 }

@@ -134,11 +134,11 @@ namespace Syberio.Commands.User.Services
       /// <summary>Creates an instance wired to the real processes, dialogs and file system.</summary>
       public static StaleBundleRemoval ForWindow(Action<string?>? setProgress = null) => new()
       {
-         FindHostProcesses = () => SdkGateway.AutoCadPresence.HostProcesses()
+         FindHostProcesses = () => AutoCadPresence.HostProcesses()
             .Select(d => (IAutoCadProcess)new AutoCadProcess(d)).ToList(),
          CurrentProcessId = () => Process.GetCurrentProcess().Id,
          ShowDialog = (message, caption, buttons, icon, danger) =>
-            ThemedMessageDialog.Show(message, caption, buttons, icon, danger: danger),
+            ThemedMessageDialog.Show(message, caption, buttons, icon, dangerous: danger),
          Now = () => DateTime.Now,
          Delay = milliseconds => Task.Delay(milliseconds),
          DirectoryExists = Directory.Exists,
