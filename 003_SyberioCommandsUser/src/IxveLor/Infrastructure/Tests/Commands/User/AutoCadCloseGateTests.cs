@@ -123,9 +123,10 @@ namespace IxveLor.Infrastructure.Tests.Commands.User
             public int CloseRequests { get; private set; }
             public int ForceKills { get; private set; }
 
-            public void CloseMainWindow()
+            public bool CloseMainWindow()
             {
                 CloseRequests++;
+                return true;
             }
 
             public void Kill()
