@@ -1,5 +1,6 @@
 using System.Xml;
 using System.Xml.Linq;
+using IxveLor.Infrastructure.Diagnostics;
 using IxveLor.Infrastructure.Plugin;
 
 namespace IxveLor.Infrastructure.Installation.Integrity;

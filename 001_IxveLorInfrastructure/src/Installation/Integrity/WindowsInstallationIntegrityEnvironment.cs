@@ -261,7 +261,7 @@ public sealed class WindowsInstallationIntegrityEnvironment : IInstallationInteg
         {
             try
             {
-                return EnvironmentSnapshotCollector.CollectAutoCadHosts()
+                return EnvironmentSnapshotCollector.ReadInstalledHostsCore()
                     .Select(h => h.ReleaseCode)
                     .Where(c => !string.IsNullOrWhiteSpace(c))
                     .Distinct(StringComparer.OrdinalIgnoreCase)

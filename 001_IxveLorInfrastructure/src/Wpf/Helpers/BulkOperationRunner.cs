@@ -80,7 +80,7 @@ public static class BulkOperationRunner
             {
                 // An exception from one item is recorded and counted as a failure, and the loop
                 // moves on to the next item.
-                FailureFunnel.Record(ex, FailureCategory.OperationFailed, "Bulk operation item");
+                FailureFunnel.Record(ex, member: "Bulk operation item");
                 fail++;
                 failures.Add((name, ex.Message));
                 failureCodes.Add(null);

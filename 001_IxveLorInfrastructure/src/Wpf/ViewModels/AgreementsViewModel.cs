@@ -180,7 +180,7 @@ public sealed class AgreementsViewModel : ViewModelBase
                 row.RollbackToggle();
                 return;
             }
-            if (outcome.Result is not null && outcome.Result.Status == AgreementDecisionStatus.Refused)
+            if (outcome.Result is not null && outcome.Result.Status == LegalWire.DecisionStatusRejected)
             {
                 // The refusal code is passed as both code and message.
                 HandleFailure(outcome.Result.Code, outcome.Result.Code);
