@@ -1,6 +1,7 @@
 namespace IxveLor.Infrastructure.Wpf.ViewModels;
 
 using System.Globalization;
+using IxveLor.Contracts.Billing;
 using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Localization;
 
@@ -44,10 +45,10 @@ public static class DeveloperMoney
   }
 
   /// <summary>Whether a transaction counts as a sale: paid, or paid and since refunded.</summary>
-  public static bool IsSale( string status) => status == FinanceTransactionStatus.Paid || status == FinanceTransactionStatus.Refunded;
+  public static bool IsSale( string status) => status == PaymentOrderStatus.Paid || status == PaymentOrderStatus.Refunded;
 
   /// <summary>Whether a sale has been given back: paid for and since refunded.</summary>
-  public static bool IsRefundedSale( string status) => status == FinanceTransactionStatus.Refunded;
+  public static bool IsRefundedSale( string status) => status == PaymentOrderStatus.Refunded;
 
   /// <summary>The chart's kind for a transaction type; any other type reads as unknown.</summary>
   public static SaleKind SaleKindOf( string type) => type switch

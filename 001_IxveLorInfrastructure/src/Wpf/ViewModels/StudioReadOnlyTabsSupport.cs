@@ -1,4 +1,3 @@
-using System.Windows;
 using IxveLor.Infrastructure;
 using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Localization;
