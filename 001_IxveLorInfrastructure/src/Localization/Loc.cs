@@ -11,4 +11,5 @@ public static partial class Loc
     public const string GlobalHeAMi5M8kb = "";
     public const string GlobalLFLxmG3u8h = "";
     public const string BinRuntimeStarSpace_OgIGWONH8Dbm = "";
+    public const string BinRuntimeTimeFormat_5OCp9ET1eBQi = "";
 }
