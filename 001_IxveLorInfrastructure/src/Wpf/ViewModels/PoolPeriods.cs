@@ -1,8 +1,8 @@
 namespace IxveLor.Infrastructure.Wpf.ViewModels;
 
-/// <summary>The pool subscription's billing period as the status carries it ("year" / "month", see PoolSubscriptionViewModel).</summary>
+/// <summary>The pool subscription's billing period on the wire, in the status and in a purchase ("monthly" | "yearly").</summary>
 public static class PoolPeriods
 {
-    public const string Year = "year";
-    public const string Month = "month";
+    public const string Year = "yearly";
+    public const string Month = "monthly";
 }

@@ -451,7 +451,7 @@ public class PoolSubscriptionViewModel : ViewModelBase
         }
     }
 
-    private string SelectedPeriod() => _isYearlySelected ? "year" : "month";
+    private string SelectedPeriod() => _isYearlySelected ? PoolPeriods.Year : PoolPeriods.Month;
 
     /// <summary>Re-evaluates per-plan availability/price-text against the selected period.</summary>
     private void RecomputePlanPricingForSelectedPeriod()
@@ -506,7 +506,7 @@ public class PoolSubscriptionViewModel : ViewModelBase
     private async Task ApplyStatusAsync(PoolSubscriptionStatusDto status, bool hydrateCatalog)
     {
         Status = status;
-        var yearly = string.Equals(status.Period, "year", StringComparison.OrdinalIgnoreCase);
+        var yearly = string.Equals(status.Period, PoolPeriods.Year, StringComparison.OrdinalIgnoreCase);
         AvailablePlans.Clear();
         foreach (var plan in status.AvailablePlans)
         {
@@ -518,7 +518,7 @@ public class PoolSubscriptionViewModel : ViewModelBase
             plan.CanCancelPendingChange = plan.IsCurrent
                 && !string.IsNullOrEmpty(status.PendingPlanTier)
                 && !status.IsInGracePeriod;
-            // Availability and price text follow the subscription's own billing period. "year" is
+            // Availability and price text follow the subscription's own billing period. "yearly" is
             // compared case-insensitively, and any other value is treated as monthly.
             plan.IsAvailableForSubscriptionPeriod = yearly ? plan.HasYearlyPrice : plan.HasMonthlyPrice;
             plan.SubscriptionPeriodPriceText = yearly ? plan.YearlyPriceText : plan.MonthlyPriceText;
