@@ -12,4 +12,17 @@ public static partial class Loc
     public const string GlobalLFLxmG3u8h = "";
     public const string BinRuntimeStarSpace_OgIGWONH8Dbm = "";
     public const string BinRuntimeTimeFormat_5OCp9ET1eBQi = "";
+
+    // Localisation keys of the Developer cabinet's pools screen: each key is the member's name.
+    public const string DevPoolsLoadFailed = nameof(DevPoolsLoadFailed);
+    public const string DevPoolsLoadError = nameof(DevPoolsLoadError);
+    public const string DevPoolsCreateSuccess = nameof(DevPoolsCreateSuccess);
+    public const string DevPoolsUpdateSuccess = nameof(DevPoolsUpdateSuccess);
+    public const string DevPoolsSavePlanSuccess = nameof(DevPoolsSavePlanSuccess);
+    public const string DevPoolsAddProductSuccess = nameof(DevPoolsAddProductSuccess);
+    public const string DevPoolsRemovePlanSuccess = nameof(DevPoolsRemovePlanSuccess);
+    public const string DevPoolsRemoveProductSuccess = nameof(DevPoolsRemoveProductSuccess);
+    public const string DevPoolsPublishSuccess = nameof(DevPoolsPublishSuccess);
+    public const string DevPoolsArchiveSuccess = nameof(DevPoolsArchiveSuccess);
+    public const string DevPoolsMutationFailed = nameof(DevPoolsMutationFailed);
 }

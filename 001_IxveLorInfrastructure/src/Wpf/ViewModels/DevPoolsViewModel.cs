@@ -290,7 +290,7 @@ namespace IxveLor.Infrastructure.Wpf.ViewModels
             }
             catch (Exception ex)
             {
-                FailureFunnel.Record(ex, FailureCategory.Unknown, nameof(LoadAsync), null);
+                FailureFunnel.Record(ex, nameof(LoadAsync));
                 ErrorMessage = LocalizationService.Instance.GetString(Loc.DevPoolsLoadError, ex.Message);
             }
             finally
