@@ -12,6 +12,8 @@ public static partial class Loc
     public const string GlobalLFLxmG3u8h = "";
     public const string BinRuntimeStarSpace_OgIGWONH8Dbm = "";
     public const string BinRuntimeTimeFormat_5OCp9ET1eBQi = "";
+    public const string GlobalAvvln2jJ1Z = "";
+    public const string Sales_DeveloperKycPendingBadge_YVkFFxXBiEaK = "";
 
     // Localisation keys of the Developer cabinet's pools screen: each key is the member's name.
     public const string DevPoolsLoadFailed = nameof(DevPoolsLoadFailed);
