@@ -7,7 +7,6 @@ using IxveLor.Infrastructure.Events;
 using IxveLor.Infrastructure.Localization;
 using IxveLor.Infrastructure.Wpf;
 using IxveLor.Infrastructure.Wpf.Views;
-using LogLevel = IxveLor.Infrastructure.Diagnostics.LogLevel;
 using FailureFunnel = IxveLor.Infrastructure.Diagnostics.FailureFunnel;
 using System.Windows;
 using System.Windows.Controls;

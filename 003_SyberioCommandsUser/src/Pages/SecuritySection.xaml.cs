@@ -239,7 +239,7 @@ namespace Syberio.Commands.User.Pages
                     // shown while the user is still in the flow; with no codes it is skipped.
                     if (setupDialog.BackupCodes.Count > 0)
                     {
-                        var backupDialog = new TwoFactorBackupCodesDialog(setupDialog.BackupCodes, readOnly: false)
+                        var backupDialog = new TwoFactorBackupCodesDialog(setupDialog.BackupCodes)
                         {
                             Owner = Window.GetWindow(this)
                         };
