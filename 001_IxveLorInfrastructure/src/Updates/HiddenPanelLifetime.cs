@@ -1,6 +1,7 @@
 using System;
 using System.Timers;
 using IxveLor.Infrastructure.Logging;
+using IxveLor.Infrastructure.SdkGateway;
 using Timer = System.Timers.Timer;
 
 namespace IxveLor.Infrastructure.Updates;

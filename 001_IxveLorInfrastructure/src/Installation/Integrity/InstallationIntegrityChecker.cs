@@ -1,6 +1,7 @@
 using System.Xml;
 using System.Xml.Linq;
 using IxveLor.Infrastructure.Plugin;
+using IxveLor.Infrastructure.Diagnostics;
 
 namespace IxveLor.Infrastructure.Installation.Integrity;
 

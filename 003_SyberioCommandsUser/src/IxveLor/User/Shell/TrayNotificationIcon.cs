@@ -1,0 +1,9 @@
+namespace IxveLor.User
+{
+    /// <summary>Значок всплывающего уведомления в трее.</summary>
+    public enum TrayNotificationIcon
+    {
+        Info,
+        Warning,
+    }
+}
