@@ -73,6 +73,49 @@ public static class AutoCadTrustedPathService
         return string.Join(";", entries.Append(path.Trim()));
     }
 
+    /// <summary>
+    /// TRUSTEDPATHS и SECURELOAD каждого профиля текущего пользователя; <paramref name="release"/> —
+    /// только эта версия (null — все).
+    /// </summary>
+    public static IReadOnlyList<TrustedPathsOfProfile> ReadTrustedPaths(string? release)
+    {
+        var result = new List<TrustedPathsOfProfile>();
+        if (!OperatingSystem.IsWindows())
+            return result;
+
+        using var root = Registry.CurrentUser.OpenSubKey(AutoCadRoot);
+        if (root is null)
+            return result;
+        foreach (var releaseName in root.GetSubKeyNames())
+        {
+            if (release is not null && !string.Equals(releaseName, release, StringComparison.OrdinalIgnoreCase)) continue;
+            using var releaseKey = root.OpenSubKey(releaseName);
+            if (releaseKey is null) continue;
+            foreach (var product in releaseKey.GetSubKeyNames())
+            {
+                using var profiles = releaseKey.OpenSubKey(product + "\\" + ProfilesSubKey);
+                if (profiles is null) continue;
+                foreach (var profile in profiles.GetSubKeyNames())
+                {
+                    var path = $@"{AutoCadRoot}\{releaseName}\{product}\{ProfilesSubKey}\{profile}\{VariablesSubKey}";
+                    using var variables = Registry.CurrentUser.OpenSubKey(path);
+                    if (variables is null) continue;
+                    var paths = (variables.GetValue(TrustedPathsValueName) as string ?? string.Empty)
+                        .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    int? secureLoad = variables.GetValue("SECURELOAD") switch
+                    {
+                        int number => number,
+                        string text when int.TryParse(text, out var parsed) => parsed,
+                        _ => null,
+                    };
+                    result.Add(new TrustedPathsOfProfile(@"HKCU\" + path, paths, secureLoad));
+                }
+            }
+        }
+
+        return result;
+    }
+
     /// <summary>Запущенный AutoCAD читает TRUSTEDPATHS при старте: после правок его нужно перезапустить.</summary>
     public static bool RestartRequired(IReadOnlyList<Change> changes)
         => changes is { Count: > 0 } && AutoCadPresence.IsRunning();

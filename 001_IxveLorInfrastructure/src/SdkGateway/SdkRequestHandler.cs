@@ -64,6 +64,12 @@ public sealed class SdkRequestHandler
     /// <summary>The server refused a licence request because nobody is signed in; the host application's name.</summary>
     public event EventHandler<string>? SignInNeeded;
 
+    /// <summary>A plug-in queued a cloud-settings change (the product key); the panel's sync sends the outbox.</summary>
+    public event EventHandler<string>? CloudSettingsOutboxChanged;
+
+    /// <summary>A plug-in needs its cloud-settings binding resolved (the product key).</summary>
+    public event EventHandler<string>? CloudSettingsResolveBinding;
+
     public async Task<SdkResponse> HandleAsync(SdkRequest request, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(request);

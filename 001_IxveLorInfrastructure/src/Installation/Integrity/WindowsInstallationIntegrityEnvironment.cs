@@ -261,7 +261,7 @@ public sealed class WindowsInstallationIntegrityEnvironment : IInstallationInteg
         {
             try
             {
-                return EnvironmentSnapshotCollector.CollectAutoCadHosts()
+                return EnvironmentSnapshotCollector.ReadInstalledHosts()
                     .Select(h => h.ReleaseCode)
                     .Where(c => !string.IsNullOrWhiteSpace(c))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
