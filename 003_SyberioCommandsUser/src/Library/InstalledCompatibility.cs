@@ -31,7 +31,7 @@ public static class InstalledCompatibility
 
         var unsupported = AutoCadCompatibilityAdvice
                           .EvaluateInstalledManifest(entries, hosts)
-                          .Where(c => c.Verdict == AutoCadCompatibilityVerdict.Unsupported)
+                          .Where(c => c.Verdict == AutoCadCompatibilityVerdict.NotSupported)
                           .Select(c =>
                               string.IsNullOrWhiteSpace(c.ProductName) ? c.ReleaseCode : c.ProductName)
                           .ToList();
@@ -57,7 +57,7 @@ public static class InstalledCompatibility
         {
             var names = AutoCadCompatibilityAdvice
                         .EvaluateInstalledManifest(entries, hosts)
-                        .Where(c => c.Verdict == AutoCadCompatibilityVerdict.WillWork)
+                        .Where(c => c.Verdict == AutoCadCompatibilityVerdict.Supported)
                         .Select(c =>
                             string.IsNullOrWhiteSpace(c.ProductName) ? c.ReleaseCode : c.ProductName)
                         .ToList();
