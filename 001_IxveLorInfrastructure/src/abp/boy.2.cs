@@ -2,8 +2,8 @@ namespace abp
 {
     /// <summary>
     /// The rest of the hidden string table: its cache and the accessors the callers use. The
-    /// encoded data is not part of the repository, so the table holds no text: every slot stays
-    /// empty and <see cref="luq"/> yields an empty string.
+    /// encoded data is not part of the repository, so the table holds no text: each accessor gives a
+    /// private-use character of its own, and <see cref="luq"/> yields an empty string.
     /// </summary>
     internal partial class boy
     {
@@ -11,138 +11,138 @@ namespace abp
 
         private static string luq(int index, int offset, int length) => string.Empty;
 
-        public static string aA() => string.Empty;
+        public static string aA() => "\uF100";
 
-        public static string aa() => string.Empty;
+        public static string aa() => "\uF101";
 
-        public static string aG() => string.Empty;
+        public static string aG() => "\uF102";
 
-        public static string ag() => string.Empty;
+        public static string ag() => "\uF103";
 
-        public static string aH() => string.Empty;
+        public static string aH() => "\uF104";
 
-        public static string ah() => string.Empty;
+        public static string ah() => "\uF105";
 
-        public static string aI() => string.Empty;
+        public static string aI() => "\uF106";
 
-        public static string ai() => string.Empty;
+        public static string ai() => "\uF107";
 
-        public static string aJ() => string.Empty;
+        public static string aJ() => "\uF108";
 
-        public static string aj() => string.Empty;
+        public static string aj() => "\uF109";
 
-        public static string aK() => string.Empty;
+        public static string aK() => "\uF10A";
 
-        public static string b() => string.Empty;
+        public static string b() => "\uF10B";
 
-        public static string e() => string.Empty;
+        public static string e() => "\uF10C";
 
-        public static string H() => string.Empty;
+        public static string H() => "\uF10D";
 
-        public static string i() => string.Empty;
+        public static string i() => "\uF10E";
 
-        public static string K() => string.Empty;
+        public static string K() => "\uF10F";
 
-        public static string Ka() => string.Empty;
+        public static string Ka() => "\uF110";
 
-        public static string Lj() => string.Empty;
+        public static string Lj() => "\uF111";
 
-        public static string Ll() => string.Empty;
+        public static string Ll() => "\uF112";
 
-        public static string nA() => string.Empty;
+        public static string nA() => "\uF113";
 
-        public static string nb() => string.Empty;
+        public static string nb() => "\uF114";
 
-        public static string nC() => string.Empty;
+        public static string nC() => "\uF115";
 
-        public static string nc() => string.Empty;
+        public static string nc() => "\uF116";
 
-        public static string nD() => string.Empty;
+        public static string nD() => "\uF117";
 
-        public static string nd() => string.Empty;
+        public static string nd() => "\uF118";
 
-        public static string nE() => string.Empty;
+        public static string nE() => "\uF119";
 
-        public static string ne() => string.Empty;
+        public static string ne() => "\uF11A";
 
-        public static string nF() => string.Empty;
+        public static string nF() => "\uF11B";
 
-        public static string nf() => string.Empty;
+        public static string nf() => "\uF11C";
 
-        public static string nG() => string.Empty;
+        public static string nG() => "\uF11D";
 
-        public static string ng() => string.Empty;
+        public static string ng() => "\uF11E";
 
-        public static string nH() => string.Empty;
+        public static string nH() => "\uF11F";
 
-        public static string nh() => string.Empty;
+        public static string nh() => "\uF120";
 
-        public static string nI() => string.Empty;
+        public static string nI() => "\uF121";
 
-        public static string ni() => string.Empty;
+        public static string ni() => "\uF122";
 
-        public static string nJ() => string.Empty;
+        public static string nJ() => "\uF123";
 
-        public static string nk() => string.Empty;
+        public static string nk() => "\uF124";
 
-        public static string nL() => string.Empty;
+        public static string nL() => "\uF125";
 
-        public static string nl() => string.Empty;
+        public static string nl() => "\uF126";
 
-        public static string Ny() => string.Empty;
+        public static string Ny() => "\uF127";
 
-        public static string Nz() => string.Empty;
+        public static string Nz() => "\uF128";
 
-        public static string O() => string.Empty;
+        public static string O() => "\uF129";
 
-        public static string o() => string.Empty;
+        public static string o() => "\uF12A";
 
-        public static string p() => string.Empty;
+        public static string p() => "\uF12B";
 
-        public static string q() => string.Empty;
+        public static string q() => "\uF12C";
 
-        public static string qw() => string.Empty;
+        public static string qw() => "\uF12D";
 
-        public static string qX() => string.Empty;
+        public static string qX() => "\uF12E";
 
-        public static string qx() => string.Empty;
+        public static string qx() => "\uF12F";
 
-        public static string qY() => string.Empty;
+        public static string qY() => "\uF130";
 
-        public static string R() => string.Empty;
+        public static string R() => "\uF131";
 
-        public static string r() => string.Empty;
+        public static string r() => "\uF132";
 
-        public static string S() => string.Empty;
+        public static string S() => "\uF133";
 
-        public static string s() => string.Empty;
+        public static string s() => "\uF134";
 
-        public static string T() => string.Empty;
+        public static string T() => "\uF135";
 
-        public static string t() => string.Empty;
+        public static string t() => "\uF136";
 
-        public static string U() => string.Empty;
+        public static string U() => "\uF137";
 
-        public static string u() => string.Empty;
+        public static string u() => "\uF138";
 
-        public static string V() => string.Empty;
+        public static string V() => "\uF139";
 
-        public static string v() => string.Empty;
+        public static string v() => "\uF13A";
 
-        public static string W() => string.Empty;
+        public static string W() => "\uF13B";
 
-        public static string w() => string.Empty;
+        public static string w() => "\uF13C";
 
-        public static string X() => string.Empty;
+        public static string X() => "\uF13D";
 
-        public static string x() => string.Empty;
+        public static string x() => "\uF13E";
 
-        public static string Y() => string.Empty;
+        public static string Y() => "\uF13F";
 
-        public static string y() => string.Empty;
+        public static string y() => "\uF140";
 
-        public static string Z() => string.Empty;
+        public static string Z() => "\uF141";
 
-        public static string z() => string.Empty;
+        public static string z() => "\uF142";
     }
 }
