@@ -20,6 +20,10 @@ public sealed class LocalizationService : INotifyPropertyChanged
 
     private LocalizationService()
     {
+        // Русская и английская таблицы (C#-словари InterfaceTexts) загружаются с первым обращением
+        // к службе, то есть с самого старта панели и плагина, до выбора языка в настройках.
+        AddStrings("ru", InterfaceTexts.Ru);
+        AddStrings("en", InterfaceTexts.En);
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace IxveLor.Tests.Infrastructure;
 
+[Collection(nameof(LocalizationService))]
 public class LocalizationServiceTests
 {
     private static LocalizationService Loc => LocalizationService.Instance;
@@ -11,13 +12,13 @@ public class LocalizationServiceTests
     [Fact]
     public void A_key_with_no_text_reads_as_the_bracketed_key_and_never_throws()
     {
-        Assert.Equal("[Update_BlockedAutoCadRunning]", Loc["Update_BlockedAutoCadRunning"]);
-        Assert.Equal("[Payment_Decline_CARD_REJECTED]", Loc.GetString("Payment_Decline_CARD_REJECTED", 5, "x"));
+        Assert.Equal("[Test_NoSuchKey]", Loc["Test_NoSuchKey"]);
+        Assert.Equal("[Test_NoSuchKey]", Loc.GetString("Test_NoSuchKey", 5, "x"));
         Assert.Equal("[]", Loc[null!]);
 
         // PaymentDeclineText sees the bracketed key as absent: the server's own text is shown,
-        // never "[Payment_Decline_CARD_REJECTED]".
-        Assert.Equal("Карта отклонена банком", PaymentDeclineText.Resolve("card_rejected", "RU", "Карта отклонена банком"));
+        // never "[Payment_Decline_NO_SUCH_CODE]".
+        Assert.Equal("Карта отклонена банком", PaymentDeclineText.Resolve("no_such_code", "RU", "Карта отклонена банком"));
     }
 
     [Fact]
