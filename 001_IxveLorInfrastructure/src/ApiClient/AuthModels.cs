@@ -27,6 +27,8 @@ public class UserAccountInfo
     public string? Role { get; set; }
     public bool IsPersonal { get; set; }
     public bool IsCurrent { get; set; }
+    /// <summary>A team (business) account: every account that is not the personal one.</summary>
+    public bool IsBusiness => !IsPersonal;
 }
 
 /// <summary>The user's profile page data.</summary>

@@ -13,6 +13,8 @@ public class AccountMemberResponse
     public string Role { get; set; } = string.Empty;
     public bool IsCurrentUser { get; set; }
     public bool CanRemove { get; set; }
+    /// <summary>Last sign-in (UTC); null when the member has never signed in.</summary>
+    public DateTime? LastLoginAt { get; set; }
     /// <summary>The roles the caller may give this member; empty when none.</summary>
     public List<string> AssignableRoles { get; set; } = new();
 }

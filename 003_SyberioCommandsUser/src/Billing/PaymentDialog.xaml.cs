@@ -392,7 +392,7 @@ public partial class PaymentDialog : Window
         else if (windowModel.Result == PaymentResultKind.Problem && windowModel.Problem is { } problem)
         {
             DoneTitleText.Text = problem.Title;
-            DoneDetailsText.Text = problem.Details;
+            DoneDetailsText.Text = problem.Detail;
         }
         else
         {

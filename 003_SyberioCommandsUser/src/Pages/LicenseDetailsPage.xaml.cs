@@ -1157,7 +1157,7 @@ namespace Syberio.Commands.User.Pages
                 // The product agreement and the pool-coverage warning must both be accepted before
                 // the payment dialog opens. Declining either one ends the click without a
                 // purchase.
-                if (!await ProductAgreementEntry.EnsureAsync(Window.GetWindow(this), _details.ProductId))
+                if (!await ProductAgreementEntry.EnsureAsync(Window.GetWindow(this), _details.ProductId, releaseId: null))
                     return;
                 if (!await PoolCoverageWarning.ConfirmPurchaseAsync(Window.GetWindow(this), _details.ProductId, _details.PlanTier))
                     return;
@@ -1471,7 +1471,7 @@ namespace Syberio.Commands.User.Pages
             if (modeWireName is null)
                 return;
 
-            if (!await ProductAgreementEntry.EnsureAsync(Window.GetWindow(this), _details.ProductId))
+            if (!await ProductAgreementEntry.EnsureAsync(Window.GetWindow(this), _details.ProductId, releaseId: null))
                 return;
             if (!await PoolCoverageWarning.ConfirmPurchaseAsync(Window.GetWindow(this), _details.ProductId, _details.PlanTier))
                 return;

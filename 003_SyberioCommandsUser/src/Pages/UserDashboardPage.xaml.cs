@@ -124,10 +124,10 @@ namespace Syberio.Commands.User.Pages
                 FailureFunnel.Record(ex);
             }
 
-            ShowNextCharge(NextCharge.From(data));
+            ShowNextCharge(IxveLor.Infrastructure.ApiClient.NextCharge.From(data));
         }
 
-        private void ShowNextCharge(NextCharge.Picture picture)
+        private void ShowNextCharge(IxveLor.Infrastructure.ApiClient.NextCharge.Picture picture)
         {
             // The date is shown as a Moscow calendar date; no date leaves just the currency
             // symbol.

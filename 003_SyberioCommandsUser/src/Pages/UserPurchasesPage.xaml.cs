@@ -488,7 +488,7 @@ public partial class UserPurchasesPage : System.Windows.Controls.Page, IPaymentS
                 _pendingOrderId = handedOver.OrderId;
                 await ShowPaymentStatusAsync(handedOver.OrderId);
             }
-            else if (outcome.Result != PaymentOperationResult.Cancelled)
+            else if (outcome.Result != PaymentResultKind.Unknown)
             {
                 await LoadOrderHistoryAsync();
             }
