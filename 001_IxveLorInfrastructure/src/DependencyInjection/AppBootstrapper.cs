@@ -99,6 +99,8 @@ public static class AppBootstrapper
         container.RegisterSingleton(() => new PaymentApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton<IPaymentFlowService>(() => new PaymentFlowService(container.Resolve<PaymentApiClient>()));
         container.RegisterSingleton(() => new SubscriptionApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton(() => new PoolSubscriptionApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton<ITeamApiClient>(() => new TeamApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new SupportTicketApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new UserNotificationsApiClient(container.Resolve<IxveLorApiClient>()));
         container.RegisterSingleton(() => new ReviewsApiClient(container.Resolve<IxveLorApiClient>()));
