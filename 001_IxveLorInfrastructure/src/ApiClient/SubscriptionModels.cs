@@ -37,7 +37,7 @@ public class AccountSubscriptionsDto
 public class AccountSubscriptionItemDto
 {
     public Guid SubscriptionId { get; set; }
-    public Guid SubjectId { get; set; }
+    public Guid? SubjectId { get; set; }
     /// <summary>What the row is: a product subscription (<see cref="SubscriptionListKinds.Subscription"/>) or a bundle.</summary>
     public string? Kind { get; set; }
     public string Name { get; set; } = string.Empty;
