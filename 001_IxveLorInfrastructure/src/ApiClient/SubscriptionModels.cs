@@ -140,3 +140,15 @@ public class PayNowResultClientDto
     public string? Currency { get; set; }
     public string? PaymentUrl { get; set; }
 }
+
+/// <summary>
+/// Коды отказа сервера при смене тарифа подписки (403).
+/// </summary>
+public static class SubscriptionErrorCodes
+{
+    /// <summary>Действие доступно только владельцу аккаунта (тот же код читает карточка подписки).</summary>
+    public const string AccountNoAccess = "FORBIDDEN";
+
+    /// <summary>У аккаунта нет доступа к продукту целевого тарифа.</summary>
+    public const string ProductNoAccess = "PRODUCT_NO_ACCESS";
+}

@@ -27,4 +27,16 @@ public static partial class Loc
     public const string DevPoolsPublishSuccess = nameof(DevPoolsPublishSuccess);
     public const string DevPoolsArchiveSuccess = nameof(DevPoolsArchiveSuccess);
     public const string DevPoolsMutationFailed = nameof(DevPoolsMutationFailed);
+
+    /// <summary>Ключи цены тарифа за период (число и знак валюты), те же, что у тарифов пула.</summary>
+    public static class Subscription
+    {
+        public const string Month = "ProductSub_PerMonthFmt";
+    }
+
+    /// <summary>Ключ цены тарифа за год (число и знак валюты), тот же, что у тарифов пула.</summary>
+    public static class Catalog
+    {
+        public const string Year = "ProductSub_PerYearFmt";
+    }
 }

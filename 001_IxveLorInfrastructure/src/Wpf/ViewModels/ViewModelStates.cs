@@ -31,8 +31,9 @@ public enum ProductPlanChangeOutcome
 {
     Applied,
     Cancelled,
-    Offer,
     PaymentRequested,
+    /// <summary>Имя страницы продукта для <see cref="PaymentRequested"/>: смена ждёт оплаты.</summary>
+    Offer = PaymentRequested,
     Refused,
     Unavailable
 }
