@@ -78,6 +78,22 @@ public class PaymentOrderStatusResponse
     public string? FailureReasonCode { get; set; }
     /// <summary>Country of the card issuer, when the provider reported it (refusals by country).</summary>
     public string? IssuerCountry { get; set; }
+    /// <summary>Until when the provider's checkout page takes the payment.</summary>
+    public DateTime? ExpiresAt { get; set; }
+}
+
+/// <summary>
+/// Order statuses that end the wait for a payment, in the PascalCase form <c>EnumWireFormat.PascalCase</c> gives;
+/// a paid order (<see cref="IxveLor.Contracts.Billing.PaymentOrderStatus.Paid"/>) is still waited on until its access is granted (Completed).
+/// </summary>
+public static class PaymentStatuses
+{
+    public const string Completed = "Completed";
+    public const string Failed = "Failed";
+    public const string Cancelled = IxveLor.Contracts.Billing.PaymentOrderStatus.Cancelled;
+    public const string Expired = "Expired";
+    public const string Refunded = IxveLor.Contracts.Billing.PaymentOrderStatus.Refunded;
+    public const string Superseded = "Superseded";
 }
 
 /// <summary>

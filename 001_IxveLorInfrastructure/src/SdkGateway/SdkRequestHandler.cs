@@ -150,6 +150,17 @@ public sealed class SdkRequestHandler
 
     private async Task<SdkResponse> RefreshAsync(SdkRequest request, CancellationToken ct)
     {
+        // The panel asks by product id after a payment (LicenseIpcClient): that product leaves the licence cache
+        // before the answer, and with no product key there is nothing to check.
+        if (request.ProductId is { } productId)
+        {
+            LicenseCacheInvalidator.InvalidateByProductId(productId);
+            if (string.IsNullOrWhiteSpace(request.ProductKey))
+            {
+                return Ok(request);
+            }
+        }
+
         if (!string.IsNullOrWhiteSpace(request.ProductKey))
         {
             _licenseResolver?.Forget(request.ProductKey);

@@ -250,12 +250,14 @@ public sealed class PaymentStatusWatcher
             }
 
             // This is a modal dialog, so the polling loop that awaits the offer does not return
-            // until the user closes it.
+            // until the user closes it. The plain (test) build has no WPF and shows nothing.
+#if WINDOWS
             ThemedMessageDialog.Show(
                 text,
                 Loc()[LocalizationKeys.AppName],
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
+#endif
         }
         catch (Exception ex)
         {
