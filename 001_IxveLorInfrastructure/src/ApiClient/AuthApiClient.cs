@@ -240,6 +240,15 @@ public class AuthApiClient : IAuthStateSource
         return With(r, new DataExportResult { ExportInfo = r.Data });
     }
 
+    /// <summary>Deletes the user's own account once the password confirms it; the server ends its sessions.</summary>
+    public async Task<AuthOperationResult> DeleteAccountAsync(string password, CancellationToken ct = default)
+    {
+        _logger.Info("Account deletion");
+        var r = await _apiClient.DeleteAsync<object>(UserRoot + "/account",
+            new Dictionary<string, object> { ["password"] = password }, ct).ConfigureAwait(false);
+        return With(r, new AuthOperationResult());
+    }
+
     public async Task<MyAccountsResult> GetMyAccountsAsync(CancellationToken ct = default)
     {
         var r = await _apiClient.GetAsync<UserAccountInfo[]>(UserRoot + "/accounts", ct).ConfigureAwait(false);

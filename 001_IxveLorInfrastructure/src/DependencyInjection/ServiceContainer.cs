@@ -5,7 +5,7 @@ namespace IxveLor.Infrastructure.DependencyInjection;
 /// <summary>
 /// Простой контейнер служб: готовые экземпляры и фабрики-одиночки по типу.
 /// </summary>
-public sealed class ServiceContainer
+public sealed class ServiceContainer : IServiceProvider
 {
     /// <summary>Контейнер процесса; его наполняет <see cref="AppBootstrapper"/>.</summary>
     public static ServiceContainer Global { get; } = new();
@@ -63,6 +63,9 @@ public sealed class ServiceContainer
             return created;
         }
     }
+
+    /// <summary>Служба по типу или null — то же, что <see cref="TryResolve(Type)"/>.</summary>
+    public object? GetService(Type serviceType) => TryResolve(serviceType);
 
     public T Resolve<T>() where T : class => (T)Resolve(typeof(T));
 

@@ -255,8 +255,8 @@ namespace Syberio.Commands.User.Pages
         {
             if (_isLoading) return;
 
-            // Unknown or missing tags fall back to Dark. The theme is applied right away but not
-            // saved here; it reaches storage with the next SaveSettings call from another handler.
+            // Unknown or missing tags fall back to Dark. The theme is applied right away and saved
+            // like every other setting, so the start applies it again.
             _settings.Theme = (sender as RadioButton)?.Tag?.ToString() switch
             {
                 "Light" => AppTheme.Light,
@@ -265,6 +265,7 @@ namespace Syberio.Commands.User.Pages
             };
 
             IxveLor.Infrastructure.Wpf.ThemeService.Instance.SwitchTheme(_settings.Theme);
+            SaveSettings();
         }
 
         private void LanguageSegment_Changed(object sender, RoutedEventArgs e)

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace IxveLor.Infrastructure.Installation.Integrity;
 
 /// <summary>Starts the repair: only with a known product code and no AutoCAD process alive, never a repair under a host that holds the files. What actually happened is known only afterwards, from the exit code (<see cref="Interpret"/>).</summary>
-public sealed class InstallationRepair
+public sealed partial class InstallationRepair
 {
     private const int SuccessExitCode = 0;
 
