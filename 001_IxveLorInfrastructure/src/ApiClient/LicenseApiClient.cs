@@ -112,6 +112,10 @@ namespace IxveLor.Infrastructure.ApiClient
             return ToResult(await _apiClient.DeleteAsync<object>($"/api/user/licenses/{licenseId}/machines/{machineId}", ct));
         }
 
+        /// <summary>GET /api/user/devices — the account's device pool: every computer with the seats bound to it.</summary>
+        public virtual async Task<LicenseApiResult<AccountDevicesDto>> GetAccountDevicesAsync(CancellationToken ct = default)
+            => ToResult(await _apiClient.GetAsync<AccountDevicesDto>("/api/user/devices", ct));
+
         /// <summary>POST /api/user/licenses/{id}/seat/transfer — moves the user's own seat to this machine.</summary>
         public virtual async Task<LicenseApiResult<UserSeatTransferDto>> TransferUserSeatAsync(Guid licenseId, Guid machineId, CancellationToken ct = default)
         {

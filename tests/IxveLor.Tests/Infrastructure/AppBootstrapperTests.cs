@@ -6,6 +6,7 @@ using Xunit;
 
 namespace IxveLor.Tests.Infrastructure;
 
+[Collection("Bootstrapper")]
 public class AppBootstrapperTests
 {
     private sealed class Probe : IDisposable

@@ -112,7 +112,7 @@ public class AppUpdateCheckerTests : IDisposable
     }
 
     /// <summary>The download guard admits https only; the test server speaks plain HTTP on 127.0.0.1.</summary>
-    private sealed class HttpsAsLoopbackHttp() : DelegatingHandler(new SocketsHttpHandler { AllowAutoRedirect = false })
+    internal sealed class HttpsAsLoopbackHttp() : DelegatingHandler(new SocketsHttpHandler { AllowAutoRedirect = false })
     {
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
