@@ -1,3 +1,5 @@
+using IxveLor.Infrastructure;
+using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Plugin;
 using Syberio.Commands.User;
 using Xunit;
@@ -54,5 +56,25 @@ public class UserRoutingTests
         Assert.Equal(AutoCadAutoloadRecords.UninstallCleanupProbe.CleanUninstall, Probe("--uninstall-cleanup-autoload", "--upgrade-in-progress", ""));
         // An older package passes no flag: product records stay, as on an upgrade.
         Assert.Equal(AutoCadAutoloadRecords.UninstallCleanupProbe.Unknown, Probe("--uninstall-cleanup-autoload"));
+    }
+}
+
+[Collection("Bootstrapper")]
+public class UserRouteServicesTests
+{
+    [Fact]
+    public void The_team_and_billing_routes_find_their_clients_in_the_container()
+    {
+        AppBootstrapper.Initialize(AppType.User);
+        try
+        {
+            // UserWindow builds TeamPage from the container; the Billing route's pool view resolves its client with GetService.
+            Assert.IsType<TeamApiClient>(AppBootstrapper.GetService<ITeamApiClient>());
+            Assert.NotNull(AppBootstrapper.GetService<PoolSubscriptionApiClient>());
+        }
+        finally
+        {
+            AppBootstrapper.Shutdown();
+        }
     }
 }
