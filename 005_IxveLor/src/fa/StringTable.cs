@@ -1,6 +1,8 @@
 // Declarations of the plug-in's hidden string table: the accessors its callers use. They hold no text: each
 // returns its own private-use character, which is never empty (callers pass some of them to String.Replace and
-// Regex) and matches nothing real.
+// Regex) and matches nothing real. The four that callers use as a format string are empty instead: cp, cr and
+// cg (date) and cH (Guid), since date and Guid formatting refuse a format they do not know and an empty one gives
+// the default form.
 global using fa;
 
 namespace fa
@@ -64,7 +66,7 @@ namespace fa
         public static string cD() => "\uE036";
         public static string cF() => "\uE037";
         public static string cG() => "\uE038";
-        public static string cH() => "\uE039";
+        public static string cH() => "";
         public static string cI() => "\uE03A";
         public static string cJ() => "\uE03B";
         public static string cK() => "\uE03C";
@@ -86,7 +88,7 @@ namespace fa
         public static string cd() => "\uE04C";
         public static string ce() => "\uE04D";
         public static string cf() => "\uE04E";
-        public static string cg() => "\uE04F";
+        public static string cg() => "";
         public static string ch() => "\uE050";
         public static string ci() => "\uE051";
         public static string cj() => "\uE052";
@@ -95,9 +97,9 @@ namespace fa
         public static string cm() => "\uE055";
         public static string cn() => "\uE056";
         public static string co() => "\uE057";
-        public static string cp() => "\uE058";
+        public static string cp() => "";
         public static string cq() => "\uE059";
-        public static string cr() => "\uE05A";
+        public static string cr() => "";
         public static string cs() => "\uE05B";
         public static string ct() => "\uE05C";
         public static string cu() => "\uE05D";

@@ -1,6 +1,7 @@
 using System.Reflection;
 using IxveLor.Contracts.Licensing;
 using IxveLor.SDK;
+using IxveLor.SDK.Telemetry;
 using Licensing;
 using Xunit;
 
@@ -71,6 +72,26 @@ public class IxveLorLicenseTests
         Assert.True(RateLimits.TryAcquireCheck());
         Assert.False(RateLimits.TryAcquireCheck());
         RateLimits.ResetLimits();
+    }
+
+    [Fact]
+    public async Task Without_a_panel_initialisation_gives_a_refusal_and_usage_stays_uncounted_without_consent()
+    {
+        // Ключ в форме GG-XXXX-XXXX-XXXX-XXXX; панели и офлайн-кэша здесь нет.
+        const string productKey = "GG-1A2B-3C4D-5E6F-7A8B";
+        try
+        {
+            LicenseResult verdict = await IxveLorLicense.Initialize(productKey);
+            Assert.True(IxveLorLicense.IsInitialized);
+            Assert.False(verdict.IsValid);
+
+            var counts = new Dictionary<string, long> { ["OPEN"] = 1 };
+            Assert.Equal(UsageSubmitOutcome.NotConsented, IxveLorUsage.For(productKey).AddCounts(DateTime.Today, "1.0.0", counts).Outcome);
+        }
+        finally
+        {
+            IxveLorLicense.Shutdown();
+        }
     }
 
     [Fact]

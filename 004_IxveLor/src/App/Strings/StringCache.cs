@@ -4,6 +4,12 @@ namespace App.Strings;
 /// The SDK's hidden string table (log texts, messages, file and member names). Its contents are not
 /// part of this code base: each accessor is declared so that callers compile and holds no text, only a
 /// private-use character of its own, so that two entries never compare equal and none is empty.
+/// The entries the callers use as a format string are empty instead: Guid, number and date
+/// formatting refuse a format they do not know (FormatException), while an empty one gives the
+/// default form. Those are GetString10 (Guid), GetString59, GetString272 and Gi (date),
+/// GetString109, GetString156 and GetString678 (number), GetString60 (a composite format), and
+/// GetString6, GetString152 with their translations En and dT (the formats of
+/// Localizer.TranslateFormat).
 /// </summary>
 internal static class StringCache
 {
@@ -60,7 +66,7 @@ internal static class StringCache
     internal static string Ek() => "\uE032";
     internal static string El() => "\uE033";
     internal static string Em() => "\uE034";
-    internal static string En() => "\uE035";
+    internal static string En() => "";
     internal static string Eo() => "\uE036";
     internal static string Ep() => "\uE037";
     internal static string Eq() => "\uE038";
@@ -119,11 +125,11 @@ internal static class StringCache
     internal static string GetString3() => "\uE06D";
     internal static string GetString4() => "\uE06E";
     internal static string GetString5() => "\uE06F";
-    internal static string GetString6() => "\uE070";
+    internal static string GetString6() => "";
     internal static string GetString7() => "\uE071";
     internal static string GetString8() => "\uE072";
     internal static string GetString9() => "\uE073";
-    internal static string GetString10() => "\uE074";
+    internal static string GetString10() => "";
     internal static string GetString12() => "\uE075";
     internal static string GetString14() => "\uE076";
     internal static string GetString16() => "\uE077";
@@ -165,8 +171,8 @@ internal static class StringCache
     internal static string GetString56() => "\uE09B";
     internal static string GetString57() => "\uE09C";
     internal static string GetString58() => "\uE09D";
-    internal static string GetString59() => "\uE09E";
-    internal static string GetString60() => "\uE09F";
+    internal static string GetString59() => "";
+    internal static string GetString60() => "";
     internal static string GetString61() => "\uE0A0";
     internal static string GetString62() => "\uE0A1";
     internal static string GetString63() => "\uE0A2";
@@ -215,7 +221,7 @@ internal static class StringCache
     internal static string GetString106() => "\uE0CD";
     internal static string GetString107() => "\uE0CE";
     internal static string GetString108() => "\uE0CF";
-    internal static string GetString109() => "\uE0D0";
+    internal static string GetString109() => "";
     internal static string GetString110() => "\uE0D1";
     internal static string GetString111() => "\uE0D2";
     internal static string GetString112() => "\uE0D3";
@@ -258,11 +264,11 @@ internal static class StringCache
     internal static string GetString149() => "\uE0F8";
     internal static string GetString150() => "\uE0F9";
     internal static string GetString151() => "\uE0FA";
-    internal static string GetString152() => "\uE0FB";
+    internal static string GetString152() => "";
     internal static string GetString153() => "\uE0FC";
     internal static string GetString154() => "\uE0FD";
     internal static string GetString155() => "\uE0FE";
-    internal static string GetString156() => "\uE0FF";
+    internal static string GetString156() => "";
     internal static string GetString157() => "\uE100";
     internal static string GetString158() => "\uE101";
     internal static string GetString159() => "\uE102";
@@ -374,7 +380,7 @@ internal static class StringCache
     internal static string GetString269() => "\uE16C";
     internal static string GetString270() => "\uE16D";
     internal static string GetString271() => "\uE16E";
-    internal static string GetString272() => "\uE16F";
+    internal static string GetString272() => "";
     internal static string GetString273() => "\uE170";
     internal static string GetString274() => "\uE171";
     internal static string GetString275() => "\uE172";
@@ -482,7 +488,7 @@ internal static class StringCache
     internal static string GetString657() => "\uE1D8";
     internal static string GetString673() => "\uE1D9";
     internal static string GetString677() => "\uE1DA";
-    internal static string GetString678() => "\uE1DB";
+    internal static string GetString678() => "";
     internal static string GetString679() => "\uE1DC";
     internal static string GetString680() => "\uE1DD";
     internal static string GetString681() => "\uE1DE";
@@ -570,7 +576,7 @@ internal static class StringCache
     internal static string GetUpdatedAtKey() => "\uE230";
     internal static string GetVersionKey() => "\uE231";
     internal static string Gh() => "\uE232";
-    internal static string Gi() => "\uE233";
+    internal static string Gi() => "";
     internal static string HeartbeatErrorCode() => "\uE234";
     internal static string HeartbeatErrorPrefix() => "\uE235";
     internal static string HeartbeatFailedCode() => "\uE236";
@@ -626,7 +632,7 @@ internal static class StringCache
     internal static string dQ() => "\uE268";
     internal static string dR() => "\uE269";
     internal static string dS() => "\uE26A";
-    internal static string dT() => "\uE26B";
+    internal static string dT() => "";
     internal static string dU() => "\uE26C";
     internal static string dV() => "\uE26D";
     internal static string dW() => "\uE26E";
