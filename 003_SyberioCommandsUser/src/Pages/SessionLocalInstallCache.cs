@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using IxveLor.Infrastructure.Ipc;
+using IxveLor.Infrastructure.SdkGateway;
 
 namespace Syberio.Commands.User.Pages
 {
