@@ -44,10 +44,20 @@ namespace IxveLor.Infrastructure.ApiClient
                 query += $"&licensingMode={filter.LicensingMode}";
             if (filter.IsFreeOnly == true)
                 query += "&isFree=true";
+            if (filter.CompatAutoCADVersions is { Count: > 0 } versions)
+                query += $"&autocadVersions={Uri.EscapeDataString(string.Join(",", versions))}";
             if (!string.IsNullOrEmpty(filter.SortBy))
                 query += $"&sortBy={filter.SortBy}&sortDescending={(filter.SortDescending ? "true" : "false")}";
 
             return await _apiClient.GetAsync<PagedResult<ProductListItem>>(query, ct);
+        }
+
+        /// <summary>
+        /// GET /api/catalog/categories — the storefront categories for the catalogue filter.
+        /// </summary>
+        public virtual async Task<ApiResponse<List<CategoryDto>>> GetCategoriesAsync(CancellationToken ct = default)
+        {
+            return await _apiClient.GetAsync<List<CategoryDto>>("/api/catalog/categories", ct);
         }
 
         /// <summary>

@@ -12,8 +12,19 @@ public class ProductFilter
     public bool? IsFreeOnly { get; set; }
     public string? SortBy { get; set; }
     public bool SortDescending { get; set; }
+    /// <summary>Marketing years of the AutoCAD releases a product must support (the "for my AutoCAD" filter).</summary>
+    public IReadOnlyList<string>? CompatAutoCADVersions { get; set; }
     public int Page { get; set; } = 1;
     public int PageSize { get; set; } = 20;
+}
+
+/// <summary>
+/// A storefront category (GET /api/catalog/categories).
+/// </summary>
+public class CategoryDto
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
 }
 
 /// <summary>
@@ -46,13 +57,20 @@ public class ProductListItem
     public CatalogPriceFromDto? PriceFrom { get; set; }
     public CatalogPriceFromDto? ExternalPrice { get; set; }
     public bool? FreeTierOffered { get; set; }
+    public string? ExternalPurchaseUrl { get; set; }
+    public string? ExternalDownloadUrl { get; set; }
     public bool HasTrial { get; set; }
-    public int TrialDays { get; set; }
+    public int? TrialDays { get; set; }
     public decimal AverageRating { get; set; }
     public int ReviewCount { get; set; }
     public int DownloadCount { get; set; }
+    public DateTime? PublishedAt { get; set; }
     /// <summary>The bundle (pool) the product is sold in, when it is in one.</summary>
     public CatalogPoolMembershipDto? PoolMembership { get; set; }
+    /// <summary>The product comes with the studio's pool subscription; the card shows the pool badge.</summary>
+    public bool IsInPool { get; set; }
+    /// <summary>The server's text of the pool badge.</summary>
+    public string? PoolBadgeText { get; set; }
 }
 
 /// <summary>
@@ -100,7 +118,7 @@ public class ProductDetails
     public bool HasFreeTier { get; set; }
     public bool HasPaidTier { get; set; }
     public bool HasTrial { get; set; }
-    public int TrialDays { get; set; }
+    public int? TrialDays { get; set; }
     public decimal AverageRating { get; set; }
     public int ReviewCount { get; set; }
     public int DownloadCount { get; set; }

@@ -21,7 +21,6 @@ using IxveLor.Infrastructure.Notifications;
 using IxveLor.Infrastructure.Security;
 using IxveLor.Infrastructure.Wpf;
 using IxveLor.Infrastructure.Wpf.Helpers;
-using IxveLor.Infrastructure.Wpf.Services;
 using IxveLor.Infrastructure.Wpf.ViewModels;
 using IxveLor.Infrastructure.Wpf.Views;
 using Syberio.Commands.User.Pages;
