@@ -111,6 +111,7 @@ public static class AppBootstrapper
                 api.ApiBaseUrl, apiConfig: new ApiClientConfiguration { BaseUrl = api.ApiBaseUrl, TimeoutSeconds = api.ApiTimeoutSeconds });
         });
         container.RegisterSingleton(() => new DebugApiClient(container.Resolve<IxveLorApiClient>()));
+        container.RegisterSingleton<AutoCAD.IAutoCADConnector>(() => new AutoCAD.AutoCadComConnector());
 
         // The signed-in account's licence cache, shared by the SDK gateway and the pages; it follows account switches.
         container.RegisterSingleton(() =>

@@ -1,11 +1,9 @@
 using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Diagnostics;
 using IxveLor.Infrastructure.Localization;
-using IxveLor.Infrastructure.Logging.Serilog;
 using IxveLor.Infrastructure.Plugin;
 using IxveLor.Infrastructure.Wpf.Controls;
 using IxveLor.Infrastructure.Wpf.Helpers;
-using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -163,8 +161,7 @@ namespace Syberio.Commands.User.Pages
         /// <summary>
         /// Строка готовности к установке: показывается, только когда все AutoCAD
         /// этой машины получили вердикт <see cref="AutoCadCompatibilityVerdict.Supported"/>.
-        /// Если хоть один не проверялся (<see cref="AutoCadCompatibilityVerdict.NotEvaluated"/>)
-        /// или вердикт неизвестен (<see cref="AutoCadCompatibilityVerdict.Unknown"/>),
+        /// Если хоть один не проверялся, то есть вердикт неизвестен (<see cref="AutoCadCompatibilityVerdict.Unknown"/>),
         /// строка скрыта, чтобы не выдавать непроверенное за проверенное.
         /// </summary>
         private void PopulateCompatibilityLine()
@@ -175,9 +172,9 @@ namespace Syberio.Commands.User.Pages
             if (verdicts == null || verdicts.Count == 0) return;
             // A single host that was not evaluated or has an unknown verdict hides the whole line,
             // even if every other host is Supported.
-            if (verdicts.Any(v => v.Verdict == AutoCadCompatibilityVerdict.NotEvaluated || v.Verdict == AutoCadCompatibilityVerdict.Unknown)) return;
-            // Anything other than Supported, NotCompatible included, also hides the line, so the
-            // line and the warning banner are never shown for the same NotCompatible verdict.
+            if (verdicts.Any(v => v.Verdict == AutoCadCompatibilityVerdict.Unknown)) return;
+            // Anything other than Supported, NotSupported included, also hides the line, so the
+            // line and the warning banner are never shown for the same NotSupported verdict.
             if (verdicts.Any(v => v.Verdict != AutoCadCompatibilityVerdict.Supported)) return;
 
             var hosts = verdicts.Select(HostLabel).ToList();
@@ -247,8 +244,8 @@ namespace Syberio.Commands.User.Pages
         {
             if (verdicts == null || verdicts.Count == 0) return null;
 
-            var notCompatible = verdicts.Where(v => v.Verdict == AutoCadCompatibilityVerdict.NotCompatible).ToList();
-            var notVerified = verdicts.Where(v => v.Verdict == AutoCadCompatibilityVerdict.NotEvaluated).ToList();
+            var notCompatible = verdicts.Where(v => v.Verdict == AutoCadCompatibilityVerdict.NotSupported).ToList();
+            var notVerified = verdicts.Where(v => v.Verdict == AutoCadCompatibilityVerdict.Unknown).ToList();
 
             // NotCompatible takes priority: if any host is incompatible, the hosts that were not
             // evaluated are left out of the banner text.

@@ -119,7 +119,7 @@ namespace Syberio.Commands.User.Pages
                     {
                         Content = new TextBlock
                         {
-                            Text = string.Format(Loc["Purchase_TryDaysFree" + PluralForms.Suffix(plan.TrialDays)], plan.TrialDays),
+                            Text = string.Format(Loc["Purchase_TryDaysFree" + PluralForms.Suffix(plan.TrialDays.Value)], plan.TrialDays),
                             TextWrapping = TextWrapping.Wrap,
                             TextAlignment = TextAlignment.Center
                         },

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Syberio.Commands.User.ViewModels;
 using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Installation;
 using IxveLor.Infrastructure.Installation.Msi;

@@ -4,7 +4,6 @@ using IxveLor.Infrastructure.Installation;
 using IxveLor.Infrastructure.Licensing;
 using IxveLor.Infrastructure.Localization;
 using IxveLor.Infrastructure.Wpf;
-using IxveLor.Infrastructure.Wpf.Commands;
 using IxveLor.Infrastructure.Wpf.ViewModels;
 using System.Windows;
 using System.Windows.Controls;

@@ -54,7 +54,7 @@ namespace Syberio.Commands.User.Pages
 
         private PendingOperationQueue? _pendingQueue;
 
-        private ProductDetailPlansLoad? _plansLoad;
+        private ProductDetailPlansLoad _plansLoad;
 
         /// <summary>
         /// CTV-036: section to scroll to after the profile loads. Set by Initialize(productId, section);
@@ -188,6 +188,7 @@ namespace Syberio.Commands.User.Pages
                 _licenseClient  = IxveLor.Infrastructure.AppBootstrapper.TryGetService<LicenseApiClient>();
                 _msiService     = IxveLor.Infrastructure.AppBootstrapper.TryGetService<MsiInstallationService>();
                 _pendingQueue   = IxveLor.Infrastructure.AppBootstrapper.TryGetService<PendingOperationQueue>();
+                _debugClient    = IxveLor.Infrastructure.AppBootstrapper.TryGetService<DebugApiClient>();
 
                 // Every other client may be null and each caller checks for that, but without the
                 // catalog client no card can be fetched, so this is the only service whose absence

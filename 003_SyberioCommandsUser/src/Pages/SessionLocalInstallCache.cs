@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using IxveLor.Infrastructure.SdkGateway;
 
 namespace Syberio.Commands.User.Pages
 {
