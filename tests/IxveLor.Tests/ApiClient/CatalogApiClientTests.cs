@@ -37,4 +37,21 @@ public class CatalogApiClientTests
         Assert.Equal(productId, await catalog.ResolveProductIdByKeyAsync("walls"));
         Assert.Null(await catalog.ResolveProductIdByKeyAsync("nope"));
     }
+
+    [Fact]
+    public async Task Categories_come_from_their_route_and_the_compat_filter_reaches_the_product_query()
+    {
+        var category = Guid.NewGuid();
+        string? query = null;
+        using var server = new LoopbackApi()
+            .On("GET /api/catalog/categories", (_, _) => (200, $"[{{\"id\":\"{category}\",\"name\":\"Архитектура\"}}]"))
+            .On("GET /api/catalog/products", (request, _) => { query = request.Url!.Query; return (200, "{\"items\":[],\"page\":1,\"totalPages\":0}"); });
+        var catalog = new CatalogApiClient(new IxveLorApiClient(new ApiClientConfiguration { BaseUrl = server.BaseUrl, TimeoutSeconds = 5 }));
+
+        var categories = await catalog.GetCategoriesAsync();
+        Assert.Equal((category, "Архитектура"), (categories.Data!.Single().Id, categories.Data!.Single().Name));
+
+        await catalog.GetProductsAsync(new ProductFilter { CompatAutoCADVersions = new[] { "2024", "2025" } });
+        Assert.Contains("autocadVersions=2024%2C2025", query);
+    }
 }
