@@ -1,32 +1,13 @@
+using IxveLor.Infrastructure.ApiClient;
+
 namespace Syberio.Commands.User.Pages;
 
 /// <summary>
-/// Тариф на карточке продукта: копия <see cref="IxveLor.Infrastructure.ApiClient.ProductPlanDto"/>
-/// (заполняется в LoadProductPlansAsync) и цены, выведенные из неё для карточек и переключателя периода.
+/// Тариф на карточке продукта: копия <see cref="ProductPlanDto"/> (заполняется в LoadProductPlansAsync)
+/// и цены, выведенные из неё для карточек и переключателя периода.
 /// </summary>
-public sealed class PlanOption
+public sealed class PlanOption : ProductPlanDto
 {
-    public Guid PlanId { get; set; }
-    public string Name { get; set; } = string.Empty;
-    public string PlanTier { get; set; } = string.Empty;
-    /// <summary>Free, Perpetual или Subscription.</summary>
-    public string BillingModel { get; set; } = string.Empty;
-    public string LicenseMode { get; set; } = string.Empty;
-    public decimal? MonthlyPrice { get; set; }
-    public decimal? YearlyPrice { get; set; }
-    public decimal? OneTimePrice { get; set; }
-    public decimal? MaintenanceYearlyPrice { get; set; }
-    public string? Currency { get; set; }
-    public int? MaxSeats { get; set; }
-    public int? TrialDays { get; set; }
-    public bool IsRecommended { get; set; }
-    public int SortOrder { get; set; }
-    public string? Description { get; set; }
-    public string[]? Highlights { get; set; }
-    public string? Badge { get; set; }
-    public List<string> Features { get; set; } = new();
-    public bool FeaturesOnCardOnly { get; set; }
-
     /// <summary>У тарифа есть платное годовое обслуживание (бессрочная лицензия).</summary>
     public bool HasMaintenance => MaintenanceYearlyPrice is > 0;
 
