@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using IxveLor.Infrastructure.Ipc;
 
 namespace Syberio.Commands.User.Pages
 {
