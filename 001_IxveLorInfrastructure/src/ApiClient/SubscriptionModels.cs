@@ -37,7 +37,7 @@ public class AccountSubscriptionsDto
 public class AccountSubscriptionItemDto
 {
     public Guid SubscriptionId { get; set; }
-    public Guid SubjectId { get; set; }
+    public Guid? SubjectId { get; set; }
     /// <summary>What the row is: a product subscription (<see cref="SubscriptionListKinds.Subscription"/>) or a bundle.</summary>
     public string? Kind { get; set; }
     public string Name { get; set; } = string.Empty;
@@ -139,4 +139,16 @@ public class PayNowResultClientDto
     public decimal Amount { get; set; }
     public string? Currency { get; set; }
     public string? PaymentUrl { get; set; }
+}
+
+/// <summary>
+/// Коды отказа сервера при смене тарифа подписки (403).
+/// </summary>
+public static class SubscriptionErrorCodes
+{
+    /// <summary>Действие доступно только владельцу аккаунта (тот же код читает карточка подписки).</summary>
+    public const string AccountNoAccess = "FORBIDDEN";
+
+    /// <summary>У аккаунта нет доступа к продукту целевого тарифа.</summary>
+    public const string ProductNoAccess = "PRODUCT_NO_ACCESS";
 }
