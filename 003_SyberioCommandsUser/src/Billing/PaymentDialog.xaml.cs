@@ -316,8 +316,8 @@ public partial class PaymentDialog : Window
                 : Loc[key];
         }
 
-        // Offer-stage refusals with an unmapped code share one generic text rather than the server
-        // message.
+        // Order-creation refusals with an unmapped code share one generic text rather than the
+        // server message.
         if (refusal.Stage == PaymentFlowStage.CreateOrder)
         {
             return Loc["PaymentOfferGeneric"];

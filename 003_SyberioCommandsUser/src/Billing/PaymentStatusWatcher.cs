@@ -373,8 +373,8 @@ public sealed class PaymentStatusWatcher
             }
 
             using var licenseIpcClient = new LicenseIpcClient();
-            // The products are invalidated one after another on one connection; the first failure
-            // stops the rest and is recorded.
+            // The products are invalidated one after another, each request on its own connection; the
+            // first failure stops the rest and is recorded.
             foreach (var entitlement in result.Data.PoolEntitlements)
             {
                 await licenseIpcClient.InvalidateCacheByProductIdAsync(entitlement.ProductId);

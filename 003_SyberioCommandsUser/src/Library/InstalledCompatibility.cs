@@ -14,8 +14,8 @@ namespace Syberio.Commands.User.Library;
 public static class InstalledCompatibility
 {
     /// <summary>
-    /// Returns null when there is no host, no manifest entry, or no Unsupported verdict. Otherwise
-    /// it names each Unsupported host, using the release code when the product name is blank.
+    /// Returns null when there is no host, no manifest entry, or no NotSupported verdict. Otherwise
+    /// it names each NotSupported host, using the release code when the product name is blank.
     /// </summary>
     public static string? WarningFor(
         IReadOnlyList<ManifestEntryInfo> entries,
@@ -42,7 +42,7 @@ public static class InstalledCompatibility
     }
 
     /// <summary>
-    /// BundlePath is passed through as given. WorksIn lists WillWork hosts and stays null when none
+    /// BundlePath is passed through as given. WorksIn lists Supported hosts and stays null when none
     /// qualify.
     /// </summary>
     public static InstalledOnDisk Describe(
@@ -174,7 +174,7 @@ public static class InstalledCompatibility
 /// One installed product's installation context: the compatibility warning plus the place it physically lives.
 /// Nullable fields mean "unresolved" and degrade to "unknown", never to "failed".
 /// </summary>
-/// <param name="Warning">The incompatibility warning, or null when no host the product targets is Unsupported.</param>
+/// <param name="Warning">The incompatibility warning, or null when no host the product targets is NotSupported.</param>
 /// <param name="BundlePath">The extensions folder holding the product's payload, or the reason it could not be resolved.</param>
 /// <param name="WorksIn">The friendly names of the AutoCAD hosts the product works in; null when none or unknown.</param>
 public sealed record InstalledOnDisk(string? Warning, string? BundlePath, string? WorksIn);

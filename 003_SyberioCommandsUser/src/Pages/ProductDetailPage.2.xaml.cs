@@ -75,16 +75,16 @@ namespace Syberio.Commands.User.Pages
             SetStatusAndActions();
         }
 
-        /// <summary>
-        /// Панель версий AutoCAD — вычисляет, какие годы охватывает
-        /// диапазон [min, max], и раскрашивает их ресурсами SuccessBg / SuccessGreen
-        /// или BgDarker / TextMuted.
-        /// </summary>
         /// <summary>A version bound that is set but names no known AutoCAD release.</summary>
         private static bool IsUnrecognizedVersionCode(string? code)
             => !string.IsNullOrWhiteSpace(code)
                && !IxveLor.Infrastructure.Diagnostics.AutoCadSeries.TryGetDisplayName(code, out _);
 
+        /// <summary>
+        /// Панель версий AutoCAD — вычисляет, какие годы охватывает
+        /// диапазон [min, max], и раскрашивает их ресурсами SuccessBg / SuccessGreen
+        /// или BgDarker / TextMuted.
+        /// </summary>
         private void BuildYearsStrip()
         {
             YearsStrip.Items.Clear();
@@ -170,7 +170,7 @@ namespace Syberio.Commands.User.Pages
 
             var verdicts = _compatibilityVerdicts;
             if (verdicts == null || verdicts.Count == 0) return;
-            // A single host that was not evaluated or has an unknown verdict hides the whole line,
+            // A single host that was not evaluated (an Unknown verdict) hides the whole line,
             // even if every other host is Supported.
             if (verdicts.Any(v => v.Verdict == AutoCadCompatibilityVerdict.Unknown)) return;
             // Anything other than Supported, NotSupported included, also hides the line, so the
@@ -247,8 +247,8 @@ namespace Syberio.Commands.User.Pages
             var notCompatible = verdicts.Where(v => v.Verdict == AutoCadCompatibilityVerdict.NotSupported).ToList();
             var notVerified = verdicts.Where(v => v.Verdict == AutoCadCompatibilityVerdict.Unknown).ToList();
 
-            // NotCompatible takes priority: if any host is incompatible, the hosts that were not
-            // evaluated are left out of the banner text.
+            // NotSupported takes priority: if any host is not supported, the hosts whose verdict is
+            // Unknown are left out of the banner text.
             if (notCompatible.Count > 0)
                 return Loc.GetString("Product_CompatibilityNotSupportedFmt",
                     string.Join(", ", notCompatible.Select(HostLabel)));

@@ -135,7 +135,7 @@ namespace Syberio.Commands.User.Pages
             switch (picture.State)
             {
                 case NextChargeState.Known:
-                    // Amount is dereferenced without a check, so a Scheduled picture must carry an
+                    // Amount is dereferenced without a check, so a Known picture must carry an
                     // amount.
                     NextChargeText.Text = BillingSummary.AmountValueText(picture.Amount!.Value);
                     // A missing currency is shown as RUB.
@@ -309,7 +309,7 @@ namespace Syberio.Commands.User.Pages
                 return;
             }
 
-            // If any bundle is of the off-panel catalog kind, the whole confirmation uses the
+            // If any bundle is of the off-panel copy kind, the whole confirmation uses the
             // off-panel wording.
             var question = bundles.Any(b => b.Kind == StaleBundleKind.OffPanelCopy)
                 ? "Home_StaleBundlesOffPanelConfirmFmt"
@@ -675,7 +675,7 @@ namespace Syberio.Commands.User.Pages
 
             var updatesOutcome = default(StoredViewOutcome);
             var updatesView = store.Load<List<ProductUpdateDto>>("updates", out updatesOutcome);
-            // Stored updates are optional. When they are not served, the chips show without update
+            // Stored updates are optional. When they are not loaded, the chips show without update
             // marks.
             ShowOwnChips(
                 installedView.Value,

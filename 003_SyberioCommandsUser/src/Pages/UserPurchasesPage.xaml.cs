@@ -481,8 +481,8 @@ public partial class UserPurchasesPage : System.Windows.Controls.Page, IPaymentS
                     }
                 });
 
-            // A handed-over order switches this page to status tracking; a result other than
-            // cancelled reloads history because the order may have changed.
+            // A handed-over order switches this page to status tracking; any result other than
+            // Unknown (the dialog closed with none) reloads history because the order may have changed.
             if (outcome.HandedOver is { } handedOver)
             {
                 _pendingOrderId = handedOver.OrderId;

@@ -1,6 +1,7 @@
 using IxveLor.Infrastructure;
 using IxveLor.Infrastructure.Configuration;
 using IxveLor.Infrastructure.DependencyInjection;
+using IxveLor.Infrastructure.Installation.Msi;
 using IxveLor.Infrastructure.Localization;
 using Xunit;
 
@@ -46,6 +47,25 @@ public class AppBootstrapperTests
         finally
         {
             AppBootstrapper.Shutdown();
+        }
+    }
+
+    [Fact]
+    public void The_start_hands_the_installer_service_the_saved_silent_install_choice()
+    {
+        var storage = UserSettingsStorage.Instance;
+        var settings = storage.GetSettings();
+        settings.SilentMsiInstall = true;
+        storage.SaveSettings(settings);
+        try
+        {
+            AppBootstrapper.Initialize(AppType.User);
+            Assert.True(AppBootstrapper.GetService<MsiInstallationService>().SilentMode);
+        }
+        finally
+        {
+            AppBootstrapper.Shutdown();
+            storage.SaveSettings(new UserSettings());
         }
     }
 }

@@ -32,4 +32,21 @@ public class ConfigurationManagerTests
         File.WriteAllText(path, "{ not json");
         Assert.Equal(ShippedDefaults.ApiBaseUrlProd[0], new ConfigurationManager(path).Configuration.ApiBaseUrl);
     }
+
+    [Fact]
+    public void A_stand_picked_by_hand_in_the_environment_dialog_survives_the_next_starts_migration()
+    {
+        // The dialog marks a stand picked by hand and saves it; the next start's migration keeps it
+        // and the clients are built on its address.
+        var path = Path.Combine(Directory.CreateTempSubdirectory("config").FullName, ConfigurationManager.FileName);
+        var dialog = new ConfigurationManager(path);
+        var atOpen = dialog.Configuration.Environment;
+        EnvironmentSelection.Apply(dialog.Configuration, AppEnvironment.Staging, EnvironmentSelection.IsHandPick(atOpen, AppEnvironment.Staging));
+        dialog.Save();
+
+        var config = new ConfigurationManager(path).Configuration;
+        Assert.Equal(AppEnvironment.Staging, config.Environment);
+        Assert.Equal(config.ApiBaseUrlStaging, SharedSettingsManager.From(config).ApiBaseUrl);
+        Assert.NotEqual(config.ApiBaseUrlProd, config.ApiBaseUrlStaging);
+    }
 }
