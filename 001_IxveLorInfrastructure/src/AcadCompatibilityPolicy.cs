@@ -30,7 +30,7 @@ internal static class AcadCompatibilityPolicy
         return (value ?? string.Empty).Trim().ToLowerInvariant() switch
         {
             "constrained" => AcadVersionPolicyKind.Constrained,
-            "requirescompatibility" => AcadVersionPolicyKind.RequiresCompatibility,
+            "requirescompatibility" or "requires-compatibility" => AcadVersionPolicyKind.RequiresCompatibility,
             _ => AcadVersionPolicyKind.Any,
         };
     }
