@@ -56,12 +56,12 @@ public static class AdminMenuCounters
         // Payments and platform help always get the alarm styling; the summary badge is styled as
         // alarm only when IsAlarm holds for payments or incidents.
         return new AdminMenuBadges(
-            Available: true,
-            Summary: Badge(attention, alarm),
-            Payments: Badge(payments.Count, isAlarm: true),
-            Verification: Badge(byKey["Kyc"].Count),
-            Releases: Badge(byKey["Releases"].Count),
-            PlatformHelp: Badge(incidents.Count, isAlarm: true));
+            true,
+            Badge(attention, alarm),
+            Badge(payments.Count, isAlarm: true),
+            Badge(byKey["Kyc"].Count),
+            Badge(byKey["Releases"].Count),
+            Badge(incidents.Count, isAlarm: true));
     }
 
     /// <summary>
