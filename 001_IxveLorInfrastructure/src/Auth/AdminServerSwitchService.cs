@@ -332,8 +332,10 @@ public sealed class AdminServerSwitchService
         var stored = TakeStoredSession(prodUrl);
         if (stored is null)
         {
-            // From here on, cancelling rolls back to the pre-switch _previousUrl and not to the
-            // server that was wiped.
+            // From here on, cancelling keeps production with no session and does not go back to
+            // the server that was wiped.
+            _previousUrl = prodUrl;
+            _previousTokens = null;
             _pendingLoginTarget = AdminServerTarget.Production;
             return new AdminServerSwitchResult(AdminServerSwitchOutcome.LoginRequired, AdminServerTarget.Production);
         }
