@@ -91,9 +91,17 @@ public sealed class CloudSettingsSyncService : IDisposable
         var mutexName = SharedPaths.AppMutexPrefix + BitConverter
             .ToString(rootHash, 0, 8).Replace("-", string.Empty).ToLowerInvariant();
         instanceGuard = new Mutex(true, mutexName, out var createdNew);
-        // The service starts only when this process both created the named mutex and holds it.
+        // The service starts when this process created the named mutex or can take it now.
         // Otherwise Start returns without hooking events or arming the timer.
-        started = createdNew && instanceGuard.WaitOne(0);
+        try
+        {
+            started = createdNew || instanceGuard.WaitOne(0);
+        }
+        catch (AbandonedMutexException)
+        {
+            // The previous owner exited without releasing; this process now holds the mutex.
+            started = true;
+        }
 
         if (!started)
         {
@@ -238,7 +246,19 @@ public sealed class CloudSettingsSyncService : IDisposable
     /// <summary>Run one full sync cycle now.</summary>
     public async Task RunOnceAsync()
     {
-        await RunCycleAsync().ConfigureAwait(false);
+        while (Interlocked.Exchange(ref cycleRunning, 1) == 1)
+        {
+            await Task.Delay(100).ConfigureAwait(false);
+        }
+
+        try
+        {
+            await RunCycleAsync().ConfigureAwait(false);
+        }
+        finally
+        {
+            Interlocked.Exchange(ref cycleRunning, 0);
+        }
     }
 
     // --- auth heartbeat + identity ---
@@ -888,7 +908,7 @@ public sealed class CloudSettingsSyncService : IDisposable
                 {
                     // On a new epoch the local space is wiped and re-requested from version 0 with
                     // no epoch, as if it were new.
-                    CloudSettingsStore.WipeSpace(userId, CloudSettingsStore.SpaceDirName(space.Scope.ToString(), space.ScopeId, space.AccountId));
+                    CloudSettingsStore.WipeSpace(userId, PulledSpaceDirName(space.Scope, space.ScopeId, space.AccountId));
                     next.Add(new CloudSettingsApiClient.CloudSettingsSyncRequestSpaceDto
                     {
                         Scope = space.Scope,
@@ -1025,11 +1045,20 @@ public sealed class CloudSettingsSyncService : IDisposable
         return request.Take(MaxRequestItems).ToList();
     }
 
+    /// <summary>
+    /// The directory of a space the server names: an org space is keyed by its account first and
+    /// its studio second, as the pull request and the push write it.
+    /// </summary>
+    private static string PulledSpaceDirName(CloudSettingsScopeKind scope, Guid scopeId, Guid? accountId) =>
+        scope == CloudSettingsScopeKind.Organization && accountId is { } account
+            ? CloudSettingsStore.SpaceDirName(ScopeNames.Organization, account, scopeId)
+            : CloudSettingsStore.SpaceDirName(scope.ToString(), scopeId, accountId);
+
     private async Task<bool> ApplyPullResultAsync(
         Guid userId,
         CloudSettingsApiClient.CloudSettingsSyncResponseSpaceDto result)
     {
-        var dir = CloudSettingsStore.SpaceDirName(result.Scope.ToString(), result.ScopeId, result.AccountId);
+        var dir = PulledSpaceDirName(result.Scope, result.ScopeId, result.AccountId);
 
         if (result.Status == CloudSettingsSpaceStatus.Unauthorized)
         {

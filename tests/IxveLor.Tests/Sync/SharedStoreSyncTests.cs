@@ -89,6 +89,22 @@ public sealed class SharedStoreSyncTests : IDisposable
     }
 
     [Fact]
+    public async Task CloudSettings_PulledOrgSpaceAdvancesTheIndexTheNextRequestReads()
+    {
+        CurrentUserContext.Current.SetUser(_user, "ann@example.test", "Ann", null, null);
+        CloudSettingsStore.WriteBinding(_user, ProductKey, _product, _studio);
+        var org = Guid.NewGuid();
+        _server.On("POST /api/user/settings/sync", (_, _) => (200,
+            $"{{\"spaces\":[{{\"scope\":3,\"scopeId\":\"{_studio}\",\"accountId\":\"{org}\",\"epoch\":\"{Guid.NewGuid()}\",\"spaceVersion\":7,\"status\":\"Ok\",\"items\":[]}}]}}"));
+
+        using var sync = new CloudSettingsSyncService(new CloudSettingsApiClient(Api()));
+        await sync.RunOnceAsync();
+
+        // The org space's directory is named by account, then studio, as the pull request reads it.
+        Assert.Equal(7, CloudSettingsStore.ReadSpaceIndex(_user, CloudSettingsStore.SpaceDirName("org", org, _studio))?.SpaceVersion);
+    }
+
+    [Fact]
     public async Task Agreements_DecisionFromTheOutboxIsSentThenCleared()
     {
         CloudSettingsStore.WriteSession(_user, null, null, signedIn: true);
