@@ -457,13 +457,13 @@ public static class SignalKinds
     /// <summary>Whether <paramref name="kind"/> is one of the local-refusal kinds.</summary>
     public static bool IsLocalRefusal(string? kind)
     {
-        // StaleProductKey, LocalRefusalSigning and the non-refusal kinds return false;
-        // ManifestHealed is counted as a local refusal despite its name.
+        // StaleProductKey, ManifestHealed and the other non-refusal kinds return false;
+        // LocalRefusalSigning is counted as a local refusal.
         var result = kind is SignalKinds.LocalRefusalMemory
             or SignalKinds.LocalRefusalLease
             or SignalKinds.LocalRefusalTimeInference
             or SignalKinds.LocalRefusalSigned
-            or SignalKinds.ManifestHealed;
+            or SignalKinds.LocalRefusalSigning;
 
         return result;
     }
