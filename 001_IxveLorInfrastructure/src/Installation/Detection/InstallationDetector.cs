@@ -95,10 +95,12 @@ public class InstallationDetector
         var serverByUpgradeCode = serverInstallations
                                  .Where(s => s.UpgradeCode.HasValue)
                                  .ToDictionary(s => s.UpgradeCode!.Value);
-        // Every server record is keyed here, case-insensitively, so two slugs that differ only by
-        // case, or a null slug, make ToDictionary throw.
+        // Server records with a slug are keyed here, case-insensitively; when slugs differ only by
+        // case, the first record in list order is kept.
         var serverBySlug = serverInstallations
-                                 .ToDictionary(s => s.ProductSlug, StringComparer.OrdinalIgnoreCase);
+                                 .Where(s => s.ProductSlug != null)
+                                 .GroupBy(s => s.ProductSlug, StringComparer.OrdinalIgnoreCase)
+                                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         // Several local installations may match the same server record; the set keeps each id once
         // so ServerOnly holds only records nothing matched.
