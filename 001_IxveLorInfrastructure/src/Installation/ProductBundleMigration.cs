@@ -88,60 +88,65 @@ public static class ProductBundleMigration
 
         var items = new List<Item>();
         int foreign = 0, unreadable = 0;
-        foreach (string root in legacyRoots)
+        try
         {
-            foreach (string source in Directory.GetDirectories(root, "*.bundle"))
+            foreach (string root in legacyRoots)
             {
-                ct.ThrowIfCancellationRequested();
-
-                string folder = Path.GetFileName(source);
-                string? full = FullPathOrNull(source);
-                // Paths are compared after FullPathOrNull normalization, case-insensitively, so
-                // "C:\X\" and "c:\x" match.
-                InstalledProductRecord? owner = full is not null && byId.TryGetValue(full, out InstalledProductRecord? i) ? i : null;
-                // Без строки состояния слаг берётся из имени папки.
-                if (owner is null)
+                foreach (string source in Directory.GetDirectories(root, "*.bundle"))
                 {
-                    // Имя папки происхождения не доказывает — нужен признак владельца в файлах.
-                    BundleOrigin origin = ProductBundleEvidence.Classify(source);
-                    if (origin == BundleOrigin.Unreadable)
+                    ct.ThrowIfCancellationRequested();
+
+                    string folder = Path.GetFileName(source);
+                    string? full = FullPathOrNull(source);
+                    // Paths are compared after FullPathOrNull normalization, case-insensitively, so
+                    // "C:\X\" and "c:\x" match.
+                    InstalledProductRecord? owner = full is not null && byId.TryGetValue(full, out InstalledProductRecord? i) ? i : null;
+                    // Без строки состояния слаг берётся из имени папки.
+                    if (owner is null)
                     {
-                        unreadable++;
-                        logger?.Warning(
-                            $"[{Tag}] {folder}: свидетельство происхождения НЕ ПРОЧИТАЛОСЬ " +
-                            "(PackageContents.xml или manifest.json) — " +
-                            "папка не перенесена и чужой НЕ признана");
-                        // Unreadable folders are skipped and counted separately from foreign ones,
-                        // so the log never calls them foreign.
-                        continue;
+                        // Имя папки происхождения не доказывает — нужен признак владельца в файлах.
+                        BundleOrigin origin = ProductBundleEvidence.Classify(source);
+                        if (origin == BundleOrigin.Unreadable)
+                        {
+                            unreadable++;
+                            logger?.Warning(
+                                $"[{Tag}] {folder}: свидетельство происхождения НЕ ПРОЧИТАЛОСЬ " +
+                                "(PackageContents.xml или manifest.json) — " +
+                                "папка не перенесена и чужой НЕ признана");
+                            // Unreadable folders are skipped and counted separately from foreign ones,
+                            // so the log never calls them foreign.
+                            continue;
+                        }
+
+                        if (origin != BundleOrigin.Ours)
+                        {
+                            foreign++;
+                            continue;
+                        }
                     }
 
-                    if (origin != BundleOrigin.Ours)
-                    {
-                        foreign++;
-                        continue;
-                    }
+                    // Without a state record the folder name stands in for the slug, e.g.
+                    // "Foo.bundle".
+                    string slug = owner?.Slug ?? folder;
+                    string target = Path.Combine(targetRoot, folder);
+                    items.Add(MoveOne(source, target, slug, logger));
                 }
-
-                // Without a state record the folder name stands in for the slug, e.g.
-                // "Foo.bundle".
-                string slug = owner?.Slug ?? folder;
-                string target = Path.Combine(targetRoot, folder);
-                items.Add(MoveOne(source, target, slug, logger));
             }
         }
-
-        // Переписать InstallPath ПЕРЕД вычисткой записей автозагрузки: сбой записи до вычистки не
-        // губит ничего — перенос повторится при следующем старте.
-        foreach (Item item in items.Where(
-            i => i.Outcome is Outcome.Moved or Outcome.CopiedSourceKept or Outcome.AlreadyThere))
+        finally
         {
-            string? full = FullPathOrNull(item.Source);
-            if (full is not null && byPath.TryGetValue(full, out InstalledProductRecord? record))
+            // Переписать InstallPath ПЕРЕД вычисткой записей автозагрузки: сбой записи до вычистки не
+            // губит ничего — перенос повторится при следующем старте.
+            foreach (Item item in items.Where(
+                i => i.Outcome is Outcome.Moved or Outcome.CopiedSourceKept or Outcome.AlreadyThere))
             {
-                // AlreadyThere items are rewritten too, so the state points at the copy under the
-                // target root even when the old one stays.
-                await state.UpdateInstallPathAsync(record, item.Target, ct).ConfigureAwait(false);
+                string? full = FullPathOrNull(item.Source);
+                if (full is not null && byPath.TryGetValue(full, out InstalledProductRecord? record))
+                {
+                    // AlreadyThere items are rewritten too, so the state points at the copy under the
+                    // target root even when the old one stays.
+                    await state.UpdateInstallPathAsync(record, item.Target, CancellationToken.None).ConfigureAwait(false);
+                }
             }
         }
 
