@@ -17,7 +17,7 @@ internal static class BoqGuidCanonicalizer
     public static string ToSetBoqHex(Guid guid)
     {
         // Format GUID as string and uppercase
-        var standardGuid = guid.ToString("D").ToUpperInvariant();
+        var standardGuid = guid.ToString("N").ToUpperInvariant();
 
         // Reorder the hex digits according to the SetBoq byte ordering
         var span = new Span<char>(new char[32]);
