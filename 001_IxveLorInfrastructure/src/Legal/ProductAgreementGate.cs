@@ -203,10 +203,11 @@ namespace IxveLor.Infrastructure.Legal
                     ? null
                     : AgreementText.TelemetryChoiceGranted;
             }
-            // Unchecked sends a decline only to change an existing Granted or Revoked state;
-            // NotAsked and Unknown send nothing.
+            // Unchecked sends a decline to record a first choice from NotAsked or to change an
+            // existing Granted or Revoked state; Unknown sends nothing.
             return (current == AgreementTelemetryState.Granted ||
-                    current == AgreementTelemetryState.Revoked)
+                    current == AgreementTelemetryState.Revoked ||
+                    current == AgreementTelemetryState.NotAsked)
                 ? AgreementText.TelemetryChoiceDeclined
                 : null;
         }

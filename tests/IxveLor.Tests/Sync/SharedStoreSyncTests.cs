@@ -143,16 +143,18 @@ public sealed class SharedStoreSyncTests : IDisposable
         Assert.False(File.Exists(usage));
     }
 
-    private sealed class AcceptingPrompt : IProductAgreementPrompt
+    private sealed class AcceptingPrompt(bool telemetryChecked) : IProductAgreementPrompt
     {
         public ProductAgreementPromptRequest? Shown;
-        public ProductAgreementPromptAnswer Show(object owner, ProductAgreementPromptRequest request) { Shown = request; return new(true, true); }
+        public ProductAgreementPromptAnswer Show(object owner, ProductAgreementPromptRequest request) { Shown = request; return new(true, telemetryChecked); }
     }
 
     [Theory]
-    [InlineData("Accepted", ProductAgreementGateResult.Proceed)]
-    [InlineData("Rejected", ProductAgreementGateResult.Failed)]
-    public async Task AgreementGate_DownloadProceedsOnlyOnceTheAcceptanceIsRecorded(string status, ProductAgreementGateResult expected)
+    [InlineData("Accepted", ProductAgreementGateResult.Proceed, true)]
+    [InlineData("Rejected", ProductAgreementGateResult.Failed, true)]
+    // A user never asked before who leaves the telemetry box unchecked records a first decline.
+    [InlineData("Accepted", ProductAgreementGateResult.Proceed, false)]
+    public async Task AgreementGate_DownloadProceedsOnlyOnceTheAcceptanceIsRecorded(string status, ProductAgreementGateResult expected, bool telemetryChecked)
     {
         const string text = "# Terms\nUse it well.";
         var fingerprint = IxveLor.Contracts.Legal.AgreementText.Fingerprint(text);
@@ -168,7 +170,7 @@ public sealed class SharedStoreSyncTests : IDisposable
                 kinds.AddRange(decisions.Select(d => d.GetProperty("kind").GetString()));
                 return (200, JsonSerializer.Serialize(new { results = decisions.Select(d => new { clientOpId = d.GetProperty("clientOpId").GetGuid(), status }) }));
             });
-        var prompt = new AcceptingPrompt();
+        var prompt = new AcceptingPrompt(telemetryChecked);
         var sync = new AgreementSyncService(new AgreementsApiClient(Api()), new CloudSettingsApiClient(Api()));
         // As the panel wires it at start.
         ProductAgreementGate.Current = new(new ProductAgreementBackend(new ProductAgreementApiClient(Api()), new AgreementsApiClient(Api()), sync), prompt);
@@ -178,7 +180,8 @@ public sealed class SharedStoreSyncTests : IDisposable
 
             Assert.Equal(expected, outcome.Result);
             Assert.Equal(fingerprint, prompt.Shown?.TextSha256);
-            Assert.Equal(new[] { LegalWire.RowKindAgreementAccepted, IxveLor.Contracts.Legal.AgreementText.TelemetryChoiceGranted }, kinds);
+            Assert.Equal(new[] { LegalWire.RowKindAgreementAccepted, telemetryChecked
+                ? IxveLor.Contracts.Legal.AgreementText.TelemetryChoiceGranted : IxveLor.Contracts.Legal.AgreementText.TelemetryChoiceDeclined }, kinds);
         }
         finally
         {
