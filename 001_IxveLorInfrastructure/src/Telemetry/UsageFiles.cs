@@ -366,7 +366,7 @@ public static class UsageFiles
     {
         var groups = new List<UsageGroup>();
         // Grouping ignores the slot, so files of the own slot and u-none for the same identity are
-        // summed into one group.
+        // merged into one group.
         foreach (var grouped in records.GroupBy(r => r.ProductKey + "|" + r.ProductVersion + "|" + r.Day))
         {
             var first = grouped.First();
@@ -389,9 +389,9 @@ public static class UsageFiles
 
                 foreach (var counter in record.Counts)
                 {
-                    // Counts from separate files are summed here, unlike the maximum used when
-                    // adopting into one file.
-                    group.Counts[counter.Key] = group.Counts.TryGetValue(counter.Key, out var existing) ? existing + counter.Value : counter.Value;
+                    // Counts from separate files are merged by maximum, as when adopting into one
+                    // file, because each file holds a running total for the same day.
+                    group.Counts[counter.Key] = group.Counts.TryGetValue(counter.Key, out var existing) ? Math.Max(existing, counter.Value) : counter.Value;
                 }
             }
 
