@@ -132,6 +132,8 @@ namespace IxveLor.Infrastructure.Telemetry
                 if (batch.Count > 0 && (batch.Count >= MaxBatchGroups || batchBytes + reportBytes > MaxBatchBytes))
                 {
                     await SendBatchAsync(batch, state).ConfigureAwait(false);
+                    if (DateTime.UtcNow < nextAttemptUtc)
+                        return;
                     batch.Clear();
                     batchBytes = 0;
                 }
@@ -235,8 +237,8 @@ namespace IxveLor.Infrastructure.Telemetry
             if (Apply(batch, response.Data.Results, state))
             {
                 // The day-closed retry waits until five minutes past the next UTC midnight; this
-                // overrides the reset just above, so every later batch in the same cycle returns
-                // early at the nextAttemptUtc check only on the next cycle.
+                // overrides the reset just above, so the remaining batches of the same cycle are
+                // not sent and the next cycle returns early at the nextAttemptUtc check.
                 nextAttemptUtc = DateTime.UtcNow.Date.AddDays(1).AddMinutes(5);
             }
 
