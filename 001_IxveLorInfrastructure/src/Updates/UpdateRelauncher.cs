@@ -78,7 +78,7 @@ public static class UpdateRelauncher
         // 0, so the relaunch is treated as success rather than failure.
         string waitForInstaller =
             "try { $__msi = Get-Process -Id " + installerPid.ToString(CultureInfo.InvariantCulture) +
-            " -ErrorAction Stop; $__msi.WaitForExit(); $__ec = $__msi.ExitCode } catch { $__ec = 0 }; ";
+            " -ErrorAction Stop; $null = $__msi.Handle; $__msi.WaitForExit(); $__ec = $__msi.ExitCode } catch { $__ec = 0 }; ";
         string waitForPanelExit = WaitForPanelExit(panelPid, panelExitTimeoutSeconds);
 
         // Exit code 3010 is reported only as reboot-required and never as a failure; any other
