@@ -185,9 +185,12 @@ namespace IxveLor.Infrastructure.Wpf.Controls;
                     {
                         // Freshly downloaded bytes themselves undecodable (e.g. a
                         // captive-portal HTML page) — NEVER swap a broken thumbnail
-                        // in; keep the placeholder.
+                        // in; keep the placeholder, or the cached icon already shown.
                         this.DecodeFailed?.Invoke(this, EventArgs.Empty);
-                        this.FailClosedToPlaceholder();
+                        if (!this.bitmapDecoded)
+                        {
+                            this.FailClosedToPlaceholder();
+                        }
                         return;
                     }
 
