@@ -118,8 +118,7 @@ public static class PasswordField
         }
         else
         {
-            // Turning IsEnhanced off takes the same path as unloading, which also hides any
-            // revealed text.
+            // Turning IsEnhanced off detaches every handler and also hides any revealed text.
             Detach(box);
         }
     }
@@ -137,9 +136,9 @@ public static class PasswordField
 
     private static void OnUnloaded(object sender, RoutedEventArgs e)
     {
-        // Unloaded detaches every handler, including Loaded, so a box that is loaded again is no
-        // longer enhanced unless IsEnhanced is set anew.
-        if (sender is PasswordBox box) Detach(box);
+        // Unloaded releases only the owner window; the box handlers stay, so Loaded hooks the
+        // window again when the box is loaded anew.
+        if (sender is PasswordBox box) ReleaseOwner(box);
     }
 
     private static void Detach(PasswordBox box)
@@ -151,7 +150,11 @@ public static class PasswordField
         box.PasswordChanged -= OnPasswordChanged;
         box.Loaded -= OnLoaded;
         box.Unloaded -= OnUnloaded;
+        ReleaseOwner(box);
+    }
 
+    private static void ReleaseOwner(PasswordBox box)
+    {
         if (box.GetValue(OwnerWindowProperty) is Window owner)
         {
             owner.Deactivated -= OnWindowDeactivated;
