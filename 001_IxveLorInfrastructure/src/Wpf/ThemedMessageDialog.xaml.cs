@@ -45,6 +45,8 @@ public partial class ThemedMessageDialog : Window, System.ComponentModel.INotify
 
         // Bindings in the XAML resolve against this window's own properties.
         DataContext = this;
+        // Properties are assigned after this point, so bindings are refreshed once before showing.
+        SourceInitialized += (_, _) => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(string.Empty));
 
         TitleText = title;
         MessageText = message;
