@@ -1210,6 +1210,12 @@ public class PoolSubscriptionViewModel : ViewModelBase
                 return;
             }
 
+            var consent = ResolveConsent();
+            if (!consent.Allowed)
+            {
+                return;
+            }
+
             var returnBaseUrl = ConfigurationManager.Instance.Configuration.PaymentReturnBaseUrl;
             var payment = await payments.InitiatePaymentAsync(
                 response.Data.OrderId,
@@ -1217,7 +1223,7 @@ public class PoolSubscriptionViewModel : ViewModelBase
                 {
                     Provider = "default",
                     ReturnUrl = $"{returnBaseUrl}?orderId={response.Data.OrderId}",
-                    PersonalDataConsentGiven = true,
+                    PersonalDataConsentGiven = consent.Given ?? true,
                 });
             if (!payment.IsSuccess || payment.Data is null || string.IsNullOrEmpty(payment.Data.ConfirmationUrl))
             {
@@ -1232,7 +1238,7 @@ public class PoolSubscriptionViewModel : ViewModelBase
                 payment.Data.ConfirmationUrl,
                 response.Data.Amount,
                 true,
-                false));
+                consent.Given.GetValueOrDefault()));
         }
         catch (Exception ex)
         {
