@@ -80,7 +80,7 @@ namespace IxveLor.Infrastructure.Wpf.ViewModels
             => status switch
             {
                 Draft or PendingReview or Published or Rejected => string.Empty,
-                Withdrawn => Loc["ReleaseFilterPublished"],
+                Withdrawn => status,
                 null or "" => Loc["ReleaseFilterOnReview"],
                 _ => status,
             };
