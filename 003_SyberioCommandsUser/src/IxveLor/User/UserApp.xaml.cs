@@ -104,6 +104,10 @@ namespace IxveLor.User
             {
                 // Обработка аргументов командной строки
                 ParseCommandLineArgs(e.Args);
+                if (_exitRequested)
+                {
+                    return;
+                }
 
                 // Single-instance check
                 _singleInstanceMutex = new Mutex(false, SingleInstanceMutexName);
@@ -597,18 +601,20 @@ namespace IxveLor.User
                         break;
                     case "--register-protocol":
                         // RegisterUriProtocolAndExit calls Shutdown(0), but Shutdown does not stop
-                        // OnStartup; startup continues after this return.
+                        // OnStartup; the flag below makes OnStartup return.
                         RegisterUriProtocolAndExit();
-                        // The return leaves the parsing loop only. OnStartup then goes on to the
+                        _exitRequested = true;
+                        // The return leaves the parsing loop; OnStartup then returns before the
                         // mutex check.
                         return;
                     case "--silent":
                     case "/silent":
-                        // Same as --register-protocol: Shutdown(0) only requests an exit, and the
-                        // rest of OnStartup still runs.
+                        // Same as --register-protocol: Shutdown(0) only requests an exit, so the
+                        // flag below makes OnStartup return.
                         Shutdown(0);
-                        // The return stops parsing the remaining arguments but does not cancel
-                        // startup.
+                        _exitRequested = true;
+                        // The return stops parsing the remaining arguments; OnStartup then
+                        // returns.
                         return;
                 }
             }
@@ -755,6 +761,7 @@ namespace IxveLor.User
         /// </summary>
         private TrayIconService? _trayIcon;
         private bool _isHiddenMode;
+        private bool _exitRequested;
         /// <summary>
         /// Set only by EnsureAutoCadTrustsPlatformBundle; read once after the tray is created.
         /// </summary>
@@ -2403,14 +2410,15 @@ namespace IxveLor.User
                     return;
 
                 // Everything after the scheme is split on '/'. Only the first two segments are
-                // used; a query string stays part of the segment it is attached to.
+                // used; a query string is dropped from the action and otherwise stays part of
+                // the segment it is attached to.
                 var path = uri.Substring("ixvelor://".Length).TrimEnd('/');
                 var parts = path.Split('/');
 
                 if (parts.Length == 0 || string.IsNullOrEmpty(parts[0]))
                     return;
 
-                var action = parts[0].ToLowerInvariant();
+                var action = parts[0].Split('?')[0].ToLowerInvariant();
                 var param = parts.Length > 1 ? parts[1] : null;
 
                 // LGC-231: навигация, пришедшая до создания окна (быстрый клик
@@ -2528,7 +2536,7 @@ namespace IxveLor.User
 
                     case "payment-result":
                         // ixvelor://payment-result?order_id=... — возврат после ввода данных банковской карты
-                        if (Guid.TryParse(param, out var orderIdFromPayment))
+                        if (Guid.TryParse(GetQueryValue(path, "order_id") ?? param, out var orderIdFromPayment))
                         {
                             _mainWindow.PendingPaymentOrderId = orderIdFromPayment;
                             _mainWindow.NavigateTo("Purchases");
@@ -2545,6 +2553,20 @@ namespace IxveLor.User
             {
                 FailureFunnel.Record(ex, "HandleUri");
             }
+        }
+
+        private static string? GetQueryValue(string path, string name)
+        {
+            var q = path.IndexOf('?');
+            if (q < 0)
+                return null;
+            foreach (var pair in path.Substring(q + 1).Split('&'))
+            {
+                var eq = pair.IndexOf('=');
+                if (eq > 0 && string.Equals(pair.Substring(0, eq), name, StringComparison.OrdinalIgnoreCase))
+                    return Uri.UnescapeDataString(pair.Substring(eq + 1));
+            }
+            return null;
         }
 
         /// <summary>
