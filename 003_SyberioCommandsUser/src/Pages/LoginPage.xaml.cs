@@ -258,8 +258,7 @@ namespace Syberio.Commands.User.Pages
             if (text != null)
                 LoadingText.Text = text;
             // Disabling the button blocks a second click while a request is running. Pressing
-            // Enter in the password box calls PerformLoginAsync directly and does not check this
-            // flag.
+            // Enter in the password box checks the same flag before calling PerformLoginAsync.
             LoginButton.IsEnabled = !isLoading;
         }
 
@@ -273,7 +272,7 @@ namespace Syberio.Commands.User.Pages
 
         private void PasswordBox_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Enter && LoginButton.IsEnabled)
             {
                 // The task is discarded on purpose, because PerformLoginAsync catches and records
                 // its own exceptions.
