@@ -336,11 +336,11 @@ public partial class TicketConversationDialog : Window
     }
 
     /// <summary>
-    /// Enter закрывает окно.
+    /// Enter закрывает окно, если фокус не в поле ответа.
     /// </summary>
     protected override void OnPreviewKeyDown(System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key == System.Windows.Input.Key.Enter)
+        if (e.Key == System.Windows.Input.Key.Enter && !TxtReply.IsKeyboardFocusWithin)
         {
             e.Handled = true;
             Close();
