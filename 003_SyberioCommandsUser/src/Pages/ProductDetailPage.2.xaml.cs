@@ -377,17 +377,20 @@ namespace Syberio.Commands.User.Pages
             _screenshotLoads[target] = load;
             load.DownloadCompleted += (_, _) =>
             {
-                // Unlike ApplyFinishedLoad, these handlers do not check CurrentLoad, so a late
-                // event from a replaced load can still set the image or the text.
+                // Like ApplyFinishedLoad, these handlers check CurrentLoad, so a late event from
+                // a replaced load leaves the image and the text alone.
+                if (CurrentLoad(target) != load) return;
                 target.Source = load.Source;
             };
             load.DownloadFailed += (_, _) =>
             {
+                if (CurrentLoad(target) != load) return;
                 unavailable.Visibility = Visibility.Visible;
             };
             load.DecodeFailed += (_, _) =>
             {
                 // Скачалась, но не разобралась (битый формат, не картинка).
+                if (CurrentLoad(target) != load) return;
                 unavailable.Visibility = Visibility.Visible;
             };
 
