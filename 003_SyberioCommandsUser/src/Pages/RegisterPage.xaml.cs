@@ -289,9 +289,9 @@ namespace Syberio.Commands.User.Pages
         private void ConfirmPasswordBox_KeyDown(object sender, KeyEventArgs e)
         {
             // The task is not awaited; PerformRegistrationAsync catches its own exceptions. The
-            // button is disabled while loading but this key path is not, so repeated Enter can
-            // start overlapping registrations.
-            if (e.Key == Key.Enter)
+            // button is disabled while loading, and this key path follows the button state, so
+            // repeated Enter does not start overlapping registrations.
+            if (e.Key == Key.Enter && RegisterButton.IsEnabled)
                 PerformRegistrationAsync();
         }
 
