@@ -209,9 +209,9 @@ namespace Syberio.Commands.User.Pages
             {
                 // The text stays visible unless the team has at least one member. After a failure
                 // it keeps the error message, and for an empty team it keeps the loading text.
-                // This check reads _team, which a failed reload does not clear, so an older team's
-                // members can still hide the message.
-                MembersLoadingText.Visibility = _team?.Members?.Any() == true
+                // This check reads the rows actually shown, so an older team's members cannot
+                // hide the message.
+                MembersLoadingText.Visibility = MembersList.Items.Count > 0
                     ? Visibility.Collapsed : Visibility.Visible;
             }
         }
@@ -457,10 +457,9 @@ namespace Syberio.Commands.User.Pages
             }
             finally
             {
-                // The loading text stays visible when neither the list has items nor the empty
-                // state is shown, so it keeps the error message. _invitations is not cleared on
-                // failure, so a previous non-empty list hides that message.
-                InvitationsLoadingText.Visibility = _invitations?.Any() == true || InvitationsEmptyState.Visibility == Visibility.Visible
+                // The loading text stays visible when neither the table nor the empty state is
+                // shown, so it keeps the error message.
+                InvitationsLoadingText.Visibility = InvitationsTable.Visibility == Visibility.Visible || InvitationsEmptyState.Visibility == Visibility.Visible
                     ? Visibility.Collapsed : Visibility.Visible;
             }
         }
