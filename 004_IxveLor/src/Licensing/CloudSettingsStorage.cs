@@ -289,7 +289,7 @@ internal static class CloudSettingsStorage
 
 	/// <summary>
 	/// The write goes to a uniquely named temporary file beside the target, then a Move. File.Move
-	/// without overwrite throws if the target already exists.
+	/// with overwrite replaces the target if it already exists.
 	/// </summary>
 	internal static void WriteTextAtomic(string path, string contents)
 	{
@@ -298,7 +298,7 @@ internal static class CloudSettingsStorage
 		try
 		{
 			File.WriteAllText(tempPath, contents, Encoding.UTF8);
-			File.Move(tempPath, path);
+			File.Move(tempPath, path, true);
 		}
 		finally
 		{
@@ -326,7 +326,7 @@ internal static class CloudSettingsStorage
 			{
 				fileStream.Write(data, 0, data.Length);
 			}
-			File.Move(tempPath, path);
+			File.Move(tempPath, path, true);
 		}
 		finally
 		{
