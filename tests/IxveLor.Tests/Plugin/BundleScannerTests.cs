@@ -63,6 +63,17 @@ public sealed class BundleScannerTests : IDisposable
     }
 
     [Fact]
+    public async Task A_bundle_holding_both_manifests_can_still_be_switched_off()
+    {
+        var dir = Path.Combine(_root, "Other.bundle");
+        File.Copy(Path.Combine(dir, "PackageContents.xml"), Path.Combine(dir, "PackageContents.xml.disabled"));
+
+        var off = await _scanner.DisableAutoloadAsync(await Find("Other.bundle"));
+
+        Assert.False(off.IsAutoloadEnabled);
+    }
+
+    [Fact]
     public async Task Load_sends_netload_only_for_a_bundle_with_a_compatible_component()
     {
         var old = await Find("Old.bundle");

@@ -658,7 +658,7 @@ public class BundleScanner : IBundleScanner
             ct.ThrowIfCancellationRequested();
             try
             {
-                File.Move(oldPath, newPath);
+                File.Move(oldPath, newPath, overwrite: true);
                 return;
             }
             catch (IOException) when (attempt < RenameMaxRetries)
