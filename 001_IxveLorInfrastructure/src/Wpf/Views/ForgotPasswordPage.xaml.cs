@@ -374,7 +374,7 @@ namespace IxveLor.Infrastructure.Wpf.Views
 
         private void OnEmailKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            if (e.Key == System.Windows.Input.Key.Enter)
+            if (e.Key == System.Windows.Input.Key.Enter && _sendCodeButton.IsEnabled)
                 _ = SendCodeAsync();
         }
 
@@ -451,7 +451,7 @@ namespace IxveLor.Infrastructure.Wpf.Views
 
         private void OnConfirmPasswordKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            if (e.Key == System.Windows.Input.Key.Enter)
+            if (e.Key == System.Windows.Input.Key.Enter && _submitButton.IsEnabled)
                 _ = SubmitResetAsync();
         }
 
