@@ -139,8 +139,8 @@ public sealed class ProductSubscriptionCardViewModel : ViewModelBase
     {
         get
         {
-            if (this._item.NextBillingDate is DateTime dateTime1 && !(this._item.AutoChargeAllowed is bool flag20 && !flag20))
-                return LocalizationService.Instance.GetString("Support.NextBillingDate", SubscriptionDates.MoscowDate(dateTime1));
+            if (this._item.NextBillingDate is DateTime nextBillingDate && !(this._item.AutoChargeAllowed is bool autoCharge && !autoCharge))
+                return LocalizationService.Instance.GetString("Support.NextBillingDate", SubscriptionDates.MoscowDate(nextBillingDate));
             return "";
         }
     }
@@ -159,7 +159,7 @@ public sealed class ProductSubscriptionCardViewModel : ViewModelBase
     {
         get
         {
-            if (this.IsPastDue && !this.IsCancelledAtPeriodEnd && !(this._item.AutoChargeAllowed is bool flag23 && !flag23))
+            if (this.IsPastDue && !this.IsCancelledAtPeriodEnd && !(this._item.AutoChargeAllowed is bool autoCharge && !autoCharge))
                 return true;
             return false;
         }
@@ -169,8 +169,8 @@ public sealed class ProductSubscriptionCardViewModel : ViewModelBase
     {
         get
         {
-            if (this.IsPastDue && this.IsCancelledAtPeriodEnd && this._item.GracePeriodEnd is DateTime dateTime1)
-                return LocalizationService.Instance.GetString("Support.SubscriptionPastDueCancelledHint", SubscriptionDates.MoscowDate(dateTime1));
+            if (this.IsPastDue && this.IsCancelledAtPeriodEnd && this._item.GracePeriodEnd is DateTime gracePeriodEnd)
+                return LocalizationService.Instance.GetString("Support.SubscriptionPastDueCancelledHint", SubscriptionDates.MoscowDate(gracePeriodEnd));
             return "";
         }
     }
@@ -184,7 +184,7 @@ public sealed class ProductSubscriptionCardViewModel : ViewModelBase
             if (!this.IsPastDue)
                 return false;
 
-            return this._item.AutoChargeAllowed is bool flag2 && !flag2;
+            return this._item.AutoChargeAllowed is bool autoCharge && !autoCharge;
         }
     }
 
@@ -194,7 +194,7 @@ public sealed class ProductSubscriptionCardViewModel : ViewModelBase
         {
             if (!this.IsCancelledAtPeriodEnd && !this.IsPastDue)
 
-                return this._item.AutoChargeAllowed is bool flag2 && !flag2;
+                return this._item.AutoChargeAllowed is bool autoCharge && !autoCharge;
             return false;
         }
     }
@@ -492,13 +492,13 @@ public sealed class ProductSubscriptionCardViewModel : ViewModelBase
             if (periodEnd != new DateTime())
                 return LocalizationService.Instance.GetString("Support.ChangePlanTargetNotPayablePreview", SubscriptionDates.MoscowDate(periodEnd));
         }
-        string str1 = serverMessage;
+        string message = serverMessage;
         if (serverMessage == null)
         {
-            string str2 = code != null ? IxveLorApiClient.RefusalText(code) : null;
-            str1 = str2 ?? LocalizationService.Instance["Support.ChangePlanNoLongerAvailable"];
+            string refusalText = code != null ? IxveLorApiClient.RefusalText(code) : null;
+            message = refusalText ?? LocalizationService.Instance["Support.ChangePlanNoLongerAvailable"];
         }
-        return str1;
+        return message;
     }
 
     public void ClearChangePreview()
