@@ -84,34 +84,33 @@ internal static class CloudSettingsStorage
 
 	internal static string GetScopeFolderName(CloudSettingsScope scope, Guid id, Guid? secondaryId)
 	{
-		string text2 = StringCache.GetString50();
+		string prefix = StringCache.GetString50();
 		switch (scope)
 		{
 		case CloudSettingsScope.Product:
-			text2 = StringCache.GetString47();
+			prefix = StringCache.GetString47();
 			break;
 		case CloudSettingsScope.Studio:
-			text2 = StringCache.GetString48();
+			prefix = StringCache.GetString48();
 			break;
 		case CloudSettingsScope.Organization:
-			text2 = StringCache.GetString49();
+			prefix = StringCache.GetString49();
 			break;
 		}
-		string text = text2;
-		string arg;
+		string idPart;
 		if (scope != CloudSettingsScope.Organization)
 		{
-			arg = id.ToString(StringCache.GetString10());
+			idPart = id.ToString(StringCache.GetString10());
 		}
 		else
 		{
-			string arg2 = id.ToString(StringCache.GetString10());
-			string str = StringCache.GetString21();
+			string primaryId = id.ToString(StringCache.GetString10());
+			string separator = StringCache.GetString21();
 			// Organization folders combine both ids; a missing secondary id is written as
 			// Guid.Empty, so these folder names always carry two ids.
-			arg = arg2 + str + (secondaryId ?? Guid.Empty).ToString(StringCache.GetString10());
+			idPart = primaryId + separator + (secondaryId ?? Guid.Empty).ToString(StringCache.GetString10());
 		}
-		return text + arg;
+		return prefix + idPart;
 	}
 
 	internal static string GetScopedFilePath(Guid product, string name)
@@ -281,10 +280,10 @@ internal static class CloudSettingsStorage
 
 	internal static string BuildTempName(string name, int counter)
 	{
-		string text = DateTime.UtcNow.ToString(StringCache.GetString59(), CultureInfo.InvariantCulture);
-		string text2 = Process.GetCurrentProcess().Id.ToString(CultureInfo.InvariantCulture);
-		string text3 = counter.ToString(CultureInfo.InvariantCulture);
-		return text + StringCache.GetString21() + text2 + StringCache.GetString21() + name + StringCache.GetString21() + text3;
+		string stamp = DateTime.UtcNow.ToString(StringCache.GetString59(), CultureInfo.InvariantCulture);
+		string processId = Process.GetCurrentProcess().Id.ToString(CultureInfo.InvariantCulture);
+		string sequence = counter.ToString(CultureInfo.InvariantCulture);
+		return stamp + StringCache.GetString21() + processId + StringCache.GetString21() + name + StringCache.GetString21() + sequence;
 	}
 
 	/// <summary>
