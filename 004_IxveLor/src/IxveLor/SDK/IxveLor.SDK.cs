@@ -485,24 +485,22 @@ namespace IxveLor.SDK
                 return;
             }
 
-            List<string> list = new List<string>(files.Length);
-            string[] array = files;
-            foreach (string text in array)
+            List<string> rotatedLogs = new List<string>(files.Length);
+            foreach (string file in files)
             {
-                if (!string.Equals(text, diagLogPath, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(file, diagLogPath, StringComparison.OrdinalIgnoreCase))
                 {
-                    list.Add(text);
+                    rotatedLogs.Add(file);
                 }
             }
 
-            list.Sort(StringComparer.Ordinal);
-            int num = 4;
-            int num2 = list.Count - num;
-            for (int i = 0; i < num2; i++)
+            rotatedLogs.Sort(StringComparer.Ordinal);
+            int excess = rotatedLogs.Count - 4;
+            for (int i = 0; i < excess; i++)
             {
                 try
                 {
-                    File.Delete(list[i]);
+                    File.Delete(rotatedLogs[i]);
                 }
                 catch
                 {
