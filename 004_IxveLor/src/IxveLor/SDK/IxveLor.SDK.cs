@@ -461,7 +461,7 @@ namespace IxveLor.SDK
                 if (File.Exists(diagLogPath))
                 {
                     FileInfo fileInfo = new FileInfo(diagLogPath);
-                    if (fileInfo.Length >= 1048576)
+                    if (fileInfo.Length >= MaxDiagLogBytes)
                     {
                         string destFileName = Path.Combine(logDir, $"sdk_diag_{DateTime.UtcNow:yyyyMMdd_HHmmss}.log");
                         File.Move(diagLogPath, destFileName);
