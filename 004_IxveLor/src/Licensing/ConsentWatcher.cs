@@ -52,7 +52,7 @@ namespace Licensing
         {
             // The first check runs one interval after creation, so the first recorded state is
             // only a baseline.
-            timer = new Timer(OnTick, null, 2000, 2000);
+            timer = new Timer(OnTick, null, PollIntervalMs, PollIntervalMs);
         }
 
         /// <summary>Starts watching for a client, and when the first one arrives starts the poll.</summary>
