@@ -3,7 +3,7 @@ using System.Globalization;
 namespace IxveLor.Infrastructure.ApiClient;
 
 /// <summary>
-/// RFC-4180 CSV building for the admin client's «Экспорт CSV» buttons (spec 23, Layer 3D).
+/// RFC-4180 CSV building for the admin client's «Экспорт CSV» buttons.
 /// </summary>
 /// <remarks>
 /// Pure and WPF-free so it is covered by contract tests on both targets — the same split as

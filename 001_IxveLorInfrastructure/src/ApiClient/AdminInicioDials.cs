@@ -7,7 +7,7 @@ namespace IxveLor.Infrastructure.ApiClient;
 public sealed record AdminQueueDial(string Label, string Value, string? Caption);
 
 /// <summary>
-/// Composition for the admin inicio "Situation" strip (Fase T3): today's revenue (with today's purchases as caption),
+/// Composition for the admin inicio "Situation" strip: today's revenue (with today's purchases as caption),
 /// the active licences, errors in the last 24 hours, and renewals (with refusals as caption).
 /// Pure: four already-fetched domains + the localizer in, four display-ready tiles out.
 /// A domain that could not be loaded is composed in as an em dash (—), never a scary 0;

@@ -3,7 +3,7 @@ using IxveLor.Infrastructure.Wpf.ViewModels;
 namespace IxveLor.Infrastructure.ApiClient;
 
 /// <summary>
-/// Left-menu badge counters for the admin client (spec 23, Layer 3B, navigation block).
+/// Left-menu badge counters for the admin client.
 /// </summary>
 /// <remarks>
 /// <para>

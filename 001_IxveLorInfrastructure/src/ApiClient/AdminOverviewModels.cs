@@ -49,7 +49,7 @@ public sealed class AdminOverviewProductRowView
 }
 
 /// <summary>
-/// Aggregated installation counters for the admin inicio dashboard (Fase ST4).
+/// Aggregated installation counters for the admin inicio dashboard.
 /// The WPF layer binds <see cref="DayBars"/> (heights in px) and <see cref="ProductRows"/>; the raw fields
 /// (<see cref="Total"/>, counts) stay available for A11y / tests.
 /// </summary>

@@ -6,7 +6,7 @@ using IxveLor.Infrastructure.Logging;
 namespace IxveLor.Infrastructure.ApiClient
 {
     /// <summary>
-    /// API client for admin pool management (BE-DB1.175 §6.6).
+    /// API client for admin pool management.
     /// </summary>
     public class AdminPoolApiClient
     {
@@ -59,7 +59,7 @@ namespace IxveLor.Infrastructure.ApiClient
 
         /// <summary>
         /// POST /api/admin/pools/{id}/accounts/{accountId}/cancel — admin cancels a
-        /// pool subscription (BE-DB1.175 F6/F10; ADMIN-FIXES F-A7). A pool subscription
+        /// pool subscription. A pool subscription
         /// has its own bulk cancel endpoint — it is NOT the personal admin cancel one.
         /// </summary>
         public virtual async Task<ApiResponse<AdminCancelPoolSubscriptionResponseDto>> CancelSubscriptionAsync(

@@ -18,7 +18,7 @@ using IxveLor.Contracts.Licensing;
 //      Active -> nothing to sell (the suite days banner instead); None ->
 //      the aspirational offer; Unknown (VTL unavailable / untrusted) ->
 //      withhold, never guess. "Save 50% or more" is asserted ONLY by a
-//      positive grant (#139), so None is the one state that gets to ask.
+//      positive grant, so None is the one state that gets to ask.
 public static class BundleBannerChoice
 {
     // True only for a signed-in session on a build that wires the
@@ -61,7 +61,7 @@ public static class BundleBannerChoice
     public static bool ShouldShowOwned(BundleSubscriptionState state)
         => state == BundleSubscriptionState.Active;
 
-    // The "Bundle & save" offer. Per the tightened #139 contract this is
+    // The "Bundle & save" offer. Per the tightened contract this is
     // the signed-in ASPIRATIONAL surface, not universal: Active -> nothing
     // (already own it); None -> the offer (an aspiration, NOT a claim —
     // the caller still gates on the real HasSavings flag and the

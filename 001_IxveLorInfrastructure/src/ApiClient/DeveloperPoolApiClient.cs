@@ -8,7 +8,7 @@ using IxveLor.Infrastructure.Wpf.Helpers;
 namespace IxveLor.Infrastructure.ApiClient
 {
     /// <summary>
-    /// API client for developer-side pool management (BE-DB1.175 §6.1).
+    /// API client for developer-side pool management.
     /// Tier-gated to Developer role.
     /// </summary>
     public class DeveloperPoolApiClient
@@ -106,7 +106,7 @@ namespace IxveLor.Infrastructure.ApiClient
         }
 
         /// <summary>
-        /// POST /api/developer/pools/{id}/archive — archive pool (status = Paused, ADR §15 KI #1).
+        /// POST /api/developer/pools/{id}/archive — archive pool (status = Paused).
         /// </summary>
         public virtual async Task<ApiResponse<PoolDto>> ArchiveAsync(
             Guid poolId, CancellationToken ct = default)

@@ -2,7 +2,7 @@ using IxveLor.Infrastructure.Localization;
 
 namespace IxveLor.Infrastructure.ApiClient;
 
-/// <summary>Единый источник отображения «последняя работа» (SI-058): форматирование
+/// <summary>Единый источник отображения «последняя работа»: форматирование
 /// локального времени и локализованных источников активности для панелей,
 /// чтобы подписи и формат не расходились.</summary>
 public static class LastActivityText

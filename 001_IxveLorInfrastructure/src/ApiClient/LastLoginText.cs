@@ -1,6 +1,6 @@
 namespace IxveLor.Infrastructure.ApiClient;
 
-/// <summary>Форматирование UTC-метки последнего входа для панелей (SI-057);
+/// <summary>Форматирование UTC-метки последнего входа для панелей;
 /// null — вход ещё не фиксировался, «—»; DateTime без указанного Kind трактуется как UTC.</summary>
 public static class LastLoginText
 {

@@ -5,11 +5,11 @@ namespace IxveLor.Infrastructure.ApiClient;
 /// <summary>
 /// Reads installed and updates and saves each successful result over its
 /// stored copy — the sources behind the library panel and bar, named
-/// operation semantics over the process views (Decision F).
+/// operation semantics over the process views.
 /// </summary>
 /// <remarks>
-/// Base increment / U-2013, Decision F: a success answer, however empty,
-/// replaces the copy (F3); a no-connection reading falls back to the copy.
+/// A success answer, however empty,
+/// replaces the copy; a no-connection reading falls back to the copy.
 /// The machine identifier saves on a registered answer for the reinstall
 /// picker, also read in no-connection. The machine identifier, the backend
 /// address, the connection string, tokens are never exposed here. Each
@@ -79,7 +79,7 @@ public sealed class LibraryOfflineData
         }
 
         // Any other registration state: no fetch, no saved copy — a Refusal
-        // view, nothing offers (F1, F10).
+        // view, nothing offers.
         return new LibraryOfflineResult(
             new LibrarySourceResult<List<InstalledProductDto>>(LibrarySourceState.Refusal, null, null, registration),
             new LibrarySourceResult<List<ProductUpdateDto>>(LibrarySourceState.Refusal, null, null, registration));

@@ -2,10 +2,10 @@ namespace IxveLor.Infrastructure.ApiClient;
 
 /// <summary>
 /// The installed and the updates results together — what the library panel
-/// and bar read at once (H-2.8).
+/// and bar read at once.
 /// </summary>
 /// <remarks>
-/// Base increment / U-2013, Decision F. Constructed ONLY by
+/// Constructed ONLY by
 /// <see cref="LibraryOfflineData.LoadAsync"/>.
 /// </remarks>
 /// <param name="Installed">The installed-products result.</param>

@@ -2,7 +2,7 @@ namespace IxveLor.Infrastructure.ApiClient;
 
 /// <summary>
 /// The one rule for whether a library result may offer the network actions
-/// Refresh, Check for updates, and Install — one rule, one place (H-2.8).
+/// Refresh, Check for updates, and Install — one rule, one place.
 /// </summary>
 public static class LibrarySource
 {

@@ -13,7 +13,7 @@ using IxveLor.Infrastructure.SharedSettings;
 namespace IxveLor.Infrastructure.ApiClient;
 
 /// <summary>
-/// The dealer portal's last-known view of the account, so the portal shows the account after the network is gone (LGC-568).
+/// The dealer portal's last-known view of the account, so the portal shows the account after the network is gone.
 /// </summary>
 /// <remarks>
 /// A cached read is not a promise. The portal already retries its reads and surfaces a connection
@@ -39,7 +39,7 @@ public sealed class OfflineViewStore
     public const string TeamView = "team";
     /// <summary>The update catalogue. The body the Downloads screen fetches — what it renders, which is what offline mode serves.</summary>
     public const string UpdatesView = "updates";
-    /// <summary>Reviews the seat has authored, active and retracted. The body My Reviews fetches — what it renders, which is what offline mode serves (LGC-582).</summary>
+    /// <summary>Reviews the seat has authored, active and retracted. The body My Reviews fetches — what it renders, which is what offline mode serves.</summary>
     public const string MyReviewsView = "my-reviews";
 
     /// <summary>How deep the schema fingerprint walks into nested types.</summary>
@@ -75,7 +75,7 @@ public sealed class OfflineViewStore
 
     /// <summary>
     /// Creates a store. With no signed-in account there is no per-account directory, so the store is disabled:
-    /// nothing is written to a shared location and every read misses (LGC-570).
+    /// nothing is written to a shared location and every read misses.
     /// </summary>
     public OfflineViewStore(ILogger logger, Guid? accountId = null, string? customDirectory = null)
     {
@@ -106,7 +106,7 @@ public sealed class OfflineViewStore
     }
 
     /// <summary>
-    /// Removes the pre-LGC-569 shared snapshot. It was never scoped to an account, so
+    /// Removes the legacy shared snapshot. It was never scoped to an account, so
     /// a seat that signed in to another account could be served a predecessor's screens after the
     /// network was gone. Removed, not migrated: it cannot be attributed to an account and replaying
     /// it into one would only re-create the leak. Best effort — missing or locked is fine.

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace IxveLor.Infrastructure.ApiClient;
 
 /// <summary>
-/// Operator-facing wording for an admin action's outcome (LGC-623).
+/// Operator-facing wording for an admin action's outcome.
 ///
 /// Everything here is language-neutral so it unit-tests without the portal's
 /// <code>Loc.S(...)</code> wiring. The caller resolves keys through its own loc table and formats.
@@ -20,8 +20,8 @@ public static class OperatorActivationText
         => string.Equals(errorCode, InProgressCode, StringComparison.Ordinal);
 
     /// <summary>
-    /// The operator's next-action wording for a <see cref="AdminOperatorActivation"/> outcome
-    /// (LGC-623): <c>activated</c> — names the granted licence when there is one;
+    /// The operator's next-action wording for a <see cref="AdminOperatorActivation"/> outcome:
+    /// <c>activated</c> — names the granted licence when there is one;
     /// <c>refused</c> — includes the reason; <c>stillPaid</c> — nothing pending;
     /// <c>alreadyFulfilled</c> — a licence exists.
     /// </summary>

@@ -89,7 +89,7 @@ public sealed record PackageDiffSection(
     string? TruncatedNote);
 
 /// <summary>
-/// Pure formatting for <see cref="PackageDiff"/> — what the portal shows for a package's changes (LGC-722).
+/// Pure formatting for <see cref="PackageDiff"/> — what the portal shows for a package's changes.
 /// </summary>
 /// <remarks>
 /// Language-neutral so it unit-tests without the portal's <c>Loc.S(...)</c> wiring. The caller

@@ -5,8 +5,7 @@ using IxveLor.Infrastructure.Localization;
 namespace IxveLor.Infrastructure.ApiClient;
 
 /// <summary>
-/// Модель заказа для <see cref="PaymentFlowService"/>; маппится в <see cref="PaymentCreateOrderRequest"/>
-/// (PD-PAY-22).
+/// Модель заказа для <see cref="PaymentFlowService"/>; маппится в <see cref="PaymentCreateOrderRequest"/>.
 /// </summary>
 public sealed class PaymentOrderSpec
 {
@@ -31,9 +30,9 @@ public sealed class PaymentOrderSpec
 }
 
 /// <summary>
-/// Результат пользовательского шага оплаты (PD-PAY-24): успех, стадия сбоя,
+/// Результат пользовательского шага оплаты: успех, стадия сбоя,
 /// ошибка с кодом сервера и сообщением, либо <see cref="ConfirmationUrl"/>, когда ссылка
-/// открыта в браузере (PD-PAY-25).
+/// открыта в браузере.
 /// </summary>
 public sealed class PaymentFlowResult
 {
@@ -60,7 +59,7 @@ public sealed class PaymentFlowResult
 }
 
 /// <summary>
-/// Пользовательский шаг «оплатить заказ» (PD-PAY-24). Использует существующий
+/// Пользовательский шаг «оплатить заказ». Использует существующий
 /// <see cref="PaymentApiClient"/> — здесь только оркестровка шага оплаты и классификация ошибок.
 /// </summary>
 public class PaymentFlowService : IPaymentFlowService
@@ -69,7 +68,7 @@ public class PaymentFlowService : IPaymentFlowService
     /// запуститься — стадия <see cref="PaymentFlowStage.OpenBrowser"/>.</summary>
     public const string BrowserLaunchFailedCode = "BROWSER_LAUNCH_FAILED";
 
-    /// <summary>Код расхождения суммы перед оплатой (PD-PAY-23).</summary>
+    /// <summary>Код расхождения суммы перед оплатой.</summary>
     public const string AmountChangedCode = "AMOUNT_CHANGED";
 
     private readonly PaymentApiClient _payments;
@@ -89,7 +88,7 @@ public class PaymentFlowService : IPaymentFlowService
         _payments = null!;
     }
 
-    /// <summary>Шаг «упаковать в заказ»: Create Order (PD-PAY-22) с PlanId из уже полученного каталога.
+    /// <summary>Шаг «упаковать в заказ»: Create Order с PlanId из уже полученного каталога.
     /// При отказе сервера возвращает <see cref="PaymentFlowStage.CreateOrder"/> и код/сообщение сервера.</summary>
     public async Task<PaymentFlowResult> CreateOrderAsync(PaymentOrderSpec order, CancellationToken ct = default)
     {
@@ -158,12 +157,12 @@ public class PaymentFlowService : IPaymentFlowService
             };
     }
 
-    /// <summary>Шаг «Оплатить» (PD-PAY-24): перед инициированием подтверждает у сервера (Get Order
-    /// Status), что сумма заказа <paramref name="confirmedAmount"/> ещё актуальна
-    /// (PD-PAY-23); при расхождении возвращает <see cref="PaymentFlowResult.ErrorCode"/>
+    /// <summary>Шаг «Оплатить»: перед инициированием подтверждает у сервера (Get Order
+    /// Status), что сумма заказа <paramref name="confirmedAmount"/> ещё актуальна;
+    /// при расхождении возвращает <see cref="PaymentFlowResult.ErrorCode"/>
     /// <see cref="AmountChangedCode"/> с обновлённой суммой (вызывающий UI просит подтвердить заново).
     /// Если у заказа в статусе Pending уже есть ссылка подтверждения — открывает её; иначе инициирует
-    /// транзакцию у провайдера и открывает <c>confirmation_url</c> во внешнем браузере (PD-PAY-25).
+    /// транзакцию у провайдера и открывает <c>confirmation_url</c> во внешнем браузере.
     /// Ошибки возвращаются с кодом/сообщением сервера и стадией
     /// <see cref="PaymentFlowStage.InitiatePayment"/>.</summary>
     /// <param name="personalDataConsentGiven">Явное согласие пользователя на обработку
@@ -206,7 +205,7 @@ public class PaymentFlowService : IPaymentFlowService
         return await InitiateAndOpenAsync(orderId, "yookassa", personalDataConsentGiven, ct).ConfigureAwait(false);
     }
 
-    /// <summary>PD-PAY-26: заказ, уже переведённый в Pending через Initiate, — открывает
+    /// <summary>Заказ, уже переведённый в Pending через Initiate, — открывает
     /// <c>confirmation_url</c> во внешнем браузере без повторной проверки суммы и без
     /// повторного Initiate.</summary>
     public PaymentFlowResult OpenStartedPayment(Guid orderId, string confirmationUrl)
@@ -242,7 +241,7 @@ public class PaymentFlowService : IPaymentFlowService
         return Open(orderId, initiated.Data.ConfirmationUrl);
     }
 
-    /// <summary>Открытие во внешнем браузере (PD-PAY-25): <see cref="Process.Start(ProcessStartInfo)"/>
+    /// <summary>Открытие во внешнем браузере: <see cref="Process.Start(ProcessStartInfo)"/>
     /// с <c>UseShellExecute</c>; сбой запуска браузера не выдаётся за ошибку
     /// сервера — возвращается стадия <see cref="PaymentFlowStage.OpenBrowser"/> с
     /// <see cref="PaymentFlowResult.ConfirmationUrl"/>, чтобы UI мог показать ссылку.</summary>
@@ -269,7 +268,7 @@ public class PaymentFlowService : IPaymentFlowService
         return PaymentFlowResult.Success(orderId, confirmationUrl);
     }
 
-    /// <summary>SEC-32: only HTTPS confirmation URLs are launched.</summary>
+    /// <summary>Only HTTPS confirmation URLs are launched.</summary>
     protected virtual void OpenInBrowser(string url)
     {
         // This check runs before the test skip, so non-HTTPS URLs are rejected even in tests. The

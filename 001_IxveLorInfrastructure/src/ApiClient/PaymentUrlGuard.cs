@@ -1,6 +1,6 @@
 namespace IxveLor.Infrastructure.ApiClient;
 
-/// <summary>SEC-32: client-side guard — external payment URLs must be HTTPS only.</summary>
+/// <summary>Client-side guard — external payment URLs must be HTTPS only.</summary>
 public static class PaymentUrlGuard
 {
     /// <summary>

@@ -55,7 +55,7 @@ namespace IxveLor.Infrastructure.ApiClient
         public string ProductName { get; set; } = string.Empty;
     }
 
-    /// <summary>Admin sub-list item for pool subscriptions (Admin wave 2, BR-F6.2).</summary>
+    /// <summary>Admin sub-list item for pool subscriptions.</summary>
     public class AdminPoolSubscriptionListItem
     {
         public Guid SubscriptionId { get; set; }

@@ -14,7 +14,7 @@ namespace IxveLor.Infrastructure.ApiClient
         public Guid ProductId { get; set; }
         public string ProductName { get; set; } = string.Empty;
 
-        /// <summary>Withdrawn products stay claimable in pools (BE-DB1.163).</summary>
+        /// <summary>Withdrawn products stay claimable in pools.</summary>
         public bool ProductWithdrawnFromSale { get; set; }
         public DateTime? ExpiresAt { get; set; }
 

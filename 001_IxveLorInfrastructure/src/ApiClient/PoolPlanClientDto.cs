@@ -7,7 +7,7 @@ namespace IxveLor.Infrastructure.ApiClient
 {
     /// <summary>
     /// Item in /api/user/pool-subscription/plans response.
-    /// BE-DB1.175 §17.13.8: MonthlyPrice/YearlyPrice come as null, FE makes batch GetSoloPriceForRegion.
+    /// MonthlyPrice/YearlyPrice come as null, FE makes batch GetSoloPriceForRegion.
     /// </summary>
     public class PoolPlanClientDto
     {
@@ -78,7 +78,7 @@ namespace IxveLor.Infrastructure.ApiClient
 
         /// <summary>
         /// True when the tier has a non-zero price for the account's ACTIVE
-        /// subscription period — the period a plan change keeps (BR-PS.2 rev1.8).
+        /// subscription period — the period a plan change keeps.
         /// </summary>
         [JsonIgnore]
         public bool IsAvailableForSubscriptionPeriod { get; set; } = true;
@@ -90,7 +90,7 @@ namespace IxveLor.Infrastructure.ApiClient
         /// tiers within its (monthly or yearly) period but not switch periods, so
         /// a tier with no price in that period cannot be picked. `IsChangeable`
         /// (`IsSelectable && IsAvailableForSubscriptionPeriod`) is false while this
-        /// is set (BR-PYSUB-TIER-DUAL-PRICE-06 rev 1.4).
+        /// is set.
         /// </summary>
         [JsonIgnore]
         public bool ShowChangeUnavailableNote => IsSelectable && !IsAvailableForSubscriptionPeriod;
@@ -123,7 +123,7 @@ namespace IxveLor.Infrastructure.ApiClient
             ? ""
             : PageHelpers.FormatCurrency(YearlyPrice.Value, "RUB");
 
-        /// <summary>Sellers with active paid access to a product covered by this pool and tier (BR-PS.10 rev1.3).</summary>
+        /// <summary>Sellers with active paid access to a product covered by this pool and tier.</summary>
         [JsonIgnore]
         public int? Subscribers30d { get; set; }
     }

@@ -14,7 +14,7 @@ namespace IxveLor.Infrastructure.ApiClient
         public Guid PoolPlanId { get; set; }
 
         /// <summary>
-        /// BE-DB1.176 §3 AC12.15: "monthly" | "yearly". Default "monthly" (backwards-compat).
+        /// "monthly" | "yearly". Default "monthly" (backwards-compat).
         /// FE passes from PoolSelectionContinuationItem.PeriodKey.
         /// </summary>
         public string Period { get; set; } = "monthly";

@@ -11,7 +11,7 @@ using IxveLor.Infrastructure.Wpf.Helpers;
 namespace IxveLor.Infrastructure.ApiClient
 {
     /// <summary>
-    /// API client for pool subscription management (BE-DB1.175 §6.4).
+    /// API client for pool subscription management.
     /// All endpoints require JWT authentication (client role).
     /// </summary>
     
@@ -94,7 +94,7 @@ namespace IxveLor.Infrastructure.ApiClient
         }
 
         /// <summary>
-        /// POST /api/user/pool-subscription/cancel-pending-change — cancel pending tier change (BE-DB1.175 §9.4).
+        /// POST /api/user/pool-subscription/cancel-pending-change — cancel pending tier change.
         /// </summary>
         public virtual async Task<ApiResponse<PoolOperationResultDto>> CancelPendingChangeAsync(
             Guid poolId, CancellationToken ct = default)
@@ -135,7 +135,7 @@ namespace IxveLor.Infrastructure.ApiClient
         }
 
         /// <summary>
-        /// POST /api/user/autopay/disable — account-wide disable stored payment method (BE-BE-DB1.173 §6.7.6).
+        /// POST /api/user/autopay/disable — account-wide disable stored payment method.
         /// </summary>
         public virtual async Task<ApiResponse<DisableAutopayResultClientDto>> DisableAutopayAsync(
             CancellationToken ct = default)

@@ -6,7 +6,7 @@ using IxveLor.Contracts.Licensing;
 namespace IxveLor.Infrastructure.ApiClient
 {
     /// <summary>
-    /// Client response for GET /api/user/pool-subscription (BE-DB1.175 §6.4.1).
+    /// Client response for GET /api/user/pool-subscription.
     /// </summary>
     public class PoolSubscriptionStatusDto
     {
@@ -57,7 +57,7 @@ namespace IxveLor.Infrastructure.ApiClient
         /// </summary>
         public bool? AccountHasSavedPaymentMethod { get; set; }
 
-        // Grace period (BE-DB1.175 §4.7)
+        // Grace period
         public string? Status { get; set; }
         /// <summary>
         /// Grace-period fields; GracePeriodEnd is meaningful only while IsInGracePeriod is true.

@@ -4,7 +4,7 @@ using IxveLor.Infrastructure.Wpf.ViewModels;
 namespace IxveLor.Infrastructure.ApiClient;
 
 /// <summary>
-/// Pure presentation logic for the signing-keys screen (spec 23 §9.9, Phase 7.15). Every
+/// Pure presentation logic for the signing-keys screen. Every
 /// method takes a <c>loc</c> callback and touches neither <c>RuntimeSettings</c> nor any I/O, so
 /// each branch is covered by a plain xUnit fact with a fake loc — exactly like
 /// <see cref="AdminQueuePresentation"/> and <c>ArchiveRowBehavior</c>.
@@ -18,12 +18,11 @@ namespace IxveLor.Infrastructure.ApiClient;
 /// </remarks>
 public static class SigningKeysText
 {
-    /// <summary>Backend <c>Purpose</c> strings (spec 23 §5, Phase 18a). The backend serializes
+    /// <summary>Backend <c>Purpose</c> strings. The backend serializes
     /// <c>PurposeExtensions.ToWire</c> straight onto the row, so these are the wire values.</summary>
     public const string Jwt = "Jwt";
 
-    /// <summary>The <c>JwtKeyRole</c> wire values the active-slot card displays (spec 23 §10.1,
-    /// Phase 18b).</summary>
+    /// <summary>The <c>JwtKeyRole</c> wire values the active-slot card displays.</summary>
     public const string Primary = "Primary";
     /// <summary>
     /// Wire value that the active-slot card and the switch logic compare against; Primary and
@@ -36,7 +35,7 @@ public static class SigningKeysText
     /// deliberately not shared.</summary>
     private const string FingerprintChanged = "key.fingerprint_changed";
 
-    // -- History table (backend iteration 14) -------------------------------------------------
+    // -- History table ------------------------------------------------------------------------
 
     public static string Purpose(string purpose, Func<string, string> loc)
     {
@@ -64,7 +63,7 @@ public static class SigningKeysText
             return loc("AdminQueue_NoData");
         }
 
-        // Short enough to show whole: "…" only ever represents omitted characters (US-0.3).
+        // Short enough to show whole: "…" only ever represents omitted characters.
         if (thumbprint.Length <= DisplayWidth)
         {
             // With a width of 20, a thumbprint of up to 20 characters is returned whole, so the
@@ -83,7 +82,7 @@ public static class SigningKeysText
     private const int HalfWidth = 8;
 
     /// <summary>
-    /// The Версия cell. JWT rows carry no <c>KeyVersion</c> (spec 23 §5.1) so that field stays
+    /// The Версия cell. JWT rows carry no <c>KeyVersion</c> so that field stays
     /// null — показываем тире instead of a blank or a crash.
     /// </summary>
     public static string Version(SigningKeyItem key, Func<string, string> loc)
@@ -102,7 +101,7 @@ public static class SigningKeysText
     }
 
     /// <summary>
-    /// Юр. якорь. NotInAnchor is a blocking state (spec 23 §9.9): the caller feeds the role
+    /// Юр. якорь. NotInAnchor is a blocking state: the caller feeds the role
     /// to <see cref="AnchorIsRed"/>, which pulls <c>DataAttentionRed</c> instead of green.
     /// </summary>
     public static string Anchor(string role, Func<string, string> loc)
@@ -126,7 +125,7 @@ public static class SigningKeysText
     public static bool AnchorIsRed(string role) => role == "NotInAnchor";
 
     /// <summary>Подписей за 24 ч. A value that came only from the live path is a lower bound
-    /// ("not less than …", spec 23 §5.1) and is worded as such.</summary>
+    /// ("not less than …") and is worded as such.</summary>
     public static string Signed(SigningKeyItem key, Func<string, string> loc)
     {
         ArgumentNullException.ThrowIfNull(key);
@@ -146,7 +145,7 @@ public static class SigningKeysText
     /// <summary>
     /// The «подписи в клиенте» column: how many machines with a current-key cache that served a
     /// collection count, as of their last posted snapshot — or the no-data word, not 0, when the
-    /// backend had nothing to count (spec 23 §5.1, Runtime v2.18 §44.4.2).
+    /// backend had nothing to count.
     /// </summary>
     public static string MachinesInCache(SigningKeysOverview overview, Func<string, string> loc)
     {
@@ -168,7 +167,7 @@ public static class SigningKeysText
                 overview.MachinesWithCurrentKeyCacheReason);
     }
 
-    // -- Active slot card (iteration 14b, spec 23 §9.9) ----------------------------------------
+    // -- Active slot card ----------------------------------------------------------------------
 
     /// <summary>
     /// `JwtKeyRole` wire value -> localized word, for BOTH the status line and the button text
@@ -224,7 +223,7 @@ public static class SigningKeysText
     }
 
     /// <summary>
-    /// Whether the panel carries an admin switch (spec 23 §10.1, backend iteration 14b): a JWT
+    /// Whether the panel carries an admin switch: a JWT
     /// row whose `SwitchedBy` is "Admin".
     /// </summary>
     public static bool HasSwitch(SigningKeyItem key)
@@ -252,7 +251,7 @@ public static class SigningKeysText
 
     /// <summary>
     /// The yes/no question asked before sending, built with the SAME slot/short-thumbprint
-    /// presentation the status line uses (spec 23 §9.9). Callers gate on
+    /// presentation the status line uses. Callers gate on
     /// <see cref="CanSwitch"/> first; the no-data word for a null thumbprint is defense in depth,
     /// not a reachable state.
     /// </summary>
@@ -268,7 +267,7 @@ public static class SigningKeysText
             Slot(target ?? key.ActiveSlot, loc), Short(thumbprint, loc));
     }
 
-    // -- Switch button visibility (Слой 3D / iteration 14c, same rules as Consent) ------------
+    // -- Switch button visibility (same rules as Consent) -------------------------------------
 
     /// <summary>The slot-card switch button's own visibility rule: super-admin + admin switch.
     /// A signing-anchor row is excluded by <see cref="HasSwitch"/> (Jwt-only concept), so the
@@ -276,7 +275,7 @@ public static class SigningKeysText
     public static bool ShowSwitchButton(SigningKeyItem key, bool isSuperAdmin)
         => isSuperAdmin && HasSwitch(key);
 
-    /// <summary>The explain button beside an unexplained fingerprint change (spec 23 §9.9, 14c),
+    /// <summary>The explain button beside an unexplained fingerprint change,
     /// super-admin only.</summary>
     public static bool ShowExplainButton(SigningKeyHistoryItem item, bool isSuperAdmin)
         => isSuperAdmin && NeedsExplanation(item);
