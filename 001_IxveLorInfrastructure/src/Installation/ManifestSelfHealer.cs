@@ -6,7 +6,7 @@ using LoggerFactory = IxveLor.Infrastructure.Logging.LoggerFactory;
 namespace IxveLor.Infrastructure.Installation;
 
 /// <summary>
-/// LGC-1406: самолечение манифеста. Если PackageContents.xml нашего бандла ссылается
+/// Самолечение манифеста. Если PackageContents.xml нашего бандла ссылается
 /// на модули, которых нет на диске, манифест восстанавливается по данным релиза
 /// с сервера. Один завершённый проход на сессию.
 /// </summary>

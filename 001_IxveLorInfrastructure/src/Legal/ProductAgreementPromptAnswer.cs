@@ -1,4 +1,4 @@
 namespace IxveLor.Infrastructure.Legal;
 
-/// <summary>Die Antwort des Annahmedialogs (LEGAL_EMBED.md §5.1).</summary>
+/// <summary>Die Antwort des Annahmedialogs.</summary>
 public sealed record ProductAgreementPromptAnswer(bool Accepted, bool TelemetryChecked);

@@ -10,7 +10,7 @@ namespace IxveLor.Infrastructure.Licensing
     /// The panel's machine fingerprint: a SHA-256 over the three hardware values
     /// <see cref="WmiGate.Machine"/> reads (processor id, board serial, system-volume serial).
     /// With no strong identifier it throws <see cref="MachineFingerprintException"/> and never
-    /// falls back to a weaker one (NFR18); a value WMI left unanswered or failed to read is
+    /// falls back to a weaker one; a value WMI left unanswered or failed to read is
     /// transient, a value the hardware does not have is not.
     /// </summary>
     public sealed class MachineFingerprint

@@ -3,7 +3,7 @@ namespace IxveLor.Infrastructure.Licensing;
 /// <summary>
 /// Thrown by MachineFingerprintProvider when a strong identifier cannot be
 /// obtained. Callers refuse to activate or launch with no identifier
-/// (NFR18) — never substitute a weak identifier or an empty fingerprint.
+/// — never substitute a weak identifier or an empty fingerprint.
 /// </summary>
 public sealed class MachineFingerprintException : Exception
 {
@@ -23,11 +23,11 @@ public sealed class MachineFingerprintException : Exception
     }
 
     /// <summary>
-    /// Bounded-backoff overload (Story 1.4 Task 2.9). When
+    /// Bounded-backoff overload. When
     /// <paramref name="isTransient"/> is true and the failure is a transient
     /// WMI/COM error (after all retries are exhausted), the activate / launch
     /// gates surface "could not read hardware ID, retry" — a HardwareIdUnreadable
-    /// state, distinct from a genuine missing strong identifier (NFR18).
+    /// state, distinct from a genuine missing strong identifier.
     /// </summary>
     public MachineFingerprintException(string message, bool isTransient) : base(message)
     {

@@ -1,15 +1,15 @@
 namespace IxveLor.Infrastructure.Licensing;
 
 /// <summary>
-/// Stateless, pure resolver for the Home-screen maintenance banner state
-/// (Story 1.8 Task 1.2). Maps the cached license's
+/// Stateless, pure resolver for the Home-screen maintenance banner state.
+/// Maps the cached license's
 /// <c>Maintenance.PlanExpiresAt</c> (already repopulated from the last verified
-/// response per FR39 — Task 1.1) and "now" to one of the banner states.
+/// response) and "now" to one of the banner states.
 /// No I/O, no clock dependency beyond the injected parameter (testable).
 ///
 /// "Near expiry" threshold: ≤60 days remaining (intentionally wide — see the
-/// clinical-stable / long-window sibling-exemption in the Story 1.6 install-base
-/// report and the medical-domain-reviewer note in Task 1.2).
+/// clinical-stable / long-window sibling-exemption in the install-base
+/// report and the medical-domain-reviewer note).
 /// </summary>
 public static class MaintenanceCtaResolver
 {

@@ -1,18 +1,18 @@
 namespace IxveLor.Infrastructure.Licensing;
 
 /// <summary>
-/// Pure (no I/O, no ambient clock) offline-horizon arithmetic (Story 1.9 AC6,
-/// Task 5.3) — backs the Home tile's "works offline — Xd left" indicator.
+/// Pure (no I/O, no ambient clock) offline-horizon arithmetic
+/// — backs the Home tile's "works offline — Xd left" indicator.
 ///
 /// Effective horizon = the EARLIER of (a) the offline validity token expiry
-/// (<c>license_verifications.token_until</c> — Story 1.2 v2, the primary
+/// (<c>license_verifications.token_until</c> — the primary
 /// offline-grant horizon) and (b) the signed payload's <c>cache_valid_until</c>
-/// (Story 1.3) — the horizon the trial clock + licensed dates count against. If
+/// — the horizon the trial clock + licensed dates count against. If
 /// either is missing the other stands; if both are null → null (the caller
 /// renders the air-gap (4G) never-synced copy — no expiry yet).
 ///
-/// All arithmetic is injected-UTC. Never reads the ambient machine clock
-/// (AC9/NFR28). Token/horizon values are UTC ISO-8601 → no local/UTC mix-up.
+/// All arithmetic is injected-UTC. Never reads the ambient machine clock.
+/// Token/horizon values are UTC ISO-8601 → no local/UTC mix-up.
 /// </summary>
 public static class OfflineHorizon
 {

@@ -4,7 +4,7 @@ namespace IxveLor.Infrastructure.Plugin
 {
     /// <summary>
     /// Один вопрос о сканировании за раз: вход занят, пока вопрос на экране и его исход
-    /// записывается (LGC-1379).
+    /// записывается.
     /// </summary>
     public sealed class AcadScanAskGate
     {

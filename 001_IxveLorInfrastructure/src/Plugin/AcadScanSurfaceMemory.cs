@@ -6,7 +6,7 @@ namespace IxveLor.Infrastructure.Plugin
 {
     /// <summary>
     /// О чём в этом запуске панели уже спрашивали и о чём уже уведомляли: один и тот же вопрос
-    /// (вид и набор версий) не повторяется (LGC-1379).
+    /// (вид и набор версий) не повторяется.
     /// </summary>
     public sealed class AcadScanSurfaceMemory
     {

@@ -48,7 +48,7 @@ namespace IxveLor.Infrastructure.Plugin
 
         /// <summary>
         /// Строка запуска для отказа по названным версиям: <c>-RememberRefusalOnly -Series …</c>. Отдельное
-        /// действие, а не <c>-Apply</c> (LGC-1261).
+        /// действие, а не <c>-Apply</c>.
         /// </summary>
         public static string BuildRefusalArguments(string scriptPath, IReadOnlyList<string> series)
         {
@@ -79,7 +79,7 @@ namespace IxveLor.Infrastructure.Plugin
         }
 
         /// <summary>
-        /// Записан ли отказ по каждой из названных версий (LGC-2850).
+        /// Записан ли отказ по каждой из названных версий.
         /// </summary>
         private static AcadScanWriteOutcome VerifySeriesRefusalWasRecorded(
             AcadScanWriteOutcome outcome, IReadOnlyList<string> series)
@@ -112,7 +112,7 @@ namespace IxveLor.Infrastructure.Plugin
         /// <summary>
         /// Код <c>Disabled</c> означает «выключено». Для отказа это означает больше: записан отказ, то есть
         /// значение именно <c>DisabledByUser</c>. Проверяется прямо — чтением записанного выбора — а не по
-        /// коду возврата скрипта (LGC-1261).
+        /// коду возврата скрипта.
         /// </summary>
         private static AcadScanWriteOutcome VerifyRefusalWasRecorded(AcadScanWriteOutcome outcome)
         {
@@ -157,7 +157,7 @@ namespace IxveLor.Infrastructure.Plugin
             // Disabled only if the recorded choice is DisabledByUser.
             var outcome = await RunScriptAsync(BuildArguments(script, enable), !enable, ct).ConfigureAwait(false);
 
-            // LGC-1245: выключение сканирования — снять и наши записи автозагрузки AutoCAD.
+            // Выключение сканирования — снять и наши записи автозагрузки AutoCAD.
             if (!enable && outcome == AcadScanWriteOutcome.Disabled)
             {
                 // Only reached after the read-back confirmed DisabledByUser. Removal errors are
@@ -169,7 +169,7 @@ namespace IxveLor.Infrastructure.Plugin
         }
 
         /// <summary>
-        /// Снимает записи автозагрузки AutoCAD наших бандлов по списку из файла состояния (LGC-1042).
+        /// Снимает записи автозагрузки AutoCAD наших бандлов по списку из файла состояния.
         /// Ошибка снятия только пишется в журнал.
         /// </summary>
         private static void ForgetOurAutoloadRecords()
@@ -196,7 +196,7 @@ namespace IxveLor.Infrastructure.Plugin
 
         /// <summary>
         /// Записывает отказ <c>DisabledByUser</c> по названным версиям (<c>-RememberRefusalOnly -Series</c>).
-        /// Отдельное действие (LGC-1261).
+        /// Отдельное действие.
         /// </summary>
         public static Task<AcadScanWriteOutcome> RememberRefusalAsync(IReadOnlyList<string> series, CancellationToken ct = default)
         {
@@ -239,11 +239,10 @@ namespace IxveLor.Infrastructure.Plugin
                 // elevated process is not stopped by this.
                 await process.WaitForExitAsync(ct).ConfigureAwait(false);
                 // Для отказа disabled-путь — тоже с проверкой конечного состояния, а не
-                // только кода возврата скрипта (LGC-1261).
+                // только кода возврата скрипта.
                 var outcome = InterpretExitCode(process.ExitCode,
                     enable: refusedSeries is null && !verifyRefusal);
-                // Отказ по названным версиям — отдельная проверка: записанный отказ обязан стоять по КАЖДОЙ из них
-                // (LGC-2850).
+                // Отказ по названным версиям — отдельная проверка: записанный отказ обязан стоять по КАЖДОЙ из них.
                 if (refusedSeries is not null)
                     return VerifySeriesRefusalWasRecorded(outcome, refusedSeries);
                 return verifyRefusal ? VerifyRefusalWasRecorded(outcome) : outcome;

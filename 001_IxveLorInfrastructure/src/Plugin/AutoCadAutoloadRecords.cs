@@ -5,7 +5,7 @@ using Microsoft.Win32;
 
 namespace IxveLor.Infrastructure.Plugin;
 
-/// <summary>Уборка записей автозагрузки прикладных бандлов из <c>HKCU</c> (ADR-056).</summary>
+/// <summary>Уборка записей автозагрузки прикладных бандлов из <c>HKCU</c>.</summary>
 public static class AutoCadAutoloadRecords
 {
     private const string AutoCadRoot = @"SOFTWARE\Autodesk\AutoCAD";

@@ -3,8 +3,8 @@ using System;
 namespace IxveLor.Infrastructure.Plugin
 {
     /// <summary>
-    /// Протокол <c>ixvelor://</c>. Владельца протокола меняет только установщик, атомарной сменой
-    /// (LGC-730); панель протокол на себя не переключает.
+    /// Протокол <c>ixvelor://</c>. Владельца протокола меняет только установщик, атомарной сменой;
+    /// панель протокол на себя не переключает.
     /// </summary>
     public static class UriProtocolRegistrar
     {

@@ -1,8 +1,8 @@
 namespace IxveLor.Infrastructure.SdkGateway;
 
 /// <summary>
-/// The once-per-session latch for the expired-credential Sign-in notice
-/// (GDE-007 §3.3.1). A 403 <c>token_expired</c> REFRESH body means the session
+/// The once-per-session latch for the expired-credential Sign-in notice.
+/// A 403 <c>token_expired</c> REFRESH body means the session
 /// can never be refreshed — the host uninstalls and the BackendHttpStatus card
 /// posts its informational banner exactly once; the next card replays that
 /// retained 'Action Required' state without a second banner. The latch lives

@@ -1,7 +1,7 @@
 namespace IxveLor.Infrastructure.SdkGateway;
 
 /// <summary>
-/// GDE-003 §4.5 thread-discipline helper: marshals a gateway entry point's
+/// Thread-discipline helper: marshals a gateway entry point's
 /// shared-ViewModel WRITE onto the gateway's captured UI thread. Implicit
 /// refresh fires on an arbitrary caller thread, so it must route through this
 /// rather than blocking any thread — the REST endpoint uses the non-blocking
@@ -38,7 +38,7 @@ public static class UiDispatch
         catch (Exception ex)
         {
             // A torn-down captured context / faulted queue must never surface
-            // as a thrown HTTP failure — the boundary logs it (GDE-007 §3.7).
+            // as a thrown HTTP failure — the boundary logs it.
             if (onFault is not null)
             {
                 // With no onFault supplied, a dispatch failure is swallowed and the action never

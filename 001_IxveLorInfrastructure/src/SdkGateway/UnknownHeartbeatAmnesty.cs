@@ -1,7 +1,7 @@
 namespace IxveLor.Infrastructure.SdkGateway;
 
 /// <summary>
-/// GDE-007 §3.5.2 — the GDE-006 forward-warm-up AMNESTY registry. A <c>/register</c>
+/// The forward-warm-up AMNESTY registry. A <c>/register</c>
 /// that resolved successfully forgives the NEXT upstream
 /// <c>unknown_plugin_instance</c> heartbeat answer for that plugin instance, so
 /// the benign register→heartbeat race happens once per instance rather than per

@@ -3,9 +3,9 @@ using IxveLor.Contracts.Licensing;
 namespace IxveLor.Infrastructure.SdkGateway;
 
 /// <summary>
-/// GDE-011 §3.3.1: total maps from the host-owned <see cref="UpdateCheckOutcome"/>
+/// Total maps from the host-owned <see cref="UpdateCheckOutcome"/>
 /// to the WIRE <see cref="UpdateCheckCompleteness"/> — the SOLE host→wire
-/// translation point for the <c>/licensing/updates/status</c> report (§2.5).
+/// translation point for the <c>/licensing/updates/status</c> report.
 /// No enum is shared between the host and the server.
 /// </summary>
 public static class UpdateCheckCompletenessMap
@@ -25,7 +25,7 @@ public static class UpdateCheckCompletenessMap
     };
 
     /// <summary>
-    /// §3.3.2 client-side belt over the server drop-on-anything-else: only
+    /// Client-side belt over the server drop-on-anything-else: only
     /// <see cref="UpdateCheckOutcome.Checked"/> may carry a check stamp.
     /// </summary>
     public static bool AllowsCheckedAtStamp(UpdateCheckOutcome outcome)

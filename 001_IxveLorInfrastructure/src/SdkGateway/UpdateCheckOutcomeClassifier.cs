@@ -1,11 +1,11 @@
 namespace IxveLor.Infrastructure.SdkGateway;
 
 /// <summary>
-/// GDE-011 §3.3.1: pure classification of a feed tick's 20-key report counts
+/// Pure classification of a feed tick's 20-key report counts
 /// into the host outcome. Total over the audit's input partition —
 /// every ambiguous or malformed input collapses to
 /// <see cref="UpdateCheckOutcome.Unknown"/> (which never carries a check
-/// stamp), never to Checked/AllFailed (§B.5 / §B.7).
+/// stamp), never to Checked/AllFailed.
 /// </summary>
 public static class UpdateCheckOutcomeClassifier
 {
@@ -18,7 +18,7 @@ public static class UpdateCheckOutcomeClassifier
         // Malformed/negative input fails closed: the reporter hands skipped
         // and needs_manual_check_no_url through only as a subtraction residual,
         // so a malformed skipped value must collapse to Unknown — never to a
-        // stamp-bearing outcome (GDE-012 §A3 / §D utilization-bullet 7).
+        // stamp-bearing outcome.
         if (installedCount < 0 || checkedCount < 0 || failedCount < 0)
         {
             return UpdateCheckOutcome.Unknown;

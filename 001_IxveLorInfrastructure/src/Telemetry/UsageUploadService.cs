@@ -25,9 +25,9 @@ namespace IxveLor.Infrastructure.Telemetry
         /// <summary>Предохранитель веса одного пакета в байтах (200 КБ).</summary>
         private const long MaxBatchBytes = 200 * 1024L;
 
-        /// <summary>Базовая задержка по 429: 300, 600, 1200, … до 6 часов (§4).</summary>
+        /// <summary>Базовая задержка по 429: 300, 600, 1200, … до 6 часов.</summary>
         private const int BaseDelayMs = 300 * 1000;
-        /// <summary>Потолок задержки по 429 — 6 часов (§4).</summary>
+        /// <summary>Потолок задержки по 429 — 6 часов.</summary>
         private const int MaxDelayMs = 6 * 60 * 60 * 1000;
 
         private const string UsageDirectoryName = "usage";
@@ -347,7 +347,7 @@ namespace IxveLor.Infrastructure.Telemetry
             logger.Debug($"Пакетная отправка отклонена: {response.ErrorCode ?? response.StatusCode.ToString()}, пауза {delayMs / 1000} с.");
         }
 
-        /// <summary>Задержка пакетного бэкоффа по 429: Retry-After или 300·2^k с, потолок 6 часов (§4).</summary>
+        /// <summary>Задержка пакетного бэкоффа по 429: Retry-After или 300·2^k с, потолок 6 часов.</summary>
         private static int ComputeBackoff(int step, int serverSeconds)
         {
             if (serverSeconds > 0)

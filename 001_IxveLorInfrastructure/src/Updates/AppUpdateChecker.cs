@@ -95,7 +95,7 @@ public sealed partial class AppUpdateChecker : IDisposable
         _loop = Task.Run(() => LoopAsync(_cts.Token));
     }
 
-    /// <summary>Внеочередная проверка после каждого входа (LGC-711).</summary>
+    /// <summary>Внеочередная проверка после каждого входа.</summary>
     public void AttachSignInTrigger(IAuthStateSource source)
     {
         ArgumentNullException.ThrowIfNull(source);
@@ -201,7 +201,7 @@ public sealed partial class AppUpdateChecker : IDisposable
             if (UpdatePostponePolicy.SuppressesOffer(respectPostpone: true, info.IsRequired, active))
                 return;
 
-            // LGC-643: пока работает AutoCAD, предложение не показывается — ждёт его закрытия.
+            // Пока работает AutoCAD, предложение не показывается — ждёт его закрытия.
             if (AutoCadPresence.IsRunning())
             {
                 lock (_deferredLock)

@@ -9,7 +9,7 @@ using IxveLor.Infrastructure.Wpf.Views;
 namespace IxveLor.Infrastructure.Updates;
 
 /// <summary>
-/// Точка входа проверки обновлений для внешних вызовов (LGC-587): показ диалога,
+/// Точка входа проверки обновлений для внешних вызовов: показ диалога,
 /// скачку и ход установщика ведёт <see cref="AppUpdateChecker"/>.
 /// </summary>
 public static class AppUpdateLauncher
@@ -28,7 +28,7 @@ public static class AppUpdateLauncher
     }
 
     /// <summary>
-    /// LGC-643: ручная проверка по явному действию — диалог, выбор
+    /// Ручная проверка по явному действию — диалог, выбор
     /// пользователя, ход установки. Без чекера — сообщение, не
     /// молчание.
     /// </summary>

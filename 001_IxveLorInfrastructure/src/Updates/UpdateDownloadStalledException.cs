@@ -1,7 +1,7 @@
 namespace IxveLor.Infrastructure.Updates;
 
 /// <summary>
-/// Загрузка встала: долго не прилетало ни одного байта (LGC-635).
+/// Загрузка встала: долго не прилетало ни одного байта.
 /// Отдельный тип — не общий TimeoutException, чтобы фоновая проверка не считала это тревогой.
 /// </summary>
 public sealed class UpdateDownloadStalledException : System.TimeoutException

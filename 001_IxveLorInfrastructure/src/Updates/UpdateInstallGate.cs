@@ -4,7 +4,7 @@ using IxveLor.Infrastructure.Logging;
 namespace IxveLor.Infrastructure.Updates;
 
 /// <summary>
-/// Решение «Установить» — можно ли запускать установщик сейчас (LGC-643), и ключ
+/// Решение «Установить» — можно ли запускать установщик сейчас, и ключ
 /// причины отказа.
 /// </summary>
 public sealed record UpdateInstallDecision(bool Allowed, string? ReasonKey);

@@ -11,15 +11,14 @@ using IxveLor.Infrastructure.Diagnostics;
 namespace IxveLor.Infrastructure.Wpf.Controls;
 
     /// <summary>
-    /// Disk-cache-backed implementation of <see cref="IProductIconImage"/>
-    /// (REQ-ICONPRODUCT-006/007). The bitmap is decoded ONCE and exposed through
+    /// Disk-cache-backed implementation of <see cref="IProductIconImage"/>.
+    /// The bitmap is decoded ONCE and exposed through
     /// <see cref="Source"/>.
     ///
     /// The constructor kicks the (mockable) fetch off on a background task without
-    /// ever blocking the calling — UI — thread (REQ-ICONPRODUCT-007). A fresh cached
-    /// copy is decoded without touching the network (REQ-ICONPRODUCT-008). A
-    /// corrupted/undecodable cached file is deleted and downloaded again
-    /// (REQ-ICONPRODUCT-011).
+    /// ever blocking the calling — UI — thread. A fresh cached
+    /// copy is decoded without touching the network. A
+    /// corrupted/undecodable cached file is deleted and downloaded again.
     /// </summary>
     public sealed class CachedIconImage : IProductIconImage
     {
@@ -77,10 +76,10 @@ namespace IxveLor.Infrastructure.Wpf.Controls;
         private volatile bool bitmapDecoded;
         private volatile bool downloading = true;
 
-        /// <summary>The bitmap, or <see langword="null"/> until decoded (REQ-ICONPRODUCT-007/008).</summary>
+        /// <summary>The bitmap, or <see langword="null"/> until decoded.</summary>
         public ImageSource? Source => bitmap;
 
-        /// <summary>Whether the fetch is still in flight (REQ-ICONPRODUCT-008/009).</summary>
+        /// <summary>Whether the fetch is still in flight.</summary>
         public bool IsDownloading => downloading;
 
         /// <summary>
@@ -104,7 +103,7 @@ namespace IxveLor.Infrastructure.Wpf.Controls;
         }
 
         /// <summary>
-        /// A fresh cache hit skips the network entirely (REQ-ICONPRODUCT-008); a STALE
+        /// A fresh cache hit skips the network entirely; a STALE
         /// one additionally starts a conditional revalidation (If-None-Match) that is
         /// not awaited. A miss or an undecodable cached file leads to a plain download.
         /// </summary>
@@ -127,7 +126,7 @@ namespace IxveLor.Infrastructure.Wpf.Controls;
                 }
 
                 // Corrupted/undecodable cached file → delete and fall through
-                // to a fresh download (REQ-ICONPRODUCT-011).
+                // to a fresh download.
                 this.diskCache.Delete(this.cacheKey);
             }
 
@@ -138,7 +137,7 @@ namespace IxveLor.Infrastructure.Wpf.Controls;
         /// <summary>Performs the conditional/plain GET, persists on 200, and only
         /// ever marks revalidation on a genuine 304 — never because the fetch
         /// merely failed. Any failure is recorded and, unless a bitmap is already
-        /// shown, leaves the placeholder (REQ-ICONPRODUCT-010).</summary>
+        /// shown, leaves the placeholder.</summary>
         private async Task FetchIconBytesAsync(bool conditional, string? etag)
         {
             try

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace IxveLor.Infrastructure.Wpf.Controls;
 
     /// <summary>
-    /// The catalog card chrome (REQ-ICONPRODUCT-014): leading content, an ends-opposite
+    /// The catalog card chrome: leading content, an ends-opposite
     /// row of trailing content and badges, an optional studio row that takes that row's
     /// place, and an actions footer shown only when ActionsContent is set.
     /// </summary>
@@ -21,8 +21,8 @@ namespace IxveLor.Infrastructure.Wpf.Controls;
             typeof(CatalogCardView));
 
     /// <summary>
-    /// While set, the studio row is shown in place of the ends-opposite row
-    /// (REQ-ICONPRODUCT-019). Null leaves the ends-opposite row visible.
+    /// While set, the studio row is shown in place of the ends-opposite row.
+    /// Null leaves the ends-opposite row visible.
     /// </summary>
     public static readonly DependencyProperty StudioContentProperty =
         DependencyProperty.Register(

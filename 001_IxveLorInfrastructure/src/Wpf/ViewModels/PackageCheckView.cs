@@ -9,7 +9,7 @@ using IxveLor.Infrastructure.Localization;
 
 namespace IxveLor.Infrastructure.Wpf.ViewModels;
 
-    /// <summary>A read-only view of a response envelope's "packageCheck" (SPEC-019 §"Data and state").
+    /// <summary>A read-only view of a response envelope's "packageCheck".
     /// NoData / NotChecked / Passed / Warnings are reused verbatim (the production vocabulary); Refused
     /// is the view's only addition; Checking is client-only and never produced from server data.</summary>
     public sealed record PackageCheckView(
@@ -89,7 +89,7 @@ namespace IxveLor.Infrastructure.Wpf.ViewModels;
                 rows.Add(ReadWarning(warning));
             }
 
-            // Empty warnings array = Passed (SPEC-019 §behaviour row 6).
+            // Empty warnings array = Passed.
             var state = rows.Count == 0 ? PackageCheckState.Passed : PackageCheckState.Warnings;
             return new PackageCheckView(state, checkedAtLocal, rows, null);
         }
@@ -124,7 +124,7 @@ namespace IxveLor.Infrastructure.Wpf.ViewModels;
 
         /// <summary>The code's stable gettext message from strings.json (PackageCheck_<code>); the
         /// server's message is never used and an unknown code falls back to a code-quoting generic
-        /// message — never mojibake (SPEC-019 §"what the recipe exposes").</summary>
+        /// message — never mojibake.</summary>
         private static string ResolveText(string? code)
         {
             // Null or blank codes skip the lookup and use the generic template unformatted, so no
@@ -178,7 +178,7 @@ namespace IxveLor.Infrastructure.Wpf.ViewModels;
 
         /// <summary>One warning row's path clause — empty when SubmitBlock did not carry the path. Both
         /// log-panel reveal paths build their warning rows from this helper, so the path fidelity is one
-        /// definition (SPEC-019 §behaviour row 9).</summary>
+        /// definition.</summary>
         public static string PathText(PackageCheckRow row) =>
             string.IsNullOrWhiteSpace(row.Path)
                 ? string.Empty
@@ -187,7 +187,7 @@ namespace IxveLor.Infrastructure.Wpf.ViewModels;
                     LocalizationService.Instance["packageCheck.path"],
                     row.Path);
 
-        /// <summary>The success-modal block for the check result (SPEC-019 §behaviour row 7). Passed and
+        /// <summary>The success-modal block for the check result. Passed and
         /// Warnings only — every other state returns empty. The warn-and-continue contract leg ends the
         /// warnings block with the Review-details hint as the last line.</summary>
         public string SubmitBlock()
@@ -221,8 +221,7 @@ namespace IxveLor.Infrastructure.Wpf.ViewModels;
 
         /// <summary>The success modal's icon for the check result: Information for a clean package
         /// (MessageBoxImage.Information), Warning for the warn-and-continue acknowledged-result leg
-        /// (MessageBoxImage.Warning). Both are non-blocking — the dialog's only button is OK
-        /// (SPEC-019 §behaviour row 7).</summary>
+        /// (MessageBoxImage.Warning). Both are non-blocking — the dialog's only button is OK.</summary>
         public MessageBoxImage SuccessIcon =>
             State == PackageCheckState.Warnings ? MessageBoxImage.Warning : MessageBoxImage.Information;
 

@@ -6,7 +6,7 @@ using IxveLor.Infrastructure.ApiClient;
 namespace IxveLor.Infrastructure.Wpf.ViewModels;
 
 /// <summary>
-/// The plan-compare matrix's cell logic (SPEC-022 §3), as a pure static helper: for one feature row and
+/// The plan-compare matrix's cell logic, as a pure static helper: for one feature row and
 /// one plan, included (the row's MARK, true) or not (its blank cell, false). A default-on feature is
 /// included on every plan; a plan-gated one marks exactly the plans whose id it links; an inactive
 /// FEATURE marks nothing.

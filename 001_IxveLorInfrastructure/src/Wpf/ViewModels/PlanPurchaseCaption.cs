@@ -6,7 +6,7 @@ using IxveLor.Infrastructure.ApiClient;
 namespace IxveLor.Infrastructure.Wpf.ViewModels;
 
 /// <summary>
-/// The plan-compare matrix's per-plan purchase caption key (SPEC-022 site-side §3) — pure logic, no
+/// The plan-compare matrix's per-plan purchase caption key — pure logic, no
 /// localization service and no UI type, so its tests run without an app host. The wording behind each
 /// key lives in strings.json (planCompare.purchase.*), resolved by the grid's caption converter.
 /// </summary>
