@@ -28,7 +28,7 @@ namespace IxveLor.User
     public partial class UserApp : System.Windows.Application
     {
         /// <summary>
-        /// LGC-1499: однократный захват уведомления «войдите в аккаунт».
+        /// Однократный захват уведомления «войдите в аккаунт».
         /// </summary>
         private readonly SignInNotice _signInNotice = new SignInNotice();
 
@@ -36,22 +36,22 @@ namespace IxveLor.User
 
         // Уникальный идентификатор мьютекса для предотвращения запуска нескольких экземпляров
         private static readonly string SingleInstanceMutexName = "IxveLor.UserPanel.SingleInstance" + IxveLor.Infrastructure.SharedSettings.SharedPaths.InstanceSuffix;
-        // LGC-378: pipe привязан к сессии — networkService-хост AutoCAD сессии 0
+        // Pipe привязан к сессии — networkService-хост AutoCAD сессии 0
         // не достучится в Local-pipe, созданный пользователем в своей сессии
         private static readonly string InstanceCommandPipeName = InstanceCommandListener.PipeNameForCurrentSession(
             "IxveLor.UserPanel.InstanceCommand", IxveLor.Infrastructure.SharedSettings.SharedPaths.InstanceSuffix);
 
-        // LGC-1287: машинная базовая линия аптайма. Синглтон процесса —
+        // Машинная базовая линия аптайма. Синглтон процесса —
         // в каждом запуске панели своя, она же пишет состояние на диск.
         private static readonly Lazy<IxveLor.Infrastructure.Licensing.TimeManipulationGuard> MachineClockGuard =
             new Lazy<IxveLor.Infrastructure.Licensing.TimeManipulationGuard>(
                 () => new IxveLor.Infrastructure.Licensing.TimeManipulationGuard());
 
-        // LGC-1379: вопрос о загрузке из %ProgramData% — не больше одного на экране.
+        // Вопрос о загрузке из %ProgramData% — не больше одного на экране.
         private static readonly IxveLor.Infrastructure.Plugin.AcadScanAskGate AcadScanAsk =
             new IxveLor.Infrastructure.Plugin.AcadScanAskGate();
 
-        // LGC-1379: о чём в этом запуске уже спрашивали или уведомляли.
+        // О чём в этом запуске уже спрашивали или уведомляли.
         private static readonly IxveLor.Infrastructure.Plugin.AcadScanSurfaceMemory AcadScanSurfaced =
             new IxveLor.Infrastructure.Plugin.AcadScanSurfaceMemory();
 
@@ -77,7 +77,7 @@ namespace IxveLor.User
                 return;
             }
 
-            // LGC-1487: откат установщика вызывает панель для боевой зачистки своей подачи.
+            // Откат установщика вызывает панель для боевой зачистки своей подачи.
             if (e.Args.Length > 0 &&
                 string.Equals(e.Args[0], "--uninstall-cleanup-autoload", StringComparison.OrdinalIgnoreCase))
             {
@@ -137,13 +137,13 @@ namespace IxveLor.User
                 if (!isFirstInstance)
                 {
                     // Сигнализация о новом запуске — просто активируем окно.
-                    // F-4: это процесс-дубликат, его AppBootstrapper.Initialize, зачистка
+                    // Это процесс-дубликат, его AppBootstrapper.Initialize, зачистка
                     // автозагрузки AutoCAD и выравнивание доверенных путей НЕ выполняются вовсе,
                     // хотя живой экземпляр их больше не делает (иначе межпроцессная гонка
                     // накладывает разные VersionId на один манифест).
                     IpcDiagLog.Write("UserApp.OnStartup: ВТОРОЙ ЭКЗЕМПЛЯР — mutex занят другим процессом. " +
                         "Стартовая работа ЭТИМ процессом НЕ ВЫПОЛНЯЕТСЯ, включая правку доверенных путей AutoCAD");
-                    // LGC-1487: сбой доставки команды раньше глотался пустым catch — второй
+                    // Сбой доставки команды раньше глотался пустым catch — второй
                     // экземпляр тихо уходил, хоть у второго запуска панели свой VersionID.
                     var delivered = SendCommandToExistingInstance(e.Args);
                     // The result is only logged. The duplicate shuts down either way, and the user
@@ -179,7 +179,7 @@ namespace IxveLor.User
                 // restart that follows always goes through PerformShutdown.
                 PanelCloseHold.Clear();
 
-                // LGC-404: панель — единственный писатель корня «IxveLor Platform» и
+                // Панель — единственный писатель корня «IxveLor Platform» и
                 // PackageContents.xml по контракту панели (`PluginInstaller.RemoveLegacyBundleAsync`):
                 // после миграции 0.8.7 обязана сама убирать наследие 0.8.6 до первой
                 // установки. Собранный бандл платформы панель не включает — поэтому
@@ -187,19 +187,19 @@ namespace IxveLor.User
                 // активным профилям автозагрузки AutoCAD) здесь безопасен. Idempotent.
                 RemoveLegacyPlatformBundle();
 
-                // LGC-1496: прерванное обновление не оставляет продукт мёртвым навсегда.
+                // Прерванное обновление не оставляет продукт мёртвым навсегда.
                 RecoverInterruptedBundleUpdates();
 
-                // Один раз поднять разложение продуктов на своё: под IxveLor\ (LGC-742).
+                // Один раз поднять разложение продуктов на своё: под IxveLor\.
                 // Запуск ждёт завершения; ожидание идёт в пуле, без захваченного
                 // контекста UI-потока. Любой сбой уходит в журнал.
                 Task.Run(async () => { await MigrateProductBundlesAsync(); })
                     .GetAwaiter().GetResult();
 
-                // LGC-1054: справка 0.8.7 ещё недели после обновления оставляет панели автозагрузку. LGC-1124: не для текущего корня и не для продуктов ангара.
+                // Справка 0.8.7 ещё недели после обновления оставляет панели автозагрузку. Не для текущего корня и не для продуктов ангара.
                 SweepDeadPlatformAutoloadRecords();
 
-                // LGC-671: единственный писатель указателя на панель — чтобы плагин мог
+                // Единственный писатель указателя на панель — чтобы плагин мог
                 // открыть её после чужого перехвата протокола (цикл-4).
                 var advertised = IxveLor.Infrastructure.Plugin.UserPanelSelfRegistration.Advertise();
                 // A null result is logged as "not written" and is not treated as a failure, so the
@@ -209,7 +209,7 @@ namespace IxveLor.User
                 // Реестр AutoCAD доверяет бандлу платформы IxveLor.bundle только там,
                 // куда его записал установщик. Каждый запуск панели сверяет это с
                 // фактическим Stage, внося только расхождения, и возвращает их список,
-                // чтобы панель снаружи показала плашку «Перезапустите AutoCAD» (Р-029).
+                // чтобы панель снаружи показала плашку «Перезапустите AutoCAD».
                 EnsureAutoCadTrustsPlatformBundle();
 
                 // Темы и SDK Gateway запускаются до модального входа, чтобы плагин
@@ -289,7 +289,7 @@ namespace IxveLor.User
                 }
                 finally
                 {
-                    // LGC-1294: стол всегда закрывается — и когда попытка входа
+                    // Стол всегда закрывается — и когда попытка входа
                     // не удалась, и когда она завершилась исключением.
                     PanelStartupGate.Default.MarkSettled();
                 }
@@ -301,7 +301,7 @@ namespace IxveLor.User
                 // those only show when _trayIcon is not null.
                 InitializeTrayIcon();
 
-                // LGC-404: автозагрузка AutoCAD трактует недоверенный путь как отказ загрузки (F-12);
+                // Автозагрузка AutoCAD трактует недоверенный путь как отказ загрузки;
                 // обновивший DLL плагин действует не раньше, чем AutoCAD читает свежий список доверенных путей.
                 if (_trustedPathRestartNeeded)
                 {
@@ -319,7 +319,7 @@ namespace IxveLor.User
                 // process exits.
                 if (_isHiddenMode)
                 {
-                    // LGC-1474: в скрытом режиме окно входа не показывается, но сессию оставить
+                    // В скрытом режиме окно входа не показывается, но сессию оставить
                     // нельзя — участник мог сам выйти в закрытой копии; панель обязана уйти,
                     // а не жить до перезагрузки на токенах закрытого аккаунта.
                     StartHiddenPanelLifetime();
@@ -341,7 +341,7 @@ namespace IxveLor.User
                 // most queue a tray notice.
                 CheckAcadProgramDataScanInBackground(!_isHiddenMode);
 
-                // LGC-1379: плагин мог записать регистрацию позже, чем панель ожидала
+                // Плагин мог записать регистрацию позже, чем панель ожидала
                 // ревизию владельца (особенно скрытый запуск), или увидел нашу запись
                 // из здания и заявил искусственную версию. Каждую первую реакцию
                 // перепроверяем каталог Autodesk.
@@ -522,7 +522,7 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// LGC-1487: снимает записи автозагрузки платформы; записи продуктов снимаются
+        /// Снимает записи автозагрузки платформы; записи продуктов снимаются
         /// только при удалении, а не при обновлении поверх. Процесс завершается кодом 0.
         /// </summary>
         private static void RunUninstallCleanupAutoload(string[] args)
@@ -724,7 +724,7 @@ namespace IxveLor.User
         /// </summary>
         private string? _startupUri;
 
-        // LGC-231: навигация от второго экземпляра, пришедшая до создания окна
+        // Навигация от второго экземпляра, пришедшая до создания окна
         // (быстрый клик в `Licenses.Central`, пока `UserWindow` ещё не построен),
         // не теряется, а проигрывается, как только окно появится — вместе с
         // `_startupUri`, который иначе был бы единственным каналом.
@@ -739,7 +739,7 @@ namespace IxveLor.User
         private SdkRequestHandler? _sdkRequestHandler;
 
         /// <summary>
-        /// LGC-231: облачная синхронизация динамических настроек продуктов
+        /// Облачная синхронизация динамических настроек продуктов
         /// (HASH + REV +1). Стартует один раз, после того как окно и шлюз
         /// инициализированы — она зависит и от API-клиента, и от обработчика
         /// обратных вызовов.
@@ -747,12 +747,12 @@ namespace IxveLor.User
         private CloudSettingsSyncService? _cloudSettingsSync;
 
         /// <summary>
-        /// LGC-1525: телеметрия использования команд — сборщик в jobs-трее SDK-плагина,
+        /// Телеметрия использования команд — сборщик в jobs-трее SDK-плагина,
         /// выгрузка здесь: панель единственная держит сессию SDK-gateway.
         /// </summary>
         private IxveLor.Infrastructure.Telemetry.TelemetrySyncHost? _telemetrySync;
 
-        /// <summary>LGC-1499: сессия отклонена не в окне, которого нет, — выход целиком.</summary>
+        /// <summary>Сессия отклонена не в окне, которого нет, — выход целиком.</summary>
         private IxveLor.Infrastructure.Auth.HiddenPanelSessionEnd? _hiddenSessionEnd;
 
         /// <summary>
@@ -767,7 +767,7 @@ namespace IxveLor.User
         /// </summary>
         private bool _trustedPathRestartNeeded;
 
-        /// <summary>LGC-1474: обещание жить ровно дотех пор, пока работают продукты.</summary>
+        /// <summary>Обещание жить ровно дотех пор, пока работают продукты.</summary>
         private HiddenPanelLifetime? _hiddenLifetime;
         /// <summary>
         /// Registered as a shared instance in the global container, and disposed in OnExit.
@@ -785,7 +785,7 @@ namespace IxveLor.User
         private IxveLor.Infrastructure.SdkGateway.InstanceCommandListener? _instanceCommandListener;
 
         /// <summary>
-        /// LGC-873/LGC-179: строгий результат шлюза мог сообщиться после того,
+        /// Строгий результат шлюза мог сообщиться после того,
         /// как трей уже свернулся в меню закрытия, — показ сдерживает, не теряя.
         /// </summary>
         private bool _takeoverRefusedNotShown;
@@ -797,14 +797,14 @@ namespace IxveLor.User
         private StaleOwnerVerdict _takeoverRefusedVerdict;
 
         /// <summary>
-        /// LGC-1314: уведомление, рождённое в фоновой задаче, которой больше нет
+        /// Уведомление, рождённое в фоновой задаче, которой больше нет
         /// (panel_closed). Трей сворачивается — в закрытии напоминание осиротело бы,
         /// которого уже не держит память следующего запуска. Держится до первого
         /// сворачивания
         /// </summary>
         private bool _acadScanNoticePending;
 
-        /// <summary>LGC-1314: уведомление поставлено, пока трея ещё не было, — показать при его создании.</summary>
+        /// <summary>Уведомление поставлено, пока трея ещё не было, — показать при его создании.</summary>
         private bool _acadScanNoticeNotShown;
 
         /// <summary>
@@ -822,7 +822,7 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// session 28: в окне видны все непокрытые продукты; служебная версия ей
+        /// В окне видны все непокрытые продукты; служебная версия ей
         /// омрачает, не уточняет — ведущее имя «Панель IxveLor» уже есть в строке.
         /// </summary>
         private static string FormatAcadMissing(IxveLor.Infrastructure.Plugin.AcadScanPromptDecision decision)
@@ -854,7 +854,7 @@ namespace IxveLor.User
         /// <summary>
         /// Окно спрашивает о версии, у которой нет ни целей, ни просьбы снять и
         /// чей отказ сейчас неизвестен. Спрашивается настройка, не повторяется
-        /// то, о чём спрашивали (F-5). До ответа процесса записи нет.
+        /// то, о чём спрашивали. До ответа процесса записи нет.
         /// </summary>
         private static void AskAboutAcadProgramDataScan(
             IxveLor.Infrastructure.Plugin.AcadProgramDataScan.Reading scan,
@@ -882,7 +882,7 @@ namespace IxveLor.User
             {
                 return;
             }
-            // LGC-1379: панель запускается до и после среды выполнения, каждый
+            // Панель запускается до и после среды выполнения, каждый
             // выбранный плагином скрытый запуск и каждый вход в аккаунт приходят
             // сюда — без флага окно выборов появилось бы снова и снова.
             if (!AcadScanAsk.TryEnter())
@@ -890,7 +890,7 @@ namespace IxveLor.User
                 IpcDiagLog.Write("LGC-1379: вопрос уже на экране или его исход ещё записывается — второй не задаётся");
                 return;
             }
-            // LGC-1379: пометка стоит после входа во флаг, раньше она не
+            // Пометка стоит после входа во флаг, раньше она не
             // обходилась бы вторым входом сюда (Auth_UserChanged): флаг уже
             // снят, а в файле остались бы и пометка, и аккаунт участника,
             // после чего вопрос потерялся бы навсегда.
@@ -905,7 +905,7 @@ namespace IxveLor.User
             // exceptions past the finally are not observed by any caller.
             app.Dispatcher.BeginInvoke(new Action(async () =>
             {
-                // LGC-1379: флаг снимается ВСЕГДА — при отмене задачи тоже,
+                // Флаг снимается ВСЕГДА — при отмене задачи тоже,
                 // иначе один ранний отмена оставил бы панель без вопросов до
                 // перезапуска, а complete-зависший запрос держал бы его дольше.
                 try
@@ -915,7 +915,7 @@ namespace IxveLor.User
                 var newVersion = decision.Kind == IxveLor.Infrastructure.Plugin.AcadScanPromptKind.NewVersion;
                 var missing = FormatAcadMissing(decision);
 
-                // LGC-1314: три повестки, три ответа (session 28).
+                // Три повестки, три ответа.
                 var title = newVersion
                     ? Loc.GetString("Settings_AcadScan_PromptNewVersionTitleFmt", missing)
                     : Loc.GetString("Settings_AcadScan_PromptTitleFmt", missing);
@@ -979,7 +979,7 @@ namespace IxveLor.User
         private async Task ShowWindowFromBackgroundAsync()
         {
             // Участник вернулся к панели — с него лежит обязанность случайного
-            // скрытого запуска (LGC-267/269): ответ снят.
+            // скрытого запуска: ответ снят.
             _hiddenLifetime?.UserTookOver();
 
             // A null window means it was closed or never created; a new one is built instead of
@@ -1120,11 +1120,11 @@ namespace IxveLor.User
         /// </summary>
         private void RegisterUriProtocolAndExit()
         {
-            // LGC-730: смена владельца ixvelor:// НЕ ведётся с этого хода. Панель по-прежнему
-            // единственный писатель пути к панели (UserPanelSelfRegistration, LGC-671), но
+            // Смена владельца ixvelor:// НЕ ведётся с этого хода. Панель по-прежнему
+            // единственный писатель пути к панели (UserPanelSelfRegistration), но
             // переключать протокол на неё теперь отказывается UriProtocolRegistrar — самоведущий
             // writer threw бы InvalidOperationException необработанно. Корректная передача
-            // владельца — только атомарная смена в установщике (RemovalPlanner, LGC-730 W1).
+            // владельца — только атомарная смена в установщике (RemovalPlanner).
             try
             {
 #pragma warning disable CS0618
@@ -1146,13 +1146,13 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// LGC-404: удалить наследие 0.8.6 — плоский бандл платформы в
+        /// Удалить наследие 0.8.6 — плоский бандл платформы в
         /// «ApplicationPlugins\IxveLor»+БЕЗ «*», его PackageContents.xml и профильные
-        /// записи автозагрузки AutoCAD. LGC-841: панель его не устанавливает и двойной
+        /// записи автозагрузки AutoCAD. Панель его не устанавливает и двойной
         /// загрузки платформы в корне «\ApplicationPlugins\IxveLor» не допускает — там
         /// никогда не должно существовать собранного бандла платформы; собранный
         /// «IxveLor\IxveLor.bundle» панель трогает только откатом своей установки
-        /// (LGC-404 — только панель). Installer при первом запуске 0.8.7 уже делает
+        /// (только панель). Installer при первом запуске 0.8.7 уже делает
         /// то же; выполняем здесь как резерв. Идемпотентно.
         /// </summary>
         private void RemoveLegacyPlatformBundle()
@@ -1176,16 +1176,16 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// LGC-404: делает AutoCAD доверенным к бандлу платформы IxveLor.bundle, в котором
+        /// Делает AutoCAD доверенным к бандлу платформы IxveLor.bundle, в котором
         /// живёт IxveLor.dll. AutoCAD трактует недоверенный путь как отказ загрузки, так что
-        /// без этого даже свежая установка не даёт плагину загрузиться (F-12).
+        /// без этого даже свежая установка не даёт плагину загрузиться.
         ///
         /// AutoCAD выбирает профиль автозагрузки по имени пользовательского профиля Windows,
         /// а не по AutoCAD.exe, поэтому бандл регистрируется во <b>всех</b> профилях
         /// AutoCAD-автозагрузки (<see cref="AutoCadTrustedPathService.Ensure"/>). Панель доверяет
         /// только своему собственному бандлу и никогда не трогает чужие записи.
         ///
-        /// LGC-1054: каждый запуск панели сверяет список филиалов автозагрузки с фактическим Stage
+        /// Каждый запуск панели сверяет список филиалов автозагрузки с фактическим Stage
         /// (новые профили и версии AutoCAD) и убирает <b>чужие</b> записи наследия 0.8.6 — чтобы
         /// справка не возвращала бандл обратно. Записи панели не трогаются. Отказ фоновыми
         /// задачами выводится через <see cref="IxveLor.Infrastructure.Logging.IpcDiagLog.Write(string)"/>.
@@ -1199,7 +1199,7 @@ namespace IxveLor.User
                 // Only differences are written. The returned change list decides whether AutoCAD
                 // needs a restart.
                 var changes = AutoCadTrustedPathService.Ensure(
-                    // LGC-556: запись TRUSTEDPATHS переносима, как и DLLLOADPOLICY, —
+                    // Запись TRUSTEDPATHS переносима, как и DLLLOADPOLICY, —
                     // пишется выражением с MRU_PROFILE_CURRENT, оставленные профилями
                     // записи со старым путём гаснут вместе с ним.
                     IxveLor.Infrastructure.Plugin.AutodeskBundlePaths.PlatformBundleTrustedPath,
@@ -1262,7 +1262,7 @@ namespace IxveLor.User
                 // Create logger
                 var logger = IxveLor.Infrastructure.Logging.LoggerFactory.Default.CreateLogger("SdkGateway");
 
-                // LGC-482: UI конечного пользователя — ровно один оператор, проверка
+                // UI конечного пользователя — ровно один оператор, проверка
                 // лицензии без context.user. Оба потребителя (обработчик шлюза и lease-
                 // сервис плагинов) получают ОДИН лицензионный кэш, чьё хранилище учётной
                 // записи — синглтон приложения AppBootstrapper; конструктор с ключом при
@@ -1307,7 +1307,7 @@ namespace IxveLor.User
                 // claim.
                 _sdkRequestHandler.SignInNeeded += OnSignInNeeded;
 
-                // LGC-1499: вошёл в аккаунт — уведомление можно показать снова, если продукт
+                // Вошёл в аккаунт — уведомление можно показать снова, если продукт
                 // снова выгружен. Без сброса одна пропущенная повестка на весь запуск.
                 IxveLor.Infrastructure.Security.CurrentUserContext.Current.PermissionsChanged += (_, _) =>
                 {
@@ -1319,7 +1319,7 @@ namespace IxveLor.User
                     }
                 };
 
-                // LGC-1499: сессия отклонена при скрытой панели — иначе AutoCAD жил бы
+                // Сессия отклонена при скрытой панели — иначе AutoCAD жил бы
                 // до перезагрузки на токенах покинутого аккаунта.
                 var apiClient = AppBootstrapper.TryGetService<IxveLor.Infrastructure.ApiClient.IxveLorApiClient>();
                 // Without the API client there is no session-expiry event, and a hidden panel then
@@ -1350,7 +1350,7 @@ namespace IxveLor.User
                     IpcDiagLog.Write("UserApp.InitializeSdkGateway: ClientDisconnected event");
                 };
 
-                // LGC-873/LGC-179: строгое решение о занятом канале меняет факт доступности
+                // Строгое решение о занятом канале меняет факт доступности
                 // панели — участник видит, что произошло, и что первопричину нужно утилизировать.
                 _sdkGateway.TakeoverRefused += OnGatewayTakeoverRefused;
 
@@ -1360,12 +1360,12 @@ namespace IxveLor.User
                 // not as an exception here.
                 IpcDiagLog.Write("UserApp.InitializeSdkGateway: start requested (ownership outcome is asynchronous)");
 
-                // LGC-1021: облачная синхронизация динамических настроек. Запускается
+                // Облачная синхронизация динамических настроек. Запускается
                 // после остального — ей нужен работающий обработчик обратных вызовов
                 // (ключи для выгрузки, дождь превышения и обратная засыпка).
                 StartCloudSettingsSync();
 
-                // LGC-1525: телеметрия на том же дне использования компонента —
+                // Телеметрия на том же дне использования компонента —
                 // выгрузка сводки сборщика, который живёт в jobs-трее плагина.
                 StartTelemetrySync();
             }
@@ -1464,7 +1464,7 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// LGC-1499: владелец ответа NOT_AUTHENTICATED одного продукта выгрузился —
+        /// Владелец ответа NOT_AUTHENTICATED одного продукта выгрузился —
         /// больше ни одного на хосте; участника без оснований не выбрасывают.
         /// </summary>
         private void OnSignInNeeded(object? sender, string hostApplicationName)
@@ -1500,7 +1500,7 @@ namespace IxveLor.User
             });
         }
 
-        /// <summary>LGC-1499: память на скрытой панели вынуждена уйти целиком.</summary>
+        /// <summary>Память на скрытой панели вынуждена уйти целиком.</summary>
         private void OnSessionExpiredWhileHidden(
             object? sender, IxveLor.Infrastructure.ApiClient.SessionExpiredEventArgs e)
         {
@@ -1541,7 +1541,7 @@ namespace IxveLor.User
                 // Only the latest link is kept.
                 if (_mainWindow == null)
                 {
-                    // LGC-231: окна ещё нет — навигация не теряется, а проигрывается,
+                    // Окна ещё нет — навигация не теряется, а проигрывается,
                     // как только UserWindow встанет.
                     _pendingDeepLink = "ixvelor://" + (page ?? "");
                     IpcDiagLog.Write("UserApp.OnNavigationRequested: окна нет, ссылка отложена");
@@ -1550,7 +1550,7 @@ namespace IxveLor.User
                 // Always true after the null check above.
                 if (_mainWindow != null)
                 {
-                    // LGC-820: «обзоры продукта инлайн» — навигация по экранированному
+                    // «Обзоры продукта инлайн» — навигация по экранированному
                     // форматному URI `ixvelor://review/{...}` идёт через HandleUri как
                     // единая точка разбора, иначе экранирование `{` не работает. То же
                     // касается boxed-префиксов `start-trial/`, `product/`, `purchase/`.
@@ -1640,12 +1640,12 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// LGC-1496: страховочная сеть LGC-742/LGC-1243 — обновление прервано
+        /// Страховочная сеть — обновление прервано
         /// между удалением чужого каталога и его заменой. Плагин на сетевой
         /// паузе обновления ждёт свой бандл бесконечно, поэтому возвращать
         /// его должна не встреча окон, а панель при каждом запуске. Убирает
         /// наблюдаемую поломку («обновил — продукт исчез») независимо от
-        /// TRUSTEDPATHS, LGC-1392 и свойства диалога установщика.
+        /// TRUSTEDPATHS и свойства диалога установщика.
         /// </summary>
         private static void RecoverInterruptedBundleUpdates()
         {
@@ -1657,7 +1657,7 @@ namespace IxveLor.User
                 // Without an installer service nothing is recovered, and startup continues.
                 if (installer == null) return;
 
-                // LGC-1243: диск / бандлы per-product в IxveLor\ (LGC-742) — миграция выше.
+                // Диск / бандлы per-product в IxveLor\ — миграция выше.
                 var recovered = Task.Run(() => installer.RecoverInterruptedUpdatesAsync())
                     .GetAwaiter().GetResult();
                 // Only a positive count is logged, so a clean run leaves no warning.
@@ -1676,7 +1676,7 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// LGC-742: разложить продукты по собственным бандлам под IxveLor\ и вернуть
+        /// Разложить продукты по собственным бандлам под IxveLor\ и вернуть
         /// чужое обратно. Безопасно: трогает только свидетельства панели здания и
         /// выходит без изменений там, где у панели нет оснований заявлять себя
         /// распаковкой установщика. И каждый запуск панели обязана довести дело до конца:
@@ -1735,7 +1735,7 @@ namespace IxveLor.User
                 {
                     // 0 перенесено, при этом бандлы рядом были. Сообщение обязано
                     // называть именно факт и причину, а не набор причин-отказов:
-                    // причина каждого конкретного бандла — в строке лога ниже (F-8/F-10).
+                    // причина каждого конкретного бандла — в строке лога ниже.
                     log.Info(
                         $"LGC-742: НЕ ПЕРЕНЕСЕНО НИЧЕГО. Чужих рядом {result.ForeignLeftAlone}, " +
                         $"нечитаемых {result.UnreadableLeftAlone} (LGC-831: у них " +
@@ -1761,10 +1761,10 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// LGC-1054: справка 0.8.7 ещё недели после обновления оставляет панели
+        /// Справка 0.8.7 ещё недели после обновления оставляет панели
         /// автозагрузку — и норматив 5 с полной проверки всей системы ею сорван.
         /// Снимаются только записи панели при этом ушедшего немедленно развёртывания:
-        /// «тот же префикс» — это называние (Bundles\IxveLor; LGC-541 F-1), не факт
+        /// «тот же префикс» — это называние (Bundles\IxveLor), не факт
         /// наличия — и на нём держался прежний контроль 0.8.7, пока 0.8.5 работал;
         /// с установкой каталога с новым именем признак молчал, и записи обеих
         /// версий принадлежали диалогам разных пользователей. Критерий: путь
@@ -1796,12 +1796,12 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// LGC-1379: к панели пришёл плагин — он только что записал свой куст, либо
+        /// К панели пришёл плагин — он только что записал свой куст, либо
         /// зарегистрировался по уже записанному. К этому моменту появляется то, чего
         /// могло не хватать при первой проверке: запись панели при старте могла ещё
-        /// не лечь (Д-5: плагин в задании входа жил без записи, «Пуск» в меню пропал),
+        /// не лечь (плагин в задании входа жил без записи, «Пуск» в меню пропал),
         /// значит версия была искусственной; а панель может просыпаться от приезда
-        /// продукта на теле старого процесса, осиротевшего LGC-899 (~60–85 с,
+        /// продукта на теле старого процесса, осиротевшего (~60–85 с,
         /// незарегистрированным плагином), — и не давать первого вопроса.
         /// Регистрируются все процессы сеанса сразу (рантайм, snoop задания входа):
         /// отбор — первому рукопожатию. Дешёвая перепроверка: среда выполнения выше
@@ -1822,8 +1822,8 @@ namespace IxveLor.User
                     // The scan is read again on every registration, because a plugin can write its
                     // data just before registering.
                     var scan = IxveLor.Infrastructure.Plugin.AcadProgramDataScan.Read();
-                    // session 28: панель под «вторую» средой выполнения увидит о ложной
-                    // версии — «Пуск» достаётся только служебному плагину (F-15).
+                    // Панель под «вторую» средой выполнения увидит о ложной
+                    // версии — «Пуск» достаётся только служебному плагину.
                     if (!IxveLor.Infrastructure.Plugin.AcadScanPrompt.IsRecheckWorthy(
                             info.HostReleaseCode, scan))
                     {
@@ -1856,7 +1856,7 @@ namespace IxveLor.User
                 try
                 {
                     var scan = IxveLor.Infrastructure.Plugin.AcadProgramDataScan.Read();
-                    // LGC-1245: решению каркаса чтения объявленного участником отказа
+                    // Решению каркаса чтения объявленного участником отказа
                     // мало — участник мог закрыть окно крестиком.
                     var choice = IxveLor.Infrastructure.Plugin.AcadScanUserChoiceReader.Read();
                     IpcDiagLog.Write(
@@ -1868,7 +1868,7 @@ namespace IxveLor.User
                         $"заблокированы скриптом (LGC-1245): {(scan.BlockedProducts.Count == 0 ? "нет" : string.Join(", ", scan.BlockedProducts.Select(p => p.Series + "\\" + p.ProductKey + " " + p.Reason)))}; " +
                         $"выбор участника = {choice.Choice}");
 
-                    // session 28: решение принимается каждый запуск вычислением —
+                    // Решение принимается каждый запуск вычислением —
                     // окна, метки и версии живут 4 дня, в машинном состоянии символов нет.
                     var decision = IxveLor.Infrastructure.Plugin.AcadScanPrompt.Decide(
                         scan, choice, IxveLor.Infrastructure.Plugin.AcadScanElevationRefusals.Read());
@@ -1943,7 +1943,7 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// «Проверка целостности панели» при запуске (LGC-424, LGC-1135, Р-030): тихий
+        /// «Проверка целостности панели» при запуске: тихий
         /// разбор состава, заметка на память следующему запуску плагина — он не
         /// худит, если список уже известен. Один list.start на запуск, никакого
         /// цикла; показ участнику идёт с окном — скрытый запуск уведомлением не
@@ -1989,13 +1989,13 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// LGC-1314: уведомление трея — ненавязчивый вход повестки; участник сам
+        /// Уведомление трея — ненавязчивый вход повестки; участник сам
         /// выбирает свой ответ, щелчок уводит в вопрос. Если трея ещё нет,
         /// уведомление откладывается до его создания.
         /// </summary>
         private void QueueAcadScanNotice(IxveLor.Infrastructure.Plugin.AcadScanPromptDecision decision)
         {
-            // LGC-1379: пометка последней, после уже случившегося показа — иначе
+            // Пометка последней, после уже случившегося показа — иначе
             // события регистрации плагина (Sub-jobs стартует при AutoCAD) переживёт
             // пометка и отбросит канал боевого уведомления, и участник не узнает.
             if (!AcadScanSurfaced.TryMarkNotified(decision))
@@ -2007,7 +2007,7 @@ namespace IxveLor.User
 
             Dispatcher.BeginInvoke(() =>
             {
-                // LGC-1314: уведомление снимает пометку только во второй раз (вставший
+                // Уведомление снимает пометку только во второй раз (вставший
                 // выбор плагина); первое уходит в пометку историей.
                 _acadScanNoticePending = true;
                 // The version text is saved so a deferred show and the notice both name the same
@@ -2067,7 +2067,7 @@ namespace IxveLor.User
         private string _acadScanNoticeVersions = string.Empty;
 
         /// <summary>
-        /// LGC-1474: скрытый режим — панель следит за подключениями плагинов и
+        /// Скрытый режим — панель следит за подключениями плагинов и
         /// завершается, когда её работа больше не нужна.
         /// </summary>
         private void StartHiddenPanelLifetime()
@@ -2174,7 +2174,7 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// Стартует фоновый контроль обновлений (LGC-1153). Второй стартер не нужен:
+        /// Стартует фоновый контроль обновлений. Второй стартер не нужен:
         /// уведомление об обновлении уже живёт в составе IxveLor.Updates (AutoCAD support).
         /// </summary>
         private void StartUpdateChecker()
@@ -2189,7 +2189,7 @@ namespace IxveLor.User
                 {
                     return;
                 }
-                // looping-1 F-2: панель сроднилась с плагинными стартерами — без ключа
+                // Панель сроднилась с плагинными стартерами — без ключа
                 // подпись манифеста не сверится, поэтому повторного показа не будет.
                 if (IxveLor.Infrastructure.DependencyInjection.ServiceContainer.Global
                     .TryResolve<IxveLor.Infrastructure.Validation.ManifestSigningPublicKeyCache>() == null)
@@ -2209,7 +2209,7 @@ namespace IxveLor.User
                 IxveLor.Infrastructure.DependencyInjection.ServiceContainer.Global.RegisterInstance(_updateChecker);
                 _updateChecker.Start();
 
-                // looping-3 F-2: первая проверка в стартовом окне — манифест ненадёжен не
+                // Первая проверка в стартовом окне — манифест ненадёжен не
                 // только без флага на запуск, но и на получасовом интервале после подвоза
                 // ключа с сервера. После успешного входа сеть заведомо отвечает;
                 // пропуск обратного вызова прикрывает 30-минутный фоновый цикл.
@@ -2259,14 +2259,14 @@ namespace IxveLor.User
                     HandleUri(_startupUri);
                 }
 
-                // LGC-231: навигация, пришедшая до создания окна, проигрывается здесь же,
+                // Навигация, пришедшая до создания окна, проигрывается здесь же,
                 // иначе клик `Открыть в панели` в первую секунду жизни панели уходил бы в
                 // таймаут даже при живой подаче.
                 ReplayPendingDeepLink();
         }
 
         /// <summary>
-        /// LGC-231: проигрывает ссылку, отложенную `OnNavigationRequested`, до
+        /// Проигрывает ссылку, отложенную `OnNavigationRequested`, до
         /// запуска у второго экземпляра появилось окно — тем же `HandleUri`, что
         /// обычно обрабатывает `_startupUri`.
         /// </summary>
@@ -2285,12 +2285,12 @@ namespace IxveLor.User
             HandleUri(pending);
         }
 
-        // LGC-255: отдельный диалог не создаётся — подсветка панели переходит в
+        // Отдельный диалог не создаётся — подсветка панели переходит в
         // раздел «Диагностика» уже открытого окна. Самостоятельно установленные
         // раньше диалоги в панели всё ещё управляются через их собственные маршруты навигации в UserWindow.
 
         /// <summary>
-        /// Открыть «Диагностика → Проблемы» + подсветка формы (LGC-255).
+        /// Открыть «Диагностика → Проблемы» + подсветка формы.
         /// </summary>
         private void OpenProblemReport()
         {
@@ -2421,7 +2421,7 @@ namespace IxveLor.User
                 var action = parts[0].Split('?')[0].ToLowerInvariant();
                 var param = parts.Length > 1 ? parts[1] : null;
 
-                // LGC-231: навигация, пришедшая до создания окна (быстрый клик
+                // Навигация, пришедшая до создания окна (быстрый клик
                 // в `Licenses.Central` до появления `UserWindow`), не теряется, а
                 // проигрывается, как только окно будет создано, вместо обращения
                 // к `null` на старте.
@@ -2435,9 +2435,9 @@ namespace IxveLor.User
                 switch (action)
                 {
                     case "report":
-                        // Хвостовой слеш не превращается в раздел — LGC-255
+                        // Хвостовой слеш не превращается в раздел
                         _mainWindow.NavigateTo("support");
-                        // вместе с открытием придёт подсветка панели — LGC-255 л.8
+                        // вместе с открытием придёт подсветка панели
                         OpenProblemReport();
                         break;
 
@@ -2458,7 +2458,7 @@ namespace IxveLor.User
                         }
                         else if (!string.IsNullOrEmpty(param))
                         {
-                            // LGC-536 M4: строковый ProductKey → резолв в Guid через каталог.
+                            // Строковый ProductKey → резолв в Guid через каталог.
                             var productKeyOnly = param;
                             // The key is copied into a local so the queued lambda captures this
                             // value and not the shared param.
@@ -2499,7 +2499,7 @@ namespace IxveLor.User
                         }
                         else
                         {
-                            // LGC-536 M4: `ixvelor://start-trial/IxveLor.Admin` несёт ProductKey.
+                            // `ixvelor://start-trial/IxveLor.Admin` несёт ProductKey.
                             // Резолв через каталог → навигация в «Товар → Пробный период».
                             var productKeyParam = param;
                             _ = Dispatcher.InvokeAsync(async () =>
@@ -2508,7 +2508,7 @@ namespace IxveLor.User
                         break;
 
                     case "licenses":
-                        // panel#1116: центр лицензий подключён обратным каналом
+                        // Центр лицензий подключён обратным каналом
                         // {"command":"navigate","to":"licenses"} — ixvelor://licenses/{id}
                         // раскрывает конкретную лицензию. Кнопка центра поиска уже
                         // открывала панель этим же делом.
@@ -2570,7 +2570,7 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// LGC-536 M4 + LGC-819: резолв строкового ProductKey-параметра deep-link'а
+        /// Резолв строкового ProductKey-параметра deep-link'а
         /// через каталог и навигация в конкретный продукт. Если пользователь не
         /// авторизован (вызов из холодного старта по deep-link), сохраняет ProductKey
         /// как RAW-строку в `UserWindow.PendingDeepLinkProductKey`; слот резолвится
@@ -2595,7 +2595,7 @@ namespace IxveLor.User
                 // resolution after login; any earlier pending key is overwritten.
                 if (!IxveLor.Infrastructure.Security.CurrentUserContext.Current.IsAuthenticated)
                 {
-                    // LGC-819: ключ пишется в RAW-слот — резолв игнорирует старый Guid-слот.
+                    // Ключ пишется в RAW-слот — резолв игнорирует старый Guid-слот.
                     IpcDiagLog.Write("UserApp.HandleProductKeyAsync: not authenticated — deferred as pending deep-link (raw ProductKey)");
                     _mainWindow.PendingDeepLinkProductKey = productKey;
                     _mainWindow.PendingDeepLinkProductKeySection = section;
@@ -2628,7 +2628,7 @@ namespace IxveLor.User
         }
 
         /// <summary>
-        /// LGC-231: запускает облачную синхронизацию динамических настроек продуктов
+        /// Запускает облачную синхронизацию динамических настроек продуктов
         /// (HASH + REV +1). Один раз — когда и API-клиент,
         /// и обработчик обратных вызовов гарантированно инициализированы.
         /// </summary>
@@ -2664,7 +2664,7 @@ namespace IxveLor.User
             IpcDiagLog.Write("UserApp.StartCloudSettingsSync: started");
         }
 
-        /// <summary>LGC-1525: сборщик телеметрии работает в SDK-плагине; выгрузку ведёт панель.</summary>
+        /// <summary>Сборщик телеметрии работает в SDK-плагине; выгрузку ведёт панель.</summary>
         private void StartTelemetrySync()
         {
             if (_telemetrySync != null)
@@ -2683,9 +2683,9 @@ namespace IxveLor.User
                 return;
             }
 
-            // LGC-1526: выгрузка данных идёт только после ответа сервера, что согласие
+            // Выгрузка данных идёт только после ответа сервера, что согласие
             // принято: участник ещё в окне реакции на документ (источник — настройка
-            // JSON, LGC-127) данные документа не покидают машину.
+            // JSON) данные документа не покидают машину.
             _telemetrySync = new IxveLor.Infrastructure.Telemetry.TelemetrySyncHost(
                 sync, new IxveLor.Infrastructure.Telemetry.UsageUploadService(usage));
             _telemetrySync.Start();
