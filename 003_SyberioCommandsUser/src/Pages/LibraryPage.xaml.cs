@@ -61,13 +61,13 @@ public partial class LibraryPage : Page
         // The page reloads on every Loaded, so coming back to it rereads the list instead of
         // showing the last picture.
         Loaded += async (_, _) => await LoadAsync();
-        // ЧГ-35/LGC-389, LGC-1005: если self-healer почини́л отвязанный Installer manifest для альтернативного продукта, страница переоткрывает список и становится derived-only как в ЧГ-33.
+        // Если self-healer почини́л отвязанный Installer manifest для альтернативного продукта, страница переоткрывает список и становится derived-only.
         Loaded += (_, _) => ManifestSelfHealer.Session.NeedsReinstallChanged += OnNeedsReinstallChanged;
         // Each Loaded subscription to a static session event has an Unloaded twin, so a page that
         // has been navigated away from stops receiving events and stays collectable. Loaded can
         // fire more than once, so the pairing keeps this to one handler per load.
         Unloaded += (_, _) => ManifestSelfHealer.Session.NeedsReinstallChanged -= OnNeedsReinstallChanged;
-        // LGC-1004: переключение согласия сбрасывается на сервере — под открытой страницей это InvalidateAndRefresh(); страница должна перечитать снимок, а не показывать устаревший done.
+        // Переключение согласия сбрасывается на сервере — под открытой страницей это InvalidateAndRefresh(); страница должна перечитать снимок, а не показывать устаревший done.
         Loaded += (_, _) => CurrentUserContext.Current.PermissionsChanged += OnPermissionsChanged;
         Unloaded += (_, _) => CurrentUserContext.Current.PermissionsChanged -= OnPermissionsChanged;
     }
@@ -81,7 +81,7 @@ public partial class LibraryPage : Page
         _ => throw new ArgumentOutOfRangeException(nameof(route), route, "Маршрут не открывает «Мои плагины»."),
     };
 
-    /// <summary>Cross-user pitfall (LGC 949): identity caches must drop on the Auth-mirror signal.</summary>
+    /// <summary>Cross-user pitfall: identity caches must drop on the Auth-mirror signal.</summary>
     private async void OnPermissionsChanged(object? sender, EventArgs e)
     {
         // The event may be raised off the UI thread, so the reload is marshalled to the
@@ -106,7 +106,7 @@ public partial class LibraryPage : Page
         Dispatcher.InvokeAsync(async () => await LoadAsync());
     }
 
-    /// <summary>Transport (API) installation list — never a live detector read (ТЗ §6).</summary>
+    /// <summary>Transport (API) installation list — never a live detector read.</summary>
     private InstallationApiClient? _installClient;
     private LicenseApiClient? _licenseClient;
     private PluginInstaller? _installer;
@@ -191,13 +191,13 @@ public partial class LibraryPage : Page
         LibraryList.ItemsSource = null;
     }
 
-    /// <summary>ТЗ §8: “Актуально/Нет обновлений” are fresh-source claims only.</summary>
+    /// <summary>“Актуально/Нет обновлений” are fresh-source claims only.</summary>
     private static bool Known(LibrarySourceState state)
         => state is LibrarySourceState.Fresh
             or LibrarySourceState.Empty
             or LibrarySourceState.Stored;
 
-    /// <summary>SPC-053-5e: publish the Library list into the title-bar Shell search (grouped/ranked
+    /// <summary>Publish the Library list into the title-bar Shell search (grouped/ranked
     /// by ShellSearchIndex). Re-runs — idempotent per group — whenever LoadAsync builds a fresh source.
     /// Activating a match jumps to that product's detail page (the page lives in UserWindow).</summary>
     private void PublishToShellSearch(LibraryPicture picture)
@@ -226,7 +226,7 @@ public partial class LibraryPage : Page
         var installationsKnown = Known(picture.Installed.State);
         var updatesKnown = Known(picture.Updates.State);
         var licensesKnown = Known(picture.Licenses.State);
-        // ТЗ §8: never a generated all-clear (“Всё загружено / Нет обновлений”) under a stored or
+        // Never a generated all-clear (“Всё загружено / Нет обновлений”) under a stored or
         // offline source; say it explicitly instead.
         var saved = new[] { picture.Installed.SavedAtUtc, picture.Licenses.SavedAtUtc }
             .Where(d => d.HasValue).Select(d => d!.Value).DefaultIfEmpty().Min();
@@ -277,13 +277,13 @@ public partial class LibraryPage : Page
         UpdateAllButton.Content = Loc.GetString("Library_UpdateAllCountFmt", upgradable);
         UpdateAllButton.Visibility = upgradable > 0 ? Visibility.Visible : Visibility.Collapsed;
         UpdateAllButton.IsEnabled = network;
-        // SPC-044-5f: bulk-checkbox selection UI is dormant (no visible checkboxes) until the
+        // Bulk-checkbox selection UI is dormant (no visible checkboxes) until the
         // row hover-quick-actions redesign lands; the action stays here, hidden.
         UpdateSelectedButton.Visibility = upgradable > 0 ? Visibility.Visible : Visibility.Collapsed;
         // This stays disabled until AnySelectionChanged sees at least one selected row with
         // network available.
         UpdateSelectedButton.IsEnabled = false;
-        // ТЗ §9.4: the three batch modes — install-only, license-only, identical merge — staged
+        // The three batch modes — install-only, license-only, identical merge — staged
         // from the SAME reconciled rows the list paints (deterministic, already resolved).
         var installable = LibraryBatchTargets.ActionableCount(
             LibraryBatchTargets.For(LibraryBatchMode.NotInstalled, picture.Rows, installationsKnown));
@@ -307,7 +307,7 @@ public partial class LibraryPage : Page
     }
 
     /// <summary>Restored/coherent state or failed reread — same readable pattern as the catalog:
-    /// «Данные сохранены HH:mm» (ТЗ §8).</summary>
+    /// «Данные сохранены HH:mm».</summary>
     private void ShowStoredDataBanner(DateTime savedAtUtc)
     {
         // The UTC save time is converted to local time for display.
@@ -348,7 +348,7 @@ public partial class LibraryPage : Page
         var rows = LibraryViewModel.Filter(_picture.Rows, _filter, _licenseFilter)
             .Select(r =>
             {
-                // SPC-052-5b signal-identity fix: реиспользуем существующую плитку только если
+                // Signal-identity fix: реиспользуем существующую плитку только если
                 // источник тот же ОБЪЕКТ (ProductId-only reuse ронял фильтрованные
                 // AvailableViaLicense/UpdateAvailable/ListedUpdate на плитки другого назначения).
                 var existing = _rows.FirstOrDefault(v => v.ProductId == r.ProductId);
@@ -392,7 +392,7 @@ public partial class LibraryPage : Page
         FilterNotInstalledCount.Text = Count(LibraryFilter.NotInstalled);
     }
 
-    /// <summary>Panel #3: граница отделяет подробности от реестра; снаружи плитки.</summary>
+    /// <summary>Граница отделяет подробности от реестра; снаружи плитки.</summary>
     private void ShowDetails(LibraryRowView? row)
     {
         // Highlighting is exclusive. Every tile is cleared first, then only the chosen row is
@@ -429,7 +429,7 @@ public partial class LibraryPage : Page
         _ => FilterAllRadio,
     };
 
-    // --- ТЗ §11.3: проверка версии панели -----------------------------------
+    // --- Проверка версии панели ---------------------------------------------
 
     private async Task CheckPanelUpdateAsync()
     {
@@ -453,7 +453,7 @@ public partial class LibraryPage : Page
             // blocking I/O.
             var currentVersion = await ResolveInstalledPanelVersionAsync();
 
-            // ТЗ §11.6: канал установленного компонента действует на проверках обновления.
+            // Канал установленного компонента действует на проверках обновления.
             var channel = UpdateSettingsStorage.Load().Channel;
             var response = await apiClient.CheckUpdateAsync(
                 productKey: "user-panel", currentVersion: currentVersion, channel: channel);
@@ -465,7 +465,7 @@ public partial class LibraryPage : Page
             // Only the ChannelEmpty state needs the channel name, and only in translated form.
             if (_panelUpdateState == PanelUpdateState.ChannelEmpty)
             {
-                // ТЗ §11.6: translated channel name, никогда сырой ключ.
+                // Translated channel name, никогда сырой ключ.
                 _panelUpdateChannelDisplay = UpdateChannels.ToDisplay(channel);
             }
 
@@ -518,7 +518,7 @@ public partial class LibraryPage : Page
                 return version;
             }
 
-            // LGC-1059: no proven installed version — compare against the build assembly version.
+            // No proven installed version — compare against the build assembly version.
             Log().Warning("LGC-1059: версия установленного MSI User Panel не определена (" + reason + ") — сравнение по версии сборки " + assemblyVersion);
             return assemblyVersion;
         }
@@ -541,7 +541,7 @@ public partial class LibraryPage : Page
             ? Visibility.Visible : Visibility.Collapsed;
         if (check)
         {
-            // ТЗ §11.6: юзер видит, ЧТО именно молчит — пустой канал с именем канала
+            // Юзер видит, ЧТО именно молчит — пустой канал с именем канала
             // или обычное «проверка недоступна».
             PanelUpdateUnavailableText.Text = _panelUpdateState == PanelUpdateState.ChannelEmpty
                 ? Loc.GetString("Update_ChannelEmptyFmt", _panelUpdateChannelDisplay)
@@ -712,7 +712,7 @@ public partial class LibraryPage : Page
         // has no listed update.
         if (row.ListedUpdate is { } update)
         {
-            // SHARED action step (SPC-044-3): install/update surface lives in
+            // SHARED action step: install/update surface lives in
             // LibraryActions; the batch runner reaches the exact same code.
             await Actions().UpdateListedProductAsync(update, new LibraryActionButton(button));
         }
@@ -735,7 +735,7 @@ public partial class LibraryPage : Page
         button.ContextMenu.IsOpen = true;
     }
 
-    // ТЗ §9.4 three modes: each stages its own set from the SAME reconciled picture.
+    // Three modes: each stages its own set from the SAME reconciled picture.
     private async void InstallAllNotInstalled_Click(object sender, RoutedEventArgs e)
         => await InstallAllAsync(LibraryBatchMode.NotInstalled);
 
@@ -763,7 +763,7 @@ public partial class LibraryPage : Page
             Loc["Library_InstallAllBtn"]);
     }
 
-    // --- Bulk (panel #1 регресса) ------------------------------------------
+    // --- Bulk ---------------------------------------------------------------
     // Пакетные кнопки «Обновить всё» / «Обновить выбранные» — реиспользуют тот же
     // путь обновления, только батчем.
     private async void UpdateAll_Click(object sender, RoutedEventArgs e)
@@ -843,7 +843,7 @@ public partial class LibraryPage : Page
         }
     }
 
-    /// <summary>ТЗ §11.7: «Исправить» — восстановление установленного продукта через LibraryActions.</summary>
+    /// <summary>«Исправить» — восстановление установленного продукта через LibraryActions.</summary>
     private async void Repair_Click(object sender, RoutedEventArgs e)
     {
         e.Handled = true;
@@ -864,7 +864,7 @@ public partial class LibraryPage : Page
         }
     }
 
-    /// <summary>SPC-030 «карточка вместо отказа»: on an install refusal with a path forward,
+    /// <summary>«Карточка вместо отказа»: on an install refusal with a path forward,
     /// the user gets the refusal explained plus one action button instead of a bare error.
     /// Actions only navigate (open the card / request the update / retry).</summary>
     private async Task<bool> OfferProductCardInsteadOfRefusalAsync(

@@ -49,7 +49,7 @@ namespace Syberio.Commands.User.Pages
         private bool _isDebugExpanded;
         private DebugApiClient? _debugClient;
 
-        // US-OFFLINE-001: machine registration verdict; install / repair / trial paths gate on it.
+        // Machine registration verdict; install / repair / trial paths gate on it.
         private MachineRegistrationResult _machineRegistration = new(MachineRegistrationOutcome.NotIdentifiedYet, default, "");
 
         private PendingOperationQueue? _pendingQueue;
@@ -57,31 +57,31 @@ namespace Syberio.Commands.User.Pages
         private ProductDetailPlansLoad _plansLoad;
 
         /// <summary>
-        /// CTV-036: section to scroll to after the profile loads. Set by Initialize(productId, section);
+        /// Section to scroll to after the profile loads. Set by Initialize(productId, section);
         /// null when the page is opened directly.
         /// </summary>
         private string? _pendingSection;
 
         private int _screenshotIndex;
 
-        // US-OFFLINE-001: when the card was loaded and whether a saved copy is shown.
+        // When the card was loaded and whether a saved copy is shown.
         private DateTime _productLoadedAtUtc;
         private bool _isStoredCard;
         private DateTime? _storedCardSavedAtUtc;
 
         /// <summary>
-        /// US-NEW-002-3: Скриншоты продукта (полноразмерные URL). Пусто — секция скрыта.
+        /// Скриншоты продукта (полноразмерные URL). Пусто — секция скрыта.
         /// </summary>
         private IReadOnlyList<string> _screenshots = System.Array.Empty<string>();
 
         /// <summary>
-        /// US-NEW-002-3: Ширина миниатюры стрипа (логические пункты, 16:9).
+        /// Ширина миниатюры стрипа (логические пункты, 16:9).
         /// </summary>
         private const int ScreenshotThumbWidth = 213;
         private const int ScreenshotThumbHeight = 120;
 
         /// <summary>
-        /// US-NEW-002-3: ширина декодирования медиа-вьюера.
+        /// Ширина декодирования медиа-вьюера.
         /// </summary>
         private const int ScreenshotViewerDecodeWidth = 1920;
 
@@ -90,7 +90,7 @@ namespace Syberio.Commands.User.Pages
         private const int PlansFeaturesOnCardMax = 6;
 
         /// <summary>
-        /// US-CAT2-004-4: асинхронные загрузки скриншотов по миниатюрам
+        /// Асинхронные загрузки скриншотов по миниатюрам
         /// (<see cref="IxveLor.Infrastructure.Wpf.Controls.CachedIconImage"/>).
         /// </summary>
         private readonly System.Collections.Generic.Dictionary<System.Windows.Controls.Image,
@@ -99,14 +99,14 @@ namespace Syberio.Commands.User.Pages
         public ProductDetailPage()
         {
             InitializeComponent();
-            // US-OFFLINE-001 AC #6: reload on reconnect.
+            // Reload on reconnect.
             Loaded += ProductDetailPage_Loaded;
             ConnectivityMonitor.Instance.StateChanged += OnConnectivityChanged;
             // The monitor is a static singleton, so the handler is removed on Unloaded; otherwise
             // the singleton would keep this page alive and keep calling into it after navigation
             // away.
             Unloaded += (_, _) => ConnectivityMonitor.Instance.StateChanged -= OnConnectivityChanged;
-            // US-OFFLINE-001 AC #7: direct purchase is online-only.
+            // Direct purchase is online-only.
             ApplyOfflineGate(BuyMaintenanceButton);
         }
 
@@ -141,7 +141,7 @@ namespace Syberio.Commands.User.Pages
         }
 
         /// <summary>
-        /// CTV-036: opens a product with an optional deep-link section ("purchase" → plan card,
+        /// Opens a product with an optional deep-link section ("purchase" → plan card,
         /// "reviews" → reviews list). The section is applied once the profile has loaded.
         /// </summary>
         public void Initialize(Guid productId, string? section)
@@ -204,7 +204,7 @@ namespace Syberio.Commands.User.Pages
                 // Получаем machineId один раз в начале.
                 await EnsureMachineRegisteredAsync();
 
-                // US-OFFLINE-001: cache the profile card + serve it when the request fails offline.
+                // Cache the profile card + serve it when the request fails offline.
                 var viewStore = IxveLor.Infrastructure.ApiClient.OfflineViewStore.ForCurrentAccount(
                     IxveLor.Infrastructure.Logging.LoggerFactory.Default.CreateLogger("ProductDetailPage"));
                 var response = await _catalogClient.GetProductByIdAsync(_productId.Value);
@@ -230,7 +230,7 @@ namespace Syberio.Commands.User.Pages
                 // The fields below are reset on every fresh server card, so a page that earlier
                 // showed a saved copy stops marking the card as saved once the server answers.
                 _product = response.Data;
-                // US-OFFLINE-001: a fresh server card ends any previous «saved copy» display.
+                // A fresh server card ends any previous «saved copy» display.
                 _productLoadedAtUtc = DateTime.UtcNow;
                 _isStoredCard = false;
                 _storedCardSavedAtUtc = null;
@@ -241,7 +241,7 @@ namespace Syberio.Commands.User.Pages
                 // Status and license are fetched before the save so the cached card holds the same
                 // status and license this request saw, and the offline view can show them later.
                 await LoadUserLicenseForProductAsync();
-                // US-OFFLINE-001: cache (including the status + license of this request).
+                // Cache (including the status + license of this request).
                 viewStore.Save(StoredCardView(), new StoredProductCard
                 {
                     Product = _product,
@@ -271,7 +271,7 @@ namespace Syberio.Commands.User.Pages
             }
         }
 
-        /// <summary>CTV-036: отзывы продукта — средняя оценка/кол-во и последние отзывы под описанием.</summary>
+        /// <summary>Отзывы продукта — средняя оценка/кол-во и последние отзывы под описанием.</summary>
         private async System.Threading.Tasks.Task LoadReviewsAsync()
         {
             if (!_productId.HasValue)
@@ -303,13 +303,13 @@ namespace Syberio.Commands.User.Pages
             }
             finally
             {
-                // CTV-040: the write-review button appears only when the server allows a review.
+                // The write-review button appears only when the server allows a review.
                 await UpdateWriteReviewAvailabilityAsync(client);
             }
         }
 
         /// <summary>
-        /// «Написать отзыв» видна, только если endpoint can-review (US-NEW-003-14) разрешает отзыв.
+        /// «Написать отзыв» видна, только если endpoint can-review разрешает отзыв.
         /// Отказ/сбой → кнопка скрыта.
         /// </summary>
         private async System.Threading.Tasks.Task UpdateWriteReviewAvailabilityAsync(
@@ -342,7 +342,7 @@ namespace Syberio.Commands.User.Pages
                 LoadReviewsAsync();
         }
 
-        /// <summary>CTV-040 AC2: «Пожаловаться» on a review card.</summary>
+        /// <summary>«Пожаловаться» on a review card.</summary>
         private void ReportReview_Click(object sender, RoutedEventArgs e)
         {
             if ((sender as System.Windows.FrameworkElement)?.DataContext is not ReviewCardViewModel review)
@@ -405,7 +405,7 @@ namespace Syberio.Commands.User.Pages
         }
 
         /// <summary>
-        /// CTV-036: performs the "Попробовать бесплатно" click when the page was opened with the
+        /// Performs the "Попробовать бесплатно" click when the page was opened with the
         /// "trial" section, scrolls to the plan card for "purchase" and to the reviews for "reviews".
         /// </summary>
         private async System.Threading.Tasks.Task HandlePendingSectionAsync()
@@ -465,7 +465,7 @@ namespace Syberio.Commands.User.Pages
         /// <summary>
         /// Ensures the machine is registered.
         ///
-        /// US-OFFLINE-001: delegates to <see cref="MachineRegistrar"/> and captures the resulting
+        /// Delegates to <see cref="MachineRegistrar"/> and captures the resulting
         /// <see cref="MachineRegistrationResult"/> so the install / repair / trial paths can gate on it.
         /// </summary>
         private async System.Threading.Tasks.Task EnsureMachineRegisteredAsync()
@@ -479,7 +479,7 @@ namespace Syberio.Commands.User.Pages
         }
 
         /// <summary>
-        /// US-NEW-002-2 AC #7 path A: trial rejected with "app too old".
+        /// Path A: trial rejected with "app too old".
         /// Offer an immediate update check; if the update checker is absent, say so honestly.
         /// </summary>
         private async System.Threading.Tasks.Task OfferAppUpdateForTrialAsync()

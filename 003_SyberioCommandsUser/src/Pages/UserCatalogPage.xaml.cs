@@ -58,7 +58,7 @@ public partial class UserCatalogPage : Page
         MachineRegistrationOutcome.NotIdentifiedYet, Guid.Empty, string.Empty);
     private Guid _machineId;
     private bool _restoringFilters;
-    // Shell AI (Sprint 56 / LGC-689): Studio-page "Find addon" hand-off prefill
+    // Shell AI: Studio-page "Find addon" hand-off prefill
     // (search box → auto-load). Both null for the plain left-nav entry.
     private Guid? _initialStudioId;
     private string? _initialSearch;
@@ -115,7 +115,7 @@ public partial class UserCatalogPage : Page
         InitializeViewModel();
     }
 
-    /// <summary>LGC-645: limit the grid to one Developer's (studio's) add-ons.
+    /// <summary>Limit the grid to one Developer's (studio's) add-ons.
     /// The filter is applied before the first product load.</summary>
     public UserCatalogPage(Guid studioId, string? studioName) : this()
     {
@@ -123,7 +123,7 @@ public partial class UserCatalogPage : Page
         _initialStudioName = studioName;
     }
 
-    /// <summary>Shell AI (Sprint 56 / LGC-689): open the real browsing list
+    /// <summary>Shell AI: open the real browsing list
     /// search-prefilled (full product card grid — NOT draft cards).</summary>
     public UserCatalogPage(string searchQuery) : this()
     {
@@ -134,7 +134,7 @@ public partial class UserCatalogPage : Page
     {
         try
         {
-            // Sprint 56 / LGC-690: the long-lived clients live in AppBootstrapper
+            // The long-lived clients live in AppBootstrapper
             // (catalog/favorites/license/installation/payment/pool-subscription);
             // this loader only builds the VM + first load; clients come from DI.
             _catalogClient = IxveLor.Infrastructure.AppBootstrapper.TryGetService<CatalogApiClient>();
@@ -204,7 +204,7 @@ public partial class UserCatalogPage : Page
                     CategoryFilter.SelectedIndex = 0;
                     RestoreRememberedFilters(categoryItems);
 
-                    // Studio deep-link (LGC-645): studio filter set BEFORE the
+                    // Studio deep-link: studio filter set BEFORE the
                     // single LoadProductsAsync so only the limited result loads.
                     // Same suppressed scope as RestoreRememberedFilters, so the
                     // remember-last-filters write-through never treats this
@@ -218,7 +218,7 @@ public partial class UserCatalogPage : Page
                         ShowStudioChip(_initialStudioName ?? string.Empty);
                     }
 
-                    // Shell AI (LGC-689): prefill the search box; the load below
+                    // Shell AI: prefill the search box; the load below
                     // already uses the query.
                     if (!string.IsNullOrWhiteSpace(_initialSearch))
                     {
@@ -226,7 +226,7 @@ public partial class UserCatalogPage : Page
                         // timer.
                         _viewModel.SearchQuery = _initialSearch;
                         SearchBox.Text = _initialSearch;
-                        // LGC-702: the assignment above started the debounce timer;
+                        // The assignment above started the debounce timer;
                         // stop it so it does not fire a second, racing load.
                         _searchDebounceTimer.Stop();
                     }
@@ -241,7 +241,7 @@ public partial class UserCatalogPage : Page
             }
             else
             {
-                // LGC-663: a missing client is a wiring defect, not a network state.
+                // A missing client is a wiring defect, not a network state.
                 LoadingText.Text = IxveLor.Infrastructure.Localization.LocalizationService.Instance["Catalog_ApiUnavailable"];
             }
         }
@@ -250,7 +250,7 @@ public partial class UserCatalogPage : Page
             // Any startup failure, including one in the first product load, ends with the generic
             // error text in the loading line.
             IxveLor.Infrastructure.Diagnostics.FailureFunnel.Record(ex, nameof(InitializeViewModel));
-            // LGC-605.B: через LocalizationService (raw {0}-placeholder remediation)
+            // Через LocalizationService (raw {0}-placeholder remediation)
             LoadingText.Text = IxveLor.Infrastructure.Localization.LocalizationService.Instance.GetString("Common_GenericError", ex.Message);
         }
     }
@@ -261,7 +261,7 @@ public partial class UserCatalogPage : Page
     /// </summary>
     private static bool CanCallAccountRoutes => CurrentUserContext.Current.IsAuthenticated;
 
-    /// <summary>LGC-663: without auth every favorites/license/installation
+    /// <summary>Without auth every favorites/license/installation
     /// route is a bare 401 shell, so hide those controls rather than let
     /// their silent failures blank the page.</summary>
     public Visibility FavoriteActionVisibility =>
@@ -373,7 +373,7 @@ public partial class UserCatalogPage : Page
 
         try
         {
-            // LGC-629: shared registrar resolves the MachineId and registers
+            // Shared registrar resolves the MachineId and registers
             // the machine on first run.
             var registration = await MachineRegistrar.RegisterAsync(_installClient!);
             // The registration is stored even when it failed. Install paths then see its outcome
@@ -439,7 +439,7 @@ public partial class UserCatalogPage : Page
             // Load from real API
             await _viewModel.LoadProductsAsync();
 
-            // LGC-667: re-check the session-local install evidence on disk,
+            // Re-check the session-local install evidence on disk,
             // off the UI thread, once per load.
             var installer = Installer;
             var msiService = _msiService;
@@ -468,10 +468,10 @@ public partial class UserCatalogPage : Page
                     card.LicensingMode = p.LicensingMode ?? "IxveLor";
                     card.ExternalPurchaseUrl = p.ExternalPurchaseUrl;
                     card.ExternalDownloadUrl = p.ExternalDownloadUrl;
-                    // Pool badge (LGC-390) — visible only for products available
+                    // Pool badge — visible only for products available
                     // through the studio's pool subscription.
                     card.IsInPool = p.IsInPool;
-                    // LGC-686: a pool add-on actually in the personal Set.
+                    // A pool add-on actually in the personal Set.
                     card.IsInYourSet = _yourSetProductIds.Contains(p.Id);
                     // A product in the user's set shows the set badge text in place of the
                     // server's pool badge text.
@@ -662,7 +662,7 @@ public partial class UserCatalogPage : Page
         }
         else if (license.IsTrial && license.TrialExpiresAt.HasValue)
         {
-            // LGC-183: trial-aware status line on the catalog card (end date and
+            // Trial-aware status line on the catalog card (end date and
             // days left) gives the user immediate context for the Buy CTA.
             var trialDaysVal = license.TrialDaysRemaining
                 ?? LicenseTermView.DaysLeft(license.TrialExpiresAt.Value, DateTime.UtcNow);
@@ -674,7 +674,7 @@ public partial class UserCatalogPage : Page
         }
         else if (string.Equals(license.BillingModel, "Perpetual", StringComparison.OrdinalIgnoreCase))
         {
-            // LGC-228 F3: for perpetual licenses surface maintenance countdown when active
+            // For perpetual licenses surface maintenance countdown when active
             if (license.IsMaintenanceActive && license.MaintenanceExpiresAt.HasValue)
             {
                 // Same rule as for trials: server days first, computed days as a fallback.
@@ -758,7 +758,7 @@ public partial class UserCatalogPage : Page
         _viewModel.SortBy = restoredSortBy;
         _viewModel.SortDescending = restoredSortDescending;
 
-        // LGC-625/LGC-624: match the saved licensing mode to the item's Tag.
+        // Match the saved licensing mode to the item's Tag.
         for (int li = 0; li < LicensingModeFilter.Items.Count; li++)
         {
             var item = LicensingModeFilter.Items[li] as ComboBoxItem;
@@ -839,7 +839,7 @@ public partial class UserCatalogPage : Page
 
     private void PoolBadge_Click(object sender, RoutedEventArgs e)
     {
-        // LGC-390: в карточке вложенной кнопкой-бейджем пула клик должен
+        // В карточке вложенной кнопкой-бейджем пула клик должен
         // открывать подписку, не проваливаясь в `ProductCard_Click`.
         e.Handled = true;
         if (Window.GetWindow(this) is UserWindow window)
@@ -858,7 +858,7 @@ public partial class UserCatalogPage : Page
         await LoadProductsAsync();
     }
 
-    /// <summary>LGC-626: collect the marketing years of every AutoCAD
+    /// <summary>Collect the marketing years of every AutoCAD
     /// (`PlatformToken` "AutoCAD") installed on this machine, used for the
     /// compat filter. Best-effort — empty list when detection fails; the
     /// compat toggle then just doesn't appear.</summary>
@@ -983,7 +983,7 @@ public partial class UserCatalogPage : Page
     {
         if (_viewModel == null) return;
 
-        // Reset UI — LGC-625: категория = «Все категории» (первый пункт).
+        // Reset UI — категория = «Все категории» (первый пункт).
         // _suppressCompatEvents скрывает reload пока сбрасывается compat-toggle.
         _viewModel.SetCompatAutoCADVersions(null);
         SearchBox.Text = "";
@@ -997,7 +997,7 @@ public partial class UserCatalogPage : Page
         try { CompatFilterToggle.IsChecked = false; }
         finally { _suppressCompatEvents = false; }
 
-        // Reset ViewModel filters (LGC-625: category default = null = все категории)
+        // Reset ViewModel filters (category default = null = все категории)
         _viewModel.SearchQuery = null;
         _viewModel.SelectedCategoryId = null; // "Все категории"
         _viewModel.LicensingModeFilter = null;
@@ -1022,7 +1022,7 @@ public partial class UserCatalogPage : Page
         HideStudioChip();
     }
 
-    // Studio deep-link chip — LGC-645.
+    // Studio deep-link chip.
 
     private void ShowStudioChip(string studioName)
     {
@@ -1047,7 +1047,7 @@ public partial class UserCatalogPage : Page
     }
 
     // ------------------------------------------------------------------
-    // LGC-170 AC3: каталог ↔ card drill-down handlers.
+    // Каталог ↔ card drill-down handlers.
     // ------------------------------------------------------------------
 
     /// <summary>Developer (studio) name line → that studio's catalog.</summary>
@@ -1063,7 +1063,7 @@ public partial class UserCatalogPage : Page
         }
     }
 
-    /// <summary>LGC-622: open single-product page via the parent
+    /// <summary>Open single-product page via the parent
     /// UserWindow.NavigateToProductDetail.</summary>
     private void ProductCard_Click(object sender, RoutedEventArgs e)
     {
@@ -1211,7 +1211,7 @@ public partial class UserCatalogPage : Page
         if (sender is Button button && button.Tag is ProductCardViewModel card)
         {
             // Нет доступа (NO_ENTITLEMENT) → открыть карточку продукта на
-            // вкладке покупки (Sprint 35 / LGC-392), а не оставлять кнопку
+            // вкладке покупки, а не оставлять кнопку
             // без понятного действия.
             if ((await InstallCardsAsync(new List<ProductCardViewModel> { card }, button))?
                 .AnyFailureWithCode("NO_ENTITLEMENT") == true)
@@ -1222,7 +1222,7 @@ public partial class UserCatalogPage : Page
         }
     }
 
-    /// <summary>LGC-385: shared silent batch install for the given cards.
+    /// <summary>Shared silent batch install for the given cards.
     /// Returns the BulkOperationRunner.Outcome so the caller can act on
     /// specific failure codes (e.g. NO_ENTITLEMENT → navigate to buy).
     /// Returns null if the guard didn't proceed (no client, no account,
@@ -1257,7 +1257,7 @@ public partial class UserCatalogPage : Page
         // with a null result.
         if (confirmResult != MessageBoxResult.Yes) return null;
 
-        // LGC-385: BulkOperationRunner handles per-item isolation and the
+        // BulkOperationRunner handles per-item isolation and the
         // summary format.
         try
         {
@@ -1305,7 +1305,7 @@ public partial class UserCatalogPage : Page
         }
     }
 
-    /// <summary>LGC-385: per-card silent install. Forwards to
+    /// <summary>Per-card silent install. Forwards to
     /// InstallProductByIdSilentlyAsync and syncs the card-local IsInstalled flag.</summary>
     private async Task<(bool success, string? catalogCode, string? message)> InstallCatalogProductSilentlyAsync(ProductCardViewModel card)
     {
@@ -1317,7 +1317,7 @@ public partial class UserCatalogPage : Page
 
     /// <summary>Single silent install routine for catalog installs. Returns
     /// (success, catalogCode, message) so batch summary can show per-item
-    /// codes (LGC-340). On success the product is added to the installed
+    /// codes. On success the product is added to the installed
     /// set. No-op if client/account is missing.</summary>
     private async Task<(bool success, string? catalogCode, string? message)> InstallProductByIdSilentlyAsync(Guid productId, string displayName)
     {
@@ -1354,7 +1354,7 @@ public partial class UserCatalogPage : Page
     }
 
     // -----------------------------------------------------------------
-    // LGC-686 / LGC-713: «Your set» banner + catalogue bundle-offer.
+    // «Your set» banner + catalogue bundle-offer.
     // A user with an active set sees the «Your set» banner; otherwise a
     // bundle offer is shown when one applies (BundleBannerChoice decides).
     // -----------------------------------------------------------------
@@ -1367,7 +1367,7 @@ public partial class UserCatalogPage : Page
         YourSetBanner.Visibility = Visibility.Collapsed;
         BundleOfferBanner.Visibility = Visibility.Collapsed;
 
-        // LGC-713: single selection criterion for BOTH the owned banner
+        // Single selection criterion for BOTH the owned banner
         // AND the offer — the status fetch is gated through `ShouldAskStatus`.
         ApiResponse<PoolSubscriptionStatusDto>? status = null;
         if (BundleBannerChoice.ShouldAskStatus(CanCallAccountRoutes, _poolClient != null)
@@ -1433,7 +1433,7 @@ public partial class UserCatalogPage : Page
         YourSetBanner.Visibility = Visibility.Visible;
     }
 
-    /// <summary>Catalog bundle offer (LGC-713): loads the catalog bundles
+    /// <summary>Catalog bundle offer: loads the catalog bundles
     /// and shows the offer chosen by `BundleBannerChoice.OfferFor`, with its
     /// products and minimum monthly price.</summary>
     private async Task LoadBundleOfferAsync(BundleSubscriptionState state)
@@ -1647,7 +1647,7 @@ public partial class UserCatalogPage : Page
         if (!result.IsSuccess || result.Data == null || !result.Data.HasActiveSubscription)
             return new();
         return result.Data.PoolEntitlements
-            // LGC-168 #3: только реально доступные к установке — записи с
+            // Только реально доступные к установке — записи с
             // AvailableForInstall=false отбрасываются.
             .Where(p => p.AvailableForInstall != false)
             .Select(p => (p.ProductId, p.ProductName))
@@ -1764,7 +1764,7 @@ public partial class UserCatalogPage : Page
 
     private static void OpenExternalUrl(string url)
     {
-        // LGC-800 Sprint 58: only allowed links reach the OS shell. Denial
+        // Only allowed links reach the OS shell. Denial
         // is explicit, not a silent drop of a valid click.
         if (!ExternalLinkPolicy.IsAllowed(url))
         {

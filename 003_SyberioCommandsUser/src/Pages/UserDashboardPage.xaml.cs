@@ -434,7 +434,7 @@ namespace Syberio.Commands.User.Pages
         }
 
         /// <summary>
-        /// LGC-1252: связать записи описи без ProductId с установками сервера.
+        /// Связать записи описи без ProductId с установками сервера.
         /// Тихо: только запись в журнал.
         /// </summary>
         private static async Task RelinkUnlinkedInstallRecordsAsync(
@@ -467,7 +467,7 @@ namespace Syberio.Commands.User.Pages
         }
 
         /// <summary>
-        /// LGC-1406: сверить манифесты установленных пакетов с данными сервера и
+        /// Сверить манифесты установленных пакетов с данными сервера и
         /// долечить их содержимое. Тихо: ошибки только в журнал.
         /// </summary>
         private static async Task HealInstalledManifestsAsync(
@@ -562,7 +562,7 @@ namespace Syberio.Commands.User.Pages
             }
         }
 
-        // ---- Own plugins / newest strips (server-backed, LGC-1161) ----
+        // ---- Own plugins / newest strips (server-backed) ----
 
         private void BeginStripsLoad()
         {

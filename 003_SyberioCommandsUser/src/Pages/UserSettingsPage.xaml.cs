@@ -35,7 +35,7 @@ namespace Syberio.Commands.User.Pages
     /// </summary>
     public partial class UserSettingsPage : Page
     {
-        /// <summary>LGC-1011: логгер, с которого литер (LGC-XXXX) сопоставится с каталогом ошибок.</summary>
+        /// <summary>Логгер, с которого литер (LGC-XXXX) сопоставится с каталогом ошибок.</summary>
         private static ILogger Log() => LoggerFactory.Default.CreateLogger("UserSettingsPage");
 
         /// <summary>Сервис локализации</summary>
@@ -43,7 +43,7 @@ namespace Syberio.Commands.User.Pages
 
         private AuthApiClient? _authClient;
         private UserSettings _settings;
-        //RH-27: управление оферт в настройках.
+        //Управление оферт в настройках.
         private readonly AgreementsViewModel? _agreements;
         private bool _acadScanBusy;
         private Guid _repairProductCode = Guid.Empty;
@@ -53,7 +53,7 @@ namespace Syberio.Commands.User.Pages
         {
             InitializeComponent();
 
-            //SP-ADOPT-060: AuthApiClient — клиент HTTP-сервисов, а не сервис, и в
+            //AuthApiClient — клиент HTTP-сервисов, а не сервис, и в
             //ServiceRegistration его нет; раньше здесь падал NRE ниже, по первому
             //обращению. Разрешается по типу, как в коде вне Infrastructure.
             _authClient = AppBootstrapper.TryGetService<AuthApiClient>();
@@ -63,14 +63,14 @@ namespace Syberio.Commands.User.Pages
             // raised while controls are filled returns early and writes nothing.
             LoadSettings();
 
-            //RH-27: офертная навигация профиля считает, пока здесь нечего отметить.
+            //Офертная навигация профиля считает, пока здесь нечего отметить.
             _isLoading = false;
 
-            //RH-27: раздел «Грифы и настройки» — общий ViewModel на две оболочки
-            //(PRM-30-02: исходник продукта Telemetry/Sections.cs). SyncServices
+            //Раздел «Грифы и настройки» — общий ViewModel на две оболочки
+            //(исходник продукта Telemetry/Sections.cs). SyncServices
             //(v0.33.11) обязаны синкать грифы сразу по старту — до LoadAsync ниже,
             //чтобы первый показ не висел пустым при сохранённой сессии
-            //(PRM-28-07: обещание первого показа).
+            //(обещание первого показа).
             _agreements = new AgreementsViewModel(
                 AppBootstrapper.TryGetService<AgreementsApiClient>(),
                 AppBootstrapper.TryGetService<AgreementSyncService>());
@@ -82,7 +82,7 @@ namespace Syberio.Commands.User.Pages
             Unloaded += (_, _) => FollowAgreementsCulture(false);
         }
 
-        //RH-27 (v0.33.14): подпись грифа пишет LegalCatalog в текущей культуре,
+        //v0.33.14: подпись грифа пишет LegalCatalog в текущей культуре,
         //страница — первая из открываемых, её слой к этому моменту ещё не
         //применён; переключение языка пересобирает разделы, но не матчи.
         private void FollowAgreementsCulture(bool follow)
@@ -108,7 +108,7 @@ namespace Syberio.Commands.User.Pages
             finally { RefreshAgreementsSection(); }
         }
 
-        //RH-27 доля 2 (v0.33.15): показ «Не входили» — из ModelView/Sections.cs.
+        //v0.33.15: показ «Не входили» — из ModelView/Sections.cs.
         private void RefreshAgreementsSection()
         {
             if (_agreements is null)
@@ -125,7 +125,7 @@ namespace Syberio.Commands.User.Pages
         private static void SetVisibility(UIElement element, bool visible)
             => element.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
 
-        //RH-27 доля 2 (v0.33.16): дубликат ProfileTelemetryToggle_Changed без
+        //v0.33.16: дубликат ProfileTelemetryToggle_Changed без
         //боковых эффектов; дубликаты оферт и телеметрии в настройках не
         //подписывают (решение v0.32.17).
         private async void AgreementsTelemetryToggle_Changed(object sender, RoutedEventArgs e)
@@ -151,7 +151,7 @@ namespace Syberio.Commands.User.Pages
             }
             catch (Exception ex)
             {
-                FailureFunnel.Record(ex); //LGC-1073
+                FailureFunnel.Record(ex);
             }
             finally
             {
@@ -196,7 +196,7 @@ namespace Syberio.Commands.User.Pages
 
             // Проверка обновлений
             AutoCheckUpdatesCheckBox.IsChecked = _settings.AutoCheckUpdates;
-            // ST-34 (SPP-CADSEC-REM-20260515-06): канал обновлений панели
+            // Канал обновлений панели
             UpdateChannelComboBox.SelectedIndex = UpdateChannelSelection.ToSelection(
                 UpdateSettingsStorage.Load().Channel);
             // Called again after the API dialog closes, so the scan section is also re-read then,
@@ -246,7 +246,7 @@ namespace Syberio.Commands.User.Pages
             }
             catch (Exception ex)
             {
-                FailureFunnel.Record(ex); //LGC-1073
+                FailureFunnel.Record(ex);
                 NotificationService.Instance.ShowError(Loc.GetString("Settings_SaveError", ex.Message), 5000);
             }
         }
@@ -284,7 +284,7 @@ namespace Syberio.Commands.User.Pages
 
             var newCulture = _settings.Language == AppLanguage.English ? "en-US" : "ru-RU";
             AppBootstrapper.TryGetService<LocalizationService>()?.SetCulture(newCulture);
-            //LGC-1067: зеркало культуры C#-словарей — участник в db2 синк
+            //Зеркало культуры C#-словарей — участник в db2 синк
             //(best-effort, без входа noop); профиль в обеих оболочках сам сверит
             //db2 культуру при открытии — @Common.SessionActor в SPA.
             _ = AppBootstrapper.TryGetService<AuthService>()?.SyncParticipantLanguageAsync(new System.Globalization.CultureInfo(newCulture));
@@ -329,7 +329,7 @@ namespace Syberio.Commands.User.Pages
             SaveSettings();
         }
 
-        /// <summary>ST-34: канал обновлений панели выбран в настройках.</summary>
+        /// <summary>Канал обновлений панели выбран в настройках.</summary>
         private void UpdateChannelComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (_isLoading) return;
@@ -366,7 +366,7 @@ namespace Syberio.Commands.User.Pages
         }
 
         /// <summary>
-        /// ST-31: переключатель сисвара ACADPLUGIN (SPP-CADSEC-REM-20260515-05).
+        /// Переключатель сисвара ACADPLUGIN.
         /// На время записи выключатель блокируется.
         /// </summary>
         private async void AcadScanCheckBox_Changed(object sender, RoutedEventArgs e)
@@ -411,7 +411,7 @@ namespace Syberio.Commands.User.Pages
         private async void CheckUpdatesButton_Click(object sender, RoutedEventArgs e)
         {
             var checker = IxveLor.Infrastructure.DependencyInjection.ServiceContainer.Global.TryResolve<AppUpdateChecker>();
-            //SPP-ADOPT-061 (False-success): раньше нет AppUpdateChecker кнопка молча
+            //False-success: раньше нет AppUpdateChecker кнопка молча
             //ничего не делала; пишем warning в Logger, чтобы диагностика видела факт.
             if (checker == null)
             {
@@ -475,7 +475,7 @@ namespace Syberio.Commands.User.Pages
                 }
                 catch (Exception ex)
                 {
-                    FailureFunnel.Record(ex); //LGC-1073
+                    FailureFunnel.Record(ex);
                     NotificationService.Instance.ShowError(Loc.GetString("Settings_CacheClearError", ex.Message), 5000);
                 }
             }
@@ -485,7 +485,7 @@ namespace Syberio.Commands.User.Pages
         {
             if (_authClient is null)
             {
-                //SP-ADOPT-291: не NRE, а досягаемое предупреждение, если AuthApiClient
+                //Не NRE, а досягаемое предупреждение, если AuthApiClient
                 //не разрешился (раньше падало по _authClient!).
                 NotificationService.Instance.ShowError(Loc["Common_ServiceUnavailable"], 5000);
                 return;
@@ -520,7 +520,7 @@ namespace Syberio.Commands.User.Pages
             }
             catch (Exception ex)
             {
-                FailureFunnel.Record(ex); //LGC-1073
+                FailureFunnel.Record(ex);
                 NotificationService.Instance.ShowError(Loc.GetString("Common_GenericError", ex.Message), 5000);
             }
         }
@@ -531,21 +531,21 @@ namespace Syberio.Commands.User.Pages
             var dialog = new DeleteAccountDialog { Owner = Window.GetWindow(this) };
             if (dialog.ShowDialog() == true && dialog.IsDeleted)
             {
-                //RH-06: сервер уже сохранил, ИД клиента разорвать до выхода
+                //Сервер уже сохранил, ИД клиента разорвать до выхода
                 await SessionExit.LogoutAfterAccountDeletedAsync();
                 NotificationService.Instance.ShowInfo(Loc["Settings_AccountDeleted"], 3000);
                 Window.GetWindow(this)?.Close();
             }
         }
 
-        //SPA Settings.tsx (SPP-ADOPT-248): целостность установки — только явная
+        //SPA Settings.tsx: целостность установки — только явная
         //проверка, без сетевих запросов и без выходов; восстановление требует
         //файлы, иначе предлагается обновление полным установщиком.
         private async void CheckInstallationButton_Click(object sender, RoutedEventArgs e)
         {
             CheckInstallationButton.IsEnabled = false;
-            //LGC-1140: предложения прогона — на интервале свежей проверки; до
-            //сравнения ничего нет, кнопка появляется с вердиктом (LGC-1135).
+            //Предложения прогона — на интервале свежей проверки; до
+            //сравнения ничего нет, кнопка появляется с вердиктом.
             HideRepairOffer();
             ShowIntegrityText("Integrity_Checking");
             try
@@ -557,7 +557,7 @@ namespace Syberio.Commands.User.Pages
                 _repairProductCode = inspection.RepairProductCode;
                 var offer = InstallationIntegrityMessageFactory.ForExplicitCheck(inspection.Report);
                 ShowIntegrityText(offer.TitleKey);
-                //LGC-1135: своего пакета нет (серверной скачки ещё нет) — только
+                //Своего пакета нет (серверной скачки ещё нет) — только
                 //совет полного установщика, без кнопки.
                 if (offer.OfferRepair)
                 {
@@ -579,7 +579,7 @@ namespace Syberio.Commands.User.Pages
             }
         }
 
-        //LGC-1135: прогон обслуживания — источник по порядку проверки RepairSource
+        //Прогон обслуживания — источник по порядку проверки RepairSource
         //(свой, исходное расположение, серверная скачка v0.34.37).
         private async void RepairInstallationButton_Click(object sender, RoutedEventArgs e)
         {
@@ -618,7 +618,7 @@ namespace Syberio.Commands.User.Pages
                 var outcome = await Task.Run(() => repair.Start(productCode, package));
                 Log().Info($"LGC-1135: починка установки — {outcome}.");
                 ShowIntegrityText(InstallationRepairText.KeyFor(outcome));
-                //LGC-1173: запуск — последний шаг старого экземпляра; собака держит
+                //Запуск — последний шаг старого экземпляра; собака держит
                 //окно видимым через всю трёхминутку прогона (троекратный барабан,
                 //диалоги «не удалось обновить»); после запуска даём прочитать итог
                 //и закрываемся — иначе собака переподнимает панель.
@@ -643,7 +643,7 @@ namespace Syberio.Commands.User.Pages
             }
         }
 
-        //LGC-1501 (v0.34.41): своего пакета нет — скачать версию, стоящую на
+        //v0.34.41: своего пакета нет — скачать версию, стоящую на
         //компьютере, по серверу и хэшу PackageHash; та же цепочка, что проверка
         //обновления (сервер, зеркало, канал, сверка, пополнение), маркера «это
         //установщик» не требует — нужный файл тот же. Раскладка новее установки —
@@ -659,7 +659,7 @@ namespace Syberio.Commands.User.Pages
             return InstallationRepair.FetchPackageAsync(msi, productCode, options);
         }
 
-        //LGC-1135: короткий прогон с едва заметной задержкой — обычная проверка
+        //Короткий прогон с едва заметной задержкой — обычная проверка
         //мелькает, короткая для читателя; короткий — не короче, чем мелькнёт.
         private static readonly TimeSpan RepairNoticeDelay = TimeSpan.FromSeconds(2);
 
@@ -669,7 +669,7 @@ namespace Syberio.Commands.User.Pages
             IntegrityResultText.Visibility = Visibility.Visible;
         }
 
-        //SP-ADOPT-054: кнопка восстановления появляется только когда предложение к
+        //Кнопка восстановления появляется только когда предложение к
         //действию истинно, короткая подсказка — только пока она так.
         private void HideRepairOffer()
         {

@@ -15,7 +15,7 @@ namespace Syberio.Commands.User.Services
 {
     // The post-login install caller (P4-3). It resolves a product's actual current release
     // (GetProductByIdAsync → first of Releases) instead of using the card's ProductId as a release id —
-    // the card id is a product id, not a release id (P2-12). An MSI-distributed product goes through the
+    // the card id is a product id, not a release id. An MSI-distributed product goes through the
     // MSI service instead of the machine installer; if the product has no published release there is no
     // file to install, so that is reported, not papered over.
     public sealed class ProductInstallRunner
