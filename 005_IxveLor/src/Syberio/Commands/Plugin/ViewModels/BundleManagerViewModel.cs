@@ -272,7 +272,7 @@ public class BundleManagerViewModel : ViewModelBase
 
         // The dialog's own bundle is never toggled; the command returns without any notification.
         if (item.IsSelfBundle)
-            return;   // OB-8 guard-rail (UI layer)
+            return;   // Guard-rail (UI layer)
 
         // Clears any previous message and stops its timer before the toggle, so a stale status
         // cannot dismiss a newer error.
