@@ -94,7 +94,7 @@ namespace IxveLor.Infrastructure.Legal
 
             // A successful response whose agreement is absent or not a ProductAgreementDto
             // proceeds, the same as a 404.
-            var agreement = response.Data?.Agreement as ProductAgreementDto;
+            var agreement = response.Data?.Agreement;
             if (agreement == null)
             {
                 return new ProductAgreementGateOutcome(

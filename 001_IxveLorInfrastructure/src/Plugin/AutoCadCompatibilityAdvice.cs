@@ -19,7 +19,7 @@ public static class AutoCadCompatibilityAdvice
     /// <summary>Evaluates one host: the shared rules applied to this host's AutoCAD
     /// release code and platform token.</summary>
     public static AutoCadCompatibilityVerdict Evaluate(AutoCadCompatibilityDto? compatibility, string hostReleaseCode, string hostPlatformToken)
-        => (AutoCadCompatibilityVerdict)CompatibilityRules.Evaluate(ToShared(compatibility), hostReleaseCode, hostPlatformToken);
+        => CompatibilityRules.Evaluate(ToShared(compatibility), hostReleaseCode, hostPlatformToken);
 
     /// <summary>Evaluates the block against every installed AutoCAD host - AutoCAD
     /// releases can coexist, each with its own supported range. Returns one entry per
@@ -39,7 +39,7 @@ public static class AutoCadCompatibilityAdvice
             .Select(h => new AutoCadHostCompatibility(
                 h.ReleaseCode,
                 h.ProductName,
-                (AutoCadCompatibilityVerdict)CompatibilityRules.Evaluate(shared, h.ReleaseCode, h.PlatformToken),
+                CompatibilityRules.Evaluate(shared, h.ReleaseCode, h.PlatformToken),
                 studioClaimOnly))
             .ToList();
     }

@@ -548,7 +548,7 @@ public sealed class PaymentWindowModel : IPaymentStatusView
 
             (string? Title, string? Detail)? problem = this.Problem;
 
-            (string? Title, string? Detail) carried = problem ?? ((string?)ex.GetType().Name, ex.Message);
+            (string? Title, string? Detail) carried = problem ?? (ex.GetType().Name, ex.Message);
 
             this.Problem = carried;
         }

@@ -23,7 +23,7 @@ internal sealed class ThrottledLogger : ILicenseLogger
     private DateTime lastForwardedAt;
     private int suppressedCount;
 
-    public ThrottledLogger() : this((Action<string>)IxveLorLicense.WriteDiagnostic, delegate() { return DateTime.UtcNow; }) { }
+    public ThrottledLogger() : this(IxveLorLicense.WriteDiagnostic, delegate() { return DateTime.UtcNow; }) { }
 
     internal ThrottledLogger(Action<string> sink, Func<DateTime> clock)
     {
