@@ -146,8 +146,6 @@ namespace Syberio.Commands.User.Pages
         /// </summary>
         public void Initialize(Guid productId, string? section)
         {
-            if (_productId != productId)
-                _productStatus = null;
             _productId = productId;
             _pendingSection = section;
             // Clearing the flag lets the next Loaded event perform the load when the page is not
