@@ -103,8 +103,7 @@ namespace IxveLor.User
             try
             {
                 // Обработка аргументов командной строки
-                ParseCommandLineArgs(e.Args);
-                if (_exitRequested)
+                if (ParseCommandLineArgs(e.Args))
                 {
                     return;
                 }
@@ -579,7 +578,9 @@ namespace IxveLor.User
         /// <summary>
         /// Разбирает аргументы командной строки.
         /// </summary>
-        private void ParseCommandLineArgs(string[] args)
+        /// <returns>True when the launch only registers the protocol or exits silently, so
+        /// OnStartup returns at once.</returns>
+        private bool ParseCommandLineArgs(string[] args)
         {
             foreach (var arg in args)
             {
@@ -601,23 +602,22 @@ namespace IxveLor.User
                         break;
                     case "--register-protocol":
                         // RegisterUriProtocolAndExit calls Shutdown(0), but Shutdown does not stop
-                        // OnStartup; the flag below makes OnStartup return.
+                        // OnStartup; the true returned below makes OnStartup return.
                         RegisterUriProtocolAndExit();
-                        _exitRequested = true;
                         // The return leaves the parsing loop; OnStartup then returns before the
                         // mutex check.
-                        return;
+                        return true;
                     case "--silent":
                     case "/silent":
                         // Same as --register-protocol: Shutdown(0) only requests an exit, so the
-                        // flag below makes OnStartup return.
+                        // true returned below makes OnStartup return.
                         Shutdown(0);
-                        _exitRequested = true;
                         // The return stops parsing the remaining arguments; OnStartup then
                         // returns.
-                        return;
+                        return true;
                 }
             }
+            return false;
         }
 
         /// <summary>
@@ -761,7 +761,6 @@ namespace IxveLor.User
         /// </summary>
         private TrayIconService? _trayIcon;
         private bool _isHiddenMode;
-        private bool _exitRequested;
         /// <summary>
         /// Set only by EnsureAutoCadTrustsPlatformBundle; read once after the tray is created.
         /// </summary>
