@@ -6,6 +6,7 @@ using IxveLor.Infrastructure.ApiClient;
 using IxveLor.Infrastructure.Logging;
 using IxveLor.Infrastructure.Security;
 using IxveLor.Infrastructure.SharedSettings;
+using IxveLor.Infrastructure.Updates;
 
 namespace IxveLor.Infrastructure.CloudSettings;
 
@@ -46,7 +47,7 @@ public sealed class CloudSettingsSyncService : IDisposable
 
     private string? lastSessionSeed;  // the identity the session heartbeat last wrote
 
-    private Mutex? instanceGuard;
+    private IDisposable? instanceGuard;
     private bool started;
     private bool disposed;
 
@@ -90,18 +91,11 @@ public sealed class CloudSettingsSyncService : IDisposable
         var rootHash = SHA256.HashData(Encoding.UTF8.GetBytes(SharedPaths.LocalRoot));
         var mutexName = SharedPaths.AppMutexPrefix + BitConverter
             .ToString(rootHash, 0, 8).Replace("-", string.Empty).ToLowerInvariant();
-        instanceGuard = new Mutex(true, mutexName, out var createdNew);
-        // The service starts when this process created the named mutex or can take it now.
-        // Otherwise Start returns without hooking events or arming the timer.
-        try
-        {
-            started = createdNew || instanceGuard.WaitOne(0);
-        }
-        catch (AbandonedMutexException)
-        {
-            // The previous owner exited without releasing; this process now holds the mutex.
-            started = true;
-        }
+        // The service starts when this process can take the named mutex now; a mutex its previous
+        // owner abandoned counts as taken. Otherwise Start returns without hooking events or
+        // arming the timer.
+        instanceGuard = UpdateOfferCoordinator.TryAcquireNamedMutex(mutexName);
+        started = instanceGuard is not null;
 
         if (!started)
         {
@@ -133,18 +127,7 @@ public sealed class CloudSettingsSyncService : IDisposable
         NetworkChange.NetworkAvailabilityChanged -= OnNudge;
         CurrentUserContext.Current.PermissionsChanged -= OnNudge;
 
-        if (started)
-        {
-            try
-            {
-                instanceGuard?.ReleaseMutex();
-            }
-            catch
-            {
-                // best-effort
-            }
-        }
-
+        // Releases the mutex this process holds, if it took one, and closes its handle.
         instanceGuard?.Dispose();
     }
 
