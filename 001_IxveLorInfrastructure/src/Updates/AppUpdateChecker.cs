@@ -247,7 +247,7 @@ public sealed partial class AppUpdateChecker : IDisposable
         }
     }
 
-    private static string CurrentChannel()
+    internal static string CurrentChannel()
     {
         var stored = UpdateSettingsStorage.Load().Channel;
         return string.IsNullOrWhiteSpace(stored) ? UpdateChannels.Default : stored;

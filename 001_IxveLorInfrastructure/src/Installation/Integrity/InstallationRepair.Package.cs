@@ -44,9 +44,7 @@ public sealed partial class InstallationRepair
         if (RepairSource.ParseVersion(installed) is null)
             return RepairPackageDownload.Refused("the installed version is unknown");
 
-        var channel = UpdateSettingsStorage.Load().Channel;
-        if (string.IsNullOrWhiteSpace(channel))
-            channel = UpdateChannels.Default;
+        var channel = AppUpdateChecker.CurrentChannel();
         var answer = await api.CheckUpdateAsync(PanelProductKey, installed!, channel, ct).ConfigureAwait(false);
         if (!answer.IsSuccess || answer.Data is not { } release)
             return RepairPackageDownload.Refused($"update check failed ({answer.StatusCode} {answer.ErrorCode})");
