@@ -164,6 +164,6 @@ public static class LegacyBundleCleanup
     /// Trailing dots are trimmed because Windows ignores them, so "A.bundle." and "A.bundle" name
     /// the same folder.
     /// </summary>
-    private static string Normalize(string path) =>
+    internal static string Normalize(string path) =>
         Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)).TrimEnd('.').ToLowerInvariant();
 }

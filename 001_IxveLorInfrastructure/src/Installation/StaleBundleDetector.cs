@@ -29,8 +29,8 @@ public static class StaleBundleDetector
         }
 
         var kept = new HashSet<string>(
-            records.Where(r => !string.IsNullOrWhiteSpace(r.InstallPath)).Select(r => Normalize(r.InstallPath)));
-        var platform = Normalize(platformBundle);
+            records.Where(r => !string.IsNullOrWhiteSpace(r.InstallPath)).Select(r => LegacyBundleCleanup.Normalize(r.InstallPath)));
+        var platform = LegacyBundleCleanup.Normalize(platformBundle);
         foreach (var root in searchRoots.Distinct(StringComparer.OrdinalIgnoreCase))
         {
             if (!Directory.Exists(root))
@@ -40,7 +40,7 @@ public static class StaleBundleDetector
 
             foreach (var dir in Directory.GetDirectories(root, "*.bundle", SearchOption.TopDirectoryOnly))
             {
-                var path = Normalize(dir);
+                var path = LegacyBundleCleanup.Normalize(dir);
                 if (path == platform || kept.Contains(path) || ProductBundleEvidence.Classify(dir) != BundleOrigin.Ours)
                 {
                     continue;
@@ -85,7 +85,4 @@ public static class StaleBundleDetector
             return (slug, null, null);
         }
     }
-
-    private static string Normalize(string path) =>
-        Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)).TrimEnd('.').ToLowerInvariant();
 }
