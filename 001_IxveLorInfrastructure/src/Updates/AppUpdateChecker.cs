@@ -247,6 +247,10 @@ public sealed partial class AppUpdateChecker : IDisposable
         }
     }
 
+    /// <summary>Deletes the download session that holds a prepared installer.</summary>
+    internal bool DiscardInstaller(string installerPath) =>
+        _fileManager.TryDeleteSession(Path.GetDirectoryName(installerPath)!);
+
     internal static string CurrentChannel()
     {
         var stored = UpdateSettingsStorage.Load().Channel;

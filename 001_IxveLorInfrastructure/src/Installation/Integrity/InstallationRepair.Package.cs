@@ -58,22 +58,11 @@ public sealed partial class InstallationRepair
 
         if (!RepairSource.SamePackageCode(msi.PackageCodeOf(path), msi.ProductProperty(productCode, "PackageCode")))
         {
-            TryDeleteSession(path);
+            checker.DiscardInstaller(path);
             return RepairPackageDownload.Refused("the downloaded package is not the one installed (package code differs)");
         }
 
         return new RepairPackageDownload(path, null);
-    }
-
-    private static void TryDeleteSession(string packagePath)
-    {
-        try
-        {
-            Directory.Delete(Path.GetDirectoryName(packagePath)!, recursive: true);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-        }
     }
 
     /// <summary>Ключ сессии уходит только своему серверу, не хранилищу пакета; редиректы проверяет сама скачка.</summary>
