@@ -26,10 +26,9 @@ namespace IxveLor.Infrastructure.ApiClient
         /// <summary>
         /// GET /api/developer/pools — list of developer's pools.
         /// </summary>
-        public virtual async Task<ApiResponse<PoolDto>> GetAsync(CancellationToken ct = default)
+        public virtual async Task<ApiResponse<List<PoolDto>>> GetAsync(CancellationToken ct = default)
         {
-            // Returns a single PoolDto, not a list.
-            return await _apiClient.GetAsync<PoolDto>("/api/developer/pools", ct);
+            return await _apiClient.GetAsync<List<PoolDto>>("/api/developer/pools", ct);
         }
 
         /// <summary>

@@ -245,7 +245,7 @@ namespace IxveLor.Infrastructure.Wpf.ViewModels
                     // Pool is set before the lists are cleared and refilled, so the notifications
                     // fired by its setter see the old Plans and Products. NotifyCompositionChanged
                     // below raises those flags again once the lists hold the new items.
-                    Pool = response.Data;
+                    Pool = response.Data?.FirstOrDefault();
                     _plans.Clear();
                     _products.Clear();
                     if (Pool != null)
