@@ -10,9 +10,9 @@ namespace IxveLor.Infrastructure.Wpf
         public DangerousActionDialog(string message, string title)
         {
             InitializeComponent();
-            DataContext = this;
             Title = title;
             Message = message;
+            DataContext = this;
             // The box's limit matches the validator's maximum, so typed text can never exceed it.
             ReasonTextBox.MaxLength = DangerousActionReason.MaxLength;
             ReasonTextBox.Focus();
