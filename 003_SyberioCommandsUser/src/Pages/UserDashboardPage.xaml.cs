@@ -64,39 +64,47 @@ namespace Syberio.Commands.User.Pages
         /// </summary>
         private async void LoadDashboardData()
         {
-            _installedHere = null;
-            _updateNames = null;
-            _updates = null;
-            _staleBundles = null;
-            // Read once per load. The hosts caption is not refreshed between loads.
-            _installedHostsCaption = InstalledHostsLine();
-            BundleOfferBanner.Visibility = Visibility.Collapsed;
-            StaleBundlesBanner.Visibility = Visibility.Collapsed;
-
-            ShowHomeChecking();
-            BeginStripsLoad();
-
-            // The newest strip loads before installations. A throw from either lands in the newest
-            // strip's status text, and the installed dial then falls back to the unknown value.
             try
             {
-                await LoadNewestAsync();
-                await LoadInstalledAndUpdatesAsync();
+                _installedHere = null;
+                _updateNames = null;
+                _updates = null;
+                _staleBundles = null;
+                // Read once per load. The hosts caption is not refreshed between loads.
+                _installedHostsCaption = InstalledHostsLine();
+                BundleOfferBanner.Visibility = Visibility.Collapsed;
+                StaleBundlesBanner.Visibility = Visibility.Collapsed;
+
+                ShowHomeChecking();
+                BeginStripsLoad();
+
+                // The newest strip loads before installations. A throw from either lands in the newest
+                // strip's status text, and the installed dial then falls back to the unknown value.
+                try
+                {
+                    await LoadNewestAsync();
+                    await LoadInstalledAndUpdatesAsync();
+                }
+                catch (Exception ex)
+                {
+                    FailureFunnel.Record(ex);
+                    ShowNewestFailed(string.Format(Loc["Error_LoadWithMessage"], ex.Message));
+                }
+
+                // The health summary is composed only after both loads. It reads _installedHere and
+                // _updateNames, which stay null when their answer did not come. The next charge, the
+                // bundle offer and the stale bundles run after it, so the summary does not wait on
+                // them.
+                ShowHomeStatus();
+                await LoadNextChargeAsync();
+                await LoadBundleOfferAsync();
+                await LoadStaleBundlesAsync();
             }
             catch (Exception ex)
             {
+                // The method is async void, so an uncaught throw would reach the dispatcher, not the caller.
                 FailureFunnel.Record(ex);
-                ShowNewestFailed(string.Format(Loc["Error_LoadWithMessage"], ex.Message));
             }
-
-            // The health summary is composed only after both loads. It reads _installedHere and
-            // _updateNames, which stay null when their answer did not come. The next charge, the
-            // bundle offer and the stale bundles run after it, so the summary does not wait on
-            // them.
-            ShowHomeStatus();
-            await LoadNextChargeAsync();
-            await LoadBundleOfferAsync();
-            await LoadStaleBundlesAsync();
         }
 
         // "Next charge" is a server fact, so it is fetched; without an answer
